@@ -1,0 +1,9 @@
+using System.Web;
+using System.Web.Mvc;
+
+namespace ZalviDex.Controllers
+{
+    public class ArchivoP12Controller : Controller
+    {
+    }
+}

@@ -1,0 +1,214 @@
+using System;
+using System.Linq;
+using System.Web;
+using System.Web.Mvc;
+using AgricolaData.Entities;
+using AgricolaData.ViewModel;
+using ZalviDex.Clases;
+using MelroraData;
+using ZalviDex.Services.Enum;
+using Base.Infraestructure;
+using Efacturity.Logic.General;
+
+namespace ZalviDex.Controllers
+{
+    public class InformacionAdicionalController : Controller
+    {
+        private Context _context;
+        private readonly NLog.Logger _logger = NLog.LogManager.GetLogger("AppDomainLog");
+        Efacturity.Logic.InformacionAdicional.InformacionAdicionalClient NumeracionClass = new Efacturity.Logic.InformacionAdicional.InformacionAdicionalClient();
+        AlertController alertController = new AlertController();
+        ClassCombos classCombos = new ClassCombos();
+        public InformacionAdicionalController()
+        {
+            _context = new Context();
+        }
+
+        public ActionResult Listar()
+        {
+            ListarCamposAdicionalesViewModel modelo = new ListarCamposAdicionalesViewModel();
+            modelo = NumeracionClass.ListarCamposInformacionAdicional();
+            return View(modelo);
+        }
+
+        public ActionResult Registrar()
+        {
+            ItemCamposAdicionalesViewModel modelo = new ItemCamposAdicionalesViewModel();
+            long IdEmpresa = NumeracionClass.GetIdEmpresa();
+            ViewBag.IdTipoDocumento = classCombos.ListarComboTipoDocumentoFacturaSRI();
+            return PartialView("Registrar", modelo);
+        }
+
+        [HttpPost]
+        public ActionResult Registrar(ItemCamposAdicionalesViewModel modelo)
+        {
+            try
+            {
+                long IdEmpresa = NumeracionClass.GetIdEmpresa();
+                long IdUsuario = NumeracionClass.GetIdUsuario();
+                string vMensage = "";
+                bool vError = false;
+                if (modelo.IdTipoDocumento == 0)
+                {
+                    vMensage = "Tipo de Documento, es un campo requerido";
+                    vError = true;
+                }
+                if (vError)
+                {
+                    TempData["notification"] = alertController.Alerts("Secuencia - Registro", vMensage, NotificationType.error);
+                }
+                else
+                {
+                    var CamposInformacionAdicional = _context.CamposInformacionAdicionals.FirstOrDefault(c => c.Activo && c.IdEmpresa == IdEmpresa);
+                    if (CamposInformacionAdicional == null)
+                    {
+                        CamposInformacionAdicional vNumeracion = new CamposInformacionAdicional();
+                        vNumeracion.IdEmpresa = IdEmpresa;
+                        vNumeracion.IdTipoDocumento = modelo.IdTipoDocumento;
+                        if (modelo.NombreInformacionAdicional_1 != null && modelo.NombreInformacionAdicional_1.Trim() != "")
+                        {
+                            vNumeracion.NombreInformacionAdicional_1 = modelo.NombreInformacionAdicional_1.Trim();
+                        }
+                        if (modelo.NombreInformacionAdicional_2 != null && modelo.NombreInformacionAdicional_2.Trim() != "")
+                        {
+                            vNumeracion.NombreInformacionAdicional_2 = modelo.NombreInformacionAdicional_2.Trim();
+                        }
+                        if (modelo.NombreInformacionAdicional_3 != null && modelo.NombreInformacionAdicional_3.Trim() != "")
+                        {
+                            vNumeracion.NombreInformacionAdicional_3 = modelo.NombreInformacionAdicional_3.Trim();
+                        }
+                        if (modelo.NombreInformacionAdicional_4 != null && modelo.NombreInformacionAdicional_4.Trim() != "")
+                        {
+                            vNumeracion.NombreInformacionAdicional_4 = modelo.NombreInformacionAdicional_4.Trim();
+                        }
+                        if (modelo.NombreInformacionAdicional_5 != null && modelo.NombreInformacionAdicional_5.Trim() != "")
+                        {
+                            vNumeracion.NombreInformacionAdicional_5 = modelo.NombreInformacionAdicional_5.Trim();
+                        }
+                        if (modelo.NombreInformacionAdicional_6 != null && modelo.NombreInformacionAdicional_6.Trim() != "")
+                        {
+                            vNumeracion.NombreInformacionAdicional_6 = modelo.NombreInformacionAdicional_6.Trim();
+                        }
+                        if (modelo.NombreInformacionAdicional_7 != null && modelo.NombreInformacionAdicional_7.Trim() != "")
+                        {
+                            vNumeracion.NombreInformacionAdicional_7 = modelo.NombreInformacionAdicional_7.Trim();
+                        }
+                        if (modelo.NombreInformacionAdicional_8 != null && modelo.NombreInformacionAdicional_8.Trim() != "")
+                        {
+                            vNumeracion.NombreInformacionAdicional_8 = modelo.NombreInformacionAdicional_8.Trim();
+                        }
+                        if (modelo.NombreInformacionAdicional_9 != null && modelo.NombreInformacionAdicional_9.Trim() != "")
+                        {
+                            vNumeracion.NombreInformacionAdicional_9 = modelo.NombreInformacionAdicional_9.Trim();
+                        }
+                        if (modelo.NombreInformacionAdicional_10 != null && modelo.NombreInformacionAdicional_10.Trim() != "")
+                        {
+                            vNumeracion.NombreInformacionAdicional_10 = modelo.NombreInformacionAdicional_10.Trim();
+                        }
+                        vNumeracion.Activo = true;
+                        vNumeracion.UsuarioCreacion = "SYSTEM";
+                        vNumeracion.FechaCreacion = DateTime.Now;
+                        _context.CamposInformacionAdicionals.Add(vNumeracion);
+                        _context.SaveChanges();
+                        vMensage = "Se registro una nueva Información Adicional, de manera exitosa";
+                    }
+                    else
+                    {
+                        CamposInformacionAdicional vNumeracion = CamposInformacionAdicional;
+                        vNumeracion.IdTipoDocumento = modelo.IdTipoDocumento;
+                        if (modelo.NombreInformacionAdicional_1 != null && modelo.NombreInformacionAdicional_1.Trim() != "")
+                        {
+                            vNumeracion.NombreInformacionAdicional_1 = modelo.NombreInformacionAdicional_1.Trim();
+                        }
+                        if (modelo.NombreInformacionAdicional_2 != null && modelo.NombreInformacionAdicional_2.Trim() != "")
+                        {
+                            vNumeracion.NombreInformacionAdicional_2 = modelo.NombreInformacionAdicional_2.Trim();
+                        }
+                        if (modelo.NombreInformacionAdicional_3 != null && modelo.NombreInformacionAdicional_3.Trim() != "")
+                        {
+                            vNumeracion.NombreInformacionAdicional_3 = modelo.NombreInformacionAdicional_3.Trim();
+                        }
+                        if (modelo.NombreInformacionAdicional_4 != null && modelo.NombreInformacionAdicional_4.Trim() != "")
+                        {
+                            vNumeracion.NombreInformacionAdicional_4 = modelo.NombreInformacionAdicional_4.Trim();
+                        }
+                        if (modelo.NombreInformacionAdicional_5 != null && modelo.NombreInformacionAdicional_5.Trim() != "")
+                        {
+                            vNumeracion.NombreInformacionAdicional_5 = modelo.NombreInformacionAdicional_5.Trim();
+                        }
+                        if (modelo.NombreInformacionAdicional_6 != null && modelo.NombreInformacionAdicional_6.Trim() != "")
+                        {
+                            vNumeracion.NombreInformacionAdicional_6 = modelo.NombreInformacionAdicional_6.Trim();
+                        }
+                        if (modelo.NombreInformacionAdicional_7 != null && modelo.NombreInformacionAdicional_7.Trim() != "")
+                        {
+                            vNumeracion.NombreInformacionAdicional_7 = modelo.NombreInformacionAdicional_7.Trim();
+                        }
+                        if (modelo.NombreInformacionAdicional_8 != null && modelo.NombreInformacionAdicional_8.Trim() != "")
+                        {
+                            vNumeracion.NombreInformacionAdicional_8 = modelo.NombreInformacionAdicional_8.Trim();
+                        }
+                        if (modelo.NombreInformacionAdicional_9 != null && modelo.NombreInformacionAdicional_9.Trim() != "")
+                        {
+                            vNumeracion.NombreInformacionAdicional_9 = modelo.NombreInformacionAdicional_9.Trim();
+                        }
+                        if (modelo.NombreInformacionAdicional_10 != null && modelo.NombreInformacionAdicional_10.Trim() != "")
+                        {
+                            vNumeracion.NombreInformacionAdicional_10 = modelo.NombreInformacionAdicional_10.Trim();
+                        }
+                        vNumeracion.Activo = true;
+                        vNumeracion.UsuarioModificacion = "SYSTEM";
+                        vNumeracion.FechaModificacion = DateTime.Now;
+                        vMensage = "Se edito la la Información Adicional, de manera exitosa";
+                        _context.SaveChanges();
+                    }
+                    TempData["notification"] = alertController.Alerts("InformacionAdicional - Registro", vMensage, NotificationType.success);
+                }
+            }
+            catch (Exception ex)
+            {
+                TempData["notification"] = alertController.Alerts("InformacionAdicional - Registro", "Ocurrió un error inesperado", NotificationType.error);
+            }
+            return RedirectToAction("Listar");
+        }
+
+        public ActionResult Editar(long IdCamposInformacionAdicional)
+        {
+            ItemCamposAdicionalesViewModel modelo = new ItemCamposAdicionalesViewModel();
+            modelo = NumeracionClass.EditarCamposInformacionAdicional(IdCamposInformacionAdicional);
+            ViewBag.IdTipoDocumento = classCombos.ListarComboTipoDocumentoFacturaSRI(2);
+            return PartialView("Editar", modelo);
+        }
+
+        [HttpPost]
+        public ActionResult Editar(ItemCamposAdicionalesViewModel modelo)
+        {
+            try
+            {
+                ItemCamposAdicionalesViewModel response = NumeracionClass.GuardarEditarCamposInformacionAdicional(modelo);
+                TempData["notification"] = alertController.Alerts("Actualización", "Se ha actualizado el registro del producto con éxito", NotificationType.success);
+            }
+            catch (Exception ex)
+            {
+                TempData["notification"] = alertController.Alerts("Actualización", "Se ha producido un error al actualizar el registro de producto.<br>" + ex.Message.ToString(), NotificationType.error);
+                throw;
+            }
+            return RedirectToAction("Listar");
+        }
+
+        public ActionResult Eliminar(long IdCamposInformacionAdicional)
+        {
+            try
+            {
+                ModeloBaseRespuesta response = NumeracionClass.EliminarInfoAdicional(IdCamposInformacionAdicional);
+                TempData["notification"] = alertController.Alerts("Eliminacion", "Se ha eliminado el registro.", NotificationType.success);
+                return RedirectToAction("Listar");
+            }
+            catch (Exception ex)
+            {
+                TempData["notification"] = alertController.Alerts("Eliminacion", "Se ha producido un error al eliminar el registro de.<br>" + ex.Message.ToString(), NotificationType.error);
+                return RedirectToAction("Listar");
+            }
+        }
+    }
+}
