@@ -1,0 +1,6 @@
+namespace AgricolaData.ViewModel
+{
+    public class ItemArchivoProductoViewModel
+    {
+    }
+}

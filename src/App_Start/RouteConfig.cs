@@ -1,0 +1,20 @@
+using System.Web.Mvc;
+using System.Web.Routing;
+
+namespace ZalviDex
+{
+    public class RouteConfig
+    {
+        public static void RegisterRoutes(RouteCollection routes)
+        {
+            routes.IgnoreRoute("{resource}.axd/{*pathInfo}");
+
+            routes.MapRoute(
+                name: "Default",
+                url: "{controller}/{action}/{id}",
+                defaults: new { controller = "Home", action = "Index", id = UrlParameter.Optional },
+                namespaces: new[] { "ZalviDex.Controllers", "AgricolaMVC.Controllers" }
+            );
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace ZalviDex.Services.Enum
+{
+    public enum NotificationType
+    {
+        success,
+        error,
+        warning,
+        info
+    }
+}
