@@ -1,0 +1,11 @@
+using System.ComponentModel.DataAnnotations;
+
+namespace AgricolaData.Entities
+{
+    public class DocumentoGuiaRemisionDetalle : CrudAuditoria
+    {
+        [Key]
+        public long IdDocumentoGuiaRemisionDetalle { get; set; }
+        public long IdDocumentoGuiaRemisionCabecera { get; set; }
+    }
+}

@@ -1,0 +1,11 @@
+using System.ComponentModel.DataAnnotations;
+
+namespace AgricolaData.Entities
+{
+    public class TipoPersona : CrudAuditoria
+    {
+        [Key]
+        public long IdTipoPersona { get; set; }
+        public string Nombre { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+namespace AgricolaData.ViewModel
+{
+    public enum TipoDocumentoPlan
+    {
+        DOCUMENTO,
+        Factura,
+        NotaDebito,
+        Liquidacion
+    }
+}

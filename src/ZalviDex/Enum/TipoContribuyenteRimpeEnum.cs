@@ -1,0 +1,7 @@
+namespace ZalviDex.Enum
+{
+    public enum TipoContribuyenteRimpeEnum
+    {
+        Emprendedores = 1
+    }
+}
