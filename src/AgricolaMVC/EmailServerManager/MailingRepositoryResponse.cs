@@ -1,0 +1,8 @@
+namespace AgricolaMVC.EmailServerManager
+{
+    public class MailingRepositoryResponse
+    {
+        public bool Succesful { get; set; }
+        public string Message { get; set; }
+    }
+}
