@@ -3,11 +3,22 @@
 set -e
 cd "$(dirname "$0")"
 
-PAQUETES="mono-devel mono-fastcgi-server4 nginx-light libmono-microsoft-web-infrastructure1.0-cil libsqlite3-dev gcc libgdiplus openssl ca-certificates"
+PAQUETES="mono-devel mono-fastcgi-server4 nginx-light libmono-microsoft-web-infrastructure1.0-cil libsqlite3-dev gcc libgdiplus openssl ca-certificates ca-certificates-mono python3"
+SUDO=""; [ "$(id -u)" != 0 ] && SUDO=sudo
 if ! dpkg -s $PAQUETES >/dev/null 2>&1; then
-    SUDO=""; [ "$(id -u)" != 0 ] && SUDO=sudo
     $SUDO apt-get update -qq
     DEBIAN_FRONTEND=noninteractive $SUDO apt-get install -y -qq $PAQUETES >/dev/null
+fi
+
+# Certificado del stand-in SMTP (stubs/smtp): Mono comprueba el certificado del servidor.
+if [ ! -f data/smtp/certificado.pem ]; then
+    mkdir -p data/smtp
+    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=localhost \
+        -addext "subjectAltName=DNS:localhost,IP:127.0.0.1" \
+        -keyout data/smtp/clave.pem -out data/smtp/certificado.pem 2>/dev/null
+    $SUDO cp data/smtp/certificado.pem /usr/local/share/ca-certificates/zalvidex-smtp.crt
+    $SUDO update-ca-certificates >/dev/null 2>&1
+    $SUDO cert-sync --quiet /etc/ssl/certs/ca-certificates.crt
 fi
 
 # Librerías del navegador (npm) copiadas a src/Scripts/.

@@ -37,9 +37,13 @@ http {
 }
 CONF
 
+# Stand-in SMTP (stubs/smtp): cada correo queda como .eml en data/correos/.
+python3 stubs/smtp/servidor_smtp.py 2525 "$DATOS/correos" "$DATOS/smtp/certificado.pem" "$DATOS/smtp/clave.pem" 2>> "$DATOS/smtp/smtp.log" &
+SMTP=$!
+
 cd "$DATOS"
 LD_LIBRARY_PATH="$RAIZ/src/bin" fastcgi-mono-server4 /applications=/:"$RAIZ/src" /socket=tcp:127.0.0.1:9000 > "$DATOS/fastcgi.log" 2>&1 &
 FASTCGI=$!
-trap 'kill $FASTCGI 2>/dev/null' EXIT
+trap 'kill $FASTCGI $SMTP 2>/dev/null' EXIT
 echo "ZalviDex: http://127.0.0.1:8080/"
 nginx -c "$DATOS/nginx/nginx.conf"
