@@ -10,13 +10,15 @@ if ! dpkg -s $PAQUETES >/dev/null 2>&1; then
     DEBIAN_FRONTEND=noninteractive $SUDO apt-get install -y -qq $PAQUETES >/dev/null
 fi
 
-# Certificado del stand-in SMTP (stubs/smtp): Mono comprueba el certificado del servidor.
-if [ ! -f data/smtp/certificado.pem ]; then
-    mkdir -p data/smtp
-    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=localhost \
+# Certificado del stand-in SMTP (stubs/smtp), uno por máquina: Mono comprueba el certificado del servidor.
+CERTIFICADOS=/var/lib/zalvidex/smtp
+if [ ! -f $CERTIFICADOS/certificado.pem ]; then
+    $SUDO mkdir -p $CERTIFICADOS
+    $SUDO openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=localhost \
         -addext "subjectAltName=DNS:localhost,IP:127.0.0.1" \
-        -keyout data/smtp/clave.pem -out data/smtp/certificado.pem 2>/dev/null
-    $SUDO cp data/smtp/certificado.pem /usr/local/share/ca-certificates/zalvidex-smtp.crt
+        -keyout $CERTIFICADOS/clave.pem -out $CERTIFICADOS/certificado.pem 2>/dev/null
+    $SUDO chmod 644 $CERTIFICADOS/clave.pem
+    $SUDO cp $CERTIFICADOS/certificado.pem /usr/local/share/ca-certificates/zalvidex-smtp.crt
     $SUDO update-ca-certificates >/dev/null 2>&1
     $SUDO cert-sync --quiet /etc/ssl/certs/ca-certificates.crt
 fi

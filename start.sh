@@ -38,7 +38,7 @@ http {
 CONF
 
 # Stand-in SMTP (stubs/smtp): cada correo queda como .eml en data/correos/.
-python3 stubs/smtp/servidor_smtp.py 2525 "$DATOS/correos" "$DATOS/smtp/certificado.pem" "$DATOS/smtp/clave.pem" 2>> "$DATOS/smtp/smtp.log" &
+python3 stubs/smtp/servidor_smtp.py 2525 "$DATOS/correos" /var/lib/zalvidex/smtp/certificado.pem /var/lib/zalvidex/smtp/clave.pem 2>> "$DATOS/smtp.log" &
 SMTP=$!
 
 cd "$DATOS"

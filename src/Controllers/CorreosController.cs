@@ -91,8 +91,8 @@ namespace ZalviDex.Controllers
                 SmtpClient smtp = new SmtpClient();
 
                 smtp.UseDefaultCredentials = false;
-                smtp.Host = "smtp.gmail.com";
-                smtp.Port = 25;
+                smtp.Host = System.Configuration.ConfigurationManager.AppSettings["SmtpHost"];
+                smtp.Port = int.Parse(System.Configuration.ConfigurationManager.AppSettings["SmtpPort"]);
                 smtp.Credentials = new System.Net.NetworkCredential("remitente@correo.example", "<SMTP_PASSWORD>");
                 smtp.EnableSsl = true;
                 smtp.Send(correo);

@@ -1,10 +1,12 @@
 using AgricolaData.ViewModel.EmailViewModels;
+using System;
 using System.Configuration;
 using System.IO;
 using System.Net;
 using System.Net.Mail;
 using System.Threading.Tasks;
 using System.Web;
+using System.Web.Hosting;
 using System.Web.Mvc;
 using System.Web.Routing;
 
@@ -46,6 +48,12 @@ namespace ZalviDex.EmailServerManager
         /// </summary>
         public string RenderViewToString(Controller controller, string viewName, string viewPath, object model, HttpContext context)
         {
+            // Un contexto armado a mano, sin petición del host detrás, no le sirve a Razor: se usa uno del sitio.
+            if (((IServiceProvider)context).GetService(typeof(HttpWorkerRequest)) == null)
+            {
+                context = new HttpContext(new SimpleWorkerRequest("", "", TextWriter.Null));
+                HttpContext.Current = context;
+            }
             var ruta = new RouteData();
             ruta.Values["controller"] = controller.GetType().Name.Replace("Controller", "");
             ruta.Values["action"] = viewName;

@@ -19,6 +19,9 @@ namespace ZalviDex.Tests
             var raiz = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", ".."));
             ConfiguracionSQLite.CrearBaseDatosSiFalta(Path.Combine(ruta, "zalvidex.db"), Path.Combine(raiz, "src", "App_Data", "zalvidex.sql"));
             AppDomain.CurrentDomain.SetData("DataDirectory", ruta);
+            // EF6 guarda las cadenas de conexión del App.config la primera vez; bajo Mono, el primer HttpContext
+            // cambia la configuración del dominio por la web (sin App.config): EF debe leerla antes.
+            using (var db = new MelroraData.Context()) { _ = db.Database.Connection; }
             return ruta;
         });
 

@@ -9,6 +9,7 @@ namespace ZalviDex.Tests
     {
         public static HttpContextBase Http(long idUsuario)
         {
+            _ = BaseDatos.Carpeta;
             var contexto = new HttpContext(new HttpRequest("", "http://localhost/", ""), new HttpResponse(TextWriter.Null));
             contexto.User = new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim(ClaimTypes.NameIdentifier, idUsuario.ToString()) }, "Forms"));
             return new HttpContextWrapper(contexto);

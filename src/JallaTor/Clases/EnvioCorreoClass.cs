@@ -43,7 +43,7 @@ namespace ZalviDex.Clases
                     mail.IsBodyHtml = true;
                     mail.Attachments.Add(new System.Net.Mail.Attachment(@"C:\PruebasFacturacion\documentosautorizados\"+ documento.ClaveAccesoXML +".xml"));
                     mail.Attachments.Add(new System.Net.Mail.Attachment(@"C:\PruebasFacturacion\pdf\" + documento.ClaveAccesoXML + ".pdf"));
-                    using (SmtpClient smtp = new SmtpClient("smtp.gmail.com", 587))
+                    using (SmtpClient smtp = new SmtpClient(System.Configuration.ConfigurationManager.AppSettings["SmtpHost"], int.Parse(System.Configuration.ConfigurationManager.AppSettings["SmtpPort"])))
                     {
                         smtp.UseDefaultCredentials = false;
                         smtp.Credentials = new System.Net.NetworkCredential("noreply@facturacion.example", "<smtp-app-password>");
@@ -95,7 +95,7 @@ namespace ZalviDex.Clases
 					catch (Exception es)
 					{
 					}
-					using (SmtpClient smtp = new SmtpClient("smtp.gmail.com", 587))
+					using (SmtpClient smtp = new SmtpClient(System.Configuration.ConfigurationManager.AppSettings["SmtpHost"], int.Parse(System.Configuration.ConfigurationManager.AppSettings["SmtpPort"])))
                     {
                         smtp.UseDefaultCredentials = false;
                         smtp.Credentials = new System.Net.NetworkCredential("noreply@facturacion.example", "<smtp-app-password>");
@@ -155,7 +155,7 @@ namespace ZalviDex.Clases
 					catch (Exception es)
 					{
 					}
-					using (SmtpClient smtp = new SmtpClient("smtp.gmail.com", 587))
+					using (SmtpClient smtp = new SmtpClient(System.Configuration.ConfigurationManager.AppSettings["SmtpHost"], int.Parse(System.Configuration.ConfigurationManager.AppSettings["SmtpPort"])))
                     {
                         smtp.UseDefaultCredentials = false;
                         smtp.Credentials = new System.Net.NetworkCredential("noreply@facturacion.example", "<smtp-app-password>");
@@ -208,7 +208,7 @@ namespace ZalviDex.Clases
 					catch (Exception es)
 					{
 					}
-					using (SmtpClient smtp = new SmtpClient("smtp.gmail.com", 587))
+					using (SmtpClient smtp = new SmtpClient(System.Configuration.ConfigurationManager.AppSettings["SmtpHost"], int.Parse(System.Configuration.ConfigurationManager.AppSettings["SmtpPort"])))
                     {
                         smtp.UseDefaultCredentials = false;
                         smtp.Credentials = new System.Net.NetworkCredential("noreply@facturacion.example", "<smtp-app-password>");
@@ -260,7 +260,7 @@ namespace ZalviDex.Clases
 					catch (Exception es)
 					{
 					}
-					using (SmtpClient smtp = new SmtpClient("smtp.gmail.com", 587))
+					using (SmtpClient smtp = new SmtpClient(System.Configuration.ConfigurationManager.AppSettings["SmtpHost"], int.Parse(System.Configuration.ConfigurationManager.AppSettings["SmtpPort"])))
                     {
                         smtp.UseDefaultCredentials = false;
                         smtp.Credentials = new System.Net.NetworkCredential("noreply@facturacion.example", "<smtp-app-password>");
@@ -313,7 +313,7 @@ namespace ZalviDex.Clases
 					catch (Exception es)
 					{
 					}
-					using (SmtpClient smtp = new SmtpClient("smtp.gmail.com", 587))
+					using (SmtpClient smtp = new SmtpClient(System.Configuration.ConfigurationManager.AppSettings["SmtpHost"], int.Parse(System.Configuration.ConfigurationManager.AppSettings["SmtpPort"])))
                     {
                         smtp.UseDefaultCredentials = false;
                         smtp.Credentials = new System.Net.NetworkCredential("noreply@facturacion.example", "<smtp-app-password>");
@@ -374,7 +374,7 @@ namespace ZalviDex.Clases
 					catch (Exception es)
 					{
 					}
-					using (SmtpClient smtp = new SmtpClient("smtp.gmail.com", 587))
+					using (SmtpClient smtp = new SmtpClient(System.Configuration.ConfigurationManager.AppSettings["SmtpHost"], int.Parse(System.Configuration.ConfigurationManager.AppSettings["SmtpPort"])))
                     {
                         smtp.UseDefaultCredentials = false;
                         smtp.Credentials = new System.Net.NetworkCredential("noreply@facturacion.example", "<smtp-app-password>");
@@ -428,7 +428,7 @@ namespace ZalviDex.Clases
 					{
 						_logger.Error("Error al procesar el reporte: StackTrace " + es.StackTrace + " Message: " + es.Message);
 					}
-					using (SmtpClient smtp = new SmtpClient("smtp.gmail.com", 587))
+					using (SmtpClient smtp = new SmtpClient(System.Configuration.ConfigurationManager.AppSettings["SmtpHost"], int.Parse(System.Configuration.ConfigurationManager.AppSettings["SmtpPort"])))
                     {
                         smtp.UseDefaultCredentials = false;
                         smtp.Credentials = new System.Net.NetworkCredential("noreply@facturacion.example", "<smtp-app-password>");
@@ -480,7 +480,7 @@ namespace ZalviDex.Clases
 					catch (Exception es)
 					{
 					}
-					using (SmtpClient smtp = new SmtpClient("smtp.gmail.com", 587))
+					using (SmtpClient smtp = new SmtpClient(System.Configuration.ConfigurationManager.AppSettings["SmtpHost"], int.Parse(System.Configuration.ConfigurationManager.AppSettings["SmtpPort"])))
                     {
                         smtp.UseDefaultCredentials = false;
                         smtp.Credentials = new System.Net.NetworkCredential("noreply@facturacion.example", "<smtp-app-password>");
@@ -531,7 +531,7 @@ namespace ZalviDex.Clases
 					catch (Exception es)
 					{
 					}
-					using (SmtpClient smtp = new SmtpClient("smtp.gmail.com", 587))
+					using (SmtpClient smtp = new SmtpClient(System.Configuration.ConfigurationManager.AppSettings["SmtpHost"], int.Parse(System.Configuration.ConfigurationManager.AppSettings["SmtpPort"])))
                     {
                         smtp.UseDefaultCredentials = false;
                         smtp.Credentials = new System.Net.NetworkCredential("noreply@facturacion.example", "<smtp-app-password>");
@@ -584,7 +584,7 @@ namespace ZalviDex.Clases
 					catch (Exception es)
 					{
 					}
-					using (SmtpClient smtp = new SmtpClient("smtp.gmail.com", 587))
+					using (SmtpClient smtp = new SmtpClient(System.Configuration.ConfigurationManager.AppSettings["SmtpHost"], int.Parse(System.Configuration.ConfigurationManager.AppSettings["SmtpPort"])))
                     {
                         smtp.UseDefaultCredentials = false;
                         smtp.Credentials = new System.Net.NetworkCredential("noreply@facturacion.example", "<smtp-app-password>");
@@ -636,7 +636,7 @@ namespace ZalviDex.Clases
 					catch (Exception es)
 					{
 					}
-					using (SmtpClient smtp = new SmtpClient("smtp.gmail.com", 587))
+					using (SmtpClient smtp = new SmtpClient(System.Configuration.ConfigurationManager.AppSettings["SmtpHost"], int.Parse(System.Configuration.ConfigurationManager.AppSettings["SmtpPort"])))
                     {
                         smtp.UseDefaultCredentials = false;
                         smtp.Credentials = new System.Net.NetworkCredential("noreply@facturacion.example", "<smtp-app-password>");
@@ -687,7 +687,7 @@ namespace ZalviDex.Clases
 					catch (Exception es)
 					{
 					}
-					using (SmtpClient smtp = new SmtpClient("smtp.gmail.com", 587))
+					using (SmtpClient smtp = new SmtpClient(System.Configuration.ConfigurationManager.AppSettings["SmtpHost"], int.Parse(System.Configuration.ConfigurationManager.AppSettings["SmtpPort"])))
                     {
                         smtp.UseDefaultCredentials = false;
                         smtp.Credentials = new System.Net.NetworkCredential("noreply@facturacion.example", "<smtp-app-password>");
@@ -739,7 +739,7 @@ namespace ZalviDex.Clases
 					catch (Exception es)
 					{
 					}
-					using (SmtpClient smtp = new SmtpClient("smtp.gmail.com", 587))
+					using (SmtpClient smtp = new SmtpClient(System.Configuration.ConfigurationManager.AppSettings["SmtpHost"], int.Parse(System.Configuration.ConfigurationManager.AppSettings["SmtpPort"])))
                     {
                         smtp.UseDefaultCredentials = false;
                         smtp.Credentials = new System.Net.NetworkCredential("noreply@facturacion.example", "<smtp-app-password>");
@@ -789,7 +789,7 @@ namespace ZalviDex.Clases
 					catch (Exception es)
 					{
 					}
-					using (SmtpClient smtp = new SmtpClient("smtp.gmail.com", 587))
+					using (SmtpClient smtp = new SmtpClient(System.Configuration.ConfigurationManager.AppSettings["SmtpHost"], int.Parse(System.Configuration.ConfigurationManager.AppSettings["SmtpPort"])))
                     {
                         smtp.UseDefaultCredentials = false;
                         smtp.Credentials = new System.Net.NetworkCredential("noreply@facturacion.example", "<smtp-app-password>");
@@ -838,7 +838,7 @@ namespace ZalviDex.Clases
 					catch (Exception es)
 					{
 					}
-					using (SmtpClient smtp = new SmtpClient("smtp.gmail.com", 587))
+					using (SmtpClient smtp = new SmtpClient(System.Configuration.ConfigurationManager.AppSettings["SmtpHost"], int.Parse(System.Configuration.ConfigurationManager.AppSettings["SmtpPort"])))
                     {
                         smtp.UseDefaultCredentials = false;
                         smtp.Credentials = new System.Net.NetworkCredential("noreply@facturacion.example", "<smtp-app-password>");
@@ -889,7 +889,7 @@ namespace ZalviDex.Clases
 					catch (Exception es)
 					{
 					}
-					using (SmtpClient smtp = new SmtpClient("smtp.gmail.com", 587))
+					using (SmtpClient smtp = new SmtpClient(System.Configuration.ConfigurationManager.AppSettings["SmtpHost"], int.Parse(System.Configuration.ConfigurationManager.AppSettings["SmtpPort"])))
                     {
                         smtp.UseDefaultCredentials = false;
                         smtp.Credentials = new System.Net.NetworkCredential("noreply@facturacion.example", "<smtp-app-password>");
@@ -941,7 +941,7 @@ namespace ZalviDex.Clases
 					catch (Exception es)
 					{
 					}
-					using (SmtpClient smtp = new SmtpClient("smtp.gmail.com", 587))
+					using (SmtpClient smtp = new SmtpClient(System.Configuration.ConfigurationManager.AppSettings["SmtpHost"], int.Parse(System.Configuration.ConfigurationManager.AppSettings["SmtpPort"])))
                     {
                         smtp.UseDefaultCredentials = false;
                         smtp.Credentials = new System.Net.NetworkCredential("noreply@facturacion.example", "<smtp-app-password>");

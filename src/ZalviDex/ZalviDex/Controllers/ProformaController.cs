@@ -779,7 +779,7 @@ namespace ZalviDex.Controllers
                                                                               "StackTrace " + ex.StackTrace + " Message: " + ex.Message);
                     }
 
-                    using (SmtpClient smtp = new SmtpClient("smtp.gmail.com", 587))
+                    using (SmtpClient smtp = new SmtpClient(System.Configuration.ConfigurationManager.AppSettings["SmtpHost"], int.Parse(System.Configuration.ConfigurationManager.AppSettings["SmtpPort"])))
                     {
                         smtp.UseDefaultCredentials = false;
 
@@ -856,7 +856,7 @@ namespace ZalviDex.Controllers
                                                                               "StackTrace " + ex.StackTrace + " Message: " + ex.Message);
                     }
 
-                    using (SmtpClient smtp = new SmtpClient("smtp.gmail.com", 587))
+                    using (SmtpClient smtp = new SmtpClient(System.Configuration.ConfigurationManager.AppSettings["SmtpHost"], int.Parse(System.Configuration.ConfigurationManager.AppSettings["SmtpPort"])))
                     {
                         smtp.UseDefaultCredentials = false;
 

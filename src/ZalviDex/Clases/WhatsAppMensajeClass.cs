@@ -1,0 +1,6 @@
+namespace ZalviDex.Clases
+{
+    public class WhatsAppMensajeClass
+    {
+    }
+}
