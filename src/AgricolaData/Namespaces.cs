@@ -9,3 +9,4 @@ namespace Agricola.Seguridad.Services { }
 namespace ApoloData.Entities { }
 namespace ApoloData.ViewModel { }
 namespace MelroraData.Clases.Enum { }
+namespace Base.Infraestructure.Data.Repositories { }

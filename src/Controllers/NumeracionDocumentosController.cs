@@ -9,7 +9,7 @@ using AgricolaData.ViewModel;
 using MelroraData;
 using NLog;
 using Base.Infraestructure.Data.Repositories;
-using static ZalviDex.Services.Enum;
+using ZalviDex.Services.Enum;
 using System.Data;
 using Efacturity.Logic.NumeracionDocumento;
 

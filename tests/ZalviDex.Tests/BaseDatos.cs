@@ -15,6 +15,8 @@ namespace ZalviDex.Tests
     {
         private static readonly Lazy<string> carpeta = new Lazy<string>(() =>
         {
+            // Dentro del sitio hospedado, la base de datos es la que Application_Start tomó de la carpeta de trabajo.
+            if (AppDomain.CurrentDomain.GetData("DataDirectory") is string delSitio) return delSitio;
             var ruta = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "zalvidex-pruebas-" + Guid.NewGuid().ToString("N"))).FullName;
             var raiz = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", ".."));
             ConfiguracionSQLite.CrearBaseDatosSiFalta(Path.Combine(ruta, "zalvidex.db"), Path.Combine(raiz, "src", "App_Data", "zalvidex.sql"));
@@ -33,16 +35,30 @@ namespace ZalviDex.Tests
             return new MelroraData.Context();
         }
 
-        /// <summary>Una factura completa: empresa con firma vigente, establecimiento, punto de venta, secuencia, cliente y un detalle.</summary>
-        public static DocumentoCabecera FacturaCompleta(Action<DocumentoCabecera> cambiar = null)
+        /// <summary>Una empresa con un establecimiento y un punto de venta; el usuario dado trabaja en ella.</summary>
+        public static PuntoVenta Empresa(long idUsuario = 0)
         {
             using (var db = Contexto())
             {
                 var empresa = db.Empresas.Add(new Empresa { Activo = true, Ruc = "0991234567001", RazonSocial = "Comercial Andina S.A.", Direccion = "Av. 9 de Octubre 100, Guayaquil", Correo = "empresa@ejemplo.ec" });
                 db.SaveChanges();
-                var establecimiento = db.Establecimientos.Add(new Establecimiento { Activo = true, IdEmpresa = empresa.IdEmpresa, Direccion = "Av. 9 de Octubre 100" });
+                var establecimiento = db.Establecimientos.Add(new Establecimiento { Activo = true, IdEmpresa = empresa.IdEmpresa, Codigo = "001", Direccion = "Av. 9 de Octubre 100" });
+                db.UsuariosxEmpresas.Add(new UsuariosxEmpresa { Activo = true, IdEmpresa = empresa.IdEmpresa, IdUsuario = idUsuario, TodosEstablecimientos = true });
                 db.SaveChanges();
-                var puntoVenta = db.PuntoVentas.Add(new PuntoVenta { Activo = true, IdEstablecimiento = establecimiento.IdEstablecimiento });
+                var puntoVenta = db.PuntoVentas.Add(new PuntoVenta { Activo = true, IdEmpresa = empresa.IdEmpresa, IdEstablecimiento = establecimiento.IdEstablecimiento, Codigo = "001" });
+                db.SaveChanges();
+                return puntoVenta;
+            }
+        }
+
+        /// <summary>Una factura completa: empresa con firma vigente, establecimiento, punto de venta, secuencia, cliente y un detalle.</summary>
+        public static DocumentoCabecera FacturaCompleta(Action<DocumentoCabecera> cambiar = null)
+        {
+            var puntoVenta = Empresa();
+            using (var db = Contexto())
+            {
+                var empresa = db.Empresas.Find(puntoVenta.IdEmpresa);
+                var establecimiento = db.Establecimientos.Find(puntoVenta.IdEstablecimiento);
                 db.Tbdatosfacturacionelectronicas.Add(new Tbdatosfacturacionelectronica { Activo = true, FkEmpresa = empresa.IdEmpresa, ValidationTo = DateTime.Now.AddYears(1) });
                 var cliente = db.Personas.Add(new Persona { Activo = true, IdEmpresa = empresa.IdEmpresa, IdTipoTipoPersona = 1, IdTipoIdentificacion = 2, Ruc = "0912345678", RazonSocial = "María Pérez", Direccion = "Urdesa Central", Correo = "maria@ejemplo.ec" });
                 db.SaveChanges();

@@ -4,7 +4,7 @@ using System.Web;
 
 namespace ZalviDex.Tests
 {
-    /// <summary>Un HttpContext real con el usuario que inició sesión.</summary>
+    /// <summary>Un HttpContext real con el usuario que inició sesión; fuera del sitio hospedado.</summary>
     public static class Contexto
     {
         public static HttpContextBase Http(long idUsuario)

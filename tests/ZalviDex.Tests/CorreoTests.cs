@@ -12,12 +12,11 @@ namespace ZalviDex.Tests
     public class CorreoTests
     {
         /// <summary>Corre dentro del sitio hospedado: envía la factura como lo hace el programa en una petición.</summary>
-        public class EnvioEnSitio : MarshalByRefObject
+        public class EnvioEnSitio : SitioAspNet.EnSitio
         {
             public bool EnviarFactura(long idFactura)
             {
-                SitioAspNet.Pedir("");
-                HttpContext.Current = new HttpContext(new SimpleWorkerRequest("", "", new StringWriter()));
+                SitioAspNet.Usuario(1);
                 return new EnvioCorreoClass().EnviarCorreoAsync(idFactura).Result;
             }
         }
@@ -26,20 +25,11 @@ namespace ZalviDex.Tests
         public void La_factura_llega_por_correo_al_cliente_con_la_plantilla_y_sus_adjuntos()
         {
             var factura = BaseDatos.FacturaCompleta(f => { f.ClaveAccesoXML = "1012202601099123456700110010010000000011234567811"; f.DocAutorizado = true; });
-            var anterior = Directory.GetCurrentDirectory();
-            Directory.SetCurrentDirectory(BaseDatos.Carpeta);
-            try
-            {
-                File.WriteAllText(@"C:\PruebasFacturacion\documentosautorizados\" + factura.ClaveAccesoXML + ".xml", "<factura id=\"comprobante\"/>");
-                File.WriteAllText(@"C:\PruebasFacturacion\pdf\" + factura.ClaveAccesoXML + ".pdf", "%PDF-1.4 RIDE");
-                var sitio = SitioAspNet.Crear<EnvioEnSitio>();
+            var sitio = SitioAspNet.Crear<EnvioEnSitio>();
+            File.WriteAllText(Path.Combine(BaseDatos.Carpeta, @"C:\PruebasFacturacion\documentosautorizados\" + factura.ClaveAccesoXML + ".xml"), "<factura id=\"comprobante\"/>");
+            File.WriteAllText(Path.Combine(BaseDatos.Carpeta, @"C:\PruebasFacturacion\pdf\" + factura.ClaveAccesoXML + ".pdf"), "%PDF-1.4 RIDE");
 
-                Assert.True(sitio.EnviarFactura(factura.IdDocumentoCabecera));
-            }
-            finally
-            {
-                Directory.SetCurrentDirectory(anterior);
-            }
+            Assert.True(sitio.EnviarFactura(factura.IdDocumentoCabecera));
 
             var eml = File.ReadAllText(Directory.GetFiles(SitioAspNet.CarpetaCorreos, "*.eml").Single());
             Assert.Contains("\r\nTo: maria@ejemplo.ec\r\n", eml);

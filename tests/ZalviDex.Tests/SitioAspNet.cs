@@ -1,54 +1,92 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Claims;
 using System.Threading;
 using System.Web;
 using System.Web.Hosting;
+using System.Web.SessionState;
 
 namespace ZalviDex.Tests
 {
     /// <summary>
-    /// Hospeda el programa (vistas, Web.config, bin) en un AppDomain de ASP.NET, como el host, para el código que
-    /// renderiza vistas Razor; y arranca el stand-in SMTP en un puerto libre, al que apunta el Web.config del sitio.
+    /// Hospeda el programa (Global.asax, vistas, Web.config, bin) en un AppDomain de ASP.NET, como lo hace el host,
+    /// sobre la base de datos de las pruebas; y arranca el stand-in SMTP en un puerto libre, al que apunta el Web.config
+    /// del sitio. Las pruebas crean en él sus casos (EnSitio) y los corren con peticiones de un usuario.
     /// </summary>
     public static class SitioAspNet
     {
         private static readonly string raiz = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", ".."));
+        private static Anfitrion anfitrion;
 
-        public static string CarpetaCorreos { get; private set; }
+        public static string CarpetaCorreos => Path.Combine(BaseDatos.Carpeta, "correos");
 
-        public static T Crear<T>() where T : MarshalByRefObject
+        public static T Crear<T>() where T : EnSitio
         {
-            var sitio = Directory.CreateDirectory(Path.Combine(BaseDatos.Carpeta, "sitio")).FullName;
-            CarpetaCorreos = Directory.CreateDirectory(Path.Combine(BaseDatos.Carpeta, "correos")).FullName;
-            var puerto = IniciarSmtp();
-            Copiar(Path.Combine(raiz, "src", "Views"), Path.Combine(sitio, "Views"));
-            File.Copy(Path.Combine(raiz, "src", "Global.asax"), Path.Combine(sitio, "Global.asax"), true);
-            Copiar(Path.Combine(raiz, "src", "bin"), Path.Combine(sitio, "bin"));
-            File.Copy(typeof(SitioAspNet).Assembly.Location, Path.Combine(sitio, "bin", Path.GetFileName(typeof(SitioAspNet).Assembly.Location)), true);
-            File.WriteAllText(Path.Combine(sitio, "Web.config"), File.ReadAllText(Path.Combine(raiz, "src", "Web.config"))
-                .Replace("key=\"SmtpPort\" value=\"2525\"", "key=\"SmtpPort\" value=\"" + puerto + "\""));
-            return (T)ApplicationHost.CreateApplicationHost(typeof(T), "/zalvidex", sitio);
+            if (anfitrion == null)
+            {
+                var sitio = Directory.CreateDirectory(Path.Combine(BaseDatos.Carpeta, "sitio")).FullName;
+                Directory.CreateDirectory(CarpetaCorreos);
+                var puerto = IniciarSmtp();
+                Copiar(Path.Combine(raiz, "src", "Views"), Path.Combine(sitio, "Views"));
+                File.Copy(Path.Combine(raiz, "src", "Global.asax"), Path.Combine(sitio, "Global.asax"), true);
+                Copiar(Path.Combine(raiz, "src", "bin"), Path.Combine(sitio, "bin"));
+                foreach (var prueba in new[] { typeof(SitioAspNet).Assembly.Location, typeof(Xunit.Assert).Assembly.Location })
+                    File.Copy(prueba, Path.Combine(sitio, "bin", Path.GetFileName(prueba)), true);
+                File.WriteAllText(Path.Combine(sitio, "Web.config"), File.ReadAllText(Path.Combine(raiz, "src", "Web.config"))
+                    .Replace("key=\"SmtpPort\" value=\"2525\"", "key=\"SmtpPort\" value=\"" + puerto + "\""));
+                // Como el host: la carpeta de trabajo es la de datos (la base de datos y los archivos que escribe el programa).
+                Directory.SetCurrentDirectory(BaseDatos.Carpeta);
+                anfitrion = (Anfitrion)ApplicationHost.CreateApplicationHost(typeof(Anfitrion), "/zalvidex", sitio);
+            }
+            return (T)anfitrion.Crear(typeof(T));
         }
 
-        /// <summary>Dentro del sitio: procesa una petición como el host (la primera arranca la aplicación) y devuelve la respuesta.</summary>
-        public static string Pedir(string pagina)
+        /// <summary>Corre en el sitio el caso de prueba de nombre dado; su falla vuelve con su mensaje.</summary>
+        public static void Correr<T>(string caso) where T : EnSitio => Crear<T>().Correr(caso);
+
+        public class EnSitio : MarshalByRefObject
         {
-            var respuesta = new StringWriter();
-            var peticion = new Peticion(pagina, respuesta);
-            HttpRuntime.ProcessRequest(peticion);
-            peticion.Terminada.WaitOne(60000);
-            return respuesta.ToString();
+            public override object InitializeLifetimeService() => null;
+
+            public void Correr(string caso)
+            {
+                try { GetType().GetMethod(caso).Invoke(this, null); }
+                catch (System.Reflection.TargetInvocationException e) { throw new Exception(e.InnerException.ToString()); }
+            }
+        }
+
+        public class Anfitrion : EnSitio
+        {
+            public Anfitrion()
+            {
+                // La primera petición arranca la aplicación (Application_Start, registro de Razor).
+                var peticion = new Peticion();
+                HttpRuntime.ProcessRequest(peticion);
+                peticion.Terminada.WaitOne(60000);
+            }
+
+            public object Crear(Type tipo) => Activator.CreateInstance(tipo);
         }
 
         private class Peticion : SimpleWorkerRequest
         {
             public readonly ManualResetEvent Terminada = new ManualResetEvent(false);
-            public Peticion(string pagina, TextWriter respuesta) : base(pagina, "", respuesta) { }
+            public Peticion() : base("", "", TextWriter.Null) { }
             public override void EndOfRequest() { base.EndOfRequest(); Terminada.Set(); }
+        }
+
+        /// <summary>Dentro del sitio: la petición en curso de un usuario que inició sesión, con su sesión.</summary>
+        public static HttpContextBase Usuario(long idUsuario)
+        {
+            var contexto = new HttpContext(new SimpleWorkerRequest("", "", new StringWriter()));
+            contexto.User = new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim(ClaimTypes.NameIdentifier, idUsuario.ToString()), new Claim(ClaimTypes.Name, "usuario" + idUsuario) }, "Forms"));
+            SessionStateUtility.AddHttpSessionStateToContext(contexto, new HttpSessionStateContainer("prueba", new SessionStateItemCollection(),
+                new HttpStaticObjectsCollection(), 20, true, HttpCookieMode.UseCookies, SessionStateMode.InProc, false));
+            HttpContext.Current = contexto;
+            return new HttpContextWrapper(contexto);
         }
 
         private static int IniciarSmtp()
@@ -63,7 +101,7 @@ namespace ZalviDex.Tests
             for (var intento = 0; intento < 50; intento++)
             {
                 try { using (new TcpClient("127.0.0.1", puerto)) return puerto; }
-                catch (SocketException) { System.Threading.Thread.Sleep(100); }
+                catch (SocketException) { Thread.Sleep(100); }
             }
             throw new InvalidOperationException("El stand-in SMTP no arrancó: " + smtp.StandardError.ReadToEnd());
         }

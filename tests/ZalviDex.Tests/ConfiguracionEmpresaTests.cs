@@ -1,0 +1,61 @@
+using System.Web.Mvc;
+using System.Web.Routing;
+using AgricolaData.ViewModel;
+using Xunit;
+using ZalviDex.Controllers;
+
+namespace ZalviDex.Tests
+{
+    public class ConfiguracionEmpresaTests
+    {
+        [Fact]
+        public void La_secuencia_se_registra_por_tipo_establecimiento_y_punto_de_venta_y_GeSecuencia_la_devuelve()
+            => SitioAspNet.Correr<Casos>(nameof(Casos.SecuenciaPorPuntoDeVenta));
+
+        [Fact]
+        public void La_proforma_se_numera_por_empresa_y_los_demas_documentos_piden_establecimiento()
+            => SitioAspNet.Correr<Casos>(nameof(Casos.SecuenciaDeProforma));
+
+        public class Casos : SitioAspNet.EnSitio
+        {
+            public static T Controlador<T>(long idUsuario) where T : Controller, new()
+            {
+                var controller = new T();
+                controller.ControllerContext = new ControllerContext(SitioAspNet.Usuario(idUsuario), new RouteData(), controller);
+                return controller;
+            }
+
+            public void SecuenciaPorPuntoDeVenta()
+            {
+                var puntoVenta = BaseDatos.Empresa(idUsuario: 501);
+                var numeracion = Controlador<NumeracionDocumentosController>(501);
+                var nueva = new ItemNumeracionDocumentoVIewModel { IdTipoDocumento = 2, IdEstablecimiento = puntoVenta.IdEstablecimiento, IdPuntoVenta = puntoVenta.IdPuntoVenta, Secuencia = 15 };
+
+                numeracion.Registrar(nueva);
+                nueva.Secuencia = 20;
+                numeracion.Registrar(nueva);
+                var json = (DetalleSaldosViewModel)numeracion.GeSecuencia(2, puntoVenta.IdEstablecimiento, puntoVenta.IdPuntoVenta).Data;
+                var lista = (ListarNumeracionDocumentosViewModel)((ViewResult)Controlador<NumeracionDocumentosController>(501).Listar()).Model;
+
+                Assert.Equal(20, json.Secuencia);
+                var secuencia = Assert.Single(lista.Secuencias);
+                Assert.Equal(json.IdDocumentosSimplexDomus, secuencia.IdSecuenciaDocumento);
+                Assert.Equal(("Factura", "001", "001", 20L), (secuencia.TipoDocumento, secuencia.Establecimiento, secuencia.PuntoVenta, secuencia.Secuencia));
+            }
+
+            public void SecuenciaDeProforma()
+            {
+                BaseDatos.Empresa(idUsuario: 502);
+                var numeracion = Controlador<NumeracionDocumentosController>(502);
+
+                numeracion.Registrar(new ItemNumeracionDocumentoVIewModel { IdTipoDocumento = 2, Secuencia = 7 });
+                var sinEstablecimiento = (string)numeracion.TempData["notification"];
+                numeracion.Registrar(new ItemNumeracionDocumentoVIewModel { IdTipoDocumento = 1, Secuencia = 7 });
+
+                Assert.Contains("Establecimiento, es un campo requerido", sinEstablecimiento);
+                var proforma = Assert.Single(((ListarNumeracionDocumentosViewModel)((ViewResult)numeracion.Listar()).Model).Secuencias);
+                Assert.Equal(("Proforma", 0L, 7L), (proforma.TipoDocumento, proforma.IdEstablecimiento, proforma.Secuencia));
+            }
+        }
+    }
+}
