@@ -49,7 +49,7 @@ namespace Microsoft.Reporting.WebForms
                     documento.Add(new Paragraph("Sin registros", normal) { SpacingAfter = 10 });
                 if (tabla.Columnas.Count == 0)
                     continue;
-                var pdfTabla = new PdfPTable(tabla.Columnas.Count) { WidthPercentage = 100, HeaderRows = 1, SpacingAfter = 10 };
+                var pdfTabla = new PdfPTable(tabla.Columnas.Count) { WidthPercentage = 100, HeaderRows = tabla.Filas.Count > 0 ? 1 : 0, SpacingAfter = 10 };
                 foreach (var columna in tabla.Columnas)
                     pdfTabla.AddCell(new PdfPCell(new Phrase(columna, negrita)) { GrayFill = 0.85f });
                 foreach (var fila in tabla.Filas)
