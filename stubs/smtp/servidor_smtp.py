@@ -5,12 +5,15 @@ Listens on 127.0.0.1, speaks enough SMTP for System.Net.Mail.SmtpClient under Mo
 AUTH PLAIN/LOGIN, MAIL, RCPT, DATA, RSET, NOOP, QUIT) and writes each message, attachments included,
 as one .eml file into the given folder.
 
-    servidor_smtp.py <puerto> <carpeta de correos> <certificado.pem> <clave.pem>
+    servidor_smtp.py <puerto> <carpeta de correos> <certificado.pem> <clave.pem> [pid del proceso que lo arranca]
+
+With a parent pid (the tests pass theirs) it ends when that process ends.
 """
 import os
 import socketserver
 import ssl
 import sys
+import threading
 import time
 import uuid
 
@@ -97,6 +100,17 @@ class Servidor(socketserver.ThreadingTCPServer):
     daemon_threads = True
 
 
+def vigilar_padre(pid):
+    while True:
+        time.sleep(2)
+        try:
+            os.kill(pid, 0)
+        except ProcessLookupError:
+            os._exit(0)
+
+
 if __name__ == "__main__":
     os.makedirs(CARPETA, exist_ok=True)
+    if len(sys.argv) > 5:
+        threading.Thread(target=vigilar_padre, args=(int(sys.argv[5]),), daemon=True).start()
     Servidor(("127.0.0.1", PUERTO), Sesion).serve_forever()

@@ -96,8 +96,7 @@ namespace ZalviDex.Tests
             var puerto = ((IPEndPoint)libre.LocalEndpoint).Port;
             libre.Stop();
             var smtp = Process.Start(new ProcessStartInfo("python3", string.Join(" ", Path.Combine(raiz, "stubs", "smtp", "servidor_smtp.py"), puerto, CarpetaCorreos,
-                "/var/lib/zalvidex/smtp/certificado.pem", "/var/lib/zalvidex/smtp/clave.pem")) { UseShellExecute = false, RedirectStandardError = true });
-            AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { smtp.Kill(); } catch (InvalidOperationException) { } };
+                "/var/lib/zalvidex/smtp/certificado.pem", "/var/lib/zalvidex/smtp/clave.pem", Process.GetCurrentProcess().Id)) { UseShellExecute = false, RedirectStandardError = true });
             for (var intento = 0; intento < 50; intento++)
             {
                 try { using (new TcpClient("127.0.0.1", puerto)) return puerto; }
