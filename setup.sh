@@ -31,3 +31,5 @@ if [ ! -f src/Scripts/sweetalert2.all.min.js ]; then
 fi
 
 dotnet build src/ZalviDex.csproj -nologo -v q
+# Stand-in de los servicios web del SRI (stubs/sri): stubs/sri/bin/SriLocal.exe, se corre con mono.
+dotnet build stubs/sri/SriLocal.csproj -nologo -v q

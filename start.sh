@@ -40,10 +40,13 @@ CONF
 # Stand-in SMTP (stubs/smtp): cada correo queda como .eml en data/correos/.
 python3 stubs/smtp/servidor_smtp.py 2525 "$DATOS/correos" /var/lib/zalvidex/smtp/certificado.pem /var/lib/zalvidex/smtp/clave.pem 2>> "$DATOS/smtp.log" &
 SMTP=$!
+# Stand-in de los servicios web del SRI (stubs/sri): recepción, autorización, consulta de RUC; Web.config apunta a él.
+mono stubs/sri/bin/SriLocal.exe 8090 2>> "$DATOS/sri.log" &
+SRI=$!
 
 cd "$DATOS"
 LD_LIBRARY_PATH="$RAIZ/src/bin" fastcgi-mono-server4 /applications=/:"$RAIZ/src" /socket=tcp:127.0.0.1:9000 > "$DATOS/fastcgi.log" 2>&1 &
 FASTCGI=$!
-trap 'kill $FASTCGI $SMTP 2>/dev/null' EXIT
+trap 'kill $FASTCGI $SMTP $SRI 2>/dev/null' EXIT
 echo "ZalviDex: http://127.0.0.1:8080/"
 nginx -c "$DATOS/nginx/nginx.conf"
