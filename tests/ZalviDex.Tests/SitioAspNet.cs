@@ -4,6 +4,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Claims;
+using System.Text;
 using System.Threading;
 using System.Web;
 using System.Web.Hosting;
@@ -13,13 +14,17 @@ namespace ZalviDex.Tests
 {
     /// <summary>
     /// Hospeda el programa (Global.asax, vistas, Web.config, bin) en un AppDomain de ASP.NET, como lo hace el host,
-    /// sobre la base de datos de las pruebas; y arranca el stand-in SMTP en un puerto libre, al que apunta el Web.config
-    /// del sitio. Las pruebas crean en él sus casos (EnSitio) y los corren con peticiones de un usuario.
+    /// sobre la base de datos de las pruebas; y arranca los stand-ins SMTP y del SRI en puertos libres, a los que apunta el
+    /// Web.config del sitio. Las pruebas crean en él sus casos (EnSitio) y los corren con peticiones de un usuario.
     /// </summary>
     public static class SitioAspNet
     {
         private static readonly string raiz = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", ".."));
         private static Anfitrion anfitrion;
+        private static readonly Lazy<int> sri = new Lazy<int>(() => Iniciar("SRI", "mono", puerto => Path.Combine(raiz, "stubs", "sri", "bin", "SriLocal.exe") + " " + puerto));
+
+        /// <summary>El puerto del stand-in del SRI (stubs/sri), que arranca la primera vez que se pide.</summary>
+        public static int PuertoSri => sri.Value;
 
         public static string CarpetaCorreos => Path.Combine(BaseDatos.Carpeta, "correos");
 
@@ -29,14 +34,15 @@ namespace ZalviDex.Tests
             {
                 var sitio = Directory.CreateDirectory(Path.Combine(BaseDatos.Carpeta, "sitio")).FullName;
                 Directory.CreateDirectory(CarpetaCorreos);
-                var puerto = IniciarSmtp();
+                var puerto = Iniciar("SMTP", "python3", libre => string.Join(" ", Path.Combine(raiz, "stubs", "smtp", "servidor_smtp.py"), libre, CarpetaCorreos,
+                    "/var/lib/zalvidex/smtp/certificado.pem", "/var/lib/zalvidex/smtp/clave.pem"));
                 Copiar(Path.Combine(raiz, "src", "Views"), Path.Combine(sitio, "Views"));
                 File.Copy(Path.Combine(raiz, "src", "Global.asax"), Path.Combine(sitio, "Global.asax"), true);
                 Copiar(Path.Combine(raiz, "src", "bin"), Path.Combine(sitio, "bin"));
                 foreach (var prueba in new[] { typeof(SitioAspNet).Assembly.Location, typeof(Xunit.Assert).Assembly.Location })
                     File.Copy(prueba, Path.Combine(sitio, "bin", Path.GetFileName(prueba)), true);
                 File.WriteAllText(Path.Combine(sitio, "Web.config"), File.ReadAllText(Path.Combine(raiz, "src", "Web.config"))
-                    .Replace("key=\"SmtpPort\" value=\"2525\"", "key=\"SmtpPort\" value=\"" + puerto + "\""));
+                    .Replace("key=\"SmtpPort\" value=\"2525\"", "key=\"SmtpPort\" value=\"" + puerto + "\"").Replace("localhost:8090", "localhost:" + PuertoSri));
                 // Como el host: la carpeta de trabajo es la de datos (la base de datos y los archivos que escribe el programa).
                 Directory.SetCurrentDirectory(BaseDatos.Carpeta);
                 anfitrion = (Anfitrion)ApplicationHost.CreateApplicationHost(typeof(Anfitrion), "/zalvidex", sitio);
@@ -89,21 +95,25 @@ namespace ZalviDex.Tests
             return new HttpContextWrapper(contexto);
         }
 
-        private static int IniciarSmtp()
+        /// <summary>Arranca un stand-in en un puerto libre (sus argumentos, según el puerto) y espera a que atienda.</summary>
+        private static int Iniciar(string nombre, string programa, Func<int, string> argumentos)
         {
             var libre = new TcpListener(IPAddress.Loopback, 0);
             libre.Start();
             var puerto = ((IPEndPoint)libre.LocalEndpoint).Port;
             libre.Stop();
-            var smtp = Process.Start(new ProcessStartInfo("python3", string.Join(" ", Path.Combine(raiz, "stubs", "smtp", "servidor_smtp.py"), puerto, CarpetaCorreos,
-                "/var/lib/zalvidex/smtp/certificado.pem", "/var/lib/zalvidex/smtp/clave.pem")) { UseShellExecute = false, RedirectStandardError = true });
-            AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { smtp.Kill(); } catch (InvalidOperationException) { } };
+            // El host de las pruebas puede terminar sin ProcessExit: el stand-in termina cuando este proceso ya no existe.
+            var vigilado = $"{programa} {argumentos(puerto)} & while kill -0 {Process.GetCurrentProcess().Id} 2>/dev/null; do sleep 1; done; kill $!";
+            var proceso = Process.Start(new ProcessStartInfo("sh", "-c \"" + vigilado + "\"") { UseShellExecute = false, RedirectStandardError = true });
+            var errores = new StringBuilder();
+            proceso.ErrorDataReceived += (s, e) => errores.AppendLine(e.Data);
+            proceso.BeginErrorReadLine();
             for (var intento = 0; intento < 50; intento++)
             {
                 try { using (new TcpClient("127.0.0.1", puerto)) return puerto; }
                 catch (SocketException) { Thread.Sleep(100); }
             }
-            throw new InvalidOperationException("El stand-in SMTP no arrancó: " + smtp.StandardError.ReadToEnd());
+            throw new InvalidOperationException("El stand-in " + nombre + " no arrancó: " + errores);
         }
 
         private static void Copiar(string origen, string destino)

@@ -269,7 +269,7 @@ namespace ZalviDex.Clases
                 XmlDocument xmlEnvelope = new XmlDocument();
 
                 //* Url del Web Services de PRODUCCION  */
-                HttpWebRequest request = (HttpWebRequest)WebRequest.Create("https://cel.sri.gob.ec/comprobantes-electronicos-ws/AutorizacionComprobantesOffline?wsdl");
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(System.Configuration.ConfigurationManager.AppSettings["SriAutorizacionProduccion"]);
 
 
                 request.ContentType = "text/xml;charset=\"utf-8\"";
