@@ -1,7 +1,12 @@
 using System;
 using System.IO;
+using System.Security.Claims;
 using System.Web.Mvc;
 using System.Web.Routing;
+using System.Web.Security;
+using Base.Infraestructura.Data;
+using Base.Infraestructure.Security.Managers;
+using Microsoft.Owin;
 
 namespace ZalviDex
 {
@@ -13,8 +18,30 @@ namespace ZalviDex
             AppDomain.CurrentDomain.SetData("DataDirectory", Environment.CurrentDirectory);
             ConfiguracionSQLite.CrearBaseDatosSiFalta(Path.Combine(Environment.CurrentDirectory, "zalvidex.db"), Server.MapPath("~/App_Data/zalvidex.sql"));
 
+            // Lo que GetOwinContext().GetUserManager<T>() da en cada petición.
+            OwinContext.CreatePerOwinContext(c => new BaseDbContext("DefaultConnection"));
+            OwinContext.CreatePerOwinContext(BaseUserManager.Create);
+            OwinContext.CreatePerOwinContext(BaseRoleManager.Create);
+
             AreaRegistration.RegisterAllAreas();
             RouteConfig.RegisterRoutes(RouteTable.Routes);
+        }
+
+        // El usuario del ticket de Forms pasa a ser un ClaimsPrincipal cuyo NameIdentifier es su id.
+        protected void Application_PostAuthenticateRequest()
+        {
+            if (Context.User?.Identity is FormsIdentity forms && forms.IsAuthenticated)
+                Context.User = UsuarioDelTicket(forms.Ticket);
+        }
+
+        public static ClaimsPrincipal UsuarioDelTicket(FormsAuthenticationTicket ticket)
+        {
+            return new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim(ClaimTypes.Name, ticket.Name), new Claim(ClaimTypes.NameIdentifier, ticket.UserData) }, "Forms"));
+        }
+
+        protected void Application_EndRequest()
+        {
+            OwinContext.Dispose(Context.Items);
         }
     }
 }

@@ -9,3 +9,8 @@ namespace Agricola.Seguridad.Services { }
 namespace ApoloData.Entities { }
 namespace ApoloData.ViewModel { }
 namespace MelroraData.Clases.Enum { }
+namespace Efacturity.Logic.Validar { }
+namespace Efacturity.Models.Sri.RetencionModels { }
+namespace Microsoft.Owin.Security { }
+namespace ZalviDex.Services { }
+namespace AgricolaMVC.Controllers { }

@@ -54,8 +54,35 @@ CREATE TABLE ArchivoProductos (
     FechaEliminacion datetime NULL
 );
 
+-- Users and roles: BaseDbContext (IdentityDbContext mapping) and MelroraData.Context.Users (Id only).
+CREATE TABLE AspNetRoles (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    Plural nvarchar NULL,
+    Sistema bit NOT NULL,
+    Descripcion nvarchar NULL,
+    Prioridad int NOT NULL,
+    Name nvarchar NOT NULL
+);
+
+CREATE TABLE AspNetUserRoles (
+    UserId bigint NOT NULL,
+    RoleId bigint NOT NULL,
+    PRIMARY KEY (UserId, RoleId)
+);
+
 CREATE TABLE AspNetUsers (
-    Id INTEGER PRIMARY KEY AUTOINCREMENT
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    Nombres nvarchar NULL,
+    Apellidos nvarchar NULL,
+    Celular nvarchar NULL,
+    Cedula nvarchar NULL,
+    TipoUsuario nvarchar NULL,
+    FechaRegistro datetime NOT NULL,
+    FechaModificacion datetime NULL,
+    IdEmpresa bigint NULL,
+    UserName nvarchar NOT NULL,
+    Email nvarchar NULL,
+    PasswordHash nvarchar NULL
 );
 
 CREATE TABLE Bancoes (
@@ -397,8 +424,11 @@ CREATE TABLE Empresas (
     Correo nvarchar NULL,
     Correo2 nvarchar NULL,
     Direccion nvarchar NULL,
+    EsContribuyenteSimplificadoSociedades bit NULL,
+    IdActividadEconomica bigint NULL,
     IdRegimen bigint NULL,
     IdTipoContribuyenteRimpe bigint NULL,
+    IdTipoExportador bigint NULL,
     IdUsuario bigint NULL,
     ImpresionPos bit NULL,
     NombreComercial nvarchar NULL,
@@ -993,6 +1023,16 @@ CREATE TABLE UsuariosxEmpresas (
 );
 
 -- Catalogues (SRI codes where the table has a code column).
+
+-- The roles the code names, as it spells them. Prioridad 1 administers a company, 2 are its users; a user edits
+-- the roles of its priority or lower (BaseRoleManager), and the end-user roles are those not of the system.
+INSERT INTO AspNetRoles (Id, Name, Plural, Sistema, Descripcion, Prioridad) VALUES
+    (1, 'Administrador Empresa', 'Administradores de empresa', 1, 'Administra su empresa: sus datos, su plan y sus usuarios.', 1),
+    (2, 'AdministradorEmpresa', 'AdministradorEmpresa', 1, 'Administrador de empresa registrado por el sistema.', 1),
+    (3, 'Externo', 'Externos', 1, 'Empresa que se registró por sí misma; administra su empresa.', 1),
+    (4, 'Contador', 'Contador', 0, 'Usuario de la empresa que lleva su contabilidad.', 2),
+    (5, 'Digitador', 'Digitador', 0, 'Usuario de la empresa que ingresa documentos.', 2),
+    (6, 'Vendedor', 'Vendedor', 0, 'Usuario de la empresa que emite facturas.', 2);
 
 -- Id 2 is the factura (ClassCombos, CamposInformacionAdicional lookups).
 INSERT INTO TipoDocumentoes (IdTipoDocumento, Codigo, Nombre, DocumentoSri, IdEmpresa, SecuenciaDocumento, Activo) VALUES

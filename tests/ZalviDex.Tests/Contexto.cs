@@ -9,9 +9,16 @@ namespace ZalviDex.Tests
     {
         public static HttpContextBase Http(long idUsuario)
         {
+            return new HttpContextWrapper(Peticion(idUsuario));
+        }
+
+        /// <summary>La petición del usuario (0: anónima).</summary>
+        public static HttpContext Peticion(long idUsuario)
+        {
             var contexto = new HttpContext(new HttpRequest("", "http://localhost/", ""), new HttpResponse(TextWriter.Null));
-            contexto.User = new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim(ClaimTypes.NameIdentifier, idUsuario.ToString()) }, "Forms"));
-            return new HttpContextWrapper(contexto);
+            contexto.User = idUsuario == 0 ? new ClaimsPrincipal(new ClaimsIdentity())
+                : new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim(ClaimTypes.NameIdentifier, idUsuario.ToString()), new Claim(ClaimTypes.Name, "usuario" + idUsuario) }, "Forms"));
+            return contexto;
         }
     }
 

@@ -11,8 +11,11 @@ namespace AgricolaData.Entities
         public string Correo { get; set; }
         public string Correo2 { get; set; }
         public string Direccion { get; set; }
+        public bool? EsContribuyenteSimplificadoSociedades { get; set; }
+        public long? IdActividadEconomica { get; set; }
         public long? IdRegimen { get; set; }
         public long? IdTipoContribuyenteRimpe { get; set; }
+        public long? IdTipoExportador { get; set; }
         public long? IdUsuario { get; set; }
         public bool? ImpresionPos { get; set; }
         public string NombreComercial { get; set; }

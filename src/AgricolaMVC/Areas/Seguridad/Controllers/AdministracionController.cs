@@ -446,7 +446,7 @@ namespace AgricolaMVC.Areas.Seguridad.Controllers
                 }
 
                 TempData["notification"] = alertController.Alerts("Registro", "Se actualizo correctamente su clave SRI", NotificationType.success);
-                return RedirectToAction("Index", "Home", new { mensaje = "" });
+                return RedirectToAction("Index", "Home", new { area = "", mensaje = "" });
             }
 
             ModelState.AddModelError("Contrasena", ModelState.Values.First().Errors.ToString());
@@ -507,7 +507,7 @@ namespace AgricolaMVC.Areas.Seguridad.Controllers
                 if (result.Succeeded)
                 {
                     TempData["notification"] = alertController.Alerts("Registro", "Se actualizo correctamente su clave", NotificationType.success);
-                    return RedirectToAction("Index", "Home", new { mensaje = "" });
+                    return RedirectToAction("Index", "Home", new { area = "", mensaje = "" });
                 }
 
                 ModelState.AddModelError("Contrasena", result.Errors.First());
@@ -568,7 +568,7 @@ namespace AgricolaMVC.Areas.Seguridad.Controllers
                 if (result.Succeeded)
                 {
                     TempData["notification"] = alertController.Alerts("Registro", "Se actualizo correctamente su clave", NotificationType.success);
-                    return RedirectToAction("Index", "Home", new { mensaje = "" });
+                    return RedirectToAction("Index", "Home", new { area = "", mensaje = "" });
                 }
 
                 ModelState.AddModelError("Contrasena", result.Errors.First());
@@ -835,7 +835,7 @@ namespace AgricolaMVC.Areas.Seguridad.Controllers
             }
             catch (Exception ex)
             {
-                System.Diagnostics.Debugger.Break();
+                _logger.Error("FORMULARIO USUARIO EMPRESA: " + ex.Message + " STACKTRACE:" + ex.StackTrace);
             }
             return PartialView("~/Areas/Seguridad/Views/Administracion/_ModalCrearUsuarioEmpresa.cshtml", model);
         }
@@ -876,12 +876,12 @@ namespace AgricolaMVC.Areas.Seguridad.Controllers
                     if (user !=null)
                     {
                         TempData["notification"] = alertController.Alerts("Registro Usuario Empresa", "El usuario "+UserName+", ya se encuentra registrado." , NotificationType.success);
-                        return RedirectToAction("../Seguridad/Administracion/CreateUser");
+                        return RedirectToAction("CreateUser");
                     }
                     else  if (EmpresaUserLogeado.Count() >= tipoplanes.CantUsuarios)
                     {
                         TempData["notification"] = alertController.Alerts("Registro Usuario Empresa", "No se pudo crear su usuario, debido a que el plan con el que ud. cuenta (" + tipoplanes.Nombre.ToUpper() + "), tiene una capacidad de " + tipoplanes.CantUsuarios + " usuario(s)", NotificationType.error);
-                        return RedirectToAction("../Seguridad/Administracion/CreateUser");
+                        return RedirectToAction("CreateUser");
                     }
                     else
                     {
@@ -944,7 +944,7 @@ namespace AgricolaMVC.Areas.Seguridad.Controllers
                                 await mailService.SendWelcomeEmail(nuevoUsuario.Email, credenciales);
 								TempData["notification"] = alertController.Alerts("Registro Usuario Empresa", "Se registro correctamente el nuevo usuario. Las credenciales, fueron enviadas al correo: " + model.Email, NotificationType.success);
                                 ModelState.Clear();
-                                return RedirectToAction("../Seguridad/Administracion/CreateUser");
+                                return RedirectToAction("CreateUser");
                             }
                         }
                         TempData["notification"] = alertController.Alerts("Registro Usuario Empresa", "Ocurrió un error: " + result.Errors.First(), NotificationType.error);
@@ -960,7 +960,7 @@ namespace AgricolaMVC.Areas.Seguridad.Controllers
 
 
 
-            return RedirectToAction("../Seguridad/Administracion/CreateUser");
+            return RedirectToAction("CreateUser");
         }
 
     }

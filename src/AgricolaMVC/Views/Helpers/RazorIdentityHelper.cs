@@ -1,0 +1,53 @@
+using AgricolaData.Entities;
+using Base.Infraestructura.Data;
+using Base.Infraestructure.Data.Security.Entities;
+using MelroraData;
+using Microsoft.AspNet.Identity;
+using System;
+using System.Data.Entity;
+using System.Linq;
+using System.Security.Principal;
+
+namespace AgricolaMVC.Views.Helpers
+{
+    /// <summary>Consultas de usuarios y de sus empresas para controladores y vistas.</summary>
+    public static class RazorIdentityHelper
+    {
+        /// <summary>La empresa del usuario que inició sesión (0 si no tiene).</summary>
+        public static long GetEmpresaId(this IIdentity identity)
+        {
+            var idUsuario = identity.GetUserId<long>();
+            using (var context = new Context())
+            {
+                return context.UsuariosxEmpresas.Where(c => c.Activo && c.IdUsuario == idUsuario).Select(c => c.IdEmpresa).FirstOrDefault();
+            }
+        }
+
+        /// <summary>
+        /// La empresa del usuario creador (0 si no tiene). Si la tiene, el usuario nuevo queda en ella
+        /// (en todos sus establecimientos) cuando aún no es de ninguna.
+        /// </summary>
+        public static long GetEmpresaUsuarioId(long idUsuarioCreador, long idUsuarioNuevo)
+        {
+            using (var context = new Context())
+            {
+                var idEmpresa = context.UsuariosxEmpresas.Where(c => c.Activo && c.IdUsuario == idUsuarioCreador).Select(c => c.IdEmpresa).FirstOrDefault();
+                if (idEmpresa != 0 && idUsuarioNuevo != 0 && !context.UsuariosxEmpresas.Any(c => c.Activo && c.IdUsuario == idUsuarioNuevo))
+                {
+                    context.UsuariosxEmpresas.Add(new UsuariosxEmpresa { Activo = true, IdEmpresa = idEmpresa, IdUsuario = idUsuarioNuevo, TodosEstablecimientos = true, FechaCreacion = DateTime.Now, UsuarioCreacion = idUsuarioCreador.ToString() });
+                    context.SaveChanges();
+                }
+                return idEmpresa;
+            }
+        }
+
+        /// <summary>El usuario con esa cédula o RUC, o null.</summary>
+        public static BaseUser GetUserByCedula(string cedula)
+        {
+            using (var db = new BaseDbContext("DefaultConnection"))
+            {
+                return db.Users.AsNoTracking().FirstOrDefault(c => c.Cedula == cedula);
+            }
+        }
+    }
+}
