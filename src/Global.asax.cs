@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Security.Claims;
+using System.Web.Helpers;
 using System.Web.Mvc;
 using System.Web.Routing;
 using System.Web.Security;
@@ -23,15 +24,18 @@ namespace ZalviDex
             OwinContext.CreatePerOwinContext(BaseUserManager.Create);
             OwinContext.CreatePerOwinContext(BaseRoleManager.Create);
 
+            // El usuario de cada petición se distingue por su id (su único claim además del nombre).
+            AntiForgeryConfig.UniqueClaimTypeIdentifier = ClaimTypes.NameIdentifier;
             AreaRegistration.RegisterAllAreas();
             RouteConfig.RegisterRoutes(RouteTable.Routes);
         }
 
-        // El usuario del ticket de Forms pasa a ser un ClaimsPrincipal cuyo NameIdentifier es su id.
-        protected void Application_PostAuthenticateRequest()
+        // El usuario del ticket de Forms (su cookie) pasa a ser un ClaimsPrincipal cuyo NameIdentifier es su id.
+        protected void Application_PostAuthenticateRequest(object sender, EventArgs e)
         {
-            if (Context.User?.Identity is FormsIdentity forms && forms.IsAuthenticated)
-                Context.User = UsuarioDelTicket(forms.Ticket);
+            var cookie = Request.Cookies[FormsAuthentication.FormsCookieName];
+            var ticket = Request.IsAuthenticated && cookie != null ? FormsAuthentication.Decrypt(cookie.Value) : null;
+            if (ticket != null && !ticket.Expired) Context.User = UsuarioDelTicket(ticket);
         }
 
         public static ClaimsPrincipal UsuarioDelTicket(FormsAuthenticationTicket ticket)

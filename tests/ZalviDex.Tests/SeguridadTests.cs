@@ -69,12 +69,18 @@ namespace ZalviDex.Tests
         [Fact]
         public async Task El_registro_externo_del_area_crea_el_administrador_de_empresa_y_lleva_a_iniciar_sesion()
         {
+            var (dueno, _) = Identidad.EmpresaConPlan("0990000007001", 2);
             var modelo = new UsuarioExternoViewModel { Ruc = "1790000005001", NombreComercial = "Panadería Norte", Movil = "0993333333", Correo = "panaderia@ejemplo.ec" };
 
-            var resultado = await Identidad.Controlador(new AdministracionController()).RegistrarUsuarioExterno(modelo);
+            var resultado = await Identidad.Controlador(new AdministracionController(), dueno.Id).RegistrarUsuarioExterno(modelo);
 
             Assert.Equal("IniciarSesion", Assert.IsType<RedirectToRouteResult>(resultado).RouteValues["action"]);
-            Assert.Equal("Administrador Empresa", Identidad.Rol(Identidad.Buscar("1790000005001")));
+            var usuario = Identidad.Buscar("1790000005001");
+            Assert.Equal("Administrador Empresa", Identidad.Rol(usuario));
+            using (var db = BaseDatos.Contexto())
+            {
+                Assert.False(db.UsuariosxEmpresas.Any(c => c.IdUsuario == usuario.Id)); // no entra a la empresa de quien lo registró
+            }
         }
 
         [Fact]

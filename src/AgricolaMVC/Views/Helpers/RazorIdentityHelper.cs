@@ -24,15 +24,19 @@ namespace AgricolaMVC.Views.Helpers
         }
 
         /// <summary>
-        /// La empresa del usuario creador (0 si no tiene). Si la tiene, el usuario nuevo queda en ella
-        /// (en todos sus establecimientos) cuando aún no es de ninguna.
+        /// La empresa del usuario creador (0 si no tiene). Si la tiene, el usuario nuevo queda en ella (en todos sus
+        /// establecimientos) cuando aún no es de ninguna y es un usuario final (su TipoUsuario es un rol que no es del
+        /// sistema): un administrador de empresa tiene la suya.
         /// </summary>
         public static long GetEmpresaUsuarioId(long idUsuarioCreador, long idUsuarioNuevo)
         {
             using (var context = new Context())
+            using (var db = new BaseDbContext("DefaultConnection"))
             {
                 var idEmpresa = context.UsuariosxEmpresas.Where(c => c.Activo && c.IdUsuario == idUsuarioCreador).Select(c => c.IdEmpresa).FirstOrDefault();
-                if (idEmpresa != 0 && idUsuarioNuevo != 0 && !context.UsuariosxEmpresas.Any(c => c.Activo && c.IdUsuario == idUsuarioNuevo))
+                var tipoUsuario = db.Users.Where(u => u.Id == idUsuarioNuevo).Select(u => u.TipoUsuario).FirstOrDefault();
+                var usuarioFinal = db.Roles.Any(r => r.Name == tipoUsuario && !r.Sistema);
+                if (idEmpresa != 0 && usuarioFinal && !context.UsuariosxEmpresas.Any(c => c.Activo && c.IdUsuario == idUsuarioNuevo))
                 {
                     context.UsuariosxEmpresas.Add(new UsuariosxEmpresa { Activo = true, IdEmpresa = idEmpresa, IdUsuario = idUsuarioNuevo, TodosEstablecimientos = true, FechaCreacion = DateTime.Now, UsuarioCreacion = idUsuarioCreador.ToString() });
                     context.SaveChanges();
