@@ -26,6 +26,7 @@ namespace ZalviDex
 
             // El usuario de cada petición se distingue por su id (su único claim además del nombre).
             AntiForgeryConfig.UniqueClaimTypeIdentifier = ClaimTypes.NameIdentifier;
+            ValueProviderFactories.Factories.Add(new FormularioMultipartUtf8());
             AreaRegistration.RegisterAllAreas();
             RouteConfig.RegisterRoutes(RouteTable.Routes);
         }
