@@ -44,7 +44,7 @@ namespace ZalviDex
             return new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim(ClaimTypes.Name, ticket.Name), new Claim(ClaimTypes.NameIdentifier, ticket.UserData) }, "Forms"));
         }
 
-        protected void Application_EndRequest()
+        protected void Application_EndRequest(object sender, EventArgs e)
         {
             OwinContext.Dispose(Context.Items);
         }
