@@ -1,7 +1,13 @@
 using System;
 using System.IO;
+using System.Security.Claims;
+using System.Web.Helpers;
 using System.Web.Mvc;
 using System.Web.Routing;
+using System.Web.Security;
+using Base.Infraestructura.Data;
+using Base.Infraestructure.Security.Managers;
+using Microsoft.Owin;
 
 namespace ZalviDex
 {
@@ -13,8 +19,34 @@ namespace ZalviDex
             AppDomain.CurrentDomain.SetData("DataDirectory", Environment.CurrentDirectory);
             ConfiguracionSQLite.CrearBaseDatosSiFalta(Path.Combine(Environment.CurrentDirectory, "zalvidex.db"), Server.MapPath("~/App_Data/zalvidex.sql"));
 
+            // Lo que GetOwinContext().GetUserManager<T>() da en cada petición.
+            OwinContext.CreatePerOwinContext(c => new BaseDbContext("DefaultConnection"));
+            OwinContext.CreatePerOwinContext(BaseUserManager.Create);
+            OwinContext.CreatePerOwinContext(BaseRoleManager.Create);
+
+            // El usuario de cada petición se distingue por su id (su único claim además del nombre).
+            AntiForgeryConfig.UniqueClaimTypeIdentifier = ClaimTypes.NameIdentifier;
+            ValueProviderFactories.Factories.Add(new FormularioMultipartUtf8());
             AreaRegistration.RegisterAllAreas();
             RouteConfig.RegisterRoutes(RouteTable.Routes);
+        }
+
+        // El usuario del ticket de Forms (su cookie) pasa a ser un ClaimsPrincipal cuyo NameIdentifier es su id.
+        protected void Application_PostAuthenticateRequest(object sender, EventArgs e)
+        {
+            var cookie = Request.Cookies[FormsAuthentication.FormsCookieName];
+            var ticket = Request.IsAuthenticated && cookie != null ? FormsAuthentication.Decrypt(cookie.Value) : null;
+            if (ticket != null && !ticket.Expired) Context.User = UsuarioDelTicket(ticket);
+        }
+
+        public static ClaimsPrincipal UsuarioDelTicket(FormsAuthenticationTicket ticket)
+        {
+            return new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim(ClaimTypes.Name, ticket.Name), new Claim(ClaimTypes.NameIdentifier, ticket.UserData) }, "Forms"));
+        }
+
+        protected void Application_EndRequest(object sender, EventArgs e)
+        {
+            OwinContext.Dispose(Context.Items);
         }
     }
 }

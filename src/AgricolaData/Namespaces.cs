@@ -10,3 +10,8 @@ namespace ApoloData.Entities { }
 namespace ApoloData.ViewModel { }
 namespace MelroraData.Clases.Enum { }
 namespace Base.Infraestructure.Data.Repositories { }
+namespace Efacturity.Logic.Validar { }
+namespace Efacturity.Models.Sri.RetencionModels { }
+namespace Microsoft.Owin.Security { }
+namespace ZalviDex.Services { }
+namespace AgricolaMVC.Controllers { }

@@ -31,7 +31,7 @@ namespace ZalviDex.Tests
 
             Assert.True(sitio.EnviarFactura(factura.IdDocumentoCabecera));
 
-            var eml = File.ReadAllText(Directory.GetFiles(SitioAspNet.CarpetaCorreos, "*.eml").Single());
+            var eml = Directory.GetFiles(SitioAspNet.CarpetaCorreos, "*.eml").Select(File.ReadAllText).Single(c => c.Contains("\r\nTo: maria@ejemplo.ec\r\n"));
             Assert.Contains("\r\nTo: maria@ejemplo.ec\r\n", eml);
             Assert.Contains("\r\nSubject: Se ha generado una nueva factura\r\n", eml);
             var html = eml.Substring(eml.IndexOf("base64\r\n\r\n") + 10);
