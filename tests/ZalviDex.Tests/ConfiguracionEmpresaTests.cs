@@ -1,3 +1,6 @@
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography.X509Certificates;
 using System.Web.Mvc;
 using System.Web.Routing;
 using AgricolaData.ViewModel;
@@ -15,6 +18,10 @@ namespace ZalviDex.Tests
         [Fact]
         public void La_proforma_se_numera_por_empresa_y_los_demas_documentos_piden_establecimiento()
             => SitioAspNet.Correr<Casos>(nameof(Casos.SecuenciaDeProforma));
+
+        [Fact]
+        public void La_firma_electronica_con_clave_equivocada_se_rechaza_y_con_la_correcta_queda_activa_con_sus_fechas()
+            => SitioAspNet.Correr<Casos>(nameof(Casos.FirmaElectronica));
 
         public class Casos : SitioAspNet.EnSitio
         {
@@ -41,6 +48,29 @@ namespace ZalviDex.Tests
                 var secuencia = Assert.Single(lista.Secuencias);
                 Assert.Equal(json.IdDocumentosSimplexDomus, secuencia.IdSecuenciaDocumento);
                 Assert.Equal(("Factura", "001", "001", 20L), (secuencia.TipoDocumento, secuencia.Establecimiento, secuencia.PuntoVenta, secuencia.Secuencia));
+            }
+
+            public void FirmaElectronica()
+            {
+                var puntoVenta = BaseDatos.Empresa(idUsuario: 503);
+                var p12 = File.ReadAllBytes(SriTests.P12);
+                var firmas = Controlador<BaseController>(503);
+
+                firmas.RegistrarArchivo(new FormCollection { { "clave", "equivocada" } }, new ArchivoSubido("firma.p12", "application/x-pkcs12", p12)).Wait();
+                var rechazo = (string)firmas.TempData["notification"];
+                Controlador<BaseController>(503).RegistrarArchivo(new FormCollection { { "clave", "clave-p12" } }, new ArchivoSubido("firma.p12", "application/x-pkcs12", p12)).Wait();
+                var lista = (ListItemHistoricoCargaArchivo)((ViewResult)Controlador<BaseController>(503).RegistrarArchivo()).Model;
+
+                Assert.Contains("La contraseña/firma electrónica, proporcionada no son correctas", rechazo);
+                var certificado = new X509Certificate2(p12, "clave-p12");
+                var cargada = Assert.Single(lista.Items);
+                Assert.Equal(("FIRMA ACTIVA", "COMERCIAL ANDINA S.A.", certificado.NotAfter.ToString("dd/MM/yyyy HH:mm")), (cargada.Activo, cargada.CompanyIssuer, cargada.ValidoHasta));
+                using (var db = BaseDatos.Contexto())
+                {
+                    var firma = db.Tbdatosfacturacionelectronicas.Single(c => c.FkEmpresa == puntoVenta.IdEmpresa);
+                    Assert.Equal("clave-p12", firma.Dfecontrasena);
+                    Assert.Equal(p12, File.ReadAllBytes(firma.Dfeubicacionarchivop12));
+                }
             }
 
             public void SecuenciaDeProforma()

@@ -18,6 +18,9 @@ namespace ZalviDex.Tests
         private static readonly Lazy<string> carpeta = new Lazy<string>(() => Directory.CreateDirectory(Path.Combine(BaseDatos.Carpeta, "sri")).FullName);
         private static readonly Lazy<string> p12 = new Lazy<string>(CrearP12);
 
+        /// <summary>El .p12 de las pruebas; su clave es "clave-p12".</summary>
+        public static string P12 => p12.Value;
+
         [Fact]
         public void La_factura_firmada_verifica_y_el_SRI_la_recibe_y_la_autoriza_una_sola_vez()
         {

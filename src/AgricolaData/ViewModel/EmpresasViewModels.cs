@@ -33,6 +33,7 @@ namespace AgricolaData.ViewModel
         public string NombrePersona { get; set; }
         public string NombreUsuario { get; set; }
         public string RutaLogo { get; set; }
+        [System.Web.Script.Serialization.ScriptIgnore]
         public HttpPostedFileBase ArchivoLogo { get; set; }
     }
 

@@ -20,5 +20,6 @@ namespace AgricolaData.ViewModel
         public DateTime FechaCarga { get; set; }
         public string ValidoHasta { get; set; }
         public string CompanyIssuer { get; set; }
+        public string FechaEmitido { get; set; }
     }
 }

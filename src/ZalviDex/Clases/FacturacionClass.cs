@@ -1,7 +1,11 @@
 using AgricolaData.Entities;
+using Efacturity.Logic;
 using NLog;
 using System;
+using System.Globalization;
 using System.IO;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 using System.Web;
 
@@ -40,6 +44,58 @@ namespace ZalviDex.Clases
                 _logger.Error("SUBIR ARCHIVO NOTIFICACION: " + ex.Message + " STACKTRACE:" + ex.StackTrace);
                 return null;
             }
+        }
+    
+        /// <summary>
+        /// Guarda la firma electrónica (.p12) de la empresa en FirmasElectronicas/{empresa}/ (bajo la carpeta de trabajo),
+        /// donde la lee el firmador, y devuelve el archivo con su ruta.
+        /// </summary>
+        public async Task<ArchivoP12Dto> SubirArchivoP12(ArchivoP12Dto archivo, HttpPostedFileBase firma)
+        {
+            var carpeta = Directory.CreateDirectory(Path.Combine("FirmasElectronicas", archivo.FkEmpresa.ToString())).FullName;
+            archivo.Ruta = Path.Combine(carpeta, DateTime.Now.ToString("yyyyMMddHHmmss") + "_" + Path.GetFileName(firma.FileName));
+            using (var destino = File.Create(archivo.Ruta))
+            {
+                await firma.InputStream.CopyToAsync(destino);
+            }
+            return archivo;
+        }
+
+        /// <summary>
+        /// Abre la firma con su clave; si abre y tiene su clave privada, devuelve el registro de la firma de la empresa (sin
+        /// guardar) con el emisor y las fechas de validez del certificado; si no, null.
+        /// </summary>
+        public async Task<Tbdatosfacturacionelectronica> FirmaXmlValidador(ArchivoP12Dto archivo)
+        {
+            X509Certificate2 certificado = null;
+            try
+            {
+                var certificados = new X509Certificate2Collection();
+                certificados.Import(archivo.Ruta, archivo.Clave, X509KeyStorageFlags.Exportable);
+                foreach (var candidato in certificados)
+                    if (candidato.HasPrivateKey) certificado = candidato;
+            }
+            catch (CryptographicException ex)
+            {
+                _logger.Error("FIRMA ELECTRONICA: " + ex.Message);
+            }
+            if (certificado == null) return await Task.FromResult<Tbdatosfacturacionelectronica>(null);
+            const string formato = "ddd MMM dd HH:mm:ss 'GMT'zzz yyyy";
+            return new Tbdatosfacturacionelectronica
+            {
+                Activo = true,
+                FkEmpresa = archivo.FkEmpresa,
+                IdUsuario = archivo.IdUsuario,
+                Dfeubicacionarchivop12 = archivo.Ruta,
+                Dfecontrasena = archivo.Clave,
+                CompanyIssuerCommonName = certificado.GetNameInfo(X509NameType.SimpleName, true),
+                ValidationFrom = certificado.NotBefore,
+                ValidationTo = certificado.NotAfter,
+                ValidationFromString = certificado.NotBefore.ToString(formato, CultureInfo.InvariantCulture),
+                ValidationToString = certificado.NotAfter.ToString(formato, CultureInfo.InvariantCulture),
+                FechaCreacion = DateTime.Now,
+                UsuarioCreacion = HttpContext.Current?.User?.Identity?.Name,
+            };
         }
     }
 }

@@ -45,6 +45,15 @@ namespace AgricolaMVC.Views.Helpers
             }
         }
 
+        /// <summary>El nombre de usuario de ese id, o null.</summary>
+        public static string GetUserNameById(long idUsuario)
+        {
+            using (var db = new BaseDbContext("DefaultConnection"))
+            {
+                return db.Users.Where(u => u.Id == idUsuario).Select(u => u.UserName).FirstOrDefault();
+            }
+        }
+
         /// <summary>El usuario con esa cédula o RUC, o null.</summary>
         public static BaseUser GetUserByCedula(string cedula)
         {

@@ -21,16 +21,9 @@ namespace Efacturity.Logic.Usuarios
     /// Los datos de las empresas y de sus usuarios. Una empresa guarda sus datos en Empresa y en la persona de su dueño
     /// (Persona con IdUsuario del dueño); su plan en PlanesxUsuarios; sus usuarios en UsuariosxEmpresas.
     /// </summary>
-    public class ConfiguracionesUsuariosClient
+    public partial class ConfiguracionesUsuariosClient : ClienteBase
     {
         private Logger _logger = LogManager.GetLogger("AppDomainLog");
-        private Context _context = new Context();
-
-        /// <summary>El usuario que hace la petición (0 si nadie inició sesión).</summary>
-        public long GetIdUsuario()
-        {
-            return HttpContext.Current?.User?.Identity.GetUserId<long>() ?? 0;
-        }
 
         public PerfilUsuarioViewModel CargarDatosEmpresa()
         {

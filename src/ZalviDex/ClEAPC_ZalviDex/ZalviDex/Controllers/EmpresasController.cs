@@ -60,7 +60,7 @@ namespace ZalviDex.Controllers
                 throw;
             }
 
-            return RedirectToAction("Listar");
+            return RedirectToAction("ListarEstablecimiento");
 
         }
         public ActionResult Editar(long IdEmpresa)
@@ -101,7 +101,7 @@ namespace ZalviDex.Controllers
                 throw;
             }
 
-            return RedirectToAction("Listar");
+            return RedirectToAction("ListarEstablecimiento");
         }
         public ActionResult Eliminar(long IdEmpresa)
         {
@@ -120,12 +120,12 @@ namespace ZalviDex.Controllers
                 _context.SaveChanges();
                 TempData["notification"] = alertController.Alerts("Eliminacion", "Se ha eliminado el registro de empresa.", Services.Enum.NotificationType.success);
 
-                return RedirectToAction("Listar");
+                return RedirectToAction("ListarEstablecimiento");
             }
             catch (Exception ex)
             {
                 TempData["notification"] = alertController.Alerts("Eliminacion", "Se ha producido un error al eliminar el registro de empresa." + "<br>" + ex.Message.ToString(), Services.Enum.NotificationType.error);
-                return RedirectToAction("Listar");
+                return RedirectToAction("ListarEstablecimiento");
             }
         }
         public ActionResult ListarEstablecimiento()
