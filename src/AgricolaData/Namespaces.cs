@@ -15,3 +15,6 @@ namespace Efacturity.Models.Sri.RetencionModels { }
 namespace Microsoft.Owin.Security { }
 namespace ZalviDex.Services { }
 namespace AgricolaMVC.Controllers { }
+namespace Efacturity.Logic.Login { }
+namespace ProgressGen { }
+namespace ZalviDex.ApolometodosExcel { }

@@ -4,9 +4,9 @@ using AgricolaData.ViewModel;
 using AgricolaMVC.EmailServerManager;
 using ZalviDex.Clases;
 using ZalviDex.Services.Enum;
-using Jalvotec.Logic;
-using Jalvotec.Logic.General;
-using Jalvotec.Logic.Services;
+using Efacturity.Logic;
+using Efacturity.Logic.General;
+using Efacturity.Logic.Services;
 using ExcelDataReader;
 using System;
 using System.Collections.Generic;
@@ -342,7 +342,7 @@ namespace ZalviDex.Controllers
             {
 
 
-                EmpresasController FormularioEmpresa = new EmpresasController();
+                // EmpresasController FormularioEmpresa = new EmpresasController(); (no se usa; EmpresasController aún no está en la compilación)
 
                 using (MailMessage mail = new MailMessage())
                 {
