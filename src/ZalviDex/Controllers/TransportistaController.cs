@@ -261,7 +261,7 @@ namespace ZalviDex.Controllers
 
 
                 ReportDataSource rds = new ReportDataSource("DsReporte", dsReporte.vwMaestroTransportista.ToList());
-                var nameReport = "rptMaestroTransportista .rdlc";
+                var nameReport = "rptMaestroTransportista.rdlc";
                 var PathReport = Path.Combine(Server.MapPath("~/Plantillas"), nameReport);
                 if (System.IO.File.Exists(PathReport))
                     reportViewer.ReportPath = PathReport;
