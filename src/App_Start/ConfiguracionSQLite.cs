@@ -21,6 +21,7 @@ namespace ZalviDex
             SetProviderServices("System.Data.SQLite", (DbProviderServices)SQLiteProviderFactory.Instance.GetService(typeof(DbProviderServices)));
             SetProviderFactoryResolver(new ResolverFabricaSQLite());
             SQLiteFunction.RegisterFunction(typeof(TruncateTime));
+            SQLiteFunction.RegisterFunction(typeof(Mayusculas));
         }
 
         private class ResolverFabricaSQLite : IDbProviderFactoryResolver
@@ -43,6 +44,16 @@ namespace ZalviDex
                 var texto = args[0] as string;
                 return texto == null || texto.Length < 10 ? null : texto.Substring(0, 10) + " 00:00:00";
             }
+        }
+
+        /// <summary>
+        /// String.ToUpper() llega a SQLite como upper(x), que solo cambia las letras ASCII ('Jurídica' da 'JURíDICA');
+        /// el de SQL Server, para el que se escribió el código, cambia todas: se reemplaza por el de .NET.
+        /// </summary>
+        [SQLiteFunction(Name = "upper", Arguments = 1, FuncType = FunctionType.Scalar)]
+        private class Mayusculas : SQLiteFunction
+        {
+            public override object Invoke(object[] args) => args[0] is string texto ? texto.ToUpperInvariant() : args[0];
         }
 
         /// <summary>
