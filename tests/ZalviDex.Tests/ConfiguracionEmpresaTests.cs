@@ -1,5 +1,4 @@
 using System.Web.Mvc;
-using System.Web.Routing;
 using AgricolaData.ViewModel;
 using Xunit;
 using ZalviDex.Controllers;
@@ -18,12 +17,7 @@ namespace ZalviDex.Tests
 
         public class Casos : SitioAspNet.EnSitio
         {
-            public static T Controlador<T>(long idUsuario) where T : Controller, new()
-            {
-                var controller = new T();
-                controller.ControllerContext = new ControllerContext(SitioAspNet.Usuario(idUsuario), new RouteData(), controller);
-                return controller;
-            }
+            public static T Controlador<T>(long idUsuario) where T : Controller, new() => SitioAspNet.Controlador<T>(idUsuario);
 
             public void SecuenciaPorPuntoDeVenta()
             {

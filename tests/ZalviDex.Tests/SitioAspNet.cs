@@ -37,6 +37,7 @@ namespace ZalviDex.Tests
                 var puerto = Iniciar("SMTP", "python3", libre => string.Join(" ", Path.Combine(raiz, "stubs", "smtp", "servidor_smtp.py"), libre, CarpetaCorreos,
                     "/var/lib/zalvidex/smtp/certificado.pem", "/var/lib/zalvidex/smtp/clave.pem"));
                 Copiar(Path.Combine(raiz, "src", "Views"), Path.Combine(sitio, "Views"));
+                Copiar(Path.Combine(raiz, "src", "Plantillas"), Path.Combine(sitio, "Plantillas"));
                 File.Copy(Path.Combine(raiz, "src", "Global.asax"), Path.Combine(sitio, "Global.asax"), true);
                 Copiar(Path.Combine(raiz, "src", "bin"), Path.Combine(sitio, "bin"));
                 foreach (var prueba in new[] { typeof(SitioAspNet).Assembly.Location, typeof(Xunit.Assert).Assembly.Location })
@@ -84,15 +85,29 @@ namespace ZalviDex.Tests
             public override void EndOfRequest() { base.EndOfRequest(); Terminada.Set(); }
         }
 
-        /// <summary>Dentro del sitio: la petición en curso de un usuario que inició sesión, con su sesión.</summary>
-        public static HttpContextBase Usuario(long idUsuario)
+        /// <summary>Dentro del sitio: la petición en curso de un usuario que inició sesión, con su sesión (a la página dada:
+        /// con su dirección, Url.Action da las del sitio).</summary>
+        public static HttpContextBase Usuario(long idUsuario, string pagina = "")
         {
-            var contexto = new HttpContext(new SimpleWorkerRequest("", "", new StringWriter()));
+            var contexto = new HttpContext(new SimpleWorkerRequest(pagina, "", new StringWriter()));
             contexto.User = new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim(ClaimTypes.NameIdentifier, idUsuario.ToString()), new Claim(ClaimTypes.Name, "usuario" + idUsuario) }, "Forms"));
             SessionStateUtility.AddHttpSessionStateToContext(contexto, new HttpSessionStateContainer("prueba", new SessionStateItemCollection(),
                 new HttpStaticObjectsCollection(), 20, true, HttpCookieMode.UseCookies, SessionStateMode.InProc, false));
             HttpContext.Current = contexto;
             return new HttpContextWrapper(contexto);
+        }
+
+        /// <summary>Dentro del sitio: el controlador en una petición del usuario a su página Listar, con sus rutas.</summary>
+        public static T Controlador<T>(long idUsuario) where T : System.Web.Mvc.Controller, new()
+        {
+            var controller = new T();
+            var nombre = typeof(T).Name.Replace("Controller", "");
+            var http = Usuario(idUsuario, nombre + "/Listar");
+            var ruta = new System.Web.Routing.RouteData();
+            ruta.Values["controller"] = nombre;
+            controller.ControllerContext = new System.Web.Mvc.ControllerContext(http, ruta, controller);
+            controller.Url = new System.Web.Mvc.UrlHelper(new System.Web.Routing.RequestContext(http, ruta), System.Web.Routing.RouteTable.Routes);
+            return controller;
         }
 
         /// <summary>Arranca un stand-in en un puerto libre (sus argumentos, según el puerto) y espera a que atienda.</summary>
