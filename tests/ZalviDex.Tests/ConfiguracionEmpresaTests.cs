@@ -2,7 +2,6 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using System.Web.Mvc;
-using System.Web.Routing;
 using AgricolaData.ViewModel;
 using Xunit;
 using ZalviDex.Controllers;
@@ -25,12 +24,7 @@ namespace ZalviDex.Tests
 
         public class Casos : SitioAspNet.EnSitio
         {
-            public static T Controlador<T>(long idUsuario) where T : Controller, new()
-            {
-                var controller = new T();
-                controller.ControllerContext = new ControllerContext(SitioAspNet.Usuario(idUsuario), new RouteData(), controller);
-                return controller;
-            }
+            public static T Controlador<T>(long idUsuario) where T : Controller, new() => SitioAspNet.Controlador<T>(idUsuario);
 
             public void SecuenciaPorPuntoDeVenta()
             {
