@@ -23,7 +23,7 @@ using System.Linq;
 using System.Web.Mvc;
 using UAFE;
 using UAFE.ViewModels;
-using static ApoloData.Clases.Constantes;
+using ApoloData.Clases.Constantes;
 
 namespace AgricolaMVC.Controllers
 {

@@ -23,12 +23,8 @@ using static System.Net.WebRequestMethods;
 
 namespace AgricolaMVC.Controllers
 {
-    public class OrdenFacturacionController : Controller
+    public partial class OrdenFacturacionController : Controller
     {
-        DocumentosElectronicosClient documentosElectronicosClient = new DocumentosElectronicosClient();
-        ApoloData.Context _context = new ApoloData.Context();
-        ZalviDex.Clases.ClassCombos classCombos = new ZalviDex.Clases.ClassCombos();
-        private OrdenFacturacionClient ClaseOrdenFacturacion = new OrdenFacturacionClient();
 
         // GET: OrdenFacturacion
         public ActionResult ListarOrdenes(DateTime? desde, DateTime? hasta, long? idTipoDoc, long? idPersona, string estado, string codigo)

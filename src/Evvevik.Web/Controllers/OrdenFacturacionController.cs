@@ -25,7 +25,7 @@ using AgricolaData.Models;
 using ApoloData;
 using ZalviDex.ViewModels.Maestro;
 using NLog;
-using static ApoloData.Utils.AuthUtils;
+using ApoloData.Utils.AuthUtils;
 using ZalviDex.ViewModels.Apolo;
 using Efacturity.Models;
 using System.Xml.Serialization;

@@ -22,15 +22,9 @@ using ControlArchivos;
 
 namespace AgricolaMVC.Controllers
 {
-    public class OrdenFacturacionController : Controller
+    public partial class OrdenFacturacionController : Controller
     {
 
-        Efacturity.Logic.DocumentosElectronicosClient documentosElectronicosClient;
-        Efacturity.Logic.CatalogosClient catalogosClient;
-        Efacturity.Logic.Cotizacion.CotizacionClient cotizacionClient;
-        ApoloData.Context _context;
-        ZalviDex.Clases.ClassCombos classCombos;
-        ImpuestosId impuestosId;
 
         
         public ActionResult RegistrarDocumento(long? IdProforma)
