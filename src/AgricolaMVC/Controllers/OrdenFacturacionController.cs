@@ -101,7 +101,7 @@ namespace AgricolaMVC.Controllers
 
 
                 List<ZalviDex.DsReporte.vwDetalleDocumentoRow> ListaSinDataMalicioso;
-                DsReporte dsReporte = new DsReporte();
+                ZalviDex.DsReporte dsReporte = new ZalviDex.DsReporte();
 
 
                 foreach (var item in data)
@@ -196,7 +196,7 @@ namespace AgricolaMVC.Controllers
             long IdUsuario = ModeloRespuesta.IdUsuario.GetValueOrDefault();
             var Empresa = _context.UsuariosxEmpresas.FirstOrDefault(c => c.IdUsuario == IdUsuario);
 
-            var Documentos = _context.OrdenFacturacions.Where(c => c.Activo == true && c.IdEmpresa == Empresa.IdUsuario).ToList();
+            var Documentos = _context.OrdenFacturacions.Where(c => c.Activo == true && c.IdEmpresa == Empresa.IdEmpresa).ToList();
 
             if (Documentos != null)
             {

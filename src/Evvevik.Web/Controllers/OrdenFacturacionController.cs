@@ -75,7 +75,7 @@ namespace AgricolaMVC.Controllers
                     if (result.Exitoso)
                     {
                         TempData["notification"] = alertController.Alerts("Registro", "Se registro correctamente el Documento", NotificationType.success);
-                        return RedirectToAction("RevisionDocumento", new { idDocumentoCabecera = result.IdDocumentoCabecera });
+                        return RedirectToAction("RevisionDocumento", new { id = result.IdDocumentoCabecera });
                     }
                     else
                     {

@@ -79,7 +79,7 @@ namespace AgricolaMVC.Controllers
 
                         return RedirectToAction("OrdenAgregarSecuencia", new
                         {
-                            documento = modelo.IdDocumentoCabecera
+                            id = modelo.IdDocumentoCabecera
                         });
                     }
                 }
@@ -120,7 +120,7 @@ namespace AgricolaMVC.Controllers
         public JsonResult CalcularSubtotalProducto(DocumentoElectronicoSubtotalesPeticion data)
         {
             long IdUsuario = User.Identity.GetUserId<long>();
-            var result = documentosElectronicosClient.CalcularSubtotalProducto(data, 1);
+            var result = documentosElectronicosClient.CalcularSubtotalProducto(data, _context.UsuariosxEmpresas.First(c => c.Activo && c.IdUsuario == IdUsuario).IdEmpresa);
 
             return Json(result);
         }
@@ -129,7 +129,7 @@ namespace AgricolaMVC.Controllers
         public JsonResult CalcularTotalesIva(List<ItemDocumentCabeceraModel> items)
         {
             long IdUsuario = User.Identity.GetUserId<long>();
-            var result = documentosElectronicosClient.CalcularTotalesItems(items, 1);
+            var result = documentosElectronicosClient.CalcularTotalesItems(items, _context.UsuariosxEmpresas.First(c => c.Activo && c.IdUsuario == IdUsuario).IdEmpresa);
 
             return Json(result);
         }

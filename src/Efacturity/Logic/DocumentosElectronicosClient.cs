@@ -1,0 +1,288 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using AgricolaData.Entities;
+using AgricolaData.ViewModel;
+using Efacturity.Logic.General;
+using Efacturity.Logic.Services;
+using Efacturity.Models;
+
+namespace Efacturity.Logic
+{
+    /// <summary>
+    /// Facturas de la empresa del usuario: crearlas con su numeración, leerlas para revisarlas, los cálculos de líneas y
+    /// totales por tarifa de IVA (reglas del SRI), y los clientes que se crean desde el formulario.
+    /// </summary>
+    public class DocumentosElectronicosClient : ClienteBase
+    {
+        /// <summary>Línea: subtotal = cantidad × precio − descuento (el descuento es un porcentaje del bruto); IVA = subtotal × tarifa del producto.</summary>
+        public DocumentoElectronicoSubtotalesRespuesta CalcularSubtotalProducto(DocumentoElectronicoSubtotalesPeticion data, long IdEmpresa)
+        {
+            var producto = _context.Productos.Include("Impuesto").FirstOrDefault(c => c.Activo && c.IdEmpresa == IdEmpresa && c.IdProducto == data.IdProducto);
+            if (producto == null)
+                return new DocumentoElectronicoSubtotalesRespuesta { Exitoso = false, Mensaje = "Escoja un producto de la empresa." };
+            var linea = Linea(data.Cantidad, data.Precio, data.Descuento, producto.Impuesto);
+            return new DocumentoElectronicoSubtotalesRespuesta
+            {
+                Exitoso = true, Subtotal = linea.Subtotal, ValorDescuento = linea.ValorDescuento,
+                PorcentajeIva = linea.PorcentajeIva, Iva = linea.Ivatotal, Total = linea.Total
+            };
+        }
+
+        /// <summary>Totales del documento: la base de cada tarifa es la suma de los subtotales de sus líneas y su IVA se calcula sobre esa base.</summary>
+        public DocumentoElectronicoTotalesRespuesta CalcularTotalesItems(List<ItemDocumentCabeceraModel> items, long IdEmpresa)
+        {
+            var ids = (items ?? new List<ItemDocumentCabeceraModel>()).Select(c => c.IdProducto).ToList();
+            var impuestos = _context.Productos.Include("Impuesto").Where(c => c.IdEmpresa == IdEmpresa && ids.Contains(c.IdProducto)).ToDictionary(c => c.IdProducto, c => c.Impuesto);
+            var lineas = (items ?? new List<ItemDocumentCabeceraModel>()).Where(c => impuestos.ContainsKey(c.IdProducto))
+                .Select(c => (impuestos[c.IdProducto], Linea(c.Cantidad, c.Precio, c.Descuento, impuestos[c.IdProducto]))).ToList();
+            return Totalizar(lineas);
+        }
+
+        public ImpuestosId getIdImpuestosList()
+        {
+            return new ImpuestosId
+            {
+                IdImpuestoIva8 = _context.Impuestos.Where(c => c.Activo && c.Codigo == "8").Select(c => c.IdImpuesto).FirstOrDefault(),
+                IdImpuestoIva5 = _context.Impuestos.Where(c => c.Activo && c.Codigo == "5").Select(c => c.IdImpuesto).FirstOrDefault()
+            };
+        }
+
+        /// <summary>Guarda la factura (cabecera, líneas, información adicional) con el siguiente número de su establecimiento y punto de venta.</summary>
+        public DocumentoElectronicoModel CrearDocumento(DocumentoElectronicoModel modelo)
+        {
+            long IdUsuario = GetIdUsuario();
+            var usuario = _context.UsuariosxEmpresas.FirstOrDefault(c => c.Activo && c.IdUsuario == IdUsuario);
+            var respuesta = new DocumentoElectronicoModel { Exitoso = false };
+            if (usuario == null) { respuesta.Mensaje = "El usuario no pertenece a una empresa."; return respuesta; }
+            long IdEmpresa = usuario.IdEmpresa;
+            var items = (modelo.Items ?? new List<ItemDocumentCabeceraModel>()).Where(c => c != null && c.IdProducto > 0).ToList();
+            var persona = _context.Personas.FirstOrDefault(c => c.Activo && c.IdEmpresa == IdEmpresa && c.IdPersona == modelo.IdPersona);
+            var establecimiento = _context.Establecimientos.FirstOrDefault(c => c.Activo && c.IdEmpresa == IdEmpresa && c.IdEstablecimiento == modelo.IdEstablecimiento);
+            var puntoVenta = _context.PuntoVentas.FirstOrDefault(c => c.Activo && c.IdPuntoVenta == modelo.IdPuntoVenta && c.IdEstablecimiento == modelo.IdEstablecimiento);
+            var tipoDocumento = _context.TipoDocumentos.FirstOrDefault(c => c.Activo && c.Nombre == "Factura" && c.DocumentoSri == true);
+
+            if (items.Count == 0) respuesta.Mensaje = "Factura debe tener al menos un item agregado.";
+            else if (persona == null) respuesta.Mensaje = "Verifique que la persona sea la correcta.";
+            else if (establecimiento == null) respuesta.Mensaje = "Verifique que el establecimiento sea el correcto.";
+            else if (puntoVenta == null) respuesta.Mensaje = "Verifique que el punto de venta sea el correcto.";
+            else if (modelo.IdFormaPago == null || !_context.FormaPagos.Any(c => c.Activo && c.IdFormaPago == modelo.IdFormaPago)) respuesta.Mensaje = "Verifique que la forma de pago sea correcta.";
+            else if (items.Any(c => c.Cantidad <= 0 || c.Precio < 0 || c.Descuento < 0 || c.Descuento > 100)) respuesta.Mensaje = "Verifique la cantidad, el precio y el descuento de cada item.";
+            if (respuesta.Mensaje != null) return respuesta;
+
+            var ids = items.Select(c => c.IdProducto).ToList();
+            var productos = _context.Productos.Include("Impuesto").Where(c => c.Activo && c.IdEmpresa == IdEmpresa && ids.Contains(c.IdProducto)).ToDictionary(c => c.IdProducto);
+            if (items.Any(c => !productos.ContainsKey(c.IdProducto))) { respuesta.Mensaje = "Escoja productos de la empresa."; return respuesta; }
+
+            var secuencia = _context.SecuenciaDocumentos.FirstOrDefault(c => c.Activo && c.IdEmpresa == IdEmpresa && c.IdTipoDocumento == tipoDocumento.IdTipoDocumento
+                && c.IdEstablecimiento == establecimiento.IdEstablecimiento && c.IdPuntoVenta == puntoVenta.IdPuntoVenta);
+            if (secuencia == null) { respuesta.Mensaje = "No hay numeración de facturas para el establecimiento y punto de venta escogidos."; return respuesta; }
+
+            var lineas = items.Select(c => (Item: c, Producto: productos[c.IdProducto], Linea: Linea(c.Cantidad, c.Precio, c.Descuento, productos[c.IdProducto].Impuesto))).ToList();
+            var totales = Totalizar(lineas.Select(c => (c.Producto.Impuesto, c.Linea)).ToList());
+            var empresa = _context.Empresas.Find(IdEmpresa);
+            var fechaEmision = modelo.FechaEmision == default(DateTime) ? DateTime.Now : modelo.FechaEmision;
+            var cabecera = new DocumentoCabecera
+            {
+                Activo = true, IdEmpresa = IdEmpresa, IdUsuario = IdUsuario, IdTipoDocumento = tipoDocumento.IdTipoDocumento, IdPersona = persona.IdPersona,
+                IdEstablecimiento = establecimiento.IdEstablecimiento, IdPuntoVenta = puntoVenta.IdPuntoVenta, IdFormaPago = modelo.IdFormaPago,
+                Secuencial = establecimiento.Codigo + "-" + puntoVenta.Codigo + "-" + secuencia.SecuenciaDocumento.ToString("D9"),
+                FechaEmision = fechaEmision, FechaVencimiento = modelo.FechaVencimiento == default(DateTime) ? fechaEmision : modelo.FechaVencimiento,
+                DiasCredito = modelo.DiasCredito, Descripcion = modelo.Descripcion, DireccionMatriz = empresa.Direccion,
+                Info1Direccion = persona.Direccion, Info2Email = persona.Correo,
+                FechaCreacion = DateTime.Now, UsuarioCreacion = System.Web.HttpContext.Current?.User?.Identity?.Name
+            };
+            Copiar(totales, cabecera);
+            secuencia.SecuenciaDocumento = secuencia.SecuenciaDocumento + 1;
+            _context.DocumentoCabecera.Add(cabecera);
+            _context.SaveChanges();
+
+            foreach (var c in lineas)
+            {
+                _context.DocumentoDetalles.Add(new DocumentoDetalle
+                {
+                    Activo = true, IdDocumentoCabecera = cabecera.IdDocumentoCabecera, IdProducto = c.Producto.IdProducto, IdUnidadMedida = c.Producto.IdUnidadMedida,
+                    DetalleDocumento = string.IsNullOrWhiteSpace(c.Item.Descripcion) ? c.Producto.Nombre : c.Item.Descripcion,
+                    Cantidad = c.Item.Cantidad, Precio = c.Item.Precio, Descuento = c.Item.Descuento, ValorDescuento = c.Linea.ValorDescuento,
+                    SubTotal = c.Linea.Subtotal, Total = c.Linea.Total, FechaCreacion = DateTime.Now, UsuarioCreacion = cabecera.UsuarioCreacion
+                });
+            }
+
+            var campos = _context.CamposInformacionAdicionals.FirstOrDefault(c => c.Activo && c.IdEmpresa == IdEmpresa && c.IdTipoDocumento == tipoDocumento.IdTipoDocumento);
+            if (campos != null)
+            {
+                var adicional = new CabeceraCamposInformacionAdicional { Activo = true, IdCabecera = cabecera.IdDocumentoCabecera, IdTipoDocumento = tipoDocumento.IdTipoDocumento, IdCamposInformacionAdicional = campos.IdCamposInformacionAdicional, FechaCreacion = DateTime.Now };
+                for (int i = 1; i <= 10; i++)
+                    typeof(CabeceraCamposInformacionAdicional).GetProperty("ContenidoInformacionAdicional_" + i)
+                        .SetValue(adicional, typeof(DocumentoElectronicoModel).GetProperty("InformacionAdicional_" + i).GetValue(modelo));
+                _context.CabeceraCamposInformacionAdicionals.Add(adicional);
+            }
+            _context.SaveChanges();
+
+            respuesta.Exitoso = true;
+            respuesta.IdDocumentoCabecera = cabecera.IdDocumentoCabecera;
+            respuesta.Secuencial = cabecera.Secuencial;
+            respuesta.Mensaje = "Se registro correctamente el Documento";
+            return respuesta;
+        }
+
+        /// <summary>La factura de la empresa del usuario para revisarla; null si no existe o ya está autorizada.</summary>
+        public DocumentoElectronicoModel GetDatosDocumentElectronico(long IdDocumentoCabecera)
+        {
+            long IdEmpresa = GetIdEmpresa();
+            var documento = _context.DocumentoCabecera.FirstOrDefault(c => c.Activo && c.IdDocumentoCabecera == IdDocumentoCabecera && c.IdEmpresa == IdEmpresa);
+            if (documento == null || documento.DocAutorizado == true) return null;
+            return Mapear(documento, IdEmpresa);
+        }
+
+        /// <summary>Un documento creado por una orden de facturación, para la empresa que la cargó o la que lo recibe.</summary>
+        public DocumentoElectronicoModel GetDatosDocumentOrdenFacturacion(long IdDocumentoCabecera)
+        {
+            long IdEmpresa = GetIdEmpresa();
+            var documento = _context.DocumentoCabecera.FirstOrDefault(c => c.Activo && c.IdDocumentoCabecera == IdDocumentoCabecera && (c.IdEmpresa == IdEmpresa || c.IdEmpresaReceptora == IdEmpresa));
+            if (documento == null) throw new InvalidOperationException("No existe el documento " + IdDocumentoCabecera + " para la empresa del usuario.");
+            return Mapear(documento, IdEmpresa);
+        }
+
+        /// <summary>Lo que le falta al documento para poder enviarse al SRI.</summary>
+        public List<ErroresDocumentos> ObtenerErroresDocumento(DocumentoElectronicoModel modelo)
+        {
+            var errores = new List<ErroresDocumentos>();
+            void Falta(bool condicion, string campo, string mensaje) { if (condicion) errores.Add(new ErroresDocumentos { Campo = campo, Mensaje = mensaje }); }
+            var persona = _context.Personas.FirstOrDefault(c => c.IdPersona == modelo.IdPersona);
+            Falta(string.IsNullOrEmpty(modelo.Secuencial), "Secuencial", "El documento no tiene número: agréguele la secuencia.");
+            Falta(modelo.IdEstablecimiento == null || modelo.IdEstablecimiento <= 0, "Establecimiento", "El documento no tiene establecimiento.");
+            Falta(modelo.IdPuntoVenta == null || modelo.IdPuntoVenta <= 0, "Punto de venta", "El documento no tiene punto de venta.");
+            Falta(modelo.IdFormaPago == null || modelo.IdFormaPago <= 0, "Forma de pago", "El documento no tiene forma de pago.");
+            Falta(persona == null, "Cliente", "El documento no tiene cliente.");
+            Falta(persona != null && string.IsNullOrWhiteSpace(persona.Ruc), "Cliente", "El cliente no tiene identificación.");
+            Falta(modelo.Items == null || modelo.Items.Count == 0, "Detalle", "El documento no tiene items.");
+            Falta(modelo.ComprobantevTotal <= 0, "Total", "El total del documento debe ser mayor que cero.");
+            return errores;
+        }
+
+        /// <summary>Crea un cliente de la empresa desde el formulario de la factura.</summary>
+        public RegistroPersonaRespuestaModel CrearPersona(ItemPersonaViewModel modelo)
+        {
+            long IdEmpresa = GetIdEmpresa();
+            string ruc = (modelo.Ruc ?? "").Trim();
+            int largo = modelo.IdTipoIdentificacion == 1 ? 13 : modelo.IdTipoIdentificacion == 2 ? 10 : 0;
+            if (IdEmpresa == 0 || ruc == "" || string.IsNullOrWhiteSpace(modelo.RazonSocial))
+                return new RegistroPersonaRespuestaModel { Exitoso = false, Mensaje = "La identificación y la razón social son obligatorias." };
+            if (largo > 0 && (ruc.Length != largo || !ruc.All(char.IsDigit)))
+                return new RegistroPersonaRespuestaModel { Exitoso = false, Mensaje = "La identificación debe tener " + largo + " dígitos." };
+            if (_context.Personas.Any(c => c.Activo && c.IdEmpresa == IdEmpresa && c.Ruc == ruc))
+                return new RegistroPersonaRespuestaModel { Exitoso = false, Mensaje = "Ya existe un cliente con la identificación " + ruc + "." };
+            var persona = _context.Personas.Add(new Persona
+            {
+                Activo = true, IdEmpresa = IdEmpresa, IdTipoTipoPersona = modelo.IdTipoTipoPersona, IdTipoIdentificacion = modelo.IdTipoIdentificacion, IdRegimen = modelo.IdRegimen,
+                Ruc = ruc, Identificacion = ruc, NumIdentificacion = ruc, RazonSocial = modelo.RazonSocial.Trim(), NombreComercial = modelo.NombreComercial ?? modelo.RazonSocial.Trim(),
+                Direccion = modelo.Direccion, Telefono = modelo.Telefono, Correo = modelo.Correo, Correo2 = modelo.Correo2,
+                Extranjero = modelo.Extranjero == true, EsContribuyenteEspecial = modelo.EsContribuyenteEspecial == true, EsCliente = true,
+                FechaCreacion = DateTime.Now, UsuarioCreacion = System.Web.HttpContext.Current?.User?.Identity?.Name
+            });
+            _context.SaveChanges();
+            return new RegistroPersonaRespuestaModel { Exitoso = true, Mensaje = "Cliente registrado.", IdPersona = persona.IdPersona, RazonSocial = persona.RazonSocial };
+        }
+
+        private DocumentoElectronicoModel Mapear(DocumentoCabecera documento, long IdEmpresaUsuario)
+        {
+            long IdUsuario = GetIdUsuario();
+            var usuario = _context.UsuariosxEmpresas.FirstOrDefault(c => c.Activo && c.IdUsuario == IdUsuario);
+            var empresa = _context.Empresas.Find(documento.IdEmpresa);
+            var detalles = _context.DocumentoDetalles.Include("Producto.Impuesto").Where(c => c.Activo && c.IdDocumentoCabecera == documento.IdDocumentoCabecera).ToList();
+            var modelo = new DocumentoElectronicoModel
+            {
+                IdDocumentoCabecera = documento.IdDocumentoCabecera, IdEmpresa = documento.IdEmpresa, IdEmpresaXUsuario = IdEmpresaUsuario, IdEmpresaReceptora = documento.IdEmpresaReceptora,
+                IdTipoDocumento = documento.IdTipoDocumento, IdPersona = documento.IdPersona, IdEstablecimiento = documento.IdEstablecimiento, IdPuntoVenta = documento.IdPuntoVenta,
+                IdFormaPago = documento.IdFormaPago, TodosEstablecimientos = usuario?.TodosEstablecimientos == true, NumeroDecimales = empresa?.NumDecimales ?? 2,
+                FechaEmision = documento.FechaEmision, FechaVencimiento = documento.FechaVencimiento ?? documento.FechaEmision, DiasCredito = documento.DiasCredito,
+                Descripcion = documento.Descripcion, Secuencial = documento.Secuencial, ClaveAccesoXML = documento.ClaveAccesoXML,
+                DocEnviar = documento.DocEnviar, DocFirmado = documento.DocFirmado, DocAutorizado = documento.DocAutorizado, DocAnulado = documento.DocAnulado,
+                EsOrdenFacturacionCargada = documento.EsOrdenFacturacionCargada, NombrePersona = documento.Persona?.RazonSocial, RUC = documento.Persona?.Ruc,
+                NombreEmpresa = empresa?.RazonSocial, NombreEmpresaReceptora = documento.EmpresaReceptora?.RazonSocial,
+                NombreFormaPago = documento.FormaPago?.Nombre, TipoDocumento = _context.TipoDocumentos.Where(c => c.IdTipoDocumento == documento.IdTipoDocumento).Select(c => c.Nombre).FirstOrDefault(),
+                ComprobantevSubtotal = documento.ComprobantevSubtotal, ComprobantevSubtotal0 = documento.ComprobantevSubtotal0, ComprobantevSubtotal12 = documento.ComprobantevSubtotal12,
+                ComprobantevSubtotal8 = documento.ComprobantevSubtotalIva8 ?? 0, ComprobantevIvatotal8 = documento.ComprobantevIvatotalIva8 ?? 0,
+                ComprobantevSubtotalNoIva = documento.ComprobantevSubtotalNoIva ?? 0, ComprobantevSubtotalExcento = documento.ComprobantevSubtotalExcento ?? 0,
+                ComprobantevIvatotal = documento.ComprobantevIvatotal, TotalDescuento = documento.ComprobantevDescuentoTotal, ComprobantevTotal = documento.ComprobantevTotal
+            };
+            foreach (var d in detalles)
+            {
+                var impuesto = d.Producto?.Impuesto;
+                modelo.Items.Add(new ItemDocumentCabeceraModel
+                {
+                    IdDocumentoDetalle = d.IdDocumentoDetalle, IdProducto = d.IdProducto ?? 0, NombreProducto = d.Producto?.Nombre ?? d.DetalleDocumento, Descripcion = d.DetalleDocumento,
+                    Cantidad = d.Cantidad, Precio = d.Precio, PrecioManual = d.Producto?.PrecioManual, Descuento = d.Descuento, ValorDescuento = d.ValorDescuento ?? 0,
+                    Subtotal = d.SubTotal, PorcentajeIva = impuesto?.Tarifa ?? 0, NombreImpuesto = impuesto?.Nombre, Ivatotal = d.Total - d.SubTotal, Total = d.Total
+                });
+            }
+            // El 5 % no tiene columna en la cabecera: su base y su IVA salen de las líneas.
+            if (detalles.All(c => c.Producto?.Impuesto != null))
+            {
+                var totales = Totalizar(detalles.Select(d => (d.Producto.Impuesto, new ItemDocumentCabeceraModel { Subtotal = d.SubTotal, ValorDescuento = d.ValorDescuento ?? 0, Ivatotal = d.Total - d.SubTotal })).ToList());
+                modelo.ComprobantevSubtotal5 = totales.ComprobantevSubtotal5;
+                modelo.ComprobantevIvatotal5 = totales.ComprobantevIvatotal5;
+                modelo.ComprobantevIvatotal12 = totales.ComprobantevIvatotal12;
+                modelo.PorcentajeIvaGeneral = totales.PorcentajeIvaGeneral;
+            }
+            modelo.TieneComprobantevSubtotalIva5 = modelo.ComprobantevSubtotal5 > 0;
+            modelo.TieneComprobantevSubtotalIva8 = modelo.ComprobantevSubtotal8 > 0;
+            return modelo;
+        }
+
+        private static ItemDocumentCabeceraModel Linea(decimal cantidad, decimal precio, decimal porcentajeDescuento, Impuesto impuesto)
+        {
+            decimal bruto = cantidad * precio;
+            decimal valorDescuento = Math.Round(bruto * porcentajeDescuento / 100m, 2, MidpointRounding.AwayFromZero);
+            decimal subtotal = Math.Round(bruto - valorDescuento, 2, MidpointRounding.AwayFromZero);
+            decimal tarifa = impuesto?.Tarifa ?? 0;
+            decimal iva = Math.Round(subtotal * tarifa / 100m, 2, MidpointRounding.AwayFromZero);
+            return new ItemDocumentCabeceraModel { Cantidad = cantidad, Precio = precio, Descuento = porcentajeDescuento, ValorDescuento = valorDescuento, Subtotal = subtotal, PorcentajeIva = tarifa, Ivatotal = iva, Total = subtotal + iva };
+        }
+
+        /// <summary>
+        /// Suma las bases por tarifa (código de porcentaje del SRI: 0 = 0 %, 2/3/4 = tarifa general, 5 = 5 %, 8 = 8 %, 6 = no objeto, 7 = exento)
+        /// y calcula el IVA de cada tarifa sobre su base.
+        /// </summary>
+        private static DocumentoElectronicoTotalesRespuesta Totalizar(List<(Impuesto Impuesto, ItemDocumentCabeceraModel Linea)> lineas)
+        {
+            var r = new DocumentoElectronicoTotalesRespuesta();
+            foreach (var grupo in lineas.GroupBy(c => new { Codigo = c.Impuesto?.Codigo ?? "0", Tarifa = c.Impuesto?.Tarifa ?? 0 }))
+            {
+                decimal baseImponible = grupo.Sum(c => c.Linea.Subtotal);
+                decimal iva = Math.Round(baseImponible * grupo.Key.Tarifa / 100m, 2, MidpointRounding.AwayFromZero);
+                switch (grupo.Key.Codigo)
+                {
+                    case "2": case "3": case "4":
+                        r.ComprobantevSubtotal12 += baseImponible; r.ComprobantevIvatotal12 += iva; r.PorcentajeIvaGeneral = grupo.Key.Tarifa; break;
+                    case "5": r.ComprobantevSubtotal5 += baseImponible; r.ComprobantevIvatotal5 += iva; break;
+                    case "8": r.ComprobantevSubtotal8 += baseImponible; r.ComprobantevIvatotal8 += iva; break;
+                    case "6": r.ComprobantevSubtotalNoIva += baseImponible; break;
+                    case "7": r.ComprobantevSubtotalExcento += baseImponible; break;
+                    default: r.ComprobantevSubtotal0 += baseImponible; break;
+                }
+                r.ComprobantevSubtotal += baseImponible;
+                r.ComprobantevIvatotal += iva;
+            }
+            r.ComprobantevDescuentoTotal = lineas.Sum(c => c.Linea.ValorDescuento);
+            r.ComprobantevTotal = r.ComprobantevSubtotal + r.ComprobantevIvatotal;
+            return r;
+        }
+
+        private static void Copiar(DocumentoElectronicoTotalesRespuesta t, DocumentoCabecera c)
+        {
+            c.ComprobantevSubtotal0 = t.ComprobantevSubtotal0;
+            c.ComprobantevSubtotal12 = t.ComprobantevSubtotal12;
+            c.ComprobantevSubtotalIva8 = t.ComprobantevSubtotal8;
+            c.ComprobantevIvatotalIva8 = t.ComprobantevIvatotal8;
+            c.ComprobantevSubtotalNoIva = t.ComprobantevSubtotalNoIva;
+            c.ComprobantevSubtotalExcento = t.ComprobantevSubtotalExcento;
+            c.ComprobantevSubSinImpuesto = t.ComprobantevSubtotal;
+            c.ComprobantevSubtotal = t.ComprobantevSubtotal;
+            c.ComprobantevIvatotal = t.ComprobantevIvatotal;
+            c.ComprobantevDescuentoTotal = t.ComprobantevDescuentoTotal;
+            c.ComprobantevTotal = t.ComprobantevTotal;
+        }
+    }
+}

@@ -1,0 +1,140 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Text;
+using System.Web.Mvc;
+using AgricolaData.Entities;
+using AgricolaData.ViewModel;
+using AgricolaMVC.Controllers;
+using Efacturity.Models;
+using Xunit;
+
+namespace ZalviDex.Tests
+{
+    public class OrdenFacturacionTests
+    {
+        [Fact]
+        public void La_factura_con_dos_tarifas_de_IVA_guarda_sus_totales_por_tarifa_y_la_vacia_muestra_el_mensaje()
+            => SitioAspNet.Correr<Casos>(nameof(Casos.FacturaDosTarifas));
+
+        [Fact]
+        public void El_subtotal_de_una_linea_resta_el_descuento_y_calcula_el_IVA_de_su_producto()
+            => SitioAspNet.Correr<Casos>(nameof(Casos.SubtotalConDescuento));
+
+        [Fact]
+        public void La_orden_cargada_desde_Excel_crea_su_documento_y_la_empresa_receptora_le_da_su_numero()
+            => SitioAspNet.Correr<Casos>(nameof(Casos.OrdenYSecuencia));
+
+        public class Casos : SitioAspNet.EnSitio
+        {
+            private static OrdenFacturacionController Controlador(long idUsuario) => ConfiguracionEmpresaTests.Casos.Controlador<OrdenFacturacionController>(idUsuario);
+
+            /// <summary>Empresa con plan ilimitado, secuencia de facturas, un cliente y dos productos: IVA 15 % y 0 %.</summary>
+            private static (PuntoVenta PuntoVenta, Persona Cliente, Producto Iva15, Producto Iva0) Empresa(long idUsuario, string ruc, long secuencia)
+            {
+                var puntoVenta = BaseDatos.Empresa(idUsuario);
+                using (var db = BaseDatos.Contexto())
+                {
+                    var empresa = db.Empresas.Find(puntoVenta.IdEmpresa);
+                    empresa.Ruc = ruc; empresa.IdUsuario = idUsuario;
+                    db.PlanesxUsuarios.Add(new PlanesxUsuarios { Activo = true, IdEmpresa = empresa.IdEmpresa, IdUsuario = idUsuario, IdTipoPlan = 3, FechaInicialPlan = DateTime.Now.AddDays(-1), FechaFinalPlan = DateTime.Now.AddYears(1) });
+                    db.SecuenciaDocumentos.Add(new SecuenciaDocumentos { Activo = true, IdEmpresa = empresa.IdEmpresa, IdEstablecimiento = puntoVenta.IdEstablecimiento, IdPuntoVenta = puntoVenta.IdPuntoVenta, IdTipoDocumento = 2, SecuenciaDocumento = secuencia, CantidadCaracteres = 9 });
+                    var cliente = db.Personas.Add(new Persona { Activo = true, IdEmpresa = empresa.IdEmpresa, IdTipoTipoPersona = 1, IdTipoIdentificacion = 2, Ruc = "0912345678", RazonSocial = "María Pérez", Correo = "maria@ejemplo.ec" });
+                    var iva15 = db.Productos.Add(new Producto { Activo = true, IdEmpresa = empresa.IdEmpresa, IdTipoArticulo = 1, IdImpuesto = 4, Codigo = "P1", Nombre = "Abono 15", Precio = 10m });
+                    var iva0 = db.Productos.Add(new Producto { Activo = true, IdEmpresa = empresa.IdEmpresa, IdTipoArticulo = 1, IdImpuesto = 2, Codigo = "P2", Nombre = "Semilla 0", Precio = 5.5m });
+                    db.SaveChanges();
+                    return (puntoVenta, cliente, iva15, iva0);
+                }
+            }
+
+            public void FacturaDosTarifas()
+            {
+                var e = Empresa(701, "0990000701001", 5);
+                var factura = new DocumentoElectronicoModel { IdPersona = e.Cliente.IdPersona, IdEstablecimiento = e.PuntoVenta.IdEstablecimiento, IdPuntoVenta = e.PuntoVenta.IdPuntoVenta, IdFormaPago = 1, FechaEmision = DateTime.Now, FechaVencimiento = DateTime.Now };
+                factura.Items.Add(new ItemDocumentCabeceraModel { IdProducto = e.Iva15.IdProducto, Cantidad = 2, Precio = 10m });
+                factura.Items.Add(new ItemDocumentCabeceraModel { IdProducto = e.Iva0.IdProducto, Cantidad = 1, Precio = 5.5m });
+
+                var redirige = (RedirectToRouteResult)Controlador(701).RegistrarDocumento(factura);
+                var vacia = Controlador(701);
+                var sinItems = vacia.RegistrarDocumento(new DocumentoElectronicoModel { IdPersona = e.Cliente.IdPersona, IdEstablecimiento = e.PuntoVenta.IdEstablecimiento, IdPuntoVenta = e.PuntoVenta.IdPuntoVenta, IdFormaPago = 1 });
+
+                Assert.Equal("RevisionDocumento", redirige.RouteValues["action"]);
+                var revision = (DocumentoElectronicoModel)((ViewResult)Controlador(701).RevisionDocumento((long)redirige.RouteValues["id"])).Model;
+                Assert.Equal(("001-001-000000005", 20m, 5.5m, 3m, 25.5m, 28.5m), (revision.Secuencial, revision.ComprobantevSubtotal12.Value, revision.ComprobantevSubtotal0, revision.ComprobantevIvatotal, revision.ComprobantevSubtotal, revision.ComprobantevTotal));
+                Assert.Equal(new[] { 23m, 5.5m }, revision.Items.OrderBy(c => c.IdProducto).Select(c => c.Total));
+                using (var db = BaseDatos.Contexto())
+                {
+                    var guardada = db.DocumentoCabecera.Find(revision.IdDocumentoCabecera);
+                    Assert.Equal((20m, 5.5m, 3m, 28.5m), (guardada.ComprobantevSubtotal12.Value, guardada.ComprobantevSubtotal0, guardada.ComprobantevIvatotal, guardada.ComprobantevTotal));
+                    Assert.Equal(6, db.SecuenciaDocumentos.Single(c => c.IdEmpresa == e.PuntoVenta.IdEmpresa).SecuenciaDocumento);
+                }
+                Assert.IsType<ViewResult>(sinItems);
+                Assert.Contains("Factura debe tener al menos un item agregado.", (string)vacia.TempData["notification"]);
+            }
+
+            public void SubtotalConDescuento()
+            {
+                var e = Empresa(702, "0990000702001", 1);
+                var linea = (DocumentoElectronicoSubtotalesRespuesta)Controlador(702).CalcularSubtotalProducto(new DocumentoElectronicoSubtotalesPeticion { IdProducto = e.Iva15.IdProducto, Cantidad = 3, Precio = 10m, Descuento = 10m }).Data;
+
+                Assert.Equal((3m, 27m, 15m, 4.05m, 31.05m), (linea.ValorDescuento, linea.Subtotal, linea.PorcentajeIva, linea.Iva, linea.Total));
+            }
+
+            public void OrdenYSecuencia()
+            {
+                var emisora = Empresa(711, "0990000711001", 1);
+                var receptora = Empresa(712, "1790012345001", 41);
+                using (var db = BaseDatos.Contexto())
+                {
+                    db.TipoDocumentos.Add(new TipoDocumento { Activo = true, IdEmpresa = emisora.PuntoVenta.IdEmpresa, Nombre = "Orden de facturación", DocumentoSri = false, SecuenciaDocumento = 3 });
+                    db.Personas.Add(new Persona { Activo = true, IdEmpresa = emisora.PuntoVenta.IdEmpresa.Value, IdTipoTipoPersona = 2, IdTipoIdentificacion = 1, Ruc = "1790012345001", RazonSocial = "Receptora S.A." });
+                    db.SaveChanges();
+                }
+                var archivo = new ArchivoSubido("orden.xlsx", "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet",
+                    Xlsx(new[] { "Fila", "Ruc", "Detalle", "Cantidad", "Valor", "Total" }, new object[] { 1, "1790012345001", "Transporte", 2, 50, 100 }));
+                var formulario = new FormCollection { { "IdTipoArticulo", "2" }, { "IdImpuesto", "4" }, { "FechaMaximaFacturacion", DateTime.Now.AddDays(10).ToString("yyyy-MM-dd") }, { "DetalleFacturas", "Orden de marzo" } };
+
+                var cargada = (ItemOrdenFacturacionViewModel)((ViewResult)Controlador(711).Registrar(formulario, archivo).Result).Model;
+                var documento = cargada.NuevosDocumentos.Single().IdDocumentoGenerado.Value;
+                var formularioSecuencia = (DocumentoElectronicoModel)((ViewResult)Controlador(712).OrdenAgregarSecuencia(documento)).Model;
+                var numerada = (RedirectToRouteResult)Controlador(712).OrdenAgregarSecuencia(new DocumentoElectronicoModel { IdDocumentoCabecera = documento, IdEstablecimiento = receptora.PuntoVenta.IdEstablecimiento, IdPuntoVenta = receptora.PuntoVenta.IdPuntoVenta, IdFormaPago = 1 });
+                var ordenes = (ZalviDex.Models.ListarDocumentosElectronicosViewModel)((ViewResult)Controlador(712).ListarOrdenes(null, null, null, null, null, null)).Model;
+
+                Assert.Equal((1, 1), (cargada.CantidadFilasArchivo, cargada.FilasCorrectas));
+                Assert.Equal(100m, formularioSecuencia.ComprobantevSubtotal12);
+                Assert.Equal(documento, numerada.RouteValues["id"]);
+                Assert.Equal("001-001-000000041", Assert.Single(ordenes.DocumentoElectronicos).Secuencial);
+                using (var db = BaseDatos.Contexto())
+                {
+                    var d = db.DocumentoCabecera.Find(documento);
+                    Assert.Equal((emisora.PuntoVenta.IdEmpresa, receptora.PuntoVenta.IdEmpresa, "001-001-000000041", 115m), (d.IdEmpresa.Value, d.IdEmpresaReceptora.Value, d.Secuencial, d.ComprobantevTotal));
+                    Assert.Equal(42, db.SecuenciaDocumentos.Single(c => c.IdEmpresa == receptora.PuntoVenta.IdEmpresa).SecuenciaDocumento);
+                    Assert.Equal(4, db.TipoDocumentos.Single(c => c.IdEmpresa == emisora.PuntoVenta.IdEmpresa).SecuenciaDocumento);
+                }
+            }
+
+            /// <summary>Un libro .xlsx mínimo (una hoja, celdas de texto en línea y números).</summary>
+            private static byte[] Xlsx(params object[][] filas)
+            {
+                string Celda(object v) => v is string s ? $"<c t=\"inlineStr\"><is><t>{s}</t></is></c>" : $"<c><v>{v}</v></c>";
+                var partes = new[]
+                {
+                    ("[Content_Types].xml", "<Types xmlns=\"http://schemas.openxmlformats.org/package/2006/content-types\"><Default Extension=\"rels\" ContentType=\"application/vnd.openxmlformats-package.relationships+xml\"/><Default Extension=\"xml\" ContentType=\"application/xml\"/><Override PartName=\"/xl/workbook.xml\" ContentType=\"application/vnd.openxmlformats-officedocument.spreadsheetml.sheet.main+xml\"/><Override PartName=\"/xl/worksheets/sheet1.xml\" ContentType=\"application/vnd.openxmlformats-officedocument.spreadsheetml.worksheet+xml\"/></Types>"),
+                    ("_rels/.rels", "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"r1\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/officeDocument\" Target=\"xl/workbook.xml\"/></Relationships>"),
+                    ("xl/workbook.xml", "<workbook xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\" xmlns:r=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships\"><sheets><sheet name=\"Orden\" sheetId=\"1\" r:id=\"r1\"/></sheets></workbook>"),
+                    ("xl/_rels/workbook.xml.rels", "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"r1\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/worksheet\" Target=\"worksheets/sheet1.xml\"/></Relationships>"),
+                    ("xl/worksheets/sheet1.xml", "<worksheet xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\"><sheetData>" + string.Concat(filas.Select(f => "<row>" + string.Concat(f.Select(Celda)) + "</row>")) + "</sheetData></worksheet>")
+                };
+                using (var memoria = new MemoryStream())
+                {
+                    using (var zip = new ZipArchive(memoria, ZipArchiveMode.Create, true))
+                        foreach (var (nombre, xml) in partes)
+                            using (var escritor = new StreamWriter(zip.CreateEntry(nombre).Open(), new UTF8Encoding(false)))
+                                escritor.Write(xml);
+                    return memoria.ToArray();
+                }
+            }
+        }
+    }
+}
