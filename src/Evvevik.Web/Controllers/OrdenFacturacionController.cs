@@ -25,7 +25,7 @@ using AgricolaData.Models;
 using ApoloData;
 using ZalviDex.ViewModels.Maestro;
 using NLog;
-using static ApoloData.Utils.AuthUtils;
+using ApoloData.Utils.AuthUtils;
 using ZalviDex.ViewModels.Apolo;
 using Efacturity.Models;
 using System.Xml.Serialization;
@@ -75,7 +75,7 @@ namespace AgricolaMVC.Controllers
                     if (result.Exitoso)
                     {
                         TempData["notification"] = alertController.Alerts("Registro", "Se registro correctamente el Documento", NotificationType.success);
-                        return RedirectToAction("RevisionDocumento", new { idDocumentoCabecera = result.IdDocumentoCabecera });
+                        return RedirectToAction("RevisionDocumento", new { id = result.IdDocumentoCabecera });
                     }
                     else
                     {
