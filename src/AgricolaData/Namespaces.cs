@@ -51,3 +51,5 @@ namespace AgricolaMVC.Models { }
 namespace AgricolaMVC.Lib { }
 namespace AgricolaMVC.Controllers.Servicios { }
 namespace AgricolaMVC.Controllers.Filters { }
+namespace Efacturity.Logic.Log { }
+namespace AgricolaData.UtilitariosGenerales.Enums { }

@@ -2,6 +2,9 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Security.Cryptography.Xml;
+using System.Xml;
+using System.Xml.Linq;
 using System.Text;
 using System.Web.Mvc;
 using AgricolaData.Entities;
@@ -25,6 +28,10 @@ namespace ZalviDex.Tests
         [Fact]
         public void La_orden_cargada_desde_Excel_crea_su_documento_y_la_empresa_receptora_le_da_su_numero()
             => SitioAspNet.Correr<Casos>(nameof(Casos.OrdenYSecuencia));
+
+        [Fact]
+        public void La_factura_completa_se_firma_y_el_SRI_la_autoriza_en_los_dos_ambientes_con_su_XML_su_RIDE_y_el_correo()
+            => SitioAspNet.Correr<Casos>(nameof(Casos.EnvioSri));
 
         public class Casos : SitioAspNet.EnSitio
         {
@@ -112,6 +119,58 @@ namespace ZalviDex.Tests
                     Assert.Equal(42, db.SecuenciaDocumentos.Single(c => c.IdEmpresa == receptora.PuntoVenta.IdEmpresa).SecuenciaDocumento);
                     Assert.Equal(4, db.TipoDocumentos.Single(c => c.IdEmpresa == emisora.PuntoVenta.IdEmpresa).SecuenciaDocumento);
                 }
+            }
+
+            public void EnvioSri()
+            {
+                // Una clave real del SRI: su dígito verificador (6) sale del módulo 11.
+                Assert.Equal("0312202201019007200200120029020004874985766297216", new ZalviDex.Clases.FacturacionClass().ClaveAcceso("03122022", "01", "0190072002001", "2", "002", "902", "000487498", "57662972"));
+                var e = Empresa(721, "0990000721001", 9);
+                long Factura()
+                {
+                    var factura = new DocumentoElectronicoModel { IdPersona = e.Cliente.IdPersona, IdEstablecimiento = e.PuntoVenta.IdEstablecimiento, IdPuntoVenta = e.PuntoVenta.IdPuntoVenta, IdFormaPago = 6, FechaEmision = DateTime.Now, FechaVencimiento = DateTime.Now };
+                    factura.Items.Add(new ItemDocumentCabeceraModel { IdProducto = e.Iva15.IdProducto, Cantidad = 2, Precio = 10m });
+                    factura.Items.Add(new ItemDocumentCabeceraModel { IdProducto = e.Iva0.IdProducto, Cantidad = 1, Precio = 5.5m });
+                    return (long)((RedirectToRouteResult)Controlador(721).RegistrarDocumento(factura)).RouteValues["id"];
+                }
+                var sinFirma = Controlador(721);
+                var rechazo = (RedirectToRouteResult)sinFirma.EnviarDocumentoManualSri(Factura()).Result;
+                Assert.Equal("RevisionDocumento", rechazo.RouteValues["action"]);
+                Assert.Contains("Error. No se ha cargado la firma electrónica.", (string)sinFirma.TempData["notification"]);
+
+                ConfiguracionEmpresaTests.Casos.Controlador<ZalviDex.Controllers.BaseController>(721).RegistrarArchivo(new FormCollection { { "clave", "clave-p12" } }, new ArchivoSubido("firma.p12", "application/x-pkcs12", File.ReadAllBytes(SriTests.P12))).Wait();
+                var ajustes = System.Configuration.ConfigurationManager.AppSettings;
+                typeof(System.Collections.Specialized.NameObjectCollectionBase).GetProperty("IsReadOnly", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(ajustes, false);
+                foreach (var ambiente in new[] { "1", "2" })
+                {
+                    ajustes["AmbienteSri"] = ambiente;
+                    var id = Factura();
+                    Controlador(721).EnviarDocumentoManualSri(id).Wait();
+                    using (var db = BaseDatos.Contexto())
+                    {
+                        var d = db.DocumentoCabecera.Find(id);
+                        var clave = d.ClaveAccesoXML;
+                        Assert.Equal((true, true, true, true, ambiente, (string)null), (d.DocFirmado.Value, d.DocAutorizado.Value, d.DocRide.Value, d.DocEnviar.Value, clave.Substring(23, 1), d.MensajeErrorDocRide));
+                        Assert.Equal(DateTime.Today, d.FechaAutorizacion.Value.Date);
+                        var autorizado = XDocument.Parse(File.ReadAllText(Path.Combine(BaseDatos.Carpeta, @"C:\PruebasFacturacion\documentosautorizados\" + clave + ".xml"))).Root;
+                        Assert.Equal(("AUTORIZADO", clave), (autorizado.Element("estado").Value, autorizado.Element("numeroAutorizacion").Value));
+                        var firmado = new XmlDocument { PreserveWhitespace = true };
+                        firmado.LoadXml(autorizado.Element("comprobante").Value);
+                        var firma = new SignedXml(firmado);
+                        firma.LoadXml((XmlElement)firmado.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl)[0]);
+                        Assert.True(firma.CheckSignature());
+                        var f = XDocument.Parse(autorizado.Element("comprobante").Value).Root;
+                        Assert.Equal((clave, "05", "0912345678", "19"), (f.Descendants("claveAcceso").Single().Value, f.Descendants("tipoIdentificacionComprador").Single().Value, f.Descendants("identificacionComprador").Single().Value, f.Descendants("formaPago").Single().Value));
+                        Assert.Equal(new[] { "4 20 3", "0 5.5 0" }, f.Descendants("totalImpuesto").Select(t => t.Element("codigoPorcentaje").Value + " " + decimal.Parse(t.Element("baseImponible").Value, System.Globalization.CultureInfo.InvariantCulture).ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) + " " + decimal.Parse(t.Element("valor").Value, System.Globalization.CultureInfo.InvariantCulture).ToString("0.##", System.Globalization.CultureInfo.InvariantCulture)));
+                        Assert.Equal(new[] { "20", "5.5" }, f.Descendants("detalle").Select(t => decimal.Parse(t.Element("precioTotalSinImpuesto").Value, System.Globalization.CultureInfo.InvariantCulture).ToString("0.##", System.Globalization.CultureInfo.InvariantCulture)));
+                        Assert.Equal("%PDF", Encoding.ASCII.GetString(File.ReadAllBytes(Path.Combine(BaseDatos.Carpeta, @"C:\PruebasFacturacion\pdf\" + clave + ".pdf")), 0, 4));
+                        Assert.True(File.Exists(Path.Combine(BaseDatos.Carpeta, "BarCode", "0990000721001", "BarCode", "FAC", clave + ".jpeg")));
+                        var eml = Directory.GetFiles(SitioAspNet.CarpetaCorreos, "*.eml").Select(File.ReadAllText).Single(c => c.Contains(clave + ".pdf"));
+                        Assert.Contains("\r\nTo: maria@ejemplo.ec\r\n", eml);
+                        Assert.Contains(clave + ".xml\"", eml);
+                    }
+                }
+                ajustes["AmbienteSri"] = "1";
             }
 
             /// <summary>Un libro .xlsx mínimo (una hoja, celdas de texto en línea y números).</summary>

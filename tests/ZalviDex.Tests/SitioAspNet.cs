@@ -37,6 +37,7 @@ namespace ZalviDex.Tests
                 var puerto = Iniciar("SMTP", "python3", libre => string.Join(" ", Path.Combine(raiz, "stubs", "smtp", "servidor_smtp.py"), libre, CarpetaCorreos,
                     "/var/lib/zalvidex/smtp/certificado.pem", "/var/lib/zalvidex/smtp/clave.pem"));
                 Copiar(Path.Combine(raiz, "src", "Views"), Path.Combine(sitio, "Views"));
+                Copiar(Path.Combine(raiz, "src", "Plantillas"), Path.Combine(sitio, "Plantillas"));
                 File.Copy(Path.Combine(raiz, "src", "Global.asax"), Path.Combine(sitio, "Global.asax"), true);
                 Copiar(Path.Combine(raiz, "src", "bin"), Path.Combine(sitio, "bin"));
                 foreach (var prueba in new[] { typeof(SitioAspNet).Assembly.Location, typeof(Xunit.Assert).Assembly.Location })

@@ -15,9 +15,9 @@ using System.Web;
 using System.Web.Mvc;
 using Twilio.Types;
 using Twilio.Rest.Api.V2010.Account;
-using static ZalviDex.Services.Enum;
+using ZalviDex.Services.Enum;
 using Efacturity.Logic.Log;
-using static AgricolaData.UtilitariosGenerales.Enums;
+using AgricolaData.UtilitariosGenerales.Enums;
 
 namespace AgricolaMVC.Controllers
 {
@@ -34,7 +34,7 @@ namespace AgricolaMVC.Controllers
                 if (!documentoventavalida.Exitoso)
                 {
                     TempData["notification"] = alertController.Alerts("Información", documentoventavalida.Mensaje, NotificationType.error);
-                    return RedirectToAction("RevisionDocumento", new { IdDocumentoCabecera = IdDocumentoCabecera });
+                    return RedirectToAction("RevisionDocumento", new { id = IdDocumentoCabecera });
                 }
                 UsuariosxEmpresa Usuario;
 

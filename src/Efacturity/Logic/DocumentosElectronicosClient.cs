@@ -284,5 +284,72 @@ namespace Efacturity.Logic
             c.ComprobantevDescuentoTotal = t.ComprobantevDescuentoTotal;
             c.ComprobantevTotal = t.ComprobantevTotal;
         }
+
+        /// <summary>
+        /// Los datos del RIDE de la factura (de la empresa del usuario): emisor, comprador, autorización, totales por tarifa,
+        /// campos adicionales y líneas, con dos decimales.
+        /// </summary>
+        public void GetDatosReporteDocumentosElectronicos(ref ReporteDocumentoElectronico reporte, long IdDocumentoCabecera, long IdUsuario)
+        {
+            var idEmpresas = _context.UsuariosxEmpresas.Where(c => c.Activo && c.IdUsuario == IdUsuario).Select(c => c.IdEmpresa).ToList();
+            var d = _context.DocumentoCabecera.Include("Empresa").Include("Persona").Include("FormaPago").Include("Establecimiento")
+                .First(c => c.IdDocumentoCabecera == IdDocumentoCabecera && (idEmpresas.Contains(c.IdEmpresa.Value) || idEmpresas.Contains(c.IdEmpresaReceptora.Value)));
+            string V(decimal? valor) => (valor ?? 0m).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
+            var lineas = _context.DocumentoDetalles.Include("Producto.Impuesto").Where(c => c.Activo && c.IdDocumentoCabecera == IdDocumentoCabecera).ToList();
+            decimal Base(decimal tarifa) => lineas.Where(c => (c.Producto?.Impuesto?.Tarifa ?? 0m) == tarifa).Sum(c => c.SubTotal);
+            decimal Iva(decimal tarifa) => lineas.Where(c => (c.Producto?.Impuesto?.Tarifa ?? 0m) == tarifa).Sum(c => c.Total - c.SubTotal);
+            var tarifaGeneral = lineas.Select(c => c.Producto?.Impuesto?.Tarifa ?? 0m).Where(t => t != 0m && t != 5m && t != 8m).DefaultIfEmpty(15m).Max();
+
+            reporte.ClaveAccesoXML = d.ClaveAccesoXML;
+            reporte.ImpresionPos = d.Empresa.ImpresionPos == true;
+            reporte.Par_EmpresaRuc = d.Empresa.Ruc;
+            reporte.Par_Secuencial = d.Secuencial;
+            reporte.Par_NumAutorizacion = d.DocAutorizado == true ? d.ClaveAccesoXML : "";
+            reporte.Par_FechaHora = d.FechaAutorizacion?.ToString("dd/MM/yyyy HH:mm:ss") ?? "";
+            reporte.Par_EmpresaRazonSocial = d.Empresa.RazonSocial;
+            reporte.Par_EmpresaNombreComercial = d.Empresa.NombreComercial ?? "";
+            reporte.Par_EmpresaDireccion = d.Empresa.Direccion ?? "";
+            reporte.Par_EmpresaEstablecimiento = d.Establecimiento?.Direccion ?? d.Empresa.Direccion ?? "";
+            reporte.Par_EmpresaObligado = d.Empresa.ObligadoLlevarContabilidad == true ? "SI" : "NO";
+            reporte.Par_RazonSocialComprador = d.Persona.RazonSocial;
+            reporte.Par_IdentificacionComprador = d.Persona.Ruc;
+            reporte.Par_FechaEmision = d.FechaEmision.ToString("dd/MM/yyyy");
+            reporte.Par_DireccionComprador = d.Persona.Direccion ?? "";
+            reporte.Par_NumGuia = "";
+            reporte.Subtotal12 = V(Base(tarifaGeneral));
+            reporte.Par_Subtotal0 = V(d.ComprobantevSubtotal0);
+            reporte.Par_Subtotal5 = V(Base(5m));
+            reporte.Par_Subtotal8 = V(Base(8m));
+            reporte.Par_SubTotalNoObjeto = V(d.ComprobantevSubtotalNoIva);
+            reporte.Par_SubtotalExentoIva = V(d.ComprobantevSubtotalExcento);
+            reporte.Par_SubtotalSinImpuesto = V(d.ComprobantevSubtotal);
+            reporte.Par_Descuento = V(d.ComprobantevDescuentoTotal);
+            reporte.Par_Iva12 = V(Iva(tarifaGeneral));
+            reporte.Par_Iva5 = V(Iva(5m));
+            reporte.Par_Iva8 = V(Iva(8m));
+            reporte.Par_PorcentajeIVA = tarifaGeneral.ToString("0.##");
+            reporte.Par_Total = V(d.ComprobantevTotal);
+            reporte.Par_Notas = d.Descripcion ?? "";
+            reporte.Par_ImagenEmpresa = string.IsNullOrEmpty(d.Empresa.RutaImagen) ? "" : "file:///" + d.Empresa.RutaImagen;
+            reporte.Par_Correo = d.Persona.Correo ?? "";
+            reporte.Par_Regimen = "";
+            reporte.Par_FormaPago = d.FormaPago?.Nombre ?? "";
+            reporte.Par_AgenteRetencion = "";
+            reporte.Par_ContribuyenteEspecial = "";
+            var nombres = _context.CamposInformacionAdicionals.FirstOrDefault(c => c.Activo && c.IdEmpresa == d.IdEmpresa && c.IdTipoDocumento == d.IdTipoDocumento);
+            var contenidos = _context.CabeceraCamposInformacionAdicionals.FirstOrDefault(c => c.Activo && c.IdCabecera == d.IdDocumentoCabecera && c.IdTipoDocumento == d.IdTipoDocumento);
+            for (int i = 1; i <= 10; i++)
+            {
+                typeof(ReporteDocumentoElectronico).GetProperty("Par_NombreInfo" + i).SetValue(reporte, nombres == null ? "" : (string)typeof(CamposInformacionAdicional).GetProperty("NombreInformacionAdicional_" + i).GetValue(nombres) ?? "");
+                typeof(ReporteDocumentoElectronico).GetProperty("Par_ContenidoInfo" + i).SetValue(reporte, contenidos == null ? "" : (string)typeof(CabeceraCamposInformacionAdicional).GetProperty("ContenidoInformacionAdicional_" + i).GetValue(contenidos) ?? "");
+            }
+            reporte.DetalleDocumentoElectronico = lineas.Select(c => new DetalleReporteDocumentoElectronico
+            {
+                CodPrincipal = c.Producto?.Codigo ?? "", CodAuxiliar = c.Producto?.CodigoAuxiliar ?? "", Descripcion = c.Producto?.Nombre ?? c.DetalleDocumento,
+                Cantidad = c.Cantidad.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture), PrecioUnitario = V(c.Precio), Descuento = V(c.ValorDescuento),
+                PorcentajeDescuento = V(c.Descuento), ValorIva0 = (c.Producto?.Impuesto?.Tarifa ?? 0m) == 0m ? V(c.SubTotal) : V(0m),
+                ValorIva12 = (c.Producto?.Impuesto?.Tarifa ?? 0m) == 0m ? V(0m) : V(c.Total - c.SubTotal), Total = V(c.SubTotal)
+            }).ToList();
+        }
     }
 }

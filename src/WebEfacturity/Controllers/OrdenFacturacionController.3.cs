@@ -234,7 +234,7 @@ namespace AgricolaMVC.Controllers
 
                 
                 var dirBase= @"C:\PruebasFacturacion";
-                var dirSave = Path.Combine(dirBase, "pdf");
+                var dirSave = dirBase + @"\pdf";
                 if(!Directory.Exists(dirSave))
                     Directory.CreateDirectory(dirSave);
 

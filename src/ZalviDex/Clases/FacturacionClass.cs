@@ -16,6 +16,13 @@ namespace ZalviDex.Clases
         private Logger _logger = LogManager.GetLogger("AppDomainLog");
 
         /// <summary>
+        /// La clave de acceso de 49 dígitos del SRI: fecha (ddMMyyyy), tipo de comprobante, RUC, ambiente, establecimiento,
+        /// punto de emisión, secuencial, código numérico, tipo de emisión 1 y el dígito verificador módulo 11.
+        /// </summary>
+        public string ClaveAcceso(string fecha, string tipoComprobante, string rucEmpresa, string ambiente, string estab, string ptoEmi, string secuencial, string codigoNumerico)
+            => new CFuncionesComprobantesElectronicos().ClaveAcceso(fecha, tipoComprobante, rucEmpresa.Trim(), ambiente, estab, ptoEmi, secuencial, codigoNumerico);
+
+        /// <summary>
         /// Guarda el archivo de notificación en la carpeta ArchivosNotificacion (bajo la carpeta de trabajo) y devuelve su
         /// registro, sin guardar; null si no llegó archivo o no se pudo guardar.
         /// </summary>

@@ -388,7 +388,11 @@ namespace ZalviDex.Clases
                 string Codnumerico = random.Next(0, 100000000).ToString("D8");
                 string ambiente = ConfigurationManager.AppSettings["AmbienteSri"];
                 string[] partes = GetXml.Secuencial.Split('-');
-                if (ambiente == "1")
+                if (!string.IsNullOrEmpty(GetXml.ClaveAccesoXML))
+                {
+                    CLAVE_ACCESO = GetXml.ClaveAccesoXML;
+                }
+                else if (ambiente == "1")
                 {
                     CLAVE_ACCESO = ClaveAcceso(GetXml.FechaCreacion.Value.ToString("ddMMyyyy"),
                                   "01", /*TIPO COMPROBANTE - LONGITUD -->2*/
@@ -446,11 +450,11 @@ namespace ZalviDex.Clases
                                           new XElement("dirMatriz", receptor.Direccion));
 
                     Factura.Add(infoTributaria);
-                    if (emisor.Ruc.Length == 10 && !string.IsNullOrWhiteSpace(emisorManual.Ruc))
+                    if (FacturaCliente.Ruc.Length == 10 && !string.IsNullOrWhiteSpace(emisorManual.Ruc))
                     {
                         tipoIdentificacionComprador = "05";
                     }
-                    else if (emisor.Ruc.Length == 13 && !string.IsNullOrWhiteSpace(emisorManual.Ruc))
+                    else if (FacturaCliente.Ruc.Length == 13 && !string.IsNullOrWhiteSpace(emisorManual.Ruc))
                     {
                         tipoIdentificacionComprador = "04";
 
@@ -472,7 +476,7 @@ namespace ZalviDex.Clases
                     }
                     XElement infoFactura = new XElement(
                        "infoFactura",
-                           new XElement("fechaEmision", GetXml.FechaCreacion.Value.ToString("dd/MM/yyyy")),
+                           new XElement("fechaEmision", GetXml.FechaEmision.ToString("dd/MM/yyyy")),
                            new XElement("dirEstablecimiento", receptor.Direccion),
                            new XElement("obligadoContabilidad", _ObligadoLlevarContabilidad),
                            new XElement("tipoIdentificacionComprador", tipoIdentificacionComprador),
@@ -480,31 +484,19 @@ namespace ZalviDex.Clases
                            new XElement("identificacionComprador", FacturaCliente.Ruc),
                            new XElement("direccionComprador", FacturaCliente.Direccion),
                            new XElement("totalSinImpuestos", GetXml.ComprobantevSubtotal),
-                           new XElement("totalDescuento", "0.00"));
-                    if (GetXml.ComprobantevIvatotal == 0.00m)
+                           new XElement("totalDescuento", GetXml.ComprobantevDescuentoTotal));
+                    // UN totalImpuesto POR TARIFA, CON LA BASE Y EL IVA DE SUS LINEAS
+                    XElement totalImpuesto = new XElement("totalConImpuestos");
+                    foreach (var tarifa in facturaDescripcion.GroupBy(c => _context.Productos.Where(p => p.IdProducto == c.IdProducto).Select(p => p.Impuesto.Codigo).FirstOrDefault() ?? "0"))
                     {
-                        XElement totalImpuesto = new XElement("totalConImpuestos");
                         var item = new XElement("totalImpuesto");
-                        item = new XElement("totalImpuesto");
-                        item.Add(new XElement("codigo", "2"));
-                        item.Add(new XElement("codigoPorcentaje", "0"));
-                        item.Add(new XElement("baseImponible", GetXml.ComprobantevSubtotal0));
-                        item.Add(new XElement("valor", "0.00"));
-                        totalImpuesto.Add(item);
-                        infoFactura.Add(totalImpuesto);
-                    }
-                    else
-                    {
-                        XElement totalImpuesto = new XElement("totalConImpuestos");
-                        var item = new XElement("totalImpuesto");
-                        item = new XElement("totalImpuesto");
                         item.Add(new XElement("codigo", "2"));//IVA
-                        item.Add(new XElement("codigoPorcentaje", "2"));//Porcentaje12
-                        item.Add(new XElement("baseImponible", GetXml.ComprobantevSubtotal0));
-                        item.Add(new XElement("valor", GetXml.ComprobantevIvatotal));
+                        item.Add(new XElement("codigoPorcentaje", tarifa.Key));
+                        item.Add(new XElement("baseImponible", tarifa.Sum(c => c.SubTotal)));
+                        item.Add(new XElement("valor", tarifa.Sum(c => c.Total - c.SubTotal)));
                         totalImpuesto.Add(item);
-                        infoFactura.Add(totalImpuesto);
                     }
+                    infoFactura.Add(totalImpuesto);
                     infoFactura.Add(new XElement("propina", "0.00"));
                     infoFactura.Add(new XElement("importeTotal", GetXml.ComprobantevTotal));
                     infoFactura.Add(new XElement("moneda", "DÓLAR"));
@@ -512,7 +504,7 @@ namespace ZalviDex.Clases
                     XElement pagos = new XElement("pagos");
                     var pago = new XElement("pago");
                     pago = new XElement("pago");
-                    pago.Add(new XElement("formaPago", "20"));
+                    pago.Add(new XElement("formaPago", GetXml.FormaPago?.Codigo ?? "20"));
                     pago.Add(new XElement("total", GetXml.ComprobantevTotal));
                     pago.Add(new XElement("plazo", "1"));
                     pago.Add(new XElement("unidadTiempo", "dias"));
@@ -536,15 +528,15 @@ namespace ZalviDex.Clases
                             detalle.Add(new XElement("descripcion", GetXml.Descripcion ?? " "));
                             detalle.Add(new XElement("cantidad", item.Cantidad));
                             detalle.Add(new XElement("precioUnitario", item.Precio));
-                            detalle.Add(new XElement("descuento", "0.00"));
-                            detalle.Add(new XElement("precioTotalSinImpuesto", GetXml.ComprobantevTotal));
+                            detalle.Add(new XElement("descuento", item.ValorDescuento ?? 0m));
+                            detalle.Add(new XElement("precioTotalSinImpuesto", item.SubTotal));
                             XElement impuesto = new XElement("impuestos");
                             var impuestoItem = new XElement("impuesto");
                             impuestoItem = new XElement("impuesto");
                             impuestoItem.Add(new XElement("codigo", "2"));
                             impuestoItem.Add(new XElement("codigoPorcentaje", "0"));
                             impuestoItem.Add(new XElement("tarifa", "0"));
-                            impuestoItem.Add(new XElement("baseImponible", GetXml.ComprobantevTotal));
+                            impuestoItem.Add(new XElement("baseImponible", item.SubTotal));
                             impuestoItem.Add(new XElement("valor", "0.00"));
                             impuesto.Add(impuestoItem);
                             detalle.Add(impuesto);
@@ -559,8 +551,8 @@ namespace ZalviDex.Clases
                             detalle.Add(new XElement("descripcion", productos.Nombre ?? " "));
                             detalle.Add(new XElement("cantidad", item.Cantidad));
                             detalle.Add(new XElement("precioUnitario", item.Precio));
-                            detalle.Add(new XElement("descuento", "0.00"));
-                            detalle.Add(new XElement("precioTotalSinImpuesto", GetXml.ComprobantevSubtotal));
+                            detalle.Add(new XElement("descuento", item.ValorDescuento ?? 0m));
+                            detalle.Add(new XElement("precioTotalSinImpuesto", item.SubTotal));
                             XElement impuesto = new XElement("impuestos");
                             var impuestoItem = new XElement("impuesto");
                             impuestoItem = new XElement("impuesto");
@@ -568,17 +560,17 @@ namespace ZalviDex.Clases
 
                             if (productos.Impuesto?.Tarifa == 0)
                             {
-                                impuestoItem.Add(new XElement("codigoPorcentaje", "0"));
+                                impuestoItem.Add(new XElement("codigoPorcentaje", productos.Impuesto?.Codigo ?? "0"));
                                 impuestoItem.Add(new XElement("tarifa", "0"));
-                                impuestoItem.Add(new XElement("baseImponible", GetXml.ComprobantevTotal));
-                                impuestoItem.Add(new XElement("valor", GetXml.ComprobantevTotal));
+                                impuestoItem.Add(new XElement("baseImponible", item.SubTotal));
+                                impuestoItem.Add(new XElement("valor", "0.00"));
                             }
                             else
                             {
-                                impuestoItem.Add(new XElement("codigoPorcentaje", "2"));
-                                impuestoItem.Add(new XElement("tarifa", "12"));
-                                impuestoItem.Add(new XElement("baseImponible", item.Total));
-                                impuestoItem.Add(new XElement("valor", ((item.Total * productos.Impuesto.Tarifa)/ porcentajeIVA)));
+                                impuestoItem.Add(new XElement("codigoPorcentaje", productos.Impuesto.Codigo));
+                                impuestoItem.Add(new XElement("tarifa", productos.Impuesto.Tarifa));
+                                impuestoItem.Add(new XElement("baseImponible", item.SubTotal));
+                                impuestoItem.Add(new XElement("valor", item.Total - item.SubTotal));
 
                             }
                            
