@@ -73,7 +73,7 @@ namespace AgricolaMVC.Controllers
                     return View("Index");
                 }
 
-                var rds = new ReportDataSource("DsReporte", reporteData.vwDetalleDocumento.ToList());
+                var rds = new ReportDataSource("DsReporte", reporteData.vwDetalleFactura.ToList());
                 var parameters = new ReportParameter[25];
 
                 DateTime date = DateTime.Now;
@@ -180,6 +180,7 @@ namespace AgricolaMVC.Controllers
                 parameters[23] = (new ReportParameter("Par_Total", Total.ToString(), false));
                 parameters[24] = (new ReportParameter("Par_Notas", empresaNotas.ToString(), false));
 
+                rptViewer.SetParameters(parameters);
                 rptViewer.DataSources.Add(rds);
                 string reportType = "PDF";
                 string deviceInfo = "<DeviceInfo>" + "  <OutputFormat>" + reportType + "</OutputFormat>" + "</DeviceInfo>";
