@@ -56,3 +56,6 @@ namespace AgricolaMVC.Controllers.Servicios { }
 namespace AgricolaMVC.Controllers.Filters { }
 namespace Efacturity.Logic.Log { }
 namespace AgricolaData.UtilitariosGenerales.Enums { }
+namespace MelroraReportes { }
+namespace Efacturity.Logic.DataMaestraCuenta { }
+namespace Efacturity.Logic.InventarioPlanificador { }

@@ -236,6 +236,7 @@ CREATE TABLE DocumentoCabeceras (
     DireccionMatriz nvarchar NULL,
     DocAnulado bit NULL,
     DocAutorizado bit NULL,
+    DocCobrado bit NULL,
     DocEnviar bit NULL,
     DocFirmado bit NULL,
     DocRide bit NULL,

@@ -91,14 +91,14 @@ namespace ZalviDex.Controllers
         [HttpPost]
         public PartialViewResult DetalleDocumento(long id)
         {
-            var detalleDocumentos = documentosElectronicosClient.GetDatosDocumentElectronico(id);
+            var detalleDocumentos = documentosElectronicosClient.GetDatosDocumentOrdenFacturacion(id);
             var items = detalleDocumentos.Items.ToList();
             return PartialView("_DetalleDocumento", items);
         }
         [HttpPost]
         public PartialViewResult ErroresDocumentos(long id)
         {
-            var detalleDocumentos = documentosElectronicosClient.GetDatosDocumentElectronico(id);
+            var detalleDocumentos = documentosElectronicosClient.GetDatosDocumentOrdenFacturacion(id);
             var erroresDocumentos = detalleDocumentos.ErroresDocumentos.ToList();
             return PartialView("_ErroresDocumento", erroresDocumentos);
         }
@@ -149,7 +149,7 @@ namespace ZalviDex.Controllers
                     else
                     {
                         CompleteName = $"{cab.ClaveAccesoXML}.pdf";
-                        ruta = $@"C:\PruebasFacturacion\" + cab.Empresa.Ruc + "\\Factura\\pdf";
+                        ruta = @"C:\PruebasFacturacion\pdf";
                         var existFile = ruta + "\\" + CompleteName;
                         if (!System.IO.File.Exists(existFile))
                         {
@@ -162,7 +162,7 @@ namespace ZalviDex.Controllers
                 else
                 {
                     CompleteName = $"{cab.ClaveAccesoXML}.xml";
-                    ruta = @"C:\PruebasFacturacion\documentosautorizados\";
+                    ruta = @"C:\PruebasFacturacion\documentosautorizados";
                 }
                 #endregion
 

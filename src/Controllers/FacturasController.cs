@@ -11,7 +11,7 @@ using System;
 using System.Linq;
 using System.Web.Configuration;
 using System.Web.Mvc;
-using static ZalviDex.Services.Enum;
+using ZalviDex.Services.Enum;
 
 namespace ZalviDex.Controllers
 {

@@ -200,7 +200,7 @@ namespace ZalviDex.Tests
             }
 
             /// <summary>La página (o el parcial) que devuelve la acción, dibujada con su vista Razor.</summary>
-            private static string Html(Controller controller, ActionResult resultado, string vista)
+            internal static string Html(Controller controller, ActionResult resultado, string vista)
             {
                 var vr = (ViewResultBase)resultado;
                 var nombre = string.IsNullOrEmpty(vr.ViewName) ? vista : vr.ViewName;

@@ -35,10 +35,10 @@ namespace ZalviDex.Tests
 
         public class Casos : SitioAspNet.EnSitio
         {
-            private static OrdenFacturacionController Controlador(long idUsuario) => ConfiguracionEmpresaTests.Casos.Controlador<OrdenFacturacionController>(idUsuario);
+            internal static OrdenFacturacionController Controlador(long idUsuario) => ConfiguracionEmpresaTests.Casos.Controlador<OrdenFacturacionController>(idUsuario);
 
             /// <summary>Empresa con plan ilimitado, secuencia de facturas, un cliente y dos productos: IVA 15 % y 0 %.</summary>
-            private static (PuntoVenta PuntoVenta, Persona Cliente, Producto Iva15, Producto Iva0) Empresa(long idUsuario, string ruc, long secuencia)
+            internal static (PuntoVenta PuntoVenta, Persona Cliente, Producto Iva15, Producto Iva0) Empresa(long idUsuario, string ruc, long secuencia)
             {
                 var puntoVenta = BaseDatos.Empresa(idUsuario);
                 using (var db = BaseDatos.Contexto())

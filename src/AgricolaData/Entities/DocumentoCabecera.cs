@@ -26,6 +26,8 @@ namespace AgricolaData.Entities
         public string DireccionMatriz { get; set; }
         public bool? DocAnulado { get; set; }
         public bool? DocAutorizado { get; set; }
+        /// <summary>La factura se cobró (se marca desde el listado de documentos electrónicos).</summary>
+        public bool? DocCobrado { get; set; }
         public bool? DocEnviar { get; set; }
         public bool? DocFirmado { get; set; }
         public bool? DocRide { get; set; }

@@ -228,6 +228,8 @@ namespace Efacturity.Logic
             }
             modelo.TieneComprobantevSubtotalIva5 = modelo.ComprobantevSubtotal5 > 0;
             modelo.TieneComprobantevSubtotalIva8 = modelo.ComprobantevSubtotal8 > 0;
+            modelo.DocCobrado = documento.DocCobrado;
+            modelo.ErroresDocumentos = ErroresEnvio(documento);
             return modelo;
         }
 
@@ -351,5 +353,195 @@ namespace Efacturity.Logic
                 ValorIva12 = (c.Producto?.Impuesto?.Tarifa ?? 0m) == 0m ? V(0m) : V(c.Total - c.SubTotal), Total = V(c.SubTotal)
             }).ToList();
         }
+
+        /// <summary>
+        /// Documentos de la empresa del usuario emitidos entre las fechas, con sus filtros. Estado (o la pestaña):
+        /// "noenviados" (sin autorizar), "autorizados", "anulados", "cobrados", "errores" (con errores del envío al SRI); vacío, todos.
+        /// </summary>
+        public IEnumerable<DocumentoElectronicoModel> ListarDocumentosElectronicos(DateTime? desde, DateTime? hasta, string estado, string tab, string codigo, long? IdTipoDocumento, long? IdPersona, long? IdFormaPago)
+        {
+            long IdEmpresa = GetIdEmpresa();
+            DateTime inicio = (desde ?? DateTime.MinValue).Date, fin = (hasta ?? DateTime.MaxValue.AddDays(-1)).Date.AddDays(1);
+            var consulta = _context.DocumentoCabecera.Include("Persona").Include("FormaPago")
+                .Where(c => c.Activo && c.IdEmpresa == IdEmpresa && c.FechaEmision >= inicio && c.FechaEmision < fin);
+            if (IdTipoDocumento > 0) consulta = consulta.Where(c => c.IdTipoDocumento == IdTipoDocumento);
+            if (IdPersona > 0) consulta = consulta.Where(c => c.IdPersona == IdPersona);
+            if (IdFormaPago > 0) consulta = consulta.Where(c => c.IdFormaPago == IdFormaPago);
+            if (!string.IsNullOrEmpty(codigo)) consulta = consulta.Where(c => c.Secuencial == codigo);
+            var tipos = _context.TipoDocumentos.ToDictionary(c => c.IdTipoDocumento, c => c.Nombre);
+            var lista = consulta.OrderByDescending(c => c.FechaEmision).ThenByDescending(c => c.IdDocumentoCabecera).ToList().Select(c => new DocumentoElectronicoModel
+            {
+                IdDocumentoCabecera = c.IdDocumentoCabecera, IdEmpresa = c.IdEmpresa, IdEmpresaXUsuario = IdEmpresa, IdTipoDocumento = c.IdTipoDocumento, IdPersona = c.IdPersona,
+                IdEstablecimiento = c.IdEstablecimiento, IdPuntoVenta = c.IdPuntoVenta, IdFormaPago = c.IdFormaPago,
+                Secuencial = c.Secuencial, ClaveAccesoXML = c.ClaveAccesoXML, FechaEmision = c.FechaEmision, FechaVencimiento = c.FechaVencimiento ?? c.FechaEmision,
+                DiasCredito = c.DiasCredito, Descripcion = c.Descripcion,
+                DocEnviar = c.DocEnviar, DocFirmado = c.DocFirmado, DocAutorizado = c.DocAutorizado, DocAnulado = c.DocAnulado, DocCobrado = c.DocCobrado,
+                EsOrdenFacturacionCargada = c.EsOrdenFacturacionCargada, NombrePersona = c.Persona?.RazonSocial, RUC = c.Persona?.Ruc,
+                NombreFormaPago = c.FormaPago?.Nombre, TipoDocumento = tipos.TryGetValue(c.IdTipoDocumento, out var tipo) ? tipo : "",
+                ComprobantevSubtotal = c.ComprobantevSubtotal, ComprobantevSubtotal0 = c.ComprobantevSubtotal0, ComprobantevSubtotal12 = c.ComprobantevSubtotal12,
+                ComprobantevSubtotal8 = c.ComprobantevSubtotalIva8 ?? 0, ComprobantevIvatotal8 = c.ComprobantevIvatotalIva8 ?? 0,
+                ComprobantevSubtotalNoIva = c.ComprobantevSubtotalNoIva ?? 0, ComprobantevSubtotalExcento = c.ComprobantevSubtotalExcento ?? 0,
+                ComprobantevIvatotal = c.ComprobantevIvatotal, TotalDescuento = c.ComprobantevDescuentoTotal, ComprobantevTotal = c.ComprobantevTotal,
+                ErroresDocumentos = ErroresEnvio(c)
+            }).ToList();
+            switch ((string.IsNullOrEmpty(estado) ? tab : estado)?.ToLower())
+            {
+                case "noenviados": return lista.Where(c => c.DocAutorizado != true && c.DocAnulado != true).ToList();
+                case "autorizados": return lista.Where(c => c.DocAutorizado == true && c.DocAnulado != true).ToList();
+                case "anulados": return lista.Where(c => c.DocAnulado == true).ToList();
+                case "cobrados": return lista.Where(c => c.DocCobrado == true).ToList();
+                case "errores": return lista.Where(TieneErrores).ToList();
+                default: return lista;
+            }
+        }
+
+        /// <summary>Contadores de las pestañas sobre los documentos listados.</summary>
+        public DocumentosElectronicosConteoPorGrupoModel GetConteoDocumentos(List<DocumentoElectronicoModel> documentos)
+        {
+            return new DocumentosElectronicosConteoPorGrupoModel
+            {
+                NumDocsEmitidos = documentos.Count(c => c.DocAnulado != true),
+                NumDocsNoEnviados = documentos.Count(c => c.DocAutorizado != true && c.DocAnulado != true),
+                NumDocsAnulados = documentos.Count(c => c.DocAnulado == true),
+                NumDocsCobrados = documentos.Count(c => c.DocCobrado == true),
+                NumDocsErrores = documentos.Count(TieneErrores)
+            };
+        }
+
+        /// <summary>Marca como cobrada una factura de la empresa que no está anulada.</summary>
+        public ModeloBaseRespuesta AplicarCobro(long IdDocumentoCabecera)
+        {
+            var documento = DocumentoEmpresa(IdDocumentoCabecera);
+            if (documento == null) return new ModeloBaseRespuesta { Exitoso = false, Mensaje = "No existe el documento." };
+            if (documento.DocAnulado == true) return new ModeloBaseRespuesta { Exitoso = false, Mensaje = "No se puede cobrar un documento anulado." };
+            if (documento.DocCobrado == true) return new ModeloBaseRespuesta { Exitoso = false, Mensaje = "El documento " + documento.Secuencial + " ya está cobrado." };
+            documento.DocCobrado = true;
+            Auditar(documento);
+            _context.SaveChanges();
+            return new ModeloBaseRespuesta { Exitoso = true, Mensaje = "Documento " + documento.Secuencial + " cobrado." };
+        }
+
+        /// <summary>Anula los documentos escogidos de la empresa (los que ya estaban anulados se dejan como están).</summary>
+        public ModeloBaseRespuesta AnularDocumentosElectronicos(long[] ids)
+        {
+            long IdEmpresa = GetIdEmpresa();
+            var lista = (ids ?? new long[0]).ToList();
+            var documentos = _context.DocumentoCabecera.Where(c => c.Activo && c.IdEmpresa == IdEmpresa && lista.Contains(c.IdDocumentoCabecera)).ToList();
+            if (documentos.Count == 0) return new ModeloBaseRespuesta { Exitoso = false, Mensaje = "Escoja los documentos que va a anular." };
+            foreach (var documento in documentos.Where(c => c.DocAnulado != true))
+            {
+                documento.DocAnulado = true;
+                Auditar(documento);
+            }
+            _context.SaveChanges();
+            return new ModeloBaseRespuesta { Exitoso = true, Mensaje = documentos.Count + " documento(s) anulado(s)." };
+        }
+
+        /// <summary>
+        /// Guarda los cambios de un documento que aún no está autorizado ni anulado: cliente, forma de pago, fechas,
+        /// descripción y líneas (las que traen IdDocumentoDetalle se actualizan, las demás se agregan); recalcula los totales.
+        /// </summary>
+        public DocumentoElectronicoModel EditarDocumento(DocumentoElectronicoModel modelo, long IdUsuario)
+        {
+            var respuesta = new DocumentoElectronicoModel { Exitoso = false, IdDocumentoCabecera = modelo.IdDocumentoCabecera };
+            long IdEmpresa = _context.UsuariosxEmpresas.Where(c => c.Activo && c.IdUsuario == IdUsuario).Select(c => c.IdEmpresa).FirstOrDefault();
+            var documento = _context.DocumentoCabecera.FirstOrDefault(c => c.Activo && c.IdEmpresa == IdEmpresa && c.IdDocumentoCabecera == modelo.IdDocumentoCabecera);
+            if (documento == null) { respuesta.Mensaje = "No existe el documento."; return respuesta; }
+            if (documento.DocAutorizado == true) { respuesta.Mensaje = "No se puede editar documentos ya autorizados."; return respuesta; }
+            if (documento.DocAnulado == true) { respuesta.Mensaje = "No se puede editar un documento anulado."; return respuesta; }
+            var items = (modelo.Items ?? new List<ItemDocumentCabeceraModel>()).Where(c => c != null && c.IdProducto > 0).ToList();
+            if (modelo.IdPersona > 0 && !_context.Personas.Any(c => c.Activo && c.IdEmpresa == IdEmpresa && c.IdPersona == modelo.IdPersona)) { respuesta.Mensaje = "Verifique que la persona sea la correcta."; return respuesta; }
+            if (modelo.IdFormaPago > 0 && !_context.FormaPagos.Any(c => c.Activo && c.IdFormaPago == modelo.IdFormaPago)) { respuesta.Mensaje = "Verifique que la forma de pago sea correcta."; return respuesta; }
+            if (items.Any(c => c.Cantidad <= 0 || c.Precio < 0 || c.Descuento < 0 || c.Descuento > 100)) { respuesta.Mensaje = "Verifique la cantidad, el precio y el descuento de cada item."; return respuesta; }
+            var ids = items.Select(c => c.IdProducto).ToList();
+            var productos = _context.Productos.Include("Impuesto").Where(c => c.Activo && c.IdEmpresa == IdEmpresa && ids.Contains(c.IdProducto)).ToDictionary(c => c.IdProducto);
+            if (items.Any(c => !productos.ContainsKey(c.IdProducto))) { respuesta.Mensaje = "Escoja productos de la empresa."; return respuesta; }
+
+            string usuario = System.Web.HttpContext.Current?.User?.Identity?.Name;
+            if (modelo.IdPersona > 0) documento.IdPersona = modelo.IdPersona;
+            if (modelo.IdFormaPago > 0) documento.IdFormaPago = modelo.IdFormaPago;
+            if (modelo.FechaEmision != default(DateTime)) documento.FechaEmision = modelo.FechaEmision;
+            if (modelo.FechaVencimiento != default(DateTime)) documento.FechaVencimiento = modelo.FechaVencimiento;
+            documento.DiasCredito = modelo.DiasCredito;
+            documento.Descripcion = modelo.Descripcion;
+            var lineas = _context.DocumentoDetalles.Where(c => c.Activo && c.IdDocumentoCabecera == documento.IdDocumentoCabecera).ToList();
+            foreach (var item in items)
+            {
+                var producto = productos[item.IdProducto];
+                var linea = Linea(item.Cantidad, item.Precio, item.Descuento, producto.Impuesto);
+                var detalle = lineas.FirstOrDefault(c => item.IdDocumentoDetalle > 0 && c.IdDocumentoDetalle == item.IdDocumentoDetalle);
+                if (detalle == null)
+                {
+                    detalle = new DocumentoDetalle { Activo = true, IdDocumentoCabecera = documento.IdDocumentoCabecera, FechaCreacion = DateTime.Now, UsuarioCreacion = usuario };
+                    _context.DocumentoDetalles.Add(detalle);
+                }
+                else
+                {
+                    detalle.FechaModificacion = DateTime.Now;
+                    detalle.UsuarioModificacion = usuario;
+                }
+                detalle.IdProducto = producto.IdProducto;
+                detalle.IdUnidadMedida = producto.IdUnidadMedida;
+                detalle.DetalleDocumento = string.IsNullOrWhiteSpace(item.Descripcion) ? producto.Nombre : item.Descripcion;
+                detalle.Cantidad = item.Cantidad; detalle.Precio = item.Precio; detalle.Descuento = item.Descuento; detalle.ValorDescuento = linea.ValorDescuento;
+                detalle.SubTotal = linea.Subtotal; detalle.Total = linea.Total;
+            }
+            _context.SaveChanges();
+            Recalcular(documento);
+            Auditar(documento);
+            _context.SaveChanges();
+            respuesta.Exitoso = true;
+            respuesta.Mensaje = "Cambios guardados exitosamente";
+            return respuesta;
+        }
+
+        /// <summary>Quita una línea de un documento que aún no está autorizado y recalcula sus totales.</summary>
+        public ModeloBaseRespuesta EliminarItemDocumento(long IdDocumentoDetalle)
+        {
+            var detalle = _context.DocumentoDetalles.FirstOrDefault(c => c.Activo && c.IdDocumentoDetalle == IdDocumentoDetalle);
+            var documento = detalle == null ? null : DocumentoEmpresa(detalle.IdDocumentoCabecera);
+            if (documento == null) return new ModeloBaseRespuesta { Exitoso = false, Mensaje = "No existe el item." };
+            if (documento.DocAutorizado == true || documento.DocAnulado == true) return new ModeloBaseRespuesta { Exitoso = false, Mensaje = "No se puede editar documentos ya autorizados o anulados." };
+            detalle.Activo = false;
+            detalle.FechaEliminacion = DateTime.Now;
+            detalle.UsuarioEliminacion = System.Web.HttpContext.Current?.User?.Identity?.Name;
+            _context.SaveChanges();
+            Recalcular(documento);
+            Auditar(documento);
+            _context.SaveChanges();
+            return new ModeloBaseRespuesta { Exitoso = true, Mensaje = "Item eliminado." };
+        }
+
+        private DocumentoCabecera DocumentoEmpresa(long IdDocumentoCabecera)
+        {
+            long IdEmpresa = GetIdEmpresa();
+            return _context.DocumentoCabecera.FirstOrDefault(c => c.Activo && c.IdEmpresa == IdEmpresa && c.IdDocumentoCabecera == IdDocumentoCabecera);
+        }
+
+        private void Recalcular(DocumentoCabecera documento)
+        {
+            var detalles = _context.DocumentoDetalles.Include("Producto.Impuesto").Where(c => c.Activo && c.IdDocumentoCabecera == documento.IdDocumentoCabecera).ToList();
+            Copiar(Totalizar(detalles.Select(d => (d.Producto?.Impuesto, new ItemDocumentCabeceraModel { Subtotal = d.SubTotal, ValorDescuento = d.ValorDescuento ?? 0 })).ToList()), documento);
+        }
+
+        private static void Auditar(DocumentoCabecera documento)
+        {
+            documento.FechaModificacion = DateTime.Now;
+            documento.UsuarioModificacion = System.Web.HttpContext.Current?.User?.Identity?.Name;
+        }
+
+        /// <summary>Los mensajes que dejó el envío al SRI (XML, firma, recepción/autorización, RIDE).</summary>
+        private static List<ErroresDocumentos> ErroresEnvio(DocumentoCabecera d)
+        {
+            var errores = new List<ErroresDocumentos>();
+            void Agregar(string campo, string mensaje) { if (!string.IsNullOrWhiteSpace(mensaje)) errores.Add(new ErroresDocumentos { Campo = campo, Mensaje = mensaje }); }
+            Agregar("XML", d.MensajeErrorDocXmlGenerado);
+            Agregar("Firma", d.MensajeErrorocFirmado);
+            Agregar("SRI", d.MensajeErrorDocAutorizado);
+            Agregar("RIDE", d.MensajeErrorDocRide);
+            return errores;
+        }
+
+        private static bool TieneErrores(DocumentoElectronicoModel c) => c.DocAnulado != true && c.ErroresDocumentos != null && c.ErroresDocumentos.Count > 0;
     }
 }

@@ -85,6 +85,7 @@ namespace Efacturity.Models
         public bool? DocFirmado { get; set; }
         public bool? DocAutorizado { get; set; }
         public bool? DocAnulado { get; set; }
+        public bool? DocCobrado { get; set; }
         public bool? EsOrdenFacturacionCargada { get; set; }
         public string PorcentajeIVA { get; set; }
         public string RUC { get; set; }
