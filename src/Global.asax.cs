@@ -1,6 +1,8 @@
 using System;
+using System.Configuration;
 using System.IO;
 using System.Security.Claims;
+using System.Threading;
 using System.Web.Helpers;
 using System.Web.Mvc;
 using System.Web.Routing;
@@ -8,6 +10,7 @@ using System.Web.Security;
 using Base.Infraestructura.Data;
 using Base.Infraestructure.Security.Managers;
 using Microsoft.Owin;
+using ZalviDex.Clases;
 
 namespace ZalviDex
 {
@@ -29,6 +32,32 @@ namespace ZalviDex
             ValueProviderFactories.Factories.Add(new FormularioMultipartUtf8());
             AreaRegistration.RegisterAllAreas();
             RouteConfig.RegisterRoutes(RouteTable.Routes);
+
+            // Los documentos firmados que el SRI aún no autorizó se consultan cada MinutosAutorizacionPendientes (0: nunca).
+            int minutos = int.TryParse(ConfigurationManager.AppSettings["MinutosAutorizacionPendientes"], out var m) ? m : 0;
+            if (minutos > 0)
+                autorizacionPendientes = new Timer(_ => AutorizarPendientes(), null, TimeSpan.FromMinutes(minutos), TimeSpan.FromMinutes(minutos));
+        }
+
+        private static Timer autorizacionPendientes;
+        private static int autorizando;
+
+        /// <summary>Una pasada de ServicioDocElectronicosClass, nunca dos a la vez.</summary>
+        public static void AutorizarPendientes()
+        {
+            if (Interlocked.Exchange(ref autorizando, 1) == 1) return;
+            try
+            {
+                new ServicioDocElectronicosClass().EnvioDocumentosPendientesAutorizacion(null).GetAwaiter().GetResult();
+            }
+            catch (Exception ex)
+            {
+                NLog.LogManager.GetLogger("AppDomainLog").Error("Autorización de pendientes: " + ex);
+            }
+            finally
+            {
+                Interlocked.Exchange(ref autorizando, 0);
+            }
         }
 
         // El usuario del ticket de Forms (su cookie) pasa a ser un ClaimsPrincipal cuyo NameIdentifier es su id.

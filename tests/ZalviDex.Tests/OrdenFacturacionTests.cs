@@ -15,6 +15,7 @@ using Xunit;
 
 namespace ZalviDex.Tests
 {
+    [Collection("SRI")]
     public class OrdenFacturacionTests
     {
         [Fact]
@@ -38,7 +39,7 @@ namespace ZalviDex.Tests
             private static OrdenFacturacionController Controlador(long idUsuario) => ConfiguracionEmpresaTests.Casos.Controlador<OrdenFacturacionController>(idUsuario);
 
             /// <summary>Empresa con plan ilimitado, secuencia de facturas, un cliente y dos productos: IVA 15 % y 0 %.</summary>
-            private static (PuntoVenta PuntoVenta, Persona Cliente, Producto Iva15, Producto Iva0) Empresa(long idUsuario, string ruc, long secuencia)
+            internal static (PuntoVenta PuntoVenta, Persona Cliente, Producto Iva15, Producto Iva0) Empresa(long idUsuario, string ruc, long secuencia)
             {
                 var puntoVenta = BaseDatos.Empresa(idUsuario);
                 using (var db = BaseDatos.Contexto())

@@ -43,7 +43,8 @@ namespace ZalviDex.Tests
                 foreach (var prueba in new[] { typeof(SitioAspNet).Assembly.Location, typeof(Xunit.Assert).Assembly.Location })
                     File.Copy(prueba, Path.Combine(sitio, "bin", Path.GetFileName(prueba)), true);
                 File.WriteAllText(Path.Combine(sitio, "Web.config"), File.ReadAllText(Path.Combine(raiz, "src", "Web.config"))
-                    .Replace("key=\"SmtpPort\" value=\"2525\"", "key=\"SmtpPort\" value=\"" + puerto + "\"").Replace("localhost:8090", "localhost:" + PuertoSri));
+                    .Replace("key=\"SmtpPort\" value=\"2525\"", "key=\"SmtpPort\" value=\"" + puerto + "\"").Replace("localhost:8090", "localhost:" + PuertoSri)
+                    .Replace("key=\"MinutosAutorizacionPendientes\" value=\"5\"", "key=\"MinutosAutorizacionPendientes\" value=\"0\""));
                 // Como el host: la carpeta de trabajo es la de datos (la base de datos y los archivos que escribe el programa).
                 Directory.SetCurrentDirectory(BaseDatos.Carpeta);
                 anfitrion = (Anfitrion)ApplicationHost.CreateApplicationHost(typeof(Anfitrion), "/zalvidex", sitio);

@@ -29,4 +29,17 @@ namespace AgricolaData.ViewModel
         public string FechaAutorizacion { get; set; }
         public string Mensaje { get; set; }
     }
+
+    /// <summary>El documento cuyo RIDE se genera (ServicioDocElectronicosClass.GenerarPdfAsync).</summary>
+    public class PdfDTO
+    {
+        public int Id { get; set; }
+        public string RucEmpresa { get; set; }
+    }
+
+    /// <summary>Dónde quedó el RIDE generado.</summary>
+    public class ViewPathPDFDTo
+    {
+        public string RutaPDF { get; set; }
+    }
 }

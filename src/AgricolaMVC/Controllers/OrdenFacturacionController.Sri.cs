@@ -95,7 +95,7 @@ namespace AgricolaMVC.Controllers
         /// El RIDE de la factura autorizada (C:\PruebasFacturacion\pdf\{clave}.pdf), con su resultado en el documento; uno ya
         /// generado no se vuelve a escribir (el correo que lo adjuntó puede tenerlo abierto todavía).
         /// </summary>
-        private async Task<bool> GenerarPdfAsync(long IdDocumentoCabecera)
+        internal async Task<bool> GenerarPdfAsync(long IdDocumentoCabecera)
         {
             DocumentoCabecera documento = _context.DocumentoCabecera.First(c => c.IdDocumentoCabecera == IdDocumentoCabecera);
             if (documento.DocRide == true && System.IO.File.Exists(documento.pathDocRide))

@@ -85,6 +85,8 @@ namespace WebApiRest.Services
         [XmlElement("ambiente")] public string Ambiente { get; set; }
         [XmlElement("comprobante")] public string Comprobante { get; set; }
         [XmlArray("mensajes"), XmlArrayItem("mensaje")] public List<MensajeSri> Mensajes { get; set; } = new List<MensajeSri>();
+        /// <summary>ServicioDocElectronicosClass lo lee; el SRI no lo manda (queda null).</summary>
+        [XmlElement("comprobanteRetencion")] public string comprobanteRetencion { get; set; }
     }
 
     public class MensajeSri

@@ -7,7 +7,13 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
+using System.Linq;
+using System.Security.Claims;
 using System.Web;
+using System.Web.Hosting;
+using System.Web.Mvc;
+using System.Web.Routing;
+using AgricolaData.ViewModel;
 
 namespace ZalviDex.Clases
 {
@@ -103,6 +109,36 @@ namespace ZalviDex.Clases
                 FechaCreacion = DateTime.Now,
                 UsuarioCreacion = HttpContext.Current?.User?.Identity?.Name,
             };
+        }
+
+        /// <summary>
+        /// El RIDE de una factura, el mismo que da OrdenFacturacionController: se genera en una petición propia a nombre del
+        /// usuario que creó el documento (el servicio de autorización corre fuera de toda petición). null si no se generó.
+        /// </summary>
+        public async Task<ViewPathPDFDTo> GeneracionRide(PdfDTO pdfDTO)
+        {
+            long idUsuario;
+            using (var contexto = new MelroraData.Context())
+                idUsuario = contexto.DocumentoCabecera.Where(c => c.IdDocumentoCabecera == pdfDTO.Id).Select(c => c.IdUsuario).FirstOrDefault().GetValueOrDefault();
+            HttpContext anterior = HttpContext.Current;
+            var peticion = new HttpContext(new SimpleWorkerRequest("", "", new StringWriter()))
+            {
+                User = new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim(ClaimTypes.NameIdentifier, idUsuario.ToString()) }, "Forms"))
+            };
+            try
+            {
+                HttpContext.Current = peticion;
+                var controlador = new AgricolaMVC.Controllers.OrdenFacturacionController();
+                controlador.ControllerContext = new ControllerContext(new HttpContextWrapper(peticion), new RouteData(), controlador);
+                if (!await controlador.GenerarPdfAsync(pdfDTO.Id))
+                    return null;
+                using (var contexto = new MelroraData.Context())
+                    return new ViewPathPDFDTo { RutaPDF = contexto.DocumentoCabecera.Where(c => c.IdDocumentoCabecera == pdfDTO.Id).Select(c => c.pathDocRide).FirstOrDefault() };
+            }
+            finally
+            {
+                HttpContext.Current = anterior;
+            }
         }
     }
 }

@@ -141,7 +141,7 @@ namespace ZalviDex.Clases
                             string rutaArchivoXML = @"C:\FacturasSRI\";
 
 
-                            if (objetocomp.ToString().Substring(0, 100).Contains("factura"))
+                            if (objetocomp.ToString().Substring(0, 100).Contains("factura") && Aut[0].Estado == "AUTORIZADO")
                             {
                                 DocumentoCabecera itemCabecera = _context.DocumentoCabecera.FirstOrDefault(c => c.ClaveAccesoXML == itemPendiente.ClaveAccesoXML);
                                 if (itemCabecera.EsOrdenFacturacionCargada != true)
@@ -149,11 +149,12 @@ namespace ZalviDex.Clases
                                     TbrutasXml _rutainformacionxml = _context.TbrutasXmls.FirstOrDefault(c => c.FkComprobanteVenta == itemPendiente.IdDocumentoCabecera);
 
 
-                                    cFuncionesComprobantes.xmlAutorizado(_rutainformacionxml.RutaFirmado, @"C:\PruebasFacturacion\\documentosautorizados\\" + itemPendiente.ClaveAccesoXML + ".xml", RespuestaAutorizacion.Comprobantes[0].Estado, itemPendiente.ClaveAccesoXML, RespuestaAutorizacion.Comprobantes[0].FechaAutorizacion);
-                                    itemCabecera.pathDocAutorizado = @"C:\PruebasFacturacion\\documentosautorizados\\" + itemPendiente.ClaveAccesoXML + ".xml";
+                                    cFuncionesComprobantes.xmlAutorizado(_rutainformacionxml.RutaFirmado, @"C:\PruebasFacturacion\documentosautorizados\" + itemPendiente.ClaveAccesoXML + ".xml", RespuestaAutorizacion.Comprobantes[0].Estado, itemPendiente.ClaveAccesoXML, RespuestaAutorizacion.Comprobantes[0].FechaAutorizacion);
+                                    itemCabecera.pathDocAutorizado = @"C:\PruebasFacturacion\documentosautorizados\" + itemPendiente.ClaveAccesoXML + ".xml";
+                                    itemCabecera.FechaAutorizacion = DateTime.TryParse(Fechaaut, out DateTime fechaAutorizacion) ? fechaAutorizacion : DateTime.Now;
                                     itemCabecera.DocAutorizado = true;
                                     _context.SaveChanges();
-                                    Task<bool> docPdf = GenerarPdfAsync(itemCabecera.IdDocumentoCabecera);
+                                    bool docPdf = await GenerarPdfAsync(itemCabecera.IdDocumentoCabecera);
 
                                     bool correoRes = await dlCorreo.EnviarCorreoConContextoAsync(itemPendiente.IdDocumentoCabecera, CurrentHttpContext);
                                 }
@@ -269,7 +270,7 @@ namespace ZalviDex.Clases
                 XmlDocument xmlEnvelope = new XmlDocument();
 
                 //* Url del Web Services de PRODUCCION  */
-                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(System.Configuration.ConfigurationManager.AppSettings["SriAutorizacionProduccion"]);
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(System.Configuration.ConfigurationManager.AppSettings[System.Configuration.ConfigurationManager.AppSettings["AmbienteSri"] == "2" ? "SriAutorizacionProduccion" : "SriAutorizacionPruebas"]);
 
 
                 request.ContentType = "text/xml;charset=\"utf-8\"";

@@ -1,0 +1,94 @@
+using System;
+using System.Configuration;
+using System.IO;
+using System.Linq;
+using System.Web;
+using System.Web.Mvc;
+using System.Xml.Linq;
+using AgricolaData.Entities;
+using AgricolaMVC.Controllers;
+using Efacturity.Models;
+using Xunit;
+
+namespace ZalviDex.Tests
+{
+    /// <summary>Facturas que el envío dejó firmadas sin autorizar: la alterada se devuelve, la pendiente la autoriza el servicio.</summary>
+    [Collection("SRI")]
+    public class SriPendientesTests
+    {
+        [Fact]
+        public void La_factura_firmada_y_alterada_se_devuelve_y_la_pendiente_la_autoriza_el_servicio_con_su_RIDE_y_correo()
+            => SitioAspNet.Correr<Casos>(nameof(Casos.AlteradaYPendiente));
+
+        public class Casos : SitioAspNet.EnSitio
+        {
+            private static OrdenFacturacionController Controlador(long idUsuario) => ConfiguracionEmpresaTests.Casos.Controlador<OrdenFacturacionController>(idUsuario);
+
+            /// <summary>El ajuste de la petición en curso y el de fuera de toda petición (Mono guarda los appSettings por ruta de la petición).</summary>
+            private static void Ajuste(string clave, string valor)
+            {
+                var peticion = HttpContext.Current;
+                foreach (var contexto in new[] { peticion, null })
+                {
+                    HttpContext.Current = contexto;
+                    var ajustes = ConfigurationManager.AppSettings;
+                    typeof(System.Collections.Specialized.NameObjectCollectionBase).GetProperty("IsReadOnly", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(ajustes, false);
+                    ajustes[clave] = valor;
+                }
+                HttpContext.Current = peticion;
+            }
+
+            public void AlteradaYPendiente()
+            {
+                var e = OrdenFacturacionTests.Casos.Empresa(940, "0990000940001", 1);
+                ConfiguracionEmpresaTests.Casos.Controlador<ZalviDex.Controllers.BaseController>(940).RegistrarArchivo(new FormCollection { { "clave", "clave-p12" } },
+                    new ArchivoSubido("firma.p12", "application/x-pkcs12", File.ReadAllBytes(SriTests.P12))).Wait();
+
+                // La factura se envía con el servicio del SRI de ese nombre caído: queda firmada, sin autorizar.
+                DocumentoCabecera Enviada(string servicioCaido)
+                {
+                    var factura = new DocumentoElectronicoModel { IdPersona = e.Cliente.IdPersona, IdEstablecimiento = e.PuntoVenta.IdEstablecimiento, IdPuntoVenta = e.PuntoVenta.IdPuntoVenta, IdFormaPago = 6, FechaEmision = DateTime.Now, FechaVencimiento = DateTime.Now };
+                    factura.Items.Add(new ItemDocumentCabeceraModel { IdProducto = e.Iva15.IdProducto, Cantidad = 3, Precio = 10m });
+                    var id = (long)((RedirectToRouteResult)Controlador(940).RegistrarDocumento(factura)).RouteValues["id"];
+                    var envio = Controlador(940);
+                    var url = ConfigurationManager.AppSettings[servicioCaido];
+                    Ajuste(servicioCaido, "http://127.0.0.1:9/");
+                    try { envio.EnviarDocumentoManualSri(id).Wait(); }
+                    finally { Ajuste(servicioCaido, url); }
+                    using (var db = BaseDatos.Contexto())
+                        return db.DocumentoCabecera.Find(id);
+                }
+
+                var alterada = Enviada("SriRecepcionPruebas");
+                Assert.Equal((true, false), (alterada.DocFirmado == true, alterada.DocAutorizado == true));
+                string firmada;
+                using (var db = BaseDatos.Contexto())
+                    firmada = Path.Combine(BaseDatos.Carpeta, db.TbrutasXmls.Single(r => r.FkComprobanteVenta == alterada.IdDocumentoCabecera).RutaFirmado);
+                File.WriteAllText(firmada, System.Text.RegularExpressions.Regex.Replace(File.ReadAllText(firmada), "<importeTotal>[^<]*<", "<importeTotal>0.01<"));
+                var recepcion = new ZalviDex.Clases.CFuncionesComprobantesElectronicos().RecepcionComprobantePrueba(firmada);
+                var mensaje = recepcion.Comprobantes.Single().Mensajes.Single();
+                Assert.Equal(("DEVUELTA", "39 FIRMA INVALIDA"), (recepcion.Estado, mensaje.Identificador + " " + mensaje.mensajes));
+
+                var pendiente = Enviada("SriAutorizacionPruebas");
+                Assert.Equal((true, false), (pendiente.DocFirmado == true, pendiente.DocAutorizado == true));
+
+                // Lo que hace el temporizador de Global.asax, fuera de toda petición.
+                HttpContext.Current = null;
+                MvcApplication.AutorizarPendientes();
+
+                using (var db = BaseDatos.Contexto())
+                {
+                    Assert.NotEqual(true, db.DocumentoCabecera.Find(alterada.IdDocumentoCabecera).DocAutorizado);
+                    var d = db.DocumentoCabecera.Find(pendiente.IdDocumentoCabecera);
+                    var clave = d.ClaveAccesoXML;
+                    Assert.Equal((true, true, DateTime.Today), (d.DocAutorizado.Value, d.DocRide.Value, d.FechaAutorizacion.Value.Date));
+                    var autorizado = XDocument.Parse(File.ReadAllText(Path.Combine(BaseDatos.Carpeta, d.pathDocAutorizado))).Root;
+                    Assert.Equal(("AUTORIZADO", clave), (autorizado.Element("estado").Value, autorizado.Element("numeroAutorizacion").Value));
+                    Assert.Equal("%PDF", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(Path.Combine(BaseDatos.Carpeta, d.pathDocRide)), 0, 4));
+                    var eml = Directory.GetFiles(SitioAspNet.CarpetaCorreos, "*.eml").Select(File.ReadAllText).Single(c => c.Contains(clave + ".pdf"));
+                    Assert.Contains(clave + ".xml\"", eml);
+                }
+            }
+        }
+    }
+}
