@@ -82,7 +82,7 @@ namespace SriLocal
             {
                 var contribuyente = contribuyentes.FirstOrDefault(c => (string)c["numeroRuc"] == peticion.QueryString["ruc"]);
                 Responder(respuesta, contribuyente == null ? 404 : 200, "application/json",
-                    json.Serialize(contribuyente ?? new Dictionary<string, object> { ["Error"] = "No existe contribuyente con ese Ruc" }));
+                    json.Serialize(contribuyente ?? new Dictionary<string, object> { ["Error"] = " No existe contribuyente con ese Ruc" }));
             }
             else if (ruta == "/comprobantes-recibidos")
             {

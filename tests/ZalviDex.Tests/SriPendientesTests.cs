@@ -17,8 +17,12 @@ namespace ZalviDex.Tests
     public class SriPendientesTests
     {
         [Fact]
-        public void La_factura_firmada_y_alterada_se_devuelve_y_la_pendiente_la_autoriza_el_servicio_con_su_RIDE_y_correo()
+        public void La_factura_firmada_y_alterada_se_devuelve_la_pendiente_la_autoriza_el_servicio_y_el_comprador_la_recibe_al_guardar_su_clave_SRI()
             => SitioAspNet.Correr<Casos>(nameof(Casos.AlteradaYPendiente));
+
+        [Fact]
+        public void La_consulta_de_un_RUC_llena_personas_y_empresas_y_uno_que_el_SRI_no_tiene_vuelve_vacio()
+            => SitioAspNet.Correr<Casos>(nameof(Casos.ConsultaRuc));
 
         public class Casos : SitioAspNet.EnSitio
         {
@@ -36,6 +40,19 @@ namespace ZalviDex.Tests
                     ajustes[clave] = valor;
                 }
                 HttpContext.Current = peticion;
+            }
+
+            public void ConsultaRuc()
+            {
+                BaseDatos.Empresa(941);
+                dynamic Datos(System.Web.Mvc.JsonResult json) => json.Data;
+                var persona = Datos(ConfiguracionEmpresaTests.Casos.Controlador<ZalviDex.Controllers.PersonasController>(941).GetDatosSri("0991234567001"));
+                Assert.Equal(("COMERCIAL ANDINA S.A.", "SI", "MAT"), ((string)persona.razonSocial, (string)persona.obligado, (string)persona.tipoEstablecimiento));
+                Assert.StartsWith("GUAYAS / GUAYAQUIL", (string)persona.direccionCompleta);
+                var empresa = Datos(ConfiguracionEmpresaTests.Casos.Controlador<ZalviDex.Controllers.UsuarioController>(941).GetDatosSri("0991234567001"));
+                Assert.Equal(("0991234567001", "COMERCIAL ANDINA"), ((string)empresa.numeroRuc, (string)empresa.nombreComercial));
+                Assert.Null((string)Datos(ConfiguracionEmpresaTests.Casos.Controlador<ZalviDex.Controllers.UsuarioController>(941).GetDatosSri("0999999999001")).razonSocial);
+                Assert.Equal("", (string)Datos(ConfiguracionEmpresaTests.Casos.Controlador<ZalviDex.Controllers.PersonasController>(941).GetDatosSri("0999999999001")).razonSocial);
             }
 
             public void AlteradaYPendiente()
@@ -87,6 +104,18 @@ namespace ZalviDex.Tests
                     Assert.Equal("%PDF", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(Path.Combine(BaseDatos.Carpeta, d.pathDocRide)), 0, 4));
                     var eml = Directory.GetFiles(SitioAspNet.CarpetaCorreos, "*.eml").Select(File.ReadAllText).Single(c => c.Contains(clave + ".pdf"));
                     Assert.Contains(clave + ".xml\"", eml);
+                }
+
+                // La empresa del comprador guarda su clave del SRI y recibe la factura autorizada entre sus comprobantes.
+                var (comprador, idEmpresa) = Identidad.EmpresaConPlan(e.Cliente.Ruc, 3);
+                var administracion = ConfiguracionEmpresaTests.Casos.Controlador<AgricolaMVC.Areas.Seguridad.Controllers.AdministracionController>(comprador.Id);
+                var pantalla = (Base.Infraestructure.Data.Security.ViewModels.ManualPasswordResetViewModelSRI)((ViewResult)administracion.ReseteoManualClaveSRI().Result).Model;
+                pantalla.Contrasena = "clave-sri";
+                Assert.Equal("Home", ((RedirectToRouteResult)ConfiguracionEmpresaTests.Casos.Controlador<AgricolaMVC.Areas.Seguridad.Controllers.AdministracionController>(comprador.Id).ReseteoManualClaveSRI(pantalla).Result).RouteValues["controller"]);
+                using (var db = BaseDatos.Contexto())
+                {
+                    Assert.Equal("clave-sri", db.Empresas.Find(idEmpresa).ClavePortalSRI);
+                    Assert.Contains(db.DocumentoCabecera.Find(pendiente.IdDocumentoCabecera).ClaveAccesoXML, db.FacturaCompraCabeceraTextos.Where(c => c.IdEmpresa == idEmpresa).Select(c => c.infoTributaria_claveAcceso).ToList());
                 }
             }
         }

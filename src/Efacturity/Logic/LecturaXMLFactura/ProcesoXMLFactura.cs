@@ -2,49 +2,50 @@ using AgricolaData.Entities;
 using MelroraData;
 using NLog;
 using System;
-using System.Collections.Specialized;
+using System.Collections.Generic;
 using System.Configuration;
 using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading.Tasks;
+using System.Web.Script.Serialization;
 
 namespace Efacturity.Logic.LecturaXMLFactura
 {
     /// <summary>
-    /// Los comprobantes que la empresa recibió, según el reporte del portal del SRI (servicio en el ajuste
-    /// SriComprobantesRecibidosUrl): una línea por comprobante, separada por tabuladores, con el encabezado
-    /// COMPROBANTE, SERIE_COMPROBANTE, RUC_EMISOR, RAZON_SOCIAL_EMISOR, FECHA_EMISION, FECHA_AUTORIZACION,
-    /// TIPO_EMISION, IDENTIFICACION_RECEPTOR, CLAVE_ACCESO, NUMERO_AUTORIZACION.
+    /// Los comprobantes que la empresa recibió, según el SRI (servicio en el ajuste SriComprobantesRecibidos, consultado con
+    /// ?ruc=&amp;anio=&amp;mes=): una lista JSON con claveAcceso, numeroAutorizacion, fechaAutorizacion, codDoc, serie, rucEmisor,
+    /// razonSocialEmisor, fechaEmision (dd/MM/yyyy) e importeTotal de cada comprobante autorizado cuyo comprador es el RUC.
     /// </summary>
     public class ProcesoXMLFactura
     {
         private Logger _logger = LogManager.GetLogger("AppDomainLog");
 
-        /// <summary>Guarda los comprobantes recibidos de ese día (0: todo el mes) y tipo (0: todos) que aún no tiene; devuelve el resultado.</summary>
+        /// <summary>Guarda los comprobantes recibidos de ese día (0: todo el mes) y tipo (codDoc; 0: todos) que aún no tiene; devuelve el resultado.</summary>
         public async Task<string> ObtenerFacturaSRI(string ruc, string claveSri, int dia, int mes, int tipoComprobante, int anio, Empresa empresa)
         {
-            var url = ConfigurationManager.AppSettings["SriComprobantesRecibidosUrl"];
+            var url = ConfigurationManager.AppSettings["SriComprobantesRecibidos"];
             if (string.IsNullOrEmpty(url)) return "La descarga de comprobantes del SRI no está configurada.";
             try
             {
-                string reporte;
+                List<Dictionary<string, string>> recibidos;
                 using (var cliente = new WebClient { Encoding = Encoding.UTF8 })
                 {
-                    var datos = new NameValueCollection { { "ruc", ruc }, { "clave", claveSri }, { "anio", anio.ToString() }, { "mes", mes.ToString() }, { "dia", dia.ToString() }, { "tipo", tipoComprobante.ToString() } };
-                    reporte = Encoding.UTF8.GetString(await cliente.UploadValuesTaskAsync(url, datos));
+                    var consulta = url + "?ruc=" + Uri.EscapeDataString(ruc) + "&anio=" + anio + "&mes=" + mes;
+                    recibidos = new JavaScriptSerializer().Deserialize<List<Dictionary<string, string>>>(await cliente.DownloadStringTaskAsync(consulta));
                 }
                 var nuevos = 0;
                 using (var context = new Context())
                 {
-                    foreach (var campos in reporte.Split('\n').Skip(1).Select(l => l.TrimEnd('\r').Split('\t')).Where(c => c.Length >= 10))
+                    foreach (var comprobante in recibidos.Where(c => (dia == 0 || c["fechaEmision"].StartsWith(dia.ToString("D2") + "/"))
+                        && (tipoComprobante == 0 || c["codDoc"] == tipoComprobante.ToString("D2"))))
                     {
-                        var clave = campos[8].Trim();
+                        var clave = comprobante["claveAcceso"];
                         if (context.FacturaCompraCabeceraTextos.Any(c => c.IdEmpresa == empresa.IdEmpresa && c.infoTributaria_claveAcceso == clave)) continue;
                         context.FacturaCompraCabeceraTextos.Add(new FacturaCompraCabeceraTexto
                         {
-                            Activo = true, IdEmpresa = empresa.IdEmpresa, infoTributaria_claveAcceso = clave, infoTributaria_razonSocial = campos[3].Trim(),
-                            infoTributaria_secuencial = campos[1].Trim(), numeroAutorizacion = campos[9].Trim(), FechaCreacion = DateTime.Now, UsuarioCreacion = "SYSTEM",
+                            Activo = true, IdEmpresa = empresa.IdEmpresa, infoTributaria_claveAcceso = clave, infoTributaria_razonSocial = comprobante["razonSocialEmisor"],
+                            infoTributaria_secuencial = comprobante["serie"], numeroAutorizacion = comprobante["numeroAutorizacion"], FechaCreacion = DateTime.Now, UsuarioCreacion = "SYSTEM",
                         });
                         nuevos++;
                     }

@@ -2,27 +2,34 @@ using NLog;
 using System;
 using System.Collections.Generic;
 using System.Configuration;
+using System.IO;
 using System.Net;
 using System.Text;
 using System.Web.Script.Serialization;
 
 namespace Efacturity.Logic.Services
 {
-    /// <summary>La consulta de un RUC en el catastro del SRI (servicio en el ajuste SriConsultaRucUrl, al que se añade el RUC).</summary>
+    /// <summary>La consulta de un RUC en el catastro del SRI (servicio en el ajuste SriConsultaRuc, con el RUC en ?ruc=).</summary>
     public class CConsultaSri
     {
         private Logger _logger = LogManager.GetLogger("AppDomainLog");
 
         public DatosPersonaSri GetRucSri(string ruc)
         {
-            var url = ConfigurationManager.AppSettings["SriConsultaRucUrl"];
+            var url = ConfigurationManager.AppSettings["SriConsultaRuc"];
             if (string.IsNullOrEmpty(url)) return new DatosPersonaSri { Error = "La consulta de RUC del SRI no está configurada." };
             try
             {
                 using (var cliente = new WebClient { Encoding = Encoding.UTF8 })
                 {
-                    return new JavaScriptSerializer().Deserialize<DatosPersonaSri>(cliente.DownloadString(url + Uri.EscapeDataString(ruc)));
+                    return new JavaScriptSerializer().Deserialize<DatosPersonaSri>(cliente.DownloadString(url + "?ruc=" + Uri.EscapeDataString(ruc)));
                 }
+            }
+            catch (WebException ex) when ((ex.Response as HttpWebResponse)?.StatusCode == HttpStatusCode.NotFound)
+            {
+                // Un RUC que el SRI no tiene: su respuesta trae el mensaje en Error.
+                using (var lector = new StreamReader(ex.Response.GetResponseStream(), Encoding.UTF8))
+                    return new JavaScriptSerializer().Deserialize<DatosPersonaSri>(lector.ReadToEnd());
             }
             catch (Exception ex)
             {
@@ -46,7 +53,7 @@ namespace Efacturity.Logic.Services
         public string personaSociedad { get; set; } = "";
         public string subtipoContribuyente { get; set; } = "";
         public string Error { get; set; }
-        public List<EstablecimientoSri> personaEstablecimientos { get; set; }
+        public List<EstablecimientoSri> personaEstablecimientos { get; set; } = new List<EstablecimientoSri>();
     }
 
     public class EstablecimientoSri
