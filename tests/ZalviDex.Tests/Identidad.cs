@@ -27,8 +27,12 @@ namespace ZalviDex.Tests
             // El stand-in vive mientras viva este proceso.
             var pruebas = Process.GetCurrentProcess().Id;
             Process.Start(new ProcessStartInfo("sh", $"-c \"python3 stubs/smtp/servidor_smtp.py 2599 {carpeta} /var/lib/zalvidex/smtp/certificado.pem /var/lib/zalvidex/smtp/clave.pem & while kill -0 {pruebas}; do sleep 1; done; kill $!\"") { WorkingDirectory = raiz, UseShellExecute = false });
-            Thread.Sleep(1000);
-            return carpeta;
+            for (var intento = 0; intento < 100; intento++)
+            {
+                try { using (new System.Net.Sockets.TcpClient("127.0.0.1", 2599)) return carpeta; }
+                catch (System.Net.Sockets.SocketException) { Thread.Sleep(100); }
+            }
+            throw new InvalidOperationException("El stand-in SMTP no arrancó en el puerto 2599.");
         });
 
         static Identidad()

@@ -15,6 +15,7 @@ using Xunit;
 
 namespace ZalviDex.Tests
 {
+    [Collection("SRI")]
     public class OrdenFacturacionTests
     {
         [Fact]

@@ -28,14 +28,22 @@ namespace ZalviDex.Tests
 
         public static string CarpetaCorreos => Path.Combine(BaseDatos.Carpeta, "correos");
 
+        private static readonly Lazy<int> smtp = new Lazy<int>(() =>
+        {
+            Directory.CreateDirectory(CarpetaCorreos);
+            return Iniciar("SMTP", "python3", libre => string.Join(" ", Path.Combine(raiz, "stubs", "smtp", "servidor_smtp.py"), libre, CarpetaCorreos,
+                "/var/lib/zalvidex/smtp/certificado.pem", "/var/lib/zalvidex/smtp/clave.pem"));
+        });
+
+        /// <summary>El puerto del stand-in SMTP de las pruebas (deja los correos en CarpetaCorreos), que arranca la primera vez.</summary>
+        public static int PuertoSmtp => smtp.Value;
+
         public static T Crear<T>() where T : EnSitio
         {
             if (anfitrion == null)
             {
                 var sitio = Directory.CreateDirectory(Path.Combine(BaseDatos.Carpeta, "sitio")).FullName;
-                Directory.CreateDirectory(CarpetaCorreos);
-                var puerto = Iniciar("SMTP", "python3", libre => string.Join(" ", Path.Combine(raiz, "stubs", "smtp", "servidor_smtp.py"), libre, CarpetaCorreos,
-                    "/var/lib/zalvidex/smtp/certificado.pem", "/var/lib/zalvidex/smtp/clave.pem"));
+                var puerto = PuertoSmtp;
                 Copiar(Path.Combine(raiz, "src", "Views"), Path.Combine(sitio, "Views"));
                 Copiar(Path.Combine(raiz, "src", "Plantillas"), Path.Combine(sitio, "Plantillas"));
                 File.Copy(Path.Combine(raiz, "src", "Global.asax"), Path.Combine(sitio, "Global.asax"), true);
@@ -43,7 +51,8 @@ namespace ZalviDex.Tests
                 foreach (var prueba in new[] { typeof(SitioAspNet).Assembly.Location, typeof(Xunit.Assert).Assembly.Location })
                     File.Copy(prueba, Path.Combine(sitio, "bin", Path.GetFileName(prueba)), true);
                 File.WriteAllText(Path.Combine(sitio, "Web.config"), File.ReadAllText(Path.Combine(raiz, "src", "Web.config"))
-                    .Replace("key=\"SmtpPort\" value=\"2525\"", "key=\"SmtpPort\" value=\"" + puerto + "\"").Replace("localhost:8090", "localhost:" + PuertoSri));
+                    .Replace("key=\"SmtpPort\" value=\"2525\"", "key=\"SmtpPort\" value=\"" + puerto + "\"").Replace("localhost:8090", "localhost:" + PuertoSri)
+                    .Replace("key=\"MinutosAutorizacionPendientes\" value=\"5\"", "key=\"MinutosAutorizacionPendientes\" value=\"0\""));
                 // Como el host: la carpeta de trabajo es la de datos (la base de datos y los archivos que escribe el programa).
                 Directory.SetCurrentDirectory(BaseDatos.Carpeta);
                 anfitrion = (Anfitrion)ApplicationHost.CreateApplicationHost(typeof(Anfitrion), "/zalvidex", sitio);
