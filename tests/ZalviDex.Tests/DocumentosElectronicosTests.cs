@@ -20,6 +20,10 @@ namespace ZalviDex.Tests
         public void Un_documento_se_anula_y_solo_se_edita_el_que_no_esta_autorizado()
             => SitioAspNet.Correr<Casos>(nameof(Casos.AnularYEditar));
 
+        [Fact]
+        public void La_factura_autorizada_da_su_RIDE_A4_y_POS_su_XML_la_lista_se_exporta_y_se_envia_por_correo()
+            => SitioAspNet.Correr<Casos>(nameof(Casos.DescargasYCorreo));
+
         public class Casos : SitioAspNet.EnSitio
         {
             private static DocumentosElectronicosController Controlador(long idUsuario) => SitioAspNet.Controlador<DocumentosElectronicosController>(idUsuario);
@@ -134,6 +138,40 @@ namespace ZalviDex.Tests
                     Assert.Equal((28.5m, 2), (intacta.ComprobantevTotal, db.DocumentoDetalles.Count(c => c.Activo && c.IdDocumentoCabecera == idAutorizada)));
                     Assert.Equal(true, db.DocumentoCabecera.Find(ids[2]).DocAnulado);
                 }
+            }
+
+            public void DescargasYCorreo()
+            {
+                var e = OrdenFacturacionTests.Casos.Empresa(903, "0990000903001", 1);
+                var id = Facturas(903, e, 6).Single();
+                ConfiguracionEmpresaTests.Casos.Controlador<BaseController>(903).RegistrarArchivo(new FormCollection { { "clave", "clave-p12" } }, new ArchivoSubido("firma.p12", "application/x-pkcs12", System.IO.File.ReadAllBytes(SriTests.P12))).Wait();
+                OrdenFacturacionTests.Casos.Controlador(903).EnviarDocumentoManualSri(id).Wait();
+                string clave;
+                using (var db = BaseDatos.Contexto())
+                    clave = db.DocumentoCabecera.Find(id).ClaveAccesoXML;
+                string Texto(ActionResult r) => System.Text.Encoding.UTF8.GetString(((FileContentResult)r).FileContents);
+
+                var a4 = Controlador(903).DownloadFile(id, "pdf", "A4");
+                var pos = Controlador(903).DownloadFile(id, "pdf", "POS");
+                var xml = Controlador(903).DownloadFile(id, "xml", null);
+                var pdf = Controlador(903).ReportDocumentosElectronicos(new ListarDocumentosElectronicosViewModel { FechaDesde = DateTime.Today, FechaHasta = DateTime.Today, TipoSeleccionTab = "autorizados", ExtensionDoc = "PDF" });
+                var excel = (FileContentResult)Controlador(903).ReportDocumentosElectronicos(new ListarDocumentosElectronicosViewModel { FechaDesde = DateTime.Today, FechaHasta = DateTime.Today, TipoSeleccionTab = "autorizados", ExtensionDoc = "EXCEL" });
+                var correo = Controlador(903).EnvioCorreoAsync(id, "contabilidad@cliente.ec").Result;
+
+                // El A4 es el RIDE que escribió el envío; el POS se genera al pedirlo.
+                Assert.Equal(System.IO.File.ReadAllBytes(System.IO.Path.Combine(BaseDatos.Carpeta, @"C:\PruebasFacturacion\pdf\" + clave + ".pdf")), ((FileContentResult)a4).FileContents);
+                Assert.StartsWith("%PDF", Texto(pos));
+                Assert.True(System.IO.File.Exists(System.IO.Path.Combine(BaseDatos.Carpeta, @"C:\PruebasFacturacion\POS\\" + clave + ".pdf")));
+                Assert.Contains("<estado>AUTORIZADO</estado>", Texto(xml));
+                Assert.Contains(clave, Texto(xml));
+                Assert.StartsWith("%PDF", Texto(pdf));
+                using (var libro = new System.IO.Compression.ZipArchive(new System.IO.MemoryStream(excel.FileContents)))
+                    Assert.Contains(libro.Entries, h => h.FullName.StartsWith("xl/") && new System.IO.StreamReader(h.Open()).ReadToEnd().Contains("001-001-000000001"));
+                Assert.Equal("Facturas_autorizados.xls", excel.FileDownloadName);
+                Assert.Equal("OK", correo.Data);
+                var eml = System.IO.Directory.GetFiles(SitioAspNet.CarpetaCorreos, "*.eml").Select(System.IO.File.ReadAllText).Single(c => c.Contains("\r\nTo: contabilidad@cliente.ec\r\n"));
+                Assert.Contains(clave + ".pdf", eml);
+                Assert.Contains(clave + ".xml", eml);
             }
         }
     }
