@@ -56,3 +56,4 @@ namespace AgricolaMVC.Controllers.Servicios { }
 namespace AgricolaMVC.Controllers.Filters { }
 namespace Efacturity.Logic.Log { }
 namespace AgricolaData.UtilitariosGenerales.Enums { }
+namespace WebApiRest.Controllers { }

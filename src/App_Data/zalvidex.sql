@@ -172,6 +172,7 @@ CREATE TABLE DocumentoCabeceraLiquidacions (
     Descripcion nvarchar NULL,
     DocAnulado bit NULL,
     DocAutorizado bit NULL,
+    DocCobrado bit NULL,
     DocEnviar bit NULL,
     DocFirmado bit NULL,
     FechaAutorizacion datetime NULL,

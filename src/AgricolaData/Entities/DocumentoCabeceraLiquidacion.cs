@@ -20,6 +20,7 @@ namespace AgricolaData.Entities
         public string Descripcion { get; set; }
         public bool? DocAnulado { get; set; }
         public bool? DocAutorizado { get; set; }
+        public bool? DocCobrado { get; set; }
         public bool? DocEnviar { get; set; }
         public bool? DocFirmado { get; set; }
         public DateTime? FechaAutorizacion { get; set; }

@@ -19,7 +19,7 @@ namespace Efacturity.Logic
             return Consulta(IdEmpresa, IdUsuario).ToList();
         }
 
-        public IEnumerable<ProductoModel> GetProductosBusqueda(long IdEmpresa, string texto, long IdUsuario)
+        public List<ProductoModel> GetProductosBusqueda(long IdEmpresa, string texto, long IdUsuario)
         {
             texto = (texto ?? "").Trim().ToLower();
             return Consulta(IdEmpresa, IdUsuario).Where(c => (c.Nombre ?? "").ToLower().Contains(texto) || (c.Codigo ?? "").ToLower().Contains(texto)).ToList();

@@ -231,7 +231,7 @@ namespace Efacturity.Logic
             return modelo;
         }
 
-        private static ItemDocumentCabeceraModel Linea(decimal cantidad, decimal precio, decimal porcentajeDescuento, Impuesto impuesto)
+        internal static ItemDocumentCabeceraModel Linea(decimal cantidad, decimal precio, decimal porcentajeDescuento, Impuesto impuesto)
         {
             decimal bruto = cantidad * precio;
             decimal valorDescuento = Math.Round(bruto * porcentajeDescuento / 100m, 2, MidpointRounding.AwayFromZero);
@@ -245,7 +245,7 @@ namespace Efacturity.Logic
         /// Suma las bases por tarifa (código de porcentaje del SRI: 0 = 0 %, 2/3/4 = tarifa general, 5 = 5 %, 8 = 8 %, 6 = no objeto, 7 = exento)
         /// y calcula el IVA de cada tarifa sobre su base.
         /// </summary>
-        private static DocumentoElectronicoTotalesRespuesta Totalizar(List<(Impuesto Impuesto, ItemDocumentCabeceraModel Linea)> lineas)
+        internal static DocumentoElectronicoTotalesRespuesta Totalizar(List<(Impuesto Impuesto, ItemDocumentCabeceraModel Linea)> lineas)
         {
             var r = new DocumentoElectronicoTotalesRespuesta();
             foreach (var grupo in lineas.GroupBy(c => new { Codigo = c.Impuesto?.Codigo ?? "0", Tarifa = c.Impuesto?.Tarifa ?? 0 }))

@@ -804,29 +804,25 @@ namespace ZalviDex.Areas.Liquidaciones.Controllers
                         return;
                     }).GetAwaiter().GetResult();
                 }
-                if (ambiente == "1")
-                {
-                    // ONLINE desarrollo
-                    int.TryParse(IdDocumentoCabeceraLiquidacion.ToString(), out comprobanteId);
-                    AutorizacionDto autorizarDto = new AutorizacionDto();
-                    autorizarDto.Id = comprobanteId;
-                }
                 else
                 {
-                    // OFFLINE produccion
+                    Task.Run(async () => await ClaseDocELectronicos.RecepcionPruebaAsync(IdDocumentoCabeceraLiquidacion)).GetAwaiter().GetResult();
+                }
+                {
+                    // ONLINE desarrollo (ambiente 1) u OFFLINE produccion
                     int.TryParse(IdDocumentoCabeceraLiquidacion.ToString(), out comprobanteId);
                     AutorizacionDto autorizarDto = new AutorizacionDto();
                     autorizarDto.Id = comprobanteId;
                     var autorizar = Task.Run(async () =>
                     {
-                        bool r = await ClaseDocELectronicos.AutorizacionComprobanteoffline(xmlClaveAcceso, IdDocumentoCabeceraLiquidacion, RutaFirmado);
+                        bool r = ambiente == "1" ? await ClaseDocELectronicos.AutorizacionPrueba(autorizarDto) : await ClaseDocELectronicos.AutorizacionComprobanteoffline(xmlClaveAcceso, IdDocumentoCabeceraLiquidacion, RutaFirmado);
                         return r;
                     }).GetAwaiter().GetResult();
 
                     if (autorizar)
                     {
                         var generarPDF = GenerarArchivoAsync(IdDocumentoCabeceraLiquidacion, IdUsuario);
-                        bool enviar = await dlCorreo.EnviarCorreoLiquidacionCompra(IdDocumentoCabeceraLiquidacion);
+                        bool enviar = await dlCorreo.EnviarCorreoLiquidacionCompra(IdDocumentoCabeceraLiquidacion, DocumentoCabecera.Persona.Correo);
                         if (enviar)
                         {
                             DocumentoCabecera.DocEnviar = true;
@@ -930,11 +926,11 @@ namespace ZalviDex.Areas.Liquidaciones.Controllers
 
                     documentoI.Descripcion = item?.Producto?.Nombre ?? "";
                     documentoI.Cantidad = item.Cantidad;
-                    documentoI.NombreUnidadMedida = item.UnidadMedida.Nombre;
+                    documentoI.NombreUnidadMedida = item.UnidadMedida?.Nombre ?? "";
                     documentoI.Precio = item.Precio;
                     documentoI.Descuento = item.Descuento;
                     documentoI.Total = item.Total;
-                    documentoI.Codigo = item?.Producto.Codigo ?? "";
+                    documentoI.Codigo = item?.Producto?.Codigo ?? "";
 
                     ds.vwDetalleLiquidacion.AddvwDetalleLiquidacionRow(documentoI);
                 }
@@ -1071,13 +1067,14 @@ namespace ZalviDex.Areas.Liquidaciones.Controllers
                     out streams,
                     out warnings);
                 var ext = ".pdf";
-                var path = Path.Combine(@"C:\PruebasFacturacion", empresa.Empresa.Ruc, "LC", "pdf");
+                var path = @"C:\PruebasFacturacion\" + documento.Empresa.Ruc + @"\LC\pdf";
                 if (!Directory.Exists(path))
                 {
                     Directory.CreateDirectory(path);
                 }
 
                 var r = File(renderedBytes, mimeType, documento.ClaveAccesoXML + ext);
+                System.IO.File.Delete(path + "\\" + r.FileDownloadName); // Mono: el adjunto de un correo enviado puede tener abierto el PDF anterior
                 System.IO.File.WriteAllBytes(path + "\\" + r.FileDownloadName, r.FileContents);
                 return r;
             }
