@@ -138,7 +138,7 @@ namespace ZalviDex.Tests
                     Assert.Contains(clave + ".xml\"", eml);
 
                     var pdf = (FileContentResult)Controlador(961).DownloadFile(id, "pdf").Result;
-                    Assert.Equal("%PDF", Encoding.ASCII.GetString(pdf.FileContents, 0, 4));
+                    Assert.Equal(("%PDF", "application/pdf"), (Encoding.ASCII.GetString(pdf.FileContents, 0, 4), pdf.ContentType));
                     var xml = (FileContentResult)Controlador(961).DownloadFile(id, "xml").Result;
                     Assert.Equal("AUTORIZADO", XDocument.Parse(Encoding.UTF8.GetString(xml.FileContents).TrimStart('\uFEFF')).Root.Element("estado").Value);
                 }

@@ -821,6 +821,7 @@ namespace ZalviDex.Areas.Liquidaciones.Controllers
 
                     if (autorizar)
                     {
+                        _context.Entry(DocumentoCabecera).Reload(); // slip 5: la autorización se guardó en otro contexto
                         var generarPDF = GenerarArchivoAsync(IdDocumentoCabeceraLiquidacion, IdUsuario);
                         bool enviar = await dlCorreo.EnviarCorreoLiquidacionCompra(IdDocumentoCabeceraLiquidacion, DocumentoCabecera.Persona.Correo);
                         if (enviar)
@@ -876,7 +877,7 @@ namespace ZalviDex.Areas.Liquidaciones.Controllers
                     }
 
                     byte[] fileBytes = System.IO.File.ReadAllBytes(path + filename);
-                    string fileName = MimeMapping.GetMimeMapping(path);
+                    string fileName = MimeMapping.GetMimeMapping(filename);
                     ContentDisposition cd = new ContentDisposition
                     {
                         FileName = filename,
@@ -957,10 +958,10 @@ namespace ZalviDex.Areas.Liquidaciones.Controllers
                 var fechaAutorizacion = "";
                 if (documento.FechaAutorizacion != null)
                 {
-                    fechaAutorizacion = documento.FechaAutorizacion.Value.ToString("dd/MM/yyyy");
+                    fechaAutorizacion = documento.FechaAutorizacion.Value.ToString("dd/MM/yyyy HH:mm:ss");
                 }
 
-                string ambiente = "PRODUCCIÓN";
+                string ambiente = documento.ClaveAccesoXML?.Length == 49 && documento.ClaveAccesoXML[23] == '1' ? "PRUEBAS" : "PRODUCCIÓN";
                 string emision = "NORMAL";
 
                 var codigoBarras = "";
