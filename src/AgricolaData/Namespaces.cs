@@ -59,3 +59,4 @@ namespace AgricolaData.UtilitariosGenerales.Enums { }
 namespace MelroraReportes { }
 namespace Efacturity.Logic.DataMaestraCuenta { }
 namespace Efacturity.Logic.InventarioPlanificador { }
+namespace WebApiRest.Controllers { }

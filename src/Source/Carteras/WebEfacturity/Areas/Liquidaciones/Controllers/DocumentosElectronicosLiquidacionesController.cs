@@ -804,29 +804,26 @@ namespace ZalviDex.Areas.Liquidaciones.Controllers
                         return;
                     }).GetAwaiter().GetResult();
                 }
-                if (ambiente == "1")
-                {
-                    // ONLINE desarrollo
-                    int.TryParse(IdDocumentoCabeceraLiquidacion.ToString(), out comprobanteId);
-                    AutorizacionDto autorizarDto = new AutorizacionDto();
-                    autorizarDto.Id = comprobanteId;
-                }
                 else
                 {
-                    // OFFLINE produccion
+                    Task.Run(async () => await ClaseDocELectronicos.RecepcionPruebaAsync(IdDocumentoCabeceraLiquidacion)).GetAwaiter().GetResult();
+                }
+                {
+                    // ONLINE desarrollo (ambiente 1) u OFFLINE produccion
                     int.TryParse(IdDocumentoCabeceraLiquidacion.ToString(), out comprobanteId);
                     AutorizacionDto autorizarDto = new AutorizacionDto();
                     autorizarDto.Id = comprobanteId;
                     var autorizar = Task.Run(async () =>
                     {
-                        bool r = await ClaseDocELectronicos.AutorizacionComprobanteoffline(xmlClaveAcceso, IdDocumentoCabeceraLiquidacion, RutaFirmado);
+                        bool r = ambiente == "1" ? await ClaseDocELectronicos.AutorizacionPrueba(autorizarDto) : await ClaseDocELectronicos.AutorizacionComprobanteoffline(xmlClaveAcceso, IdDocumentoCabeceraLiquidacion, RutaFirmado);
                         return r;
                     }).GetAwaiter().GetResult();
 
                     if (autorizar)
                     {
+                        _context.Entry(DocumentoCabecera).Reload(); // slip 5: la autorización se guardó en otro contexto
                         var generarPDF = GenerarArchivoAsync(IdDocumentoCabeceraLiquidacion, IdUsuario);
-                        bool enviar = await dlCorreo.EnviarCorreoLiquidacionCompra(IdDocumentoCabeceraLiquidacion);
+                        bool enviar = await dlCorreo.EnviarCorreoLiquidacionCompra(IdDocumentoCabeceraLiquidacion, DocumentoCabecera.Persona.Correo);
                         if (enviar)
                         {
                             DocumentoCabecera.DocEnviar = true;
@@ -880,7 +877,7 @@ namespace ZalviDex.Areas.Liquidaciones.Controllers
                     }
 
                     byte[] fileBytes = System.IO.File.ReadAllBytes(path + filename);
-                    string fileName = MimeMapping.GetMimeMapping(path);
+                    string fileName = MimeMapping.GetMimeMapping(filename);
                     ContentDisposition cd = new ContentDisposition
                     {
                         FileName = filename,
@@ -930,11 +927,11 @@ namespace ZalviDex.Areas.Liquidaciones.Controllers
 
                     documentoI.Descripcion = item?.Producto?.Nombre ?? "";
                     documentoI.Cantidad = item.Cantidad;
-                    documentoI.NombreUnidadMedida = item.UnidadMedida.Nombre;
+                    documentoI.NombreUnidadMedida = item.UnidadMedida?.Nombre ?? "";
                     documentoI.Precio = item.Precio;
                     documentoI.Descuento = item.Descuento;
                     documentoI.Total = item.Total;
-                    documentoI.Codigo = item?.Producto.Codigo ?? "";
+                    documentoI.Codigo = item?.Producto?.Codigo ?? "";
 
                     ds.vwDetalleLiquidacion.AddvwDetalleLiquidacionRow(documentoI);
                 }
@@ -961,10 +958,10 @@ namespace ZalviDex.Areas.Liquidaciones.Controllers
                 var fechaAutorizacion = "";
                 if (documento.FechaAutorizacion != null)
                 {
-                    fechaAutorizacion = documento.FechaAutorizacion.Value.ToString("dd/MM/yyyy");
+                    fechaAutorizacion = documento.FechaAutorizacion.Value.ToString("dd/MM/yyyy HH:mm:ss");
                 }
 
-                string ambiente = "PRODUCCIÓN";
+                string ambiente = documento.ClaveAccesoXML?.Length == 49 && documento.ClaveAccesoXML[23] == '1' ? "PRUEBAS" : "PRODUCCIÓN";
                 string emision = "NORMAL";
 
                 var codigoBarras = "";
@@ -1071,13 +1068,14 @@ namespace ZalviDex.Areas.Liquidaciones.Controllers
                     out streams,
                     out warnings);
                 var ext = ".pdf";
-                var path = Path.Combine(@"C:\PruebasFacturacion", empresa.Empresa.Ruc, "LC", "pdf");
+                var path = @"C:\PruebasFacturacion\" + documento.Empresa.Ruc + @"\LC\pdf";
                 if (!Directory.Exists(path))
                 {
                     Directory.CreateDirectory(path);
                 }
 
                 var r = File(renderedBytes, mimeType, documento.ClaveAccesoXML + ext);
+                System.IO.File.Delete(path + "\\" + r.FileDownloadName); // Mono: el adjunto de un correo enviado puede tener abierto el PDF anterior
                 System.IO.File.WriteAllBytes(path + "\\" + r.FileDownloadName, r.FileContents);
                 return r;
             }
