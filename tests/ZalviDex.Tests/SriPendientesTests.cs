@@ -106,6 +106,12 @@ namespace ZalviDex.Tests
                     Assert.Contains(clave + ".xml\"", eml);
                 }
 
+                // El RIDE con la plantilla del IVA nuevo (rptFacturaNuevoIva) reemplaza el de la factura autorizada.
+                var ride = Path.Combine(BaseDatos.Carpeta, @"C:\PruebasFacturacion\pdf\" + pendiente.ClaveAccesoXML + ".pdf");
+                File.Delete(ride);
+                Assert.True(Controlador(940).ReporetGenerarFacturaIva8(pendiente.IdDocumentoCabecera).Result);
+                Assert.Equal("%PDF", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(ride), 0, 4));
+
                 // La empresa del comprador guarda su clave del SRI y recibe la factura autorizada entre sus comprobantes.
                 var (comprador, idEmpresa) = Identidad.EmpresaConPlan(e.Cliente.Ruc, 3);
                 var administracion = ConfiguracionEmpresaTests.Casos.Controlador<AgricolaMVC.Areas.Seguridad.Controllers.AdministracionController>(comprador.Id);

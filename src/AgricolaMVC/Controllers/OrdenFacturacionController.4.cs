@@ -46,7 +46,7 @@ using System.Web.Mvc;
 using System.Xml.Serialization;
 using WebEfacturity.ServiciosClass.Core;
 using WebEfacturity.ServiciosClass.Email;
-using static Agricola.Services.HelperCTOS;
+using Agricola.Services.HelperCTOS;
 
 namespace AgricolaMVC.Controllers
 {
@@ -277,7 +277,7 @@ namespace AgricolaMVC.Controllers
                         fileNameExtensionTemp = ".pdf";
                     }
 
-                    string pathTemp = Path.Combine(@"C:\PruebasFacturacion", "pdf");
+                    string pathTemp = @"C:\PruebasFacturacion\pdf";
 
                     if (!Directory.Exists(pathTemp))
                     {

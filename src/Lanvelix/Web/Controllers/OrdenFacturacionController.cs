@@ -598,7 +598,7 @@ namespace AgricolaMVC.Controllers
                     extencion = ".pdf";
                 }
 
-                string filename = System.IO.Path.Combine(@"C:\PruebasFacturacion", "pdf");
+                string filename = @"C:\PruebasFacturacion\pdf";
 
                 if (!Directory.Exists(filename))
                 {
