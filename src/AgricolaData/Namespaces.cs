@@ -56,3 +56,6 @@ namespace AgricolaMVC.Controllers.Servicios { }
 namespace AgricolaMVC.Controllers.Filters { }
 namespace Efacturity.Logic.Log { }
 namespace AgricolaData.UtilitariosGenerales.Enums { }
+namespace Efacturity.Logic.Guias { }
+namespace ZalviDex.Models.Account { }
+namespace ZalviDex.Models.Combos { }

@@ -200,29 +200,49 @@ namespace Efacturity.Models
         public List<DocumentoElectronicoModel> Documentos { get; set; }
     }
 
-    /// <summary>Una proforma, para copiarla en una factura.</summary>
+    /// <summary>Una proforma (cotización): el formulario, la revisión, la lista y la copia en una factura. Descuento de las líneas en porcentaje.</summary>
     public class CotizacionModel
     {
-        public CotizacionModel() { Items = new List<ItemCotizacionCabeceraModel>(); }
+        public CotizacionModel() { Items = new List<ItemCotizacionCabeceraModel>(); Exitoso = true; }
         public long IdProformaCabecera { get; set; }
+        public long? IdEmpresa { get; set; }
+        public long IdTipoDocumento { get; set; }
+        public string NombreTipoDocumento { get; set; }
+        public string Secuencial { get; set; }
+        public DateTime FechaEmision { get; set; }
+        public DateTime FechaVencimiento { get; set; }
+        public long? DiasCredito { get; set; }
+        public decimal? PorcentajeDescuento { get; set; }
+        public int NumeroDecimales { get; set; }
         public string Descripcion { get; set; }
         public string CodVendedor { get; set; }
         public long? IdEstablecimiento { get; set; }
         public long? IdPuntoVenta { get; set; }
         public long? IdFormaPago { get; set; }
+        public string NombreFormaPago { get; set; }
         public long IdPersona { get; set; }
+        public string NombrePersona { get; set; }
         public List<ItemCotizacionCabeceraModel> Items { get; set; }
         public bool TieneComprobantevSubtotalIva14 { get; set; }
         public bool TieneComprobantevSubtotalIva5 { get; set; }
+        public bool TieneComprobantevSubtotalIva8 { get; set; }
         public decimal ComprobantevSubtotal { get; set; }
+        public decimal ComprobantevSubtotal0 { get; set; }
         public decimal? ComprobantevSubtotal12 { get; set; }
+        public decimal ComprobantevIvatotal { get; set; }
+        public decimal TotalDescuento { get; set; }
         public decimal ComprobantevTotal { get; set; }
+
+        // Resultado de crear o editar.
+        public bool Exitoso { get; set; }
+        public string Mensaje { get; set; }
     }
 
     public class ItemCotizacionCabeceraModel
     {
         public List<ProductoModel> Productos { get; set; }
         public long IdProducto { get; set; }
+        public string NombreProducto { get; set; }
         public string Descripcion { get; set; }
         public decimal Cantidad { get; set; }
         public decimal Precio { get; set; }

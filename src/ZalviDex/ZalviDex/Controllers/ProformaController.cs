@@ -1,5 +1,6 @@
 using AgricolaData.Entities;
 using AgricolaData.ViewModel;
+using AgricolaData.ViewModel.EmailViewModels;
 using ZalviDex.Clases;
 using ZalviDex.Models;
 using ZalviDex.Models.Account;
@@ -685,7 +686,7 @@ namespace ZalviDex.Controllers
                 if (!Directory.Exists(RealPath))//si en la ruta no existe la carpeta Documentos la creamos, y si existe no hace nada
                     Directory.CreateDirectory(RealPath);
 
-                var RealPath2 = Path.Combine("C:\\PruebasFacturacion\\Proforma", usuario.Empresa.Ruc);
+                var RealPath2 = "C:\\PruebasFacturacion\\Proforma\\" + usuario.Empresa.Ruc;
 
                 if (!Directory.Exists(RealPath2))//si en la ruta no existe la carpeta Documentos la creamos, y si existe no hace nada
                     Directory.CreateDirectory(RealPath2);
@@ -768,16 +769,6 @@ namespace ZalviDex.Controllers
                         _logger.Error("Error al procesar el reporte: " +
                                                                               "StackTrace " + ex.StackTrace + " Message: " + ex.Message);
                     }
-                    try
-                    {
-                        mail.Attachments.Add(new Attachment("C:\\PruebasFacturacion\\Proforma\\" + documento.Empresa.Ruc + "\\Proforma_" + documento.Secuencial + ".pdf"));
-
-                    }
-                    catch (Exception ex)
-                    {
-                        _logger.Error("Error al procesar el reporte: " +
-                                                                              "StackTrace " + ex.StackTrace + " Message: " + ex.Message);
-                    }
 
                     using (SmtpClient smtp = new SmtpClient(System.Configuration.ConfigurationManager.AppSettings["SmtpHost"], int.Parse(System.Configuration.ConfigurationManager.AppSettings["SmtpPort"])))
                     {
@@ -845,16 +836,6 @@ namespace ZalviDex.Controllers
                         _logger.Error("Error al procesar el reporte: " +
                                                                               "StackTrace " + ex.StackTrace + " Message: " + ex.Message);
                     }
-                    try
-                    {
-                        mail.Attachments.Add(new Attachment("C:\\PruebasFacturacion\\Proforma\\" + documento.Empresa.Ruc + "\\Proforma_" + documento.Secuencial + ".pdf"));
-
-                    }
-                    catch (Exception ex)
-                    {
-                        _logger.Error("Error al procesar el reporte: " +
-                                                                              "StackTrace " + ex.StackTrace + " Message: " + ex.Message);
-                    }
 
                     using (SmtpClient smtp = new SmtpClient(System.Configuration.ConfigurationManager.AppSettings["SmtpHost"], int.Parse(System.Configuration.ConfigurationManager.AppSettings["SmtpPort"])))
                     {
@@ -889,7 +870,7 @@ namespace ZalviDex.Controllers
             if (Model == null)
             {
                 TempData["notification"] = alertController.Alerts("Error", "No se puede editar documentos ya autorizados.", NotificationType.error);
-                return RedirectToAction("RevisionDocumento", "OrdenFacturacion", new { id = id });
+                return RedirectToAction("Revision", new { id = id });
 
             }
 
