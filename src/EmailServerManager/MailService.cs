@@ -48,8 +48,9 @@ namespace ZalviDex.EmailServerManager
         /// </summary>
         public string RenderViewToString(Controller controller, string viewName, string viewPath, object model, HttpContext context)
         {
-            // Un contexto armado a mano, sin petición del host detrás, no le sirve a Razor: se usa uno del sitio.
-            if (((IServiceProvider)context).GetService(typeof(HttpWorkerRequest)) == null)
+            // Un contexto armado a mano, sin petición del host detrás, no le sirve a Razor: se usa uno del sitio. Tampoco hay
+            // contexto (null) cuando se llama después de un await: bajo Mono la continuación no recupera HttpContext.Current.
+            if (context == null || ((IServiceProvider)context).GetService(typeof(HttpWorkerRequest)) == null)
             {
                 context = new HttpContext(new SimpleWorkerRequest("", "", TextWriter.Null));
                 HttpContext.Current = context;

@@ -19,7 +19,7 @@ namespace ZalviDex.Tests
             => SitioAspNet.Correr<Casos>(nameof(Casos.CrearEditarListar));
 
         [Fact]
-        public void Imprimir_la_proforma_escribe_su_PDF_y_el_correo_del_cliente_lo_lleva_una_vez()
+        public void Imprimir_la_proforma_escribe_su_PDF_y_los_correos_del_cliente_y_la_empresa_lo_llevan_una_vez()
             => SitioAspNet.Correr<Casos>(nameof(Casos.ImprimirYCorreo));
 
         [Fact]
@@ -107,6 +107,7 @@ namespace ZalviDex.Tests
                 Assert.Single(Regex.Matches(cliente, "content-disposition: attachment", RegexOptions.IgnoreCase).Cast<Match>());
                 Assert.Contains("Proforma_000000001.pdf\"", cliente);
                 Assert.Contains(Convert.ToBase64String(pdf.FileContents).Substring(0, 60), cliente.Replace("\r\n", ""));
+                Assert.Contains(correos, c => c.Contains("\r\nTo: empresa@ejemplo.ec\r\n") && c.Contains("Proforma_000000001.pdf\""));
             }
 
             public void FacturaDesdeProforma()
