@@ -92,3 +92,6 @@ namespace MITyC.SRI.CommonEx { }
 namespace MITyCLibAPI.SRI.Autorizacion.Response { }
 namespace Projeto.Model.ViewModels { }
 namespace Efacturity.Logic.ExtensionMethods { }
+namespace Efacturity.Logic.Guias { }
+namespace ZalviDex.Models.Account { }
+namespace ZalviDex.Models.Combos { }
