@@ -95,3 +95,7 @@ namespace Efacturity.Logic.ExtensionMethods { }
 namespace Efacturity.Logic.Guias { }
 namespace ZalviDex.Models.Account { }
 namespace ZalviDex.Models.Combos { }
+namespace WebEfacturity.Models { }
+namespace WebEfacturity.Services.CorreoElectronico { }
+namespace ZalviDex.Services.CorreoElectronico { }
+namespace ZalviDex.Services.RootService { }

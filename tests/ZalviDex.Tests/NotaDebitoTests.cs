@@ -1,0 +1,74 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Web.Mvc;
+using System.Xml.Linq;
+using AgricolaData.Entities;
+using Efacturity.Models.DocumentosElectronicosNotaDebito;
+using Xunit;
+using ZalviDex.Controllers;
+
+namespace ZalviDex.Tests
+{
+    [Collection("SRI")]
+    public class NotaDebitoTests
+    {
+        [Fact]
+        public void La_nota_de_debito_se_crea_con_su_numero_y_sus_totales_y_aparece_en_la_lista_y_en_su_revision()
+            => SitioAspNet.Correr<Casos>(nameof(Casos.Crear));
+
+        public class Casos : SitioAspNet.EnSitio
+        {
+            private static NotaDebitoController Controlador(long idUsuario) => ConfiguracionEmpresaTests.Casos.Controlador<NotaDebitoController>(idUsuario);
+
+            /// <summary>Empresa con plan, cliente y numeración de notas de débito (tipo de documento 4, código SRI "05").</summary>
+            private static (PuntoVenta PuntoVenta, Persona Cliente) Empresa(long idUsuario, string ruc)
+            {
+                var e = OrdenFacturacionTests.Casos.Empresa(idUsuario, ruc, 1);
+                using (var db = BaseDatos.Contexto())
+                {
+                    db.SecuenciaDocumentos.Add(new SecuenciaDocumentos { Activo = true, IdEmpresa = e.PuntoVenta.IdEmpresa.Value, IdEstablecimiento = e.PuntoVenta.IdEstablecimiento, IdPuntoVenta = e.PuntoVenta.IdPuntoVenta, IdTipoDocumento = 4, SecuenciaDocumento = 7, CantidadCaracteres = 9 });
+                    db.SaveChanges();
+                }
+                return (e.PuntoVenta, e.Cliente);
+            }
+
+            private static long Crear(long idUsuario, (PuntoVenta PuntoVenta, Persona Cliente) e)
+            {
+                var modelo = new NotaDebitoModel
+                {
+                    IdPersona = e.Cliente.IdPersona, IdEstablecimiento = e.PuntoVenta.IdEstablecimiento, IdPuntoVenta = e.PuntoVenta.IdPuntoVenta, IdImpuesto = 4, IdFormaPago = 6,
+                    FechaEmision = DateTime.Now, Descripcion = "Intereses por mora", ValorMotivo = 10m, DocumentoModificaSecuencial = "001-001-000000009", DocumentoModificaFechaAutorizacion = DateTime.Today.AddDays(-3)
+                };
+                var resultado = (RedirectToRouteResult)Controlador(idUsuario).RegistrarNotaDebito(modelo);
+                Assert.Equal("RevisionDocumento", resultado.RouteValues["action"]);
+                return (long)resultado.RouteValues["id"];
+            }
+
+            public void Crear()
+            {
+                var e = Empresa(980, "0990000980001");
+                var vacia = Controlador(980);
+                Assert.IsType<ViewResult>(vacia.RegistrarNotaDebito(new NotaDebitoModel { IdPersona = e.Cliente.IdPersona, IdEstablecimiento = e.PuntoVenta.IdEstablecimiento, IdPuntoVenta = e.PuntoVenta.IdPuntoVenta, FechaEmision = DateTime.Now }));
+                using (var db = BaseDatos.Contexto())
+                    Assert.False(db.NotaDebitoCabeceras.Any(c => c.IdEmpresa == e.PuntoVenta.IdEmpresa));
+
+                long id = Crear(980, e);
+                var nota = (NotaDebitoModel)((ViewResult)Controlador(980).RevisionDocumento(id)).Model;
+                Assert.Equal(("001-001-000000007", 10m, 10m, 1.5m, 11.5m, "05"), (nota.Secuencial.Substring(nota.Secuencial.Length - 17), nota.ComprobantevSubtotal, nota.ComprobantevSubtotal12, nota.ComprobantevIvatotal, nota.ComprobantevTotal, nota.ClaveAccesoXML.Substring(8, 2)));
+
+                nota.ValorMotivo = 20m;
+                Assert.Equal("EditarDocumentoElectronico", ((RedirectToRouteResult)Controlador(980).EditarDocumentoElectronico(nota)).RouteValues["action"]);
+                var lista = (ListarNotasDebitoViewModel)((ViewResult)Controlador(980).Index(null, null, null, null, "noenviados", null)).Model;
+                Assert.Equal((id, 23m, 1), (lista.DocumentoElectronicos.Single().IdNotaDebitoCabecera, lista.DocumentoElectronicos.Single().ComprobantevTotal, lista.NumDocNoEnviados));
+
+                foreach (var formato in new[] { "PDF", "EXCEL" })
+                {
+                    var archivo = (FileContentResult)Controlador(980).ReportDocumentosElectronicos(new ListarNotasDebitoViewModel { FechaDesde = DateTime.Today.AddDays(-1), FechaHasta = DateTime.Today, ExtensionDoc = formato });
+                    Assert.True(archivo.FileContents.Length > 0);
+                }
+            }
+        }
+    }
+}
