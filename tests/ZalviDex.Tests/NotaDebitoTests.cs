@@ -18,6 +18,10 @@ namespace ZalviDex.Tests
         public void La_nota_de_debito_se_crea_con_su_numero_y_sus_totales_y_aparece_en_la_lista_y_en_su_revision()
             => SitioAspNet.Correr<Casos>(nameof(Casos.Crear));
 
+        [Fact]
+        public void La_nota_de_debito_se_firma_el_SRI_la_autoriza_y_el_correo_lleva_su_XML_y_su_RIDE()
+            => SitioAspNet.Correr<Casos>(nameof(Casos.EnvioSri));
+
         public class Casos : SitioAspNet.EnSitio
         {
             private static NotaDebitoController Controlador(long idUsuario) => ConfiguracionEmpresaTests.Casos.Controlador<NotaDebitoController>(idUsuario);
@@ -67,6 +71,43 @@ namespace ZalviDex.Tests
                 {
                     var archivo = (FileContentResult)Controlador(980).ReportDocumentosElectronicos(new ListarNotasDebitoViewModel { FechaDesde = DateTime.Today.AddDays(-1), FechaHasta = DateTime.Today, ExtensionDoc = formato });
                     Assert.True(archivo.FileContents.Length > 0);
+                }
+            }
+
+            public void EnvioSri()
+            {
+                var e = Empresa(981, "0990000981001");
+                using (var db = BaseDatos.Contexto())
+                {
+                    var cliente = db.Personas.Find(e.Cliente.IdPersona);
+                    cliente.Identificacion = cliente.Ruc; cliente.Direccion = "Av. 9 de Octubre";
+                    var empresa = db.Empresas.Find(e.PuntoVenta.IdEmpresa);
+                    empresa.NombreComercial = empresa.NombreComercial ?? "Comercial 981"; empresa.Direccion = empresa.Direccion ?? "Quito";
+                    db.SaveChanges();
+                }
+                ConfiguracionEmpresaTests.Casos.Controlador<BaseController>(981).RegistrarArchivo(new FormCollection { { "clave", "clave-p12" } }, new ArchivoSubido("firma.p12", "application/x-pkcs12", File.ReadAllBytes(SriTests.P12))).Wait();
+                long id = Crear(981, e);
+                Assert.Equal("Index", ((RedirectToRouteResult)Controlador(981).EnviarNDSri(id).Result).RouteValues["action"]);
+                string clave;
+                using (var db = BaseDatos.Contexto())
+                {
+                    var d = db.NotaDebitoCabeceras.Find(id);
+                    Assert.Equal((true, true), (d.DocFirmado.Value, d.DocAutorizado.Value));
+                    clave = d.ClaveAccesoXML;
+                }
+                var autorizado = XDocument.Parse(File.ReadAllText(Path.Combine(BaseDatos.Carpeta, @"C:\PruebasFacturacion\0990000981001\ND\documentosautorizados\" + clave + ".xml"))).Root;
+                Assert.Equal(("AUTORIZADO", clave), (autorizado.Element("estado").Value, autorizado.Element("numeroAutorizacion").Value));
+                var nota = XDocument.Parse(autorizado.Element("comprobante").Value).Root;
+                Assert.Equal(("notaDebito", "05", "001-001-000000009", "Intereses por mora", "10.00", "1.50", "11.50"), (nota.Name.LocalName, nota.Descendants("codDoc").Single().Value,
+                    nota.Descendants("numDocModificado").Single().Value, nota.Descendants("razon").Single().Value, nota.Descendants("baseImponible").Single().Value, nota.Descendants("valor").First().Value, nota.Descendants("valorTotal").Single().Value));
+
+                var ride = Controlador(981).GenerarRideNc(id, 981).Result;
+                Assert.Equal((clave + ".pdf", "%PDF"), (ride.FileDownloadName, Encoding.ASCII.GetString(ride.FileContents, 0, 4)));
+                Assert.Equal("\"OK\"", Newtonsoft.Json.JsonConvert.SerializeObject(Controlador(981).EnvioCorreoAsync(id, "contabilidad@ejemplo.ec").Result.Data));
+                foreach (var destino in new[] { "maria@ejemplo.ec", "contabilidad@ejemplo.ec" })
+                {
+                    var eml = Directory.GetFiles(SitioAspNet.CarpetaCorreos, "*.eml").Select(File.ReadAllText).Single(c => c.Contains(clave + ".pdf") && c.Contains("\r\nTo: " + destino + "\r\n"));
+                    Assert.Contains("filename=" + clave + ".xml", eml);
                 }
             }
         }

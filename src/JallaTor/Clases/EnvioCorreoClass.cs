@@ -1051,5 +1051,46 @@ namespace ZalviDex.Clases
             return enviarCorreo;
         }
 
+        /// <summary>
+        /// La nota de débito autorizada, con su XML autorizado y su RIDE, al correo del cliente (el de la nota, o el de la
+        /// persona) o al correo escrito. Lee los archivos donde los escriben FacNotaDebitoClass y NotaDebitoController.GenerarRideNc.
+        /// </summary>
+        public async Task<bool> EnviarCorreoNotaDebitoAsync(Int64 IdNotaDebitoCabecera, string correo = null)
+        {
+            try
+            {
+                System.Web.HttpContext context = System.Web.HttpContext.Current;
+                NotaDebitoCabecera documento = _context.NotaDebitoCabeceras.Include("Empresa").Include("Persona").FirstOrDefault(c => c.IdNotaDebitoCabecera == IdNotaDebitoCabecera);
+                string destino = string.IsNullOrWhiteSpace(correo) ? (documento.Info2Email ?? documento.Persona.Correo) : correo;
+                string ruc = documento.Empresa.Ruc.Trim();
+                using (MailMessage mail = new MailMessage())
+                {
+                    EmailEnvioFacturaViewModel model = new EmailEnvioFacturaViewModel { NroFactura = documento.Secuencial, Proveedor = documento.Empresa.RazonSocial.ToUpper() };
+                    mail.From = new MailAddress("noreply@facturacion.example", documento.Empresa.RazonSocial);
+                    mail.To.Add(destino);
+                    mail.Subject = "Se ha generado una nueva Nota de Débito";
+                    mail.Body = new EmailServerManager.MailService().mailService.RenderViewToString(new ZalviDex.Controllers.MailerController(), "NotaDebitoTemplate",
+                        "~/Views/EmailTemplates/NotaDebitoTemplate.cshtml", model, context);
+                    mail.Body += "\n\n\nNota: Este es un correo automático, favor dirigir sus inquietudes a: soporte@facturacion.example";
+                    mail.IsBodyHtml = true;
+                    // Copias en memoria: el RIDE se vuelve a escribir al descargarlo, y Mono no suelta el archivo adjunto a tiempo.
+                    mail.Attachments.Add(new System.Net.Mail.Attachment(new MemoryStream(File.ReadAllBytes(@"C:\PruebasFacturacion\" + ruc + @"\ND\documentosautorizados\" + documento.ClaveAccesoXML + ".xml")), documento.ClaveAccesoXML + ".xml"));
+                    mail.Attachments.Add(new System.Net.Mail.Attachment(new MemoryStream(File.ReadAllBytes(Path.Combine(@"C:\PruebasFacturacion", ruc, "ND", "pdf") + "\\" + documento.ClaveAccesoXML + ".pdf")), documento.ClaveAccesoXML + ".pdf"));
+                    using (SmtpClient smtp = new SmtpClient(System.Configuration.ConfigurationManager.AppSettings["SmtpHost"], int.Parse(System.Configuration.ConfigurationManager.AppSettings["SmtpPort"])))
+                    {
+                        smtp.UseDefaultCredentials = false;
+                        smtp.Credentials = new System.Net.NetworkCredential("noreply@facturacion.example", "<smtp-app-password>");
+                        smtp.EnableSsl = true;
+                        await smtp.SendMailAsync(mail);
+                    }
+                }
+                return true;
+            }
+            catch (System.Exception es)
+            {
+                _logger.Error("EnviarCorreoNotaDebitoAsync " + IdNotaDebitoCabecera + ": " + es.Message);
+                return false;
+            }
+        }
     }
 }

@@ -53,7 +53,7 @@ namespace ZalviDex.Controllers
         #endregion
         public async Task<JsonResult> EnvioCorreoAsync(long IdDocumentoCabecera, string correo)
         {
-            var enviarcorreo = await dlCorreo.EnviarCorreoNotaCreditoAsync(IdDocumentoCabecera, correo);
+            var enviarcorreo = await dlCorreo.EnviarCorreoNotaDebitoAsync(IdDocumentoCabecera, correo);
             if (enviarcorreo)
             {
                 TempData["notification"] = alertController.Alerts("Envio correo", "Se ha enviado correo con éxito", NotificationType.success);
@@ -486,13 +486,14 @@ namespace ZalviDex.Controllers
 
 
 
+                var motivo = dsReporte.vwDetalleLiquidacion.NewvwDetalleLiquidacionRow(); motivo.Codigo = ""; motivo.Descripcion = documentos.Descripcion ?? ""; motivo.Cantidad = 1; motivo.NombreUnidadMedida = ""; motivo.Precio = documentos.ComprobantevSubtotal; motivo.Descuento = 0; motivo.Total = documentos.ComprobantevSubtotal; dsReporte.vwDetalleLiquidacion.AddvwDetalleLiquidacionRow(motivo);
                 var reportDataSource = new ReportDataSource("DsReporte", dsReporte.vwDetalleLiquidacion.ToList());
 
                 ReportParameter[] reportParameters = new ReportParameter[]
                 {
                     new ReportParameter(parameterName:"EmpresaRuc", values:documentos.Empresa.Ruc.ToString(), gatherInternally:false),
-                    new ReportParameter(parameterName:"Secuencial", values:documentos.Empresa.Ruc.ToString(), gatherInternally:false),
-                    new ReportParameter(parameterName:"ClaveAcceso", values:documentos.Empresa.Ruc.ToString(), gatherInternally:false),
+                    new ReportParameter(parameterName:"Secuencial", values:documentos.Secuencial, gatherInternally:false),
+                    new ReportParameter(parameterName:"ClaveAcceso", values:documentos.ClaveAccesoXML, gatherInternally:false),
                     new ReportParameter(parameterName:"FechaHoraAutorizacion",values:documentos.FechaAutorizacion.ToString(), gatherInternally:false),
                     new ReportParameter(parameterName:"Ambiente", values:(DateTime.Now.ToString()=="PRODUCCION"?"PRODUCCION":"PRODUCCION"), gatherInternally:false),
                     new ReportParameter(parameterName:"Emision", values:("NORMAL"), gatherInternally: false),
@@ -711,7 +712,7 @@ namespace ZalviDex.Controllers
 
 
                 //generar factura para enviar por correo electronico
-                var documentocabecera = await _context.DocumentoCabecera.FindAsync(IdNotaDebitoCabecera);
+                var documentocabecera = await _context.NotaDebitoCabeceras.FindAsync(IdNotaDebitoCabecera); await _context.Entry(documentocabecera).ReloadAsync();
 
 
                 if (documentocabecera != null)
@@ -719,7 +720,7 @@ namespace ZalviDex.Controllers
                     if (documentocabecera.DocAutorizado == true)
                     {
                         var facturapdf = await GenerarRideNc(IdNotaDebitoCabecera, IdUsuario);
-                        var correo = await dlCorreo.EnviarCorreoNotaCreditoAsync(IdNotaDebitoCabecera);
+                        var correo = await dlCorreo.EnviarCorreoNotaDebitoAsync(IdNotaDebitoCabecera);
 
                         TempData["notification"] = alertController.Alerts("Registro", "El documento se envio correctamente al SRI", NotificationType.success);
                         return RedirectToAction("Index", "NotaDebito");
