@@ -58,13 +58,23 @@ namespace ZalviDex.Tests
                 using (var db = BaseDatos.Contexto())
                     Assert.False(db.NotaDebitoCabeceras.Any(c => c.IdEmpresa == e.PuntoVenta.IdEmpresa));
 
+                var formulario = Controlador(980);
+                Assert.Contains("name=\"ValorMotivo\"", MaestrosTests.Casos.Html(formulario, formulario.RegistrarNotaDebito(), "RegistrarNotaDebito"));
                 long id = Crear(980, e);
-                var nota = (NotaDebitoModel)((ViewResult)Controlador(980).RevisionDocumento(id)).Model;
+                var revision = Controlador(980);
+                var vista = (ViewResult)revision.RevisionDocumento(id);
+                Assert.Contains("Intereses por mora", MaestrosTests.Casos.Html(revision, vista, "RevisionDocumento"));
+                var nota = (NotaDebitoModel)vista.Model;
                 Assert.Equal(("001-001-000000007", 10m, 10m, 1.5m, 11.5m, "05"), (nota.Secuencial.Substring(nota.Secuencial.Length - 17), nota.ComprobantevSubtotal, nota.ComprobantevSubtotal12, nota.ComprobantevIvatotal, nota.ComprobantevTotal, nota.ClaveAccesoXML.Substring(8, 2)));
 
                 nota.ValorMotivo = 20m;
                 Assert.Equal("EditarDocumentoElectronico", ((RedirectToRouteResult)Controlador(980).EditarDocumentoElectronico(nota)).RouteValues["action"]);
-                var lista = (ListarNotasDebitoViewModel)((ViewResult)Controlador(980).Index(null, null, null, null, "noenviados", null)).Model;
+                var edicion = Controlador(980);
+                Assert.Contains("001-001-000000009", MaestrosTests.Casos.Html(edicion, edicion.EditarDocumentoElectronico(id), "EditarDocumentoElectronico"));
+                var listado = Controlador(980);
+                var pagina = (ViewResult)listado.Index(null, null, null, null, "noenviados", null);
+                Assert.Contains("Intereses por mora", MaestrosTests.Casos.Html(listado, pagina, "Index"));
+                var lista = (ListarNotasDebitoViewModel)pagina.Model;
                 Assert.Equal((id, 23m, 1), (lista.DocumentoElectronicos.Single().IdNotaDebitoCabecera, lista.DocumentoElectronicos.Single().ComprobantevTotal, lista.NumDocNoEnviados));
 
                 foreach (var formato in new[] { "PDF", "EXCEL" })
