@@ -131,6 +131,10 @@ namespace ZalviDex.Clases
         }
 
         private RespuestaRecepcionSri Recepcion(CRespuestaRecepcion recepcion, long IdDocumentoCabeceraLiquidacion)
+            => Recepcion(recepcion, "Liquidacion " + IdDocumentoCabeceraLiquidacion, _logger);
+
+        /// <summary>La respuesta de la recepción del SRI; la registra en el log si no es RECIBIDA. También la usa la nota de débito.</summary>
+        internal static RespuestaRecepcionSri Recepcion(CRespuestaRecepcion recepcion, string documento, Logger logger)
         {
             if (recepcion == null)
                 return new RespuestaRecepcionSri { Estado = "", Mensaje = "El SRI no respondió." };
@@ -140,19 +144,24 @@ namespace ZalviDex.Clases
                 Mensaje = string.Join("; ", recepcion.Comprobantes.SelectMany(c => c.Mensajes).Select(m => m.Identificador + " " + m.mensajes + " " + m.InformacionAdicional))
             };
             if (recepcion.Estado != "RECIBIDA")
-                _logger.Error("Liquidacion " + IdDocumentoCabeceraLiquidacion + " - recepcion SRI " + respuesta.Estado + ": " + respuesta.Mensaje);
+                logger.Error(documento + " - recepcion SRI " + respuesta.Estado + ": " + respuesta.Mensaje);
             return respuesta;
+        }
+
+        /// <summary>La autorización AUTORIZADO de la respuesta del SRI, o null (registrada en el log). También la usa la nota de débito.</summary>
+        internal static Autorizacion Autorizada(CRespuestaAutorizacion autorizacion, string documento, Logger logger)
+        {
+            var aut = autorizacion?.Comprobantes?.FirstOrDefault();
+            if (aut != null && aut.Estado == "AUTORIZADO") return aut;
+            logger.Error(documento + " - autorizacion SRI " + aut?.Estado + ": "
+                + string.Join("; ", (aut?.Mensajes ?? new System.Collections.Generic.List<MensajeSri>()).Select(m => m.Identificador + " " + m.mensajes)));
+            return null;
         }
 
         private bool Autorizar(CRespuestaAutorizacion autorizacion, long IdDocumentoCabeceraLiquidacion, string rutaFirmado)
         {
-            var aut = autorizacion?.Comprobantes?.FirstOrDefault();
-            if (aut == null || aut.Estado != "AUTORIZADO")
-            {
-                _logger.Error("Liquidacion " + IdDocumentoCabeceraLiquidacion + " - autorizacion SRI " + aut?.Estado + ": "
-                    + string.Join("; ", (aut?.Mensajes ?? new System.Collections.Generic.List<MensajeSri>()).Select(m => m.Identificador + " " + m.mensajes)));
-                return false;
-            }
+            var aut = Autorizada(autorizacion, "Liquidacion " + IdDocumentoCabeceraLiquidacion, _logger);
+            if (aut == null) return false;
             var d = _context.DocumentoCabeceraLiquidaciones.Include("Empresa").First(c => c.IdDocumentoCabeceraLiquidacion == IdDocumentoCabeceraLiquidacion);
             string rutaAutorizado = @"C:\PruebasFacturacion\" + d.Empresa.Ruc + @"\LC\documentosautorizados\" + d.ClaveAccesoXML + ".xml";
             cFunciones.xmlAutorizado(rutaFirmado, rutaAutorizado, aut.Estado, aut.NumeroAutorizacion, aut.FechaAutorizacion);

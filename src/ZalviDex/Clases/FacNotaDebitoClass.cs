@@ -124,28 +124,12 @@ namespace ZalviDex.Clases
         }
 
         private RespuestaRecepcionSri Recepcion(CRespuestaRecepcion recepcion, long IdNotaDebitoCabecera)
-        {
-            if (recepcion == null)
-                return new RespuestaRecepcionSri { Estado = "", Mensaje = "El SRI no respondió." };
-            var respuesta = new RespuestaRecepcionSri
-            {
-                Estado = recepcion.Estado,
-                Mensaje = string.Join("; ", recepcion.Comprobantes.SelectMany(c => c.Mensajes).Select(m => m.Identificador + " " + m.mensajes + " " + m.InformacionAdicional))
-            };
-            if (recepcion.Estado != "RECIBIDA")
-                _logger.Error("NotaDebito " + IdNotaDebitoCabecera + " - recepcion SRI " + respuesta.Estado + ": " + respuesta.Mensaje);
-            return respuesta;
-        }
+            => DocElectLiquidacionCompraClass.Recepcion(recepcion, "NotaDebito " + IdNotaDebitoCabecera, _logger);
 
         private bool Autorizar(CRespuestaAutorizacion autorizacion, long IdNotaDebitoCabecera)
         {
-            var aut = autorizacion?.Comprobantes?.FirstOrDefault();
-            if (aut == null || aut.Estado != "AUTORIZADO")
-            {
-                _logger.Error("NotaDebito " + IdNotaDebitoCabecera + " - autorizacion SRI " + aut?.Estado + ": "
-                    + string.Join("; ", (aut?.Mensajes ?? new System.Collections.Generic.List<MensajeSri>()).Select(m => m.Identificador + " " + m.mensajes)));
-                return false;
-            }
+            var aut = DocElectLiquidacionCompraClass.Autorizada(autorizacion, "NotaDebito " + IdNotaDebitoCabecera, _logger);
+            if (aut == null) return false;
             var d = _context.NotaDebitoCabeceras.Include("Empresa").First(c => c.IdNotaDebitoCabecera == IdNotaDebitoCabecera);
             var rutaFirmado = _context.TbrutasXmls.AsNoTracking().First(r => r.IdNotaDebitoCabecera == IdNotaDebitoCabecera).RutaFirmado;
             string rutaAutorizado = @"C:\PruebasFacturacion\" + d.Empresa.Ruc.Trim() + @"\ND\documentosautorizados\" + d.ClaveAccesoXML + ".xml";
