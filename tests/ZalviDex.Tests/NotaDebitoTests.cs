@@ -42,7 +42,7 @@ namespace ZalviDex.Tests
             {
                 var modelo = new NotaDebitoModel
                 {
-                    IdPersona = e.Cliente.IdPersona, IdEstablecimiento = e.PuntoVenta.IdEstablecimiento, IdPuntoVenta = e.PuntoVenta.IdPuntoVenta, IdImpuesto = 4, IdFormaPago = 6,
+                    IdPersona = e.Cliente.IdPersona, IdEstablecimiento = e.PuntoVenta.IdEstablecimiento, IdPuntoVenta = e.PuntoVenta.IdPuntoVenta, IdImpuesto = 4,
                     FechaEmision = DateTime.Now, Descripcion = "Intereses por mora", ValorMotivo = 10m, DocumentoModificaSecuencial = "001-001-000000009", DocumentoModificaFechaAutorizacion = DateTime.Today.AddDays(-3)
                 };
                 var resultado = (RedirectToRouteResult)Controlador(idUsuario).RegistrarNotaDebito(modelo);

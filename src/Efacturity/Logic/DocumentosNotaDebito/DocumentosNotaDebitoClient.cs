@@ -162,7 +162,8 @@ namespace Efacturity.Logic.DocumentosNotaDebito
             decimal iva = Math.Round(subtotal * tarifa / 100m, 2, MidpointRounding.AwayFromZero);
             var persona = _context.Personas.Find(modelo.IdPersona);
             cabecera.IdPersona = modelo.IdPersona;
-            cabecera.IdFormaPago = modelo.IdFormaPago;
+            // El formulario no pide forma de pago: la nota conserva la suya o toma "20" (sistema financiero), que el XML y el RIDE necesitan.
+            cabecera.IdFormaPago = modelo.IdFormaPago ?? cabecera.IdFormaPago ?? _context.FormaPagos.Where(c => c.Activo && c.Codigo == "20").Select(c => (long?)c.IdFormaPago).FirstOrDefault();
             cabecera.Descripcion = modelo.Descripcion;
             cabecera.Info2Email = string.IsNullOrWhiteSpace(modelo.Info2Email) ? persona?.Correo : modelo.Info2Email;
             cabecera.DocumentoModificaSecuencial = modelo.DocumentoModificaSecuencial;
