@@ -113,8 +113,8 @@ namespace ZalviDex.Tests
 
                 var ride = Controlador(981).GenerarRideNc(id, 981).Result;
                 Assert.Equal((clave + ".pdf", "%PDF"), (ride.FileDownloadName, Encoding.ASCII.GetString(ride.FileContents, 0, 4)));
-                Assert.Equal("\"OK\"", Newtonsoft.Json.JsonConvert.SerializeObject(Controlador(981).EnvioCorreoAsync(id, "contabilidad@ejemplo.ec").Result.Data));
-                foreach (var destino in new[] { "maria@ejemplo.ec", "contabilidad@ejemplo.ec" })
+                Assert.Equal("\"OK\"", Newtonsoft.Json.JsonConvert.SerializeObject(Controlador(981).EnvioCorreoAsync(id, "cobranzas.nd981@ejemplo.ec").Result.Data));
+                foreach (var destino in new[] { "maria@ejemplo.ec", "cobranzas.nd981@ejemplo.ec" })
                 {
                     var eml = Directory.GetFiles(SitioAspNet.CarpetaCorreos, "*.eml").Select(File.ReadAllText).Single(c => c.Contains(clave + ".pdf") && c.Contains("\r\nTo: " + destino + "\r\n"));
                     Assert.Contains("filename=" + clave + ".xml", eml);
