@@ -24,7 +24,25 @@ namespace ZalviDex.Clases
         private CFuncionesComprobantesElectronicos cFunciones = new CFuncionesComprobantesElectronicos();
         private Logger _logger = LogManager.GetLogger("AppDomainLog");
 
-        private static string V(decimal valor) => Math.Round(valor, 2, MidpointRounding.AwayFromZero).ToString("0.00", CultureInfo.InvariantCulture);
+        internal static string V(decimal valor) => Math.Round(valor, 2, MidpointRounding.AwayFromZero).ToString("0.00", CultureInfo.InvariantCulture);
+
+        /// <summary>El bloque infoTributaria de un comprobante de la empresa (también lo usa la nota de débito).</summary>
+        internal static XElement InfoTributaria(Empresa empresa, string claveAcceso, string codDoc, string secuencial)
+        {
+            var partes = secuencial.Split('-');
+            return new XElement("infoTributaria",
+                new XElement("ambiente", claveAcceso.Substring(23, 1)),
+                new XElement("tipoEmision", "1"),
+                new XElement("razonSocial", empresa.RazonSocial),
+                new XElement("nombreComercial", empresa.NombreComercial ?? empresa.RazonSocial),
+                new XElement("ruc", empresa.Ruc.Trim()),
+                new XElement("claveAcceso", claveAcceso),
+                new XElement("codDoc", codDoc),
+                new XElement("estab", partes[0]),
+                new XElement("ptoEmi", partes[1]),
+                new XElement("secuencial", partes[2].Trim()),
+                new XElement("dirMatriz", empresa.Direccion ?? ""));
+        }
 
         /// <summary>Escribe el XML sin firmar de la liquidación con la clave dada y registra su ruta en TbrutasXml.</summary>
         public async Task GenerarXMLManualAsync(long IdDocumentoCabeceraLiquidacion, long IdUsuario, string claveAcceso)
@@ -33,25 +51,13 @@ namespace ZalviDex.Clases
                 .First(c => c.IdDocumentoCabeceraLiquidacion == IdDocumentoCabeceraLiquidacion);
             var lineas = _context.DocumentoDetalleLiquidaciones.Include("Producto.Impuesto").Include("UnidadMedida")
                 .Where(c => c.Activo && c.IdDocumentoCabeceraLiquidacion == IdDocumentoCabeceraLiquidacion).ToList();
-            var partes = d.Secuencial.Split('-');
             string ruc = (d.Persona.Ruc ?? "").Trim();
             string tipoIdentificacion = ruc.Length == 13 ? "04" : ruc.Length == 10 ? "05" : "06";
 
             var impuestos = lineas.GroupBy(c => new { Codigo = c.Producto?.Impuesto?.Codigo ?? "0", Tarifa = c.Producto?.Impuesto?.Tarifa ?? 0m })
                 .Select(g => new { g.Key.Codigo, g.Key.Tarifa, Base = g.Sum(Subtotal) }).ToList();
             var liquidacion = new XElement("liquidacionCompra", new XAttribute("id", "comprobante"), new XAttribute("version", "1.1.0"),
-                new XElement("infoTributaria",
-                    new XElement("ambiente", claveAcceso.Substring(23, 1)),
-                    new XElement("tipoEmision", "1"),
-                    new XElement("razonSocial", d.Empresa.RazonSocial),
-                    new XElement("nombreComercial", d.Empresa.NombreComercial ?? d.Empresa.RazonSocial),
-                    new XElement("ruc", d.Empresa.Ruc.Trim()),
-                    new XElement("claveAcceso", claveAcceso),
-                    new XElement("codDoc", "03"),
-                    new XElement("estab", partes[0]),
-                    new XElement("ptoEmi", partes[1]),
-                    new XElement("secuencial", partes[2].Trim()),
-                    new XElement("dirMatriz", d.Empresa.Direccion ?? "")),
+                InfoTributaria(d.Empresa, claveAcceso, "03", d.Secuencial),
                 new XElement("infoLiquidacionCompra",
                     new XElement("fechaEmision", d.FechaEmision.ToString("dd/MM/yyyy")),
                     new XElement("dirEstablecimiento", d.Establecimiento?.Direccion ?? d.Empresa.Direccion ?? ""),

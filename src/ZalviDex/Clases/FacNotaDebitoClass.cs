@@ -24,14 +24,13 @@ namespace ZalviDex.Clases
         private CFuncionesComprobantesElectronicos cFunciones = new CFuncionesComprobantesElectronicos();
         private Logger _logger = LogManager.GetLogger("AppDomainLog");
 
-        private static string V(decimal valor) => Math.Round(valor, 2, MidpointRounding.AwayFromZero).ToString("0.00", CultureInfo.InvariantCulture);
+        private static string V(decimal valor) => DocElectLiquidacionCompraClass.V(valor);
 
         /// <summary>Escribe el XML sin firmar de la nota con su clave de acceso y registra su ruta en TbrutasXml.</summary>
         public async Task GenerarXMLManualAsync(long IdNotaDebitoCabecera, long IdUsuario)
         {
             var d = _context.NotaDebitoCabeceras.Include("Empresa").Include("Persona").Include("FormaPago").First(c => c.IdNotaDebitoCabecera == IdNotaDebitoCabecera);
             var establecimiento = d.IdEstablecimiento.HasValue ? _context.Establecimientos.Find(d.IdEstablecimiento) : null;
-            var partes = d.Secuencial.Split('-');
             string identificacion = (d.Persona.Ruc ?? d.Persona.Identificacion ?? "").Trim();
             string tipoIdentificacion = identificacion.Length == 13 ? "04" : identificacion.Length == 10 ? "05" : "06";
             decimal tarifa = d.ComprobantevSubtotal == 0 ? 0 : Math.Round(d.ComprobantevIvatotal * 100m / d.ComprobantevSubtotal);
@@ -39,18 +38,7 @@ namespace ZalviDex.Clases
             string clave = d.ClaveAccesoXML;
 
             var nota = new XElement("notaDebito", new XAttribute("id", "comprobante"), new XAttribute("version", "1.0.0"),
-                new XElement("infoTributaria",
-                    new XElement("ambiente", clave.Substring(23, 1)),
-                    new XElement("tipoEmision", "1"),
-                    new XElement("razonSocial", d.Empresa.RazonSocial),
-                    new XElement("nombreComercial", d.Empresa.NombreComercial ?? d.Empresa.RazonSocial),
-                    new XElement("ruc", d.Empresa.Ruc.Trim()),
-                    new XElement("claveAcceso", clave),
-                    new XElement("codDoc", "05"),
-                    new XElement("estab", partes[0]),
-                    new XElement("ptoEmi", partes[1]),
-                    new XElement("secuencial", partes[2].Trim()),
-                    new XElement("dirMatriz", d.Empresa.Direccion ?? "")),
+                DocElectLiquidacionCompraClass.InfoTributaria(d.Empresa, clave, "05", d.Secuencial),
                 new XElement("infoNotaDebito",
                     new XElement("fechaEmision", (d.FechaCreacion ?? DateTime.Now).ToString("dd/MM/yyyy")),
                     new XElement("dirEstablecimiento", establecimiento?.Direccion ?? d.Empresa.Direccion ?? ""),
