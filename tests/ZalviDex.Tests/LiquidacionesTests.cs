@@ -100,12 +100,7 @@ namespace ZalviDex.Tests
             {
                 var e = Empresa(961, "0990000961001", 1);
                 ConfiguracionEmpresaTests.Casos.Controlador<ZalviDex.Controllers.BaseController>(961).RegistrarArchivo(new FormCollection { { "clave", "clave-p12" } }, new ArchivoSubido("firma.p12", "application/x-pkcs12", File.ReadAllBytes(SriTests.P12))).Wait();
-                void Ambiente(string valor)
-                {
-                    var ajustes = System.Configuration.ConfigurationManager.AppSettings;
-                    typeof(System.Collections.Specialized.NameObjectCollectionBase).GetProperty("IsReadOnly", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(ajustes, false);
-                    ajustes["AmbienteSri"] = valor;
-                }
+                void Ambiente(string valor) => SitioAspNet.Ajuste("AmbienteSri", valor);
                 var ids = new System.Collections.Generic.List<long>();
                 foreach (var ambiente in new[] { "1", "2" })
                 {

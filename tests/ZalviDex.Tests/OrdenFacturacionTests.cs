@@ -140,13 +140,7 @@ namespace ZalviDex.Tests
                 Assert.Contains("Error. No se ha cargado la firma electrónica.", (string)sinFirma.TempData["notification"]);
 
                 ConfiguracionEmpresaTests.Casos.Controlador<ZalviDex.Controllers.BaseController>(821).RegistrarArchivo(new FormCollection { { "clave", "clave-p12" } }, new ArchivoSubido("firma.p12", "application/x-pkcs12", File.ReadAllBytes(SriTests.P12))).Wait();
-                // El ajuste de la petición en curso (Mono guarda los appSettings por ruta de la petición).
-                void Ambiente(string valor)
-                {
-                    var ajustes = System.Configuration.ConfigurationManager.AppSettings;
-                    typeof(System.Collections.Specialized.NameObjectCollectionBase).GetProperty("IsReadOnly", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(ajustes, false);
-                    ajustes["AmbienteSri"] = valor;
-                }
+                void Ambiente(string valor) => SitioAspNet.Ajuste("AmbienteSri", valor);
                 foreach (var ambiente in new[] { "1", "2" })
                 {
                     var id = Factura();

@@ -94,6 +94,14 @@ namespace ZalviDex.Tests
             public override void EndOfRequest() { base.EndOfRequest(); Terminada.Set(); }
         }
 
+        /// <summary>Dentro del sitio: cambia un appSettings de la petición en curso (Mono los guarda por ruta de la petición).</summary>
+        public static void Ajuste(string clave, string valor)
+        {
+            var ajustes = System.Configuration.ConfigurationManager.AppSettings;
+            typeof(System.Collections.Specialized.NameObjectCollectionBase).GetProperty("IsReadOnly", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(ajustes, false);
+            ajustes[clave] = valor;
+        }
+
         /// <summary>Dentro del sitio: la petición en curso de un usuario que inició sesión, con su sesión (a la página dada:
         /// con su dirección, Url.Action da las del sitio).</summary>
         public static HttpContextBase Usuario(long idUsuario, string pagina = "")

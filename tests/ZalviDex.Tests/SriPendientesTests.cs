@@ -35,9 +35,7 @@ namespace ZalviDex.Tests
                 foreach (var contexto in new[] { peticion, null })
                 {
                     HttpContext.Current = contexto;
-                    var ajustes = ConfigurationManager.AppSettings;
-                    typeof(System.Collections.Specialized.NameObjectCollectionBase).GetProperty("IsReadOnly", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(ajustes, false);
-                    ajustes[clave] = valor;
+                    SitioAspNet.Ajuste(clave, valor);
                 }
                 HttpContext.Current = peticion;
             }
