@@ -99,3 +99,35 @@ namespace WebEfacturity.Models { }
 namespace WebEfacturity.Services.CorreoElectronico { }
 namespace ZalviDex.Services.CorreoElectronico { }
 namespace ZalviDex.Services.RootService { }
+namespace Efacturity.Business { }
+namespace EfacturityServices { }
+namespace Efacturity.Models.Enum { }
+namespace Base.Infraestructure.Application.Core { }
+namespace Base.Infraestructure.Application.Enum { }
+namespace Base.Infraestructure.Data.DbEnum { }
+namespace Base.Comun.Util { }
+namespace Efacturity.Models.Services.Responses { }
+namespace WebEfacturity.Classes { }
+namespace WebEfacturity.Infraestructure.Util { }
+namespace ZalviDex.Util { }
+namespace ApoloProcess { }
+namespace ApoloReport { }
+namespace AgricolaMVC.Services { }
+namespace ZalviDex.WSDTECWebService { }
+namespace Efacturity.Logic.Facturacion.Logic { }
+namespace Efacturity.Logic.Administrativo { }
+namespace Efacturity.Logic.Compras { }
+namespace Efacturity.Logic.Contabilidad { }
+namespace Generales.Services.Core { }
+namespace AgricolaMVC.Extensions { }
+namespace AgricolaData.Services.General { }
+namespace ZalviDex.Services.exceptions { }
+namespace Efacturity.Models.Identificacion { }
+namespace XAdES_BES { }
+namespace ZalviDex.Services.Validators { }
+namespace ApoloWeb.Models { }
+namespace ApoloWeb.Controllers { }
+namespace ZalviDex.Services.Clases { }
+namespace ETRModel { }
+// Imported with "using static" by a FacturaReembolsoController fragment; none of its members is used.
+namespace ZalviDex.Models.Common { public static class Constante { } }

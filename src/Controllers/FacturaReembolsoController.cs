@@ -39,7 +39,7 @@ namespace AgricolaMVC.Controllers
         private readonly ProductosClient ClaseProducto = new ProductosClient();
         private ConteoDocumentosClass conteoDocumentosClass;
         private Context _context = new Context();
-        private readonly ImpuestosId impuestosId = new ImpuestosId();
+        private ImpuestosId impuestosId = new ImpuestosId();
         private readonly OrdenFacturacionClient ClaseOrdenFacturacion = new OrdenFacturacionClient();
         private readonly AlertController alertController = new AlertController();
         private readonly PersonasClient ClasePersona = new PersonasClient();
@@ -85,7 +85,7 @@ namespace AgricolaMVC.Controllers
 
             ViewBag.IdTipoDocumento = classCombos.ListarComboTipoDocumentoSRI(idTipoDoc, empresa.IdEmpresa);
             ViewBag.IdPersona = classCombos.ListarComboProveedoresFactura(idPersona, empresa.IdEmpresa);
-            ViewBag.IdCodDocumento = classCombos.ListarNumDoc(documentosElectronicos.Where(x => !string.IsNullOrEmpty(x.Secuencial)).Select(x => x.Secuencial).ToList(), codigo);
+            ViewBag.IdCodDocumento = classCombos.ListarNumDocReembolso(documentosElectronicos.Where(x => !string.IsNullOrEmpty(x.Secuencial)).Select(x => x.Secuencial).ToList(), codigo);
             ViewBag.IdFormaPago = classCombos.ListarComboFormaPago(IdFormaPago);
 
             ListarDocumentosElectronicosViewModel model = new ListarDocumentosElectronicosViewModel

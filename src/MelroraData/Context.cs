@@ -31,6 +31,7 @@ namespace MelroraData
         public virtual DbSet<DocumentoDetalle> DocumentoDetalles { get; set; }
         public virtual DbSet<DocumentoFacturaReembolsoCabecera> DocumentoFacturaReembolsoCabeceras { get; set; }
         public virtual DbSet<DocumentoFacturaReembolsoDetalle> DocumentoFacturaReembolsoDetalles { get; set; }
+        public virtual DbSet<DocumentoFacturaReembolsoComprobante> DocumentoFacturaReembolsoComprobantes { get; set; }
         public virtual DbSet<DocumentoGuiaRemisionCabecera> DocumentoGuiaRemisionCabeceras { get; set; }
         public virtual DbSet<DocumentoGuiaRemisionDetalle> DocumentoGuiaRemisionDetalles { get; set; }
         public virtual DbSet<Empresa> Empresas { get; set; }

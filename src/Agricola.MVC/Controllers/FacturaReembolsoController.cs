@@ -241,7 +241,7 @@ namespace AgricolaMVC.Controllers
                 else
                     strExtension = ".pdf";
 
-                var pdfPath = Path.Combine(@"C:\PruebasFacturacion", "pdf");
+                var pdfPath = @"C:\PruebasFacturacion\pdf";
 
                 if (!Directory.Exists(pdfPath))
                     Directory.CreateDirectory(pdfPath);
@@ -250,6 +250,7 @@ namespace AgricolaMVC.Controllers
                     Directory.CreateDirectory(pdfPath);
 
                 FileContentResult file = File(renderedBytes, mime, reporte.ClaveAccesoXML + strExtension);
+                System.IO.File.Delete(pdfPath + "\\" + file.FileDownloadName); // Mono: el adjunto de un correo enviado puede tener abierto el PDF anterior
                 System.IO.File.WriteAllBytes(pdfPath + "\\" + file.FileDownloadName, file.FileContents);
 
                 #region ESPECIAL PRINT POS
@@ -261,9 +262,9 @@ namespace AgricolaMVC.Controllers
                         var posprintPath = Path.Combine(Server.MapPath("~/Plantillas"), "rptFacturaPOS.rdlc");
 
                         LocalReport posReport = new LocalReport();
-                        if (System.IO.File.Exists(strPathReporte))
+                        if (System.IO.File.Exists(posprintPath))
                         {
-                            localReport.ReportPath = strPathReporte;
+                            posReport.ReportPath = posprintPath;
                         }
                         else
                         {

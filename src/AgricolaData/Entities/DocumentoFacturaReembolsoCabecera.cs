@@ -15,6 +15,7 @@ namespace AgricolaData.Entities
         public bool? DocFirmado { get; set; }
         public bool? EsOrdenFacturacionCargada { get; set; }
         public DateTime FechaEmision { get; set; }
+        public DateTime? FechaAutorizacion { get; set; }
         public long? IdEmpresa { get; set; }
         public long? IdEmpresaReceptora { get; set; }
         public long? IdEstablecimiento { get; set; }

@@ -6,6 +6,7 @@ namespace AgricolaData.ViewModel
         public int Id { get; set; }
         public string ComprobantevTipo { get; set; }
         public string RucEmpresa { get; set; }
+        public string SecuenciaDocumento { get; set; }
     }
 
     /// <summary>El comprobante cuya autorización se consulta al SRI.</summary>

@@ -26,16 +26,8 @@ using static ZalviDex.Models.Common.Constante;
 
 namespace AgricolaMVC.Controllers
 {
-    public class FacturaReembolsoController : Controller
+    public partial class FacturaReembolsoController : Controller
     {
-        private DocumentosElectronicosClient documentosElectronicosClient;
-        private CatalogosClient catalogosClient;
-        private ZalviDex.Clases.ConteoDocumentosClass conteoDocumentosClass;
-        private Logger _log;
-        private ApoloData.Context _context;
-
-        ZalviDex.Clases.ClassCombos classCombos;
-        ZalviDex.Controllers.AlertController alertController;
         [HttpPost]
         public ActionResult RegistrarDocumento(Efacturity.Models.DocumentoElectronicoFacturadorModel modelo)
         {
@@ -70,7 +62,7 @@ namespace AgricolaMVC.Controllers
                     if (documento.Exitoso)
                     {
                         TempData["notification"] = alertController.Alerts("Registro", "Se registro correctamente el Documento", NotificationType.success);
-                        return RedirectToAction("RevisionDocumento", "FacturaReembolso", new { documento.IdDocumentoCabecera });
+                        return RedirectToAction("RevisionDocumento", "FacturaReembolso", new { id = documento.IdDocumentoCabecera });
                     }
                     else
                     {

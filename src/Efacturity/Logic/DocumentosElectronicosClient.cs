@@ -13,7 +13,7 @@ namespace Efacturity.Logic
     /// Facturas de la empresa del usuario: crearlas con su numeración, leerlas para revisarlas, los cálculos de líneas y
     /// totales por tarifa de IVA (reglas del SRI), y los clientes que se crean desde el formulario.
     /// </summary>
-    public class DocumentosElectronicosClient : ClienteBase
+    public partial class DocumentosElectronicosClient : ClienteBase
     {
         /// <summary>Línea: subtotal = cantidad × precio − descuento (el descuento es un porcentaje del bruto); IVA = subtotal × tarifa del producto.</summary>
         public DocumentoElectronicoSubtotalesRespuesta CalcularSubtotalProducto(DocumentoElectronicoSubtotalesPeticion data, long IdEmpresa)
@@ -57,26 +57,8 @@ namespace Efacturity.Logic
             if (usuario == null) { respuesta.Mensaje = "El usuario no pertenece a una empresa."; return respuesta; }
             long IdEmpresa = usuario.IdEmpresa;
             var items = (modelo.Items ?? new List<ItemDocumentCabeceraModel>()).Where(c => c != null && c.IdProducto > 0).ToList();
-            var persona = _context.Personas.FirstOrDefault(c => c.Activo && c.IdEmpresa == IdEmpresa && c.IdPersona == modelo.IdPersona);
-            var establecimiento = _context.Establecimientos.FirstOrDefault(c => c.Activo && c.IdEmpresa == IdEmpresa && c.IdEstablecimiento == modelo.IdEstablecimiento);
-            var puntoVenta = _context.PuntoVentas.FirstOrDefault(c => c.Activo && c.IdPuntoVenta == modelo.IdPuntoVenta && c.IdEstablecimiento == modelo.IdEstablecimiento);
-            var tipoDocumento = _context.TipoDocumentos.FirstOrDefault(c => c.Activo && c.Nombre == "Factura" && c.DocumentoSri == true);
-
-            if (items.Count == 0) respuesta.Mensaje = "Factura debe tener al menos un item agregado.";
-            else if (persona == null) respuesta.Mensaje = "Verifique que la persona sea la correcta.";
-            else if (establecimiento == null) respuesta.Mensaje = "Verifique que el establecimiento sea el correcto.";
-            else if (puntoVenta == null) respuesta.Mensaje = "Verifique que el punto de venta sea el correcto.";
-            else if (modelo.IdFormaPago == null || !_context.FormaPagos.Any(c => c.Activo && c.IdFormaPago == modelo.IdFormaPago)) respuesta.Mensaje = "Verifique que la forma de pago sea correcta.";
-            else if (items.Any(c => c.Cantidad <= 0 || c.Precio < 0 || c.Descuento < 0 || c.Descuento > 100)) respuesta.Mensaje = "Verifique la cantidad, el precio y el descuento de cada item.";
+            var (persona, establecimiento, puntoVenta, tipoDocumento, secuencia, productos) = ValidarNuevaFactura(modelo, IdEmpresa, items, respuesta);
             if (respuesta.Mensaje != null) return respuesta;
-
-            var ids = items.Select(c => c.IdProducto).ToList();
-            var productos = _context.Productos.Include("Impuesto").Where(c => c.Activo && c.IdEmpresa == IdEmpresa && ids.Contains(c.IdProducto)).ToDictionary(c => c.IdProducto);
-            if (items.Any(c => !productos.ContainsKey(c.IdProducto))) { respuesta.Mensaje = "Escoja productos de la empresa."; return respuesta; }
-
-            var secuencia = _context.SecuenciaDocumentos.FirstOrDefault(c => c.Activo && c.IdEmpresa == IdEmpresa && c.IdTipoDocumento == tipoDocumento.IdTipoDocumento
-                && c.IdEstablecimiento == establecimiento.IdEstablecimiento && c.IdPuntoVenta == puntoVenta.IdPuntoVenta);
-            if (secuencia == null) { respuesta.Mensaje = "No hay numeración de facturas para el establecimiento y punto de venta escogidos."; return respuesta; }
 
             var lineas = items.Select(c => (Item: c, Producto: productos[c.IdProducto], Linea: Linea(c.Cantidad, c.Precio, c.Descuento, productos[c.IdProducto].Impuesto))).ToList();
             var totales = Totalizar(lineas.Select(c => (c.Producto.Impuesto, c.Linea)).ToList());
@@ -108,15 +90,7 @@ namespace Efacturity.Logic
                 });
             }
 
-            var campos = _context.CamposInformacionAdicionals.FirstOrDefault(c => c.Activo && c.IdEmpresa == IdEmpresa && c.IdTipoDocumento == tipoDocumento.IdTipoDocumento);
-            if (campos != null)
-            {
-                var adicional = new CabeceraCamposInformacionAdicional { Activo = true, IdCabecera = cabecera.IdDocumentoCabecera, IdTipoDocumento = tipoDocumento.IdTipoDocumento, IdCamposInformacionAdicional = campos.IdCamposInformacionAdicional, FechaCreacion = DateTime.Now };
-                for (int i = 1; i <= 10; i++)
-                    typeof(CabeceraCamposInformacionAdicional).GetProperty("ContenidoInformacionAdicional_" + i)
-                        .SetValue(adicional, typeof(DocumentoElectronicoModel).GetProperty("InformacionAdicional_" + i).GetValue(modelo));
-                _context.CabeceraCamposInformacionAdicionals.Add(adicional);
-            }
+            GuardarInformacionAdicional(modelo, IdEmpresa, tipoDocumento.IdTipoDocumento, cabecera.IdDocumentoCabecera);
             _context.SaveChanges();
 
             respuesta.Exitoso = true;
@@ -124,6 +98,49 @@ namespace Efacturity.Logic
             respuesta.Secuencial = cabecera.Secuencial;
             respuesta.Mensaje = "Se registro correctamente el Documento";
             return respuesta;
+        }
+
+        /// <summary>
+        /// Lo que se revisa antes de crear una factura o una factura de reembolso: items, cliente, establecimiento, punto de venta,
+        /// forma de pago, valores de las líneas, productos de la empresa y numeración de facturas; el error queda en respuesta.Mensaje.
+        /// </summary>
+        private (Persona, Establecimiento, PuntoVenta, TipoDocumento, SecuenciaDocumentos, Dictionary<long, Producto>) ValidarNuevaFactura(DocumentoElectronicoModel modelo, long IdEmpresa, List<ItemDocumentCabeceraModel> items, DocumentoElectronicoModel respuesta)
+        {
+            var persona = _context.Personas.FirstOrDefault(c => c.Activo && c.IdEmpresa == IdEmpresa && c.IdPersona == modelo.IdPersona);
+            var establecimiento = _context.Establecimientos.FirstOrDefault(c => c.Activo && c.IdEmpresa == IdEmpresa && c.IdEstablecimiento == modelo.IdEstablecimiento);
+            var puntoVenta = _context.PuntoVentas.FirstOrDefault(c => c.Activo && c.IdPuntoVenta == modelo.IdPuntoVenta && c.IdEstablecimiento == modelo.IdEstablecimiento);
+            var tipoDocumento = _context.TipoDocumentos.FirstOrDefault(c => c.Activo && c.Nombre == "Factura" && c.DocumentoSri == true);
+
+            if (items.Count == 0) respuesta.Mensaje = "Factura debe tener al menos un item agregado.";
+            else if (persona == null) respuesta.Mensaje = "Verifique que la persona sea la correcta.";
+            else if (establecimiento == null) respuesta.Mensaje = "Verifique que el establecimiento sea el correcto.";
+            else if (puntoVenta == null) respuesta.Mensaje = "Verifique que el punto de venta sea el correcto.";
+            else if (modelo.IdFormaPago == null || !_context.FormaPagos.Any(c => c.Activo && c.IdFormaPago == modelo.IdFormaPago)) respuesta.Mensaje = "Verifique que la forma de pago sea correcta.";
+            else if (items.Any(c => c.Cantidad <= 0 || c.Precio < 0 || c.Descuento < 0 || c.Descuento > 100)) respuesta.Mensaje = "Verifique la cantidad, el precio y el descuento de cada item.";
+            if (respuesta.Mensaje != null) return default;
+
+            var ids = items.Select(c => c.IdProducto).ToList();
+            var productos = _context.Productos.Include("Impuesto").Where(c => c.Activo && c.IdEmpresa == IdEmpresa && ids.Contains(c.IdProducto)).ToDictionary(c => c.IdProducto);
+            if (items.Any(c => !productos.ContainsKey(c.IdProducto))) { respuesta.Mensaje = "Escoja productos de la empresa."; return default; }
+
+            var secuencia = _context.SecuenciaDocumentos.FirstOrDefault(c => c.Activo && c.IdEmpresa == IdEmpresa && c.IdTipoDocumento == tipoDocumento.IdTipoDocumento
+                && c.IdEstablecimiento == establecimiento.IdEstablecimiento && c.IdPuntoVenta == puntoVenta.IdPuntoVenta);
+            if (secuencia == null) respuesta.Mensaje = "No hay numeración de facturas para el establecimiento y punto de venta escogidos.";
+            return (persona, establecimiento, puntoVenta, tipoDocumento, secuencia, productos);
+        }
+
+        /// <summary>Los valores de los campos adicionales que la empresa definió para el tipo de documento.</summary>
+        private void GuardarInformacionAdicional(DocumentoElectronicoModel modelo, long IdEmpresa, long IdTipoDocumento, long IdCabecera)
+        {
+            var campos = _context.CamposInformacionAdicionals.FirstOrDefault(c => c.Activo && c.IdEmpresa == IdEmpresa && c.IdTipoDocumento == IdTipoDocumento);
+            if (campos != null)
+            {
+                var adicional = new CabeceraCamposInformacionAdicional { Activo = true, IdCabecera = IdCabecera, IdTipoDocumento = IdTipoDocumento, IdCamposInformacionAdicional = campos.IdCamposInformacionAdicional, FechaCreacion = DateTime.Now };
+                for (int i = 1; i <= 10; i++)
+                    typeof(CabeceraCamposInformacionAdicional).GetProperty("ContenidoInformacionAdicional_" + i)
+                        .SetValue(adicional, typeof(DocumentoElectronicoModel).GetProperty("InformacionAdicional_" + i).GetValue(modelo));
+                _context.CabeceraCamposInformacionAdicionals.Add(adicional);
+            }
         }
 
         /// <summary>La factura de la empresa del usuario para revisarla; null si no existe o ya está autorizada.</summary>
@@ -296,8 +313,14 @@ namespace Efacturity.Logic
             var idEmpresas = _context.UsuariosxEmpresas.Where(c => c.Activo && c.IdUsuario == IdUsuario).Select(c => c.IdEmpresa).ToList();
             var d = _context.DocumentoCabecera.Include("Empresa").Include("Persona").Include("FormaPago").Include("Establecimiento")
                 .First(c => c.IdDocumentoCabecera == IdDocumentoCabecera && (idEmpresas.Contains(c.IdEmpresa.Value) || idEmpresas.Contains(c.IdEmpresaReceptora.Value)));
-            string V(decimal? valor) => (valor ?? 0m).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
             var lineas = _context.DocumentoDetalles.Include("Producto.Impuesto").Where(c => c.Activo && c.IdDocumentoCabecera == IdDocumentoCabecera).ToList();
+            LlenarReporte(reporte, d, lineas);
+        }
+
+        /// <summary>Los parámetros y las líneas del RIDE de una factura (también de la de reembolso, copiada en una DocumentoCabecera).</summary>
+        private void LlenarReporte(ReporteDocumentoElectronico reporte, DocumentoCabecera d, List<DocumentoDetalle> lineas)
+        {
+            string V(decimal? valor) => (valor ?? 0m).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
             decimal Base(decimal tarifa) => lineas.Where(c => (c.Producto?.Impuesto?.Tarifa ?? 0m) == tarifa).Sum(c => c.SubTotal);
             decimal Iva(decimal tarifa) => lineas.Where(c => (c.Producto?.Impuesto?.Tarifa ?? 0m) == tarifa).Sum(c => c.Total - c.SubTotal);
             var tarifaGeneral = lineas.Select(c => c.Producto?.Impuesto?.Tarifa ?? 0m).Where(t => t != 0m && t != 5m && t != 8m).DefaultIfEmpty(15m).Max();
@@ -345,7 +368,7 @@ namespace Efacturity.Logic
                 typeof(ReporteDocumentoElectronico).GetProperty("Par_NombreInfo" + i).SetValue(reporte, nombres == null ? "" : (string)typeof(CamposInformacionAdicional).GetProperty("NombreInformacionAdicional_" + i).GetValue(nombres) ?? "");
                 typeof(ReporteDocumentoElectronico).GetProperty("Par_ContenidoInfo" + i).SetValue(reporte, contenidos == null ? "" : (string)typeof(CabeceraCamposInformacionAdicional).GetProperty("ContenidoInformacionAdicional_" + i).GetValue(contenidos) ?? "");
             }
-            reporte.DetalleDocumentoElectronico = lineas.Select(c => new DetalleReporteDocumentoElectronico
+            reporte.DetalleDocumentoElectronico = lineas.Select(c => new ReporteDocumentoElectronicoDetalle
             {
                 CodPrincipal = c.Producto?.Codigo ?? "", CodAuxiliar = c.Producto?.CodigoAuxiliar ?? "", Descripcion = c.Producto?.Nombre ?? c.DetalleDocumento,
                 Cantidad = c.Cantidad.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture), PrecioUnitario = V(c.Precio), Descuento = V(c.ValorDescuento),
@@ -384,6 +407,11 @@ namespace Efacturity.Logic
                 ComprobantevIvatotal = c.ComprobantevIvatotal, TotalDescuento = c.ComprobantevDescuentoTotal, ComprobantevTotal = c.ComprobantevTotal,
                 ErroresDocumentos = ErroresEnvio(c)
             }).ToList();
+            return FiltrarEstado(lista, estado, tab);
+        }
+
+        private static IEnumerable<DocumentoElectronicoModel> FiltrarEstado(List<DocumentoElectronicoModel> lista, string estado, string tab)
+        {
             switch ((string.IsNullOrEmpty(estado) ? tab : estado)?.ToLower())
             {
                 case "noenviados": return lista.Where(c => c.DocAutorizado != true && c.DocAnulado != true).ToList();

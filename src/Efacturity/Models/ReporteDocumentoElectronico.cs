@@ -61,11 +61,11 @@ namespace Efacturity.Models
         public string Par_ContenidoInfo9 { get; set; }
         public string Par_NombreInfo10 { get; set; }
         public string Par_ContenidoInfo10 { get; set; }
-        public List<DetalleReporteDocumentoElectronico> DetalleDocumentoElectronico { get; set; } = new List<DetalleReporteDocumentoElectronico>();
+        public List<ReporteDocumentoElectronicoDetalle> DetalleDocumentoElectronico { get; set; } = new List<ReporteDocumentoElectronicoDetalle>();
     }
 
     /// <summary>Una línea del RIDE (columnas de DsReporte.vwDetalleFactura).</summary>
-    public class DetalleReporteDocumentoElectronico
+    public class ReporteDocumentoElectronicoDetalle
     {
         public string CodPrincipal { get; set; }
         public string CodAuxiliar { get; set; }

@@ -24,16 +24,28 @@ namespace WebApiRest.Services
         public CRespuestaAutorizacion AutorizacionComprobantePrueba(string claveAcceso) => Autorizar("SriAutorizacionPruebas", claveAcceso);
         public CRespuestaAutorizacion AutorizacionComprobanteoffline(string claveAcceso) => Autorizar("SriAutorizacionProduccion", claveAcceso);
 
-        private static CRespuestaRecepcion Recibir(string url, string base64) =>
-            Leer<CRespuestaRecepcion>(Enviar(url, new XElement(Recepcion + "validarComprobante", new XElement("xml", base64))), "RespuestaRecepcionComprobante");
+        /// <summary>La clave de acceso del último comprobante enviado con SendDocument.</summary>
+        public string ClaveAccesoEnviada { get; private set; }
+
+        /// <summary>Envía un comprobante firmado a la recepción de la dirección dada y recuerda su clave de acceso.</summary>
+        public CRespuestaRecepcion SendDocument(byte[] xml, string direccion)
+        {
+            ClaveAccesoEnviada = XDocument.Load(new MemoryStream(xml)).Descendants("claveAcceso").Select(c => c.Value).FirstOrDefault();
+            return RecibirEn(direccion, System.Convert.ToBase64String(xml));
+        }
+
+        private static CRespuestaRecepcion Recibir(string clave, string base64) => RecibirEn(ConfigurationManager.AppSettings[clave], base64);
+
+        private static CRespuestaRecepcion RecibirEn(string direccion, string base64) =>
+            Leer<CRespuestaRecepcion>(Enviar(direccion, new XElement(Recepcion + "validarComprobante", new XElement("xml", base64))), "RespuestaRecepcionComprobante");
 
         private static CRespuestaAutorizacion Autorizar(string url, string claveAcceso) =>
-            Leer<CRespuestaAutorizacion>(Enviar(url, new XElement(Autorizacion + "autorizacionComprobante", new XElement("claveAccesoComprobante", claveAcceso))), "RespuestaAutorizacionComprobante");
+            Leer<CRespuestaAutorizacion>(Enviar(ConfigurationManager.AppSettings[url], new XElement(Autorizacion + "autorizacionComprobante", new XElement("claveAccesoComprobante", claveAcceso))), "RespuestaAutorizacionComprobante");
 
-        private static XDocument Enviar(string clave, XElement operacion)
+        private static XDocument Enviar(string direccion, XElement operacion)
         {
             var sobre = new XElement(Soap + "Envelope", new XAttribute(XNamespace.Xmlns + "soapenv", Soap), new XElement(Soap + "Body", operacion));
-            var peticion = (HttpWebRequest)WebRequest.Create(ConfigurationManager.AppSettings[clave]);
+            var peticion = (HttpWebRequest)WebRequest.Create(direccion);
             peticion.Method = "POST";
             peticion.ContentType = "text/xml;charset=\"utf-8\"";
             peticion.Accept = "text/xml";

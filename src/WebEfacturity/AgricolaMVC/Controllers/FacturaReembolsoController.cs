@@ -33,6 +33,7 @@ namespace AgricolaMVC.Controllers
                 if (!result1.Exitoso)
                 {
                     TempData["notification"] = alertController.Alerts("Información", result1.Mensaje, NotificationType.error);
+                    return RedirectToAction("RevisionDocumento", new { id = IdDocumentoFacturaReembolsoCabecera });
                 }
 
                 var IdUsuario = DocumentoCabecera.IdUsuario.GetValueOrDefault();
@@ -89,6 +90,7 @@ namespace AgricolaMVC.Controllers
                     }
                 });
 
+                await GenerarXmlReembolso(DocumentoCabecera, xmlClaveAcceso);
                 var firmaXmlDto = new FirmaXmlDto();
 
                 int idfactura = 0;
@@ -132,6 +134,7 @@ namespace AgricolaMVC.Controllers
                     var comprobante = _context.DocumentoFacturaReembolsoCabeceras.FirstOrDefault(c => c.IdDocumentoFacturaReembolsoCabecera == firmaXmlDto.Id);
                     comprobante.pathDocFirmado = @"C:\\PruebasFacturacion\\\\documentosfirmados\\\\" + xmlClaveAcceso + ".xml";
                     comprobanteFirmar.RutaFirmado = @"C:\\PruebasFacturacion\\\\documentosfirmados\\\\" + xmlClaveAcceso + ".xml";
+                    await firma.Sign(comprobanteFirmar.RutaGenerado, comprobanteFirmar.RutaFirmado, rutasdatosFE.Dfeubicacionarchivop12, rutasdatosFE.Dfecontrasena);
                     comprobante.DocFirmado = true;
 					await _context.SaveChangesAsync();
 
@@ -163,10 +166,10 @@ namespace AgricolaMVC.Controllers
                         System.Diagnostics.Trace.TraceInformation("xmlByte");
                         firmaXmlDto.SecuenciaDocumento = xmlClaveAcceso;
                         var serviceUrl1 = "";
-                        serviceUrl1 = ConfiguracionGeneral.GetSoapAddressRecepcion();
+                        serviceUrl1 = ConfiguracionGeneral.GetSoapAddressPruebasRecepcion();
                         if (ambienteSri == "2")
                         {
-                            serviceUrl1 = ConfiguracionGeneral.GetSoapAddressPruebasRecepcion();
+                            serviceUrl1 = ConfiguracionGeneral.GetSoapAddressRecepcion();
                         }
 
                         var result = useDevtoysSoap.SendDocument(xmlByte, serviceUrl1);

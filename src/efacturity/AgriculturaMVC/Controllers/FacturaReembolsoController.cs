@@ -25,15 +25,8 @@ using ApoloWeb.Controllers;
 
 namespace AgricolaMVC.Controllers
 {
-    public class FacturaReembolsoController : Controller
+    public partial class FacturaReembolsoController : Controller
     {
-        private DocumentosElectronicosClient documentosElectronicosClient;
-
-        private CatalogosClient catalogosClient;
-        private Logger _log;
-        private Context _context;
-        private ZalviDex.Clases.ClassCombos classCombos;
-        private ZalviDex.Controllers.AlertController alertController;
         #region Edicion
 
 
@@ -68,7 +61,7 @@ namespace AgricolaMVC.Controllers
                     {
 
                         TempData["notification"] = alertController.Alerts("Edicion", "Se edito correctamente el Documento", ZalviDex.Services.Enum.NotificationType.success);
-                        return RedirectToAction("RevisionDocumento", "FacturaReembolso", new { idDocumento = result.IdDocumentoCabecera });
+                        return RedirectToAction("RevisionDocumento", "FacturaReembolso", new { id = result.IdDocumentoCabecera });
                     }
 
                     TempData["notification"] = alertController.Alerts("Edicion Factura", result.Mensaje, ZalviDex.Services.Enum.NotificationType.error);

@@ -30,13 +30,8 @@ using ZalviDex.WSDTECWebService;
 
 namespace AgricolaMVC.Controllers
 {
-    public class FacturaReembolsoController : Controller
+    public partial class FacturaReembolsoController : Controller
     {
-        private DocumentosElectronicosClient documentosElectronicosClient;
-        private NLog.Logger _logger;
-        private Context _context;
-        private ClassCombos classCombos;
-        private AlertController alertController;
 
 
 
