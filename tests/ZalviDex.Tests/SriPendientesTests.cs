@@ -29,7 +29,7 @@ namespace ZalviDex.Tests
             private static OrdenFacturacionController Controlador(long idUsuario) => ConfiguracionEmpresaTests.Casos.Controlador<OrdenFacturacionController>(idUsuario);
 
             /// <summary>El ajuste de la petición en curso y el de fuera de toda petición (Mono guarda los appSettings por ruta de la petición).</summary>
-            private static void Ajuste(string clave, string valor)
+            internal static void Ajuste(string clave, string valor)
             {
                 var peticion = HttpContext.Current;
                 foreach (var contexto in new[] { peticion, null })
