@@ -71,7 +71,7 @@ namespace ZalviDex.Tests
                 Assert.Contains("001-002-000000123", MaestrosTests.Casos.Html(revision, vista, "RevisionDocumento"));
                 var r = (DocumentoElectronicoFacturadorModel)vista.Model;
                 Assert.Equal(("001-001-000000008", 20m, 5.5m, 3m, 28.5m), (r.Secuencial, r.ComprobantevSubtotal12.Value, r.ComprobantevSubtotal0, r.ComprobantevIvatotal, r.ComprobantevTotal));
-                Assert.Equal((30m, 4.5m, "0992222222001"), (r.TotalBaseImponibleReembolso, r.TotalImpuestoReembolso, r.Items2.Single().IdentificacionProveedor));
+                Assert.Equal((30m, 4.5m, "0992222222001"), (r.Items2.Sum(c => c.BaseImponible), r.Items2.Sum(c => c.ValorImpuesto), r.Items2.Single().IdentificacionProveedor));
 
                 var edicion = Controlador(1000);
                 var paginaEdicion = (ViewResult)edicion.EditarDocumentoElectronico(id);

@@ -24,10 +24,10 @@ namespace AgricolaMVC.Controllers
         private RespuestaAutorizacionSri respuestaAutorizacionSri;
         private readonly CSriws useDevtoysSoap = new CSriws();
 
-        /// <summary>Escribe el XML sin firmar de la factura de reembolso y registra su ruta (y la del firmado) en TbrutasXml.</summary>
+        /// <summary>Escribe el XML sin firmar de la factura de reembolso y registra su ruta en TbrutasXml.</summary>
         private async Task GenerarXmlReembolso(DocumentoFacturaReembolsoCabecera d, string claveAcceso)
         {
-            var lineas = _context.DocumentoFacturaReembolsoDetalles.Include("Producto.Impuesto").Where(c => c.Activo && c.IdDocumentoFacturaReembolsoCabecera == d.IdDocumentoFacturaReembolsoCabecera).ToList();
+            var lineas = documentosElectronicosClient.LineasReembolso(new System.Collections.Generic.List<long> { d.IdDocumentoFacturaReembolsoCabecera });
             var comprobantes = documentosElectronicosClient.ComprobantesReembolso(d.IdDocumentoFacturaReembolsoCabecera);
             var t = DocumentosElectronicosClient.TotalesReembolso(lineas);
             string V(decimal valor) => DocElectLiquidacionCompraClass.V(valor);

@@ -99,24 +99,14 @@ namespace Efacturity.Logic
             var lineas = LineasReembolso(new List<long> { IdDocumentoFacturaReembolsoCabecera });
             var modelo = MapearReembolso(documento, lineas);
             modelo.NumeroDecimales = _context.Empresas.Where(c => c.IdEmpresa == IdEmpresa).Select(c => c.NumDecimales).FirstOrDefault() ?? 2;
-            foreach (var d in lineas)
-            {
-                modelo.Items.Add(new ItemDocumentCabeceraModel
-                {
-                    IdDocumentoDetalle = d.IdDocumentoFacturaReembolsoCabeceraDetalle, IdProducto = d.IdProducto ?? 0, NombreProducto = d.Producto?.Nombre ?? d.DetalleDocumento, Descripcion = d.DetalleDocumento,
-                    Cantidad = d.Cantidad, Precio = d.Precio, PrecioManual = d.Producto?.PrecioManual, Descuento = d.Descuento, ValorDescuento = d.ValorDescuento ?? 0,
-                    Subtotal = d.SubTotal, PorcentajeIva = d.Producto?.Impuesto?.Tarifa ?? 0, NombreImpuesto = d.Producto?.Impuesto?.Nombre, Ivatotal = d.Total - d.SubTotal, Total = d.Total
-                });
-            }
+            modelo.Items.AddRange(lineas.Select(ComoDetalle).Select(Item));
             modelo.Items2 = ComprobantesReembolso(IdDocumentoFacturaReembolsoCabecera).Select(c => new ItemDocumentoDetalleRetencionModel
             {
-                IdDocumentoFacturaReembolsoComprobante = c.IdDocumentoFacturaReembolsoComprobante, IdTipoDocumentoObjetoRetencion = c.IdTipoDocumento, NombreTipoDocumento = c.TipoDocumento?.Nombre,
+                IdTipoDocumentoObjetoRetencion = c.IdTipoDocumento, NombreTipoDocumento = c.TipoDocumento?.Nombre,
                 IdTipoIdentificacion = c.IdTipoIdentificacion, IdTipoTipoPersona = c.IdTipoPersona, IdentificacionProveedor = c.IdentificacionProveedor, NumComprobante = c.NumComprobante,
                 NumeroAutorizacion = c.NumeroAutorizacion, FechaEmision = c.FechaEmision, IdCodigoRetencion = c.IdImpuesto, CodigoRetencion = c.Impuesto?.Codigo + " " + c.Impuesto?.Nombre,
                 BaseImponible = c.BaseImponible, ValorImpuesto = c.ValorImpuesto
             }).ToList();
-            modelo.TotalBaseImponibleReembolso = modelo.Items2.Sum(c => c.BaseImponible);
-            modelo.TotalImpuestoReembolso = modelo.Items2.Sum(c => c.ValorImpuesto);
             var contenidos = _context.CabeceraCamposInformacionAdicionals.FirstOrDefault(c => c.Activo && c.IdCabecera == documento.IdDocumentoFacturaReembolsoCabecera && c.IdTipoDocumento == documento.IdTipoDocumento);
             for (int i = 1; contenidos != null && i <= 10; i++)
                 typeof(DocumentoElectronicoModel).GetProperty("InformacionAdicional_" + i).SetValue(modelo, typeof(CabeceraCamposInformacionAdicional).GetProperty("ContenidoInformacionAdicional_" + i).GetValue(contenidos));
@@ -154,10 +144,7 @@ namespace Efacturity.Logic
                 FechaAutorizacion = r.FechaAutorizacion, FechaEmision = r.FechaEmision
             };
             Copiar(TotalesReembolso(lineas), factura);
-            LlenarReporte(reporte, factura, lineas.Select(l => new DocumentoDetalle
-            {
-                Producto = l.Producto, DetalleDocumento = l.DetalleDocumento, Cantidad = l.Cantidad, Precio = l.Precio, Descuento = l.Descuento, ValorDescuento = l.ValorDescuento, SubTotal = l.SubTotal, Total = l.Total
-            }).ToList());
+            LlenarReporte(reporte, factura, lineas.Select(ComoDetalle).ToList());
             reporte.Comprobantes = ComprobantesReembolso(IdDocumentoFacturaReembolsoCabecera).Select(c => new ReporteDocumentoElectronicoDetalle
             {
                 Cantidad = c.TipoDocumento?.Nombre, ValorIva0 = c.NumComprobante, PrecioUnitario = c.BaseImponible.ToString("0.00", CultureInfo.InvariantCulture),
@@ -213,7 +200,13 @@ namespace Efacturity.Logic
             }
         }
 
-        private List<DocumentoFacturaReembolsoDetalle> LineasReembolso(List<long> ids)
+        /// <summary>La línea del reembolso con las columnas de una línea de factura, para lo que se comparte con la factura.</summary>
+        private static DocumentoDetalle ComoDetalle(DocumentoFacturaReembolsoDetalle l) => new DocumentoDetalle
+        {
+            IdProducto = l.IdProducto, Producto = l.Producto, DetalleDocumento = l.DetalleDocumento, Cantidad = l.Cantidad, Precio = l.Precio, Descuento = l.Descuento, ValorDescuento = l.ValorDescuento, SubTotal = l.SubTotal, Total = l.Total
+        };
+
+        internal List<DocumentoFacturaReembolsoDetalle> LineasReembolso(List<long> ids)
             => _context.DocumentoFacturaReembolsoDetalles.Include("Producto.Impuesto").Where(c => c.Activo && ids.Contains(c.IdDocumentoFacturaReembolsoCabecera)).ToList();
 
         internal List<DocumentoFacturaReembolsoComprobante> ComprobantesReembolso(long IdDocumentoFacturaReembolsoCabecera)

@@ -224,16 +224,7 @@ namespace Efacturity.Logic
                 ComprobantevSubtotalNoIva = documento.ComprobantevSubtotalNoIva ?? 0, ComprobantevSubtotalExcento = documento.ComprobantevSubtotalExcento ?? 0,
                 ComprobantevIvatotal = documento.ComprobantevIvatotal, TotalDescuento = documento.ComprobantevDescuentoTotal, ComprobantevTotal = documento.ComprobantevTotal
             };
-            foreach (var d in detalles)
-            {
-                var impuesto = d.Producto?.Impuesto;
-                modelo.Items.Add(new ItemDocumentCabeceraModel
-                {
-                    IdDocumentoDetalle = d.IdDocumentoDetalle, IdProducto = d.IdProducto ?? 0, NombreProducto = d.Producto?.Nombre ?? d.DetalleDocumento, Descripcion = d.DetalleDocumento,
-                    Cantidad = d.Cantidad, Precio = d.Precio, PrecioManual = d.Producto?.PrecioManual, Descuento = d.Descuento, ValorDescuento = d.ValorDescuento ?? 0,
-                    Subtotal = d.SubTotal, PorcentajeIva = impuesto?.Tarifa ?? 0, NombreImpuesto = impuesto?.Nombre, Ivatotal = d.Total - d.SubTotal, Total = d.Total
-                });
-            }
+            modelo.Items.AddRange(detalles.Select(Item));
             // El 5 % no tiene columna en la cabecera: su base y su IVA salen de las líneas.
             if (detalles.All(c => c.Producto?.Impuesto != null))
             {
@@ -249,6 +240,14 @@ namespace Efacturity.Logic
             modelo.ErroresDocumentos = ErroresEnvio(documento);
             return modelo;
         }
+
+        /// <summary>Una línea guardada (de factura, o de reembolso copiada en una DocumentoDetalle) como línea del formulario.</summary>
+        private static ItemDocumentCabeceraModel Item(DocumentoDetalle d) => new ItemDocumentCabeceraModel
+        {
+            IdDocumentoDetalle = d.IdDocumentoDetalle, IdProducto = d.IdProducto ?? 0, NombreProducto = d.Producto?.Nombre ?? d.DetalleDocumento, Descripcion = d.DetalleDocumento,
+            Cantidad = d.Cantidad, Precio = d.Precio, PrecioManual = d.Producto?.PrecioManual, Descuento = d.Descuento, ValorDescuento = d.ValorDescuento ?? 0,
+            Subtotal = d.SubTotal, PorcentajeIva = d.Producto?.Impuesto?.Tarifa ?? 0, NombreImpuesto = d.Producto?.Impuesto?.Nombre, Ivatotal = d.Total - d.SubTotal, Total = d.Total
+        };
 
         internal static ItemDocumentCabeceraModel Linea(decimal cantidad, decimal precio, decimal porcentajeDescuento, Impuesto impuesto)
         {

@@ -14,14 +14,11 @@ namespace Efacturity.Models
         public long? IdTipoIdentificacion { get; set; }
         public long? IdTipoTipoPersona { get; set; }
         public List<ItemDocumentoDetalleRetencionModel> Items2 { get; set; }
-        public decimal TotalBaseImponibleReembolso { get; set; }
-        public decimal TotalImpuestoReembolso { get; set; }
     }
 
     /// <summary>Un comprobante reembolsado: del proveedor, con su base imponible y el IVA de la tarifa escogida (IdCodigoRetencion es el Id del impuesto).</summary>
     public class ItemDocumentoDetalleRetencionModel
     {
-        public long IdDocumentoFacturaReembolsoComprobante { get; set; }
         public long? IdTipoDocumentoObjetoRetencion { get; set; }
         public string NombreTipoDocumento { get; set; }
         public long? IdTipoIdentificacion { get; set; }
