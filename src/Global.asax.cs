@@ -31,6 +31,8 @@ namespace ZalviDex
             AntiForgeryConfig.UniqueClaimTypeIdentifier = ClaimTypes.NameIdentifier;
             ValueProviderFactories.Factories.Add(new FormularioMultipartUtf8());
             AreaRegistration.RegisterAllAreas();
+            // Toda acción pide haber iniciado sesión (Forms la lleva a Seguridad/Login), salvo las [AllowAnonymous].
+            GlobalFilters.Filters.Add(new AuthorizeAttribute());
             RouteConfig.RegisterRoutes(RouteTable.Routes);
 
             // Los documentos firmados que el SRI aún no autorizó se consultan cada MinutosAutorizacionPendientes (0: nunca).

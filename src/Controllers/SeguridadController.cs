@@ -20,6 +20,7 @@ namespace ZalviDex.Controllers
 
         /// <summary>El formulario; los redireccionamientos por sesión vencida traen _mensaje, Exito o mensajeSesion.</summary>
         [HttpGet]
+        [AllowAnonymous]
         public ActionResult Login(string _mensaje = null, string Exito = null, string mensajeSesion = null)
         {
             ViewBag.Mensaje = new[] { _mensaje, Exito, mensajeSesion }.FirstOrDefault(m => !string.IsNullOrEmpty(m));
@@ -27,6 +28,7 @@ namespace ZalviDex.Controllers
         }
 
         [HttpPost]
+        [AllowAnonymous]
         [ValidateAntiForgeryToken]
         public async Task<ActionResult> Login(LoginViewModel model)
         {

@@ -32,6 +32,24 @@ namespace ZalviDex.Tests
         }
 
         [Fact]
+        public void Sin_sesion_una_accion_lleva_al_inicio_de_sesion_y_el_registro_de_una_empresa_no()
+            => SitioAspNet.Correr<Casos>(nameof(Casos.SinSesion));
+
+        public class Casos : SitioAspNet.EnSitio
+        {
+            public void SinSesion()
+            {
+                var listar = SitioAspNet.Pedir("Personas/Listar");
+                var registro = SitioAspNet.Pedir("Usuario/RegistrarUsuarioExterno");
+
+                Assert.Equal(302, listar.Estado);
+                Assert.StartsWith("/zalvidex/Seguridad/Login?ReturnUrl=", listar.Ubicacion);
+                Assert.Equal(200, registro.Estado);
+                Assert.Contains("Registrar mi empresa", registro.Cuerpo);
+            }
+        }
+
+        [Fact]
         public async Task Iniciar_sesion_rechaza_una_clave_equivocada()
         {
             Identidad.EmpresaConPlan("0990000004001", 1);

@@ -90,8 +90,23 @@ namespace ZalviDex.Tests
         private class Peticion : SimpleWorkerRequest
         {
             public readonly ManualResetEvent Terminada = new ManualResetEvent(false);
-            public Peticion() : base("", "", TextWriter.Null) { }
+            public int Estado = 200;
+            public string Ubicacion;
+            public Peticion(string pagina = "", TextWriter salida = null) : base(pagina, "", salida ?? TextWriter.Null) { }
+            public override void SendStatus(int codigo, string descripcion) => Estado = codigo;
+            public override void SendKnownResponseHeader(int indice, string valor) => SendUnknownResponseHeader(GetKnownResponseHeaderName(indice), valor);
+            public override void SendUnknownResponseHeader(string nombre, string valor) { if (nombre == "Location") Ubicacion = valor; }
             public override void EndOfRequest() { base.EndOfRequest(); Terminada.Set(); }
+        }
+
+        /// <summary>Dentro del sitio: una petición GET sin sesión a la página, por todo el pipeline de ASP.NET (módulos y filtros).</summary>
+        public static (int Estado, string Ubicacion, string Cuerpo) Pedir(string pagina)
+        {
+            var cuerpo = new StringWriter();
+            var peticion = new Peticion(pagina, cuerpo);
+            HttpRuntime.ProcessRequest(peticion);
+            peticion.Terminada.WaitOne(60000);
+            return (peticion.Estado, peticion.Ubicacion, cuerpo.ToString());
         }
 
         /// <summary>Dentro del sitio: cambia un appSettings de la petición en curso (Mono los guarda por ruta de la petición).</summary>
