@@ -83,7 +83,7 @@ namespace ZalviDex.Controllers
             ViewBag.IdEstablecimiento = classCombos.ListarComboEstablecimientoxEmpresa(null, IdEmpresa, null);
             ViewBag.IdPuntoVenta = classCombos.ListarComboPuntoVentaxEmpresa(null, null);
 
-            ViewBag.IdTipoDocumento = classCombos.ListarComboTipoDocumentoSRI(null, null);
+            ViewBag.IdTipoDocumento = classCombos.ListarComboTipoDocumento(null);
 
             return PartialView("Registrar", modelo);
         }

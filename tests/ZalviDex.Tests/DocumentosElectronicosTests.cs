@@ -109,7 +109,9 @@ namespace ZalviDex.Tests
                 // La no autorizada: se cambia la cantidad de una línea, se agrega otra y se quita la de 0 %.
                 var edicion = Controlador(902);
                 var resultado = edicion.EditarDocumentoElectronico(ids[1]);
-                Assert.Contains("name=\"Items[0].Cantidad\"", MaestrosTests.Casos.Html(edicion, resultado, "EditarDocumentoElectronico"));
+                var formularioEdicion = MaestrosTests.Casos.Html(edicion, resultado, "EditarDocumentoElectronico");
+                Assert.Contains("name=\"Items[0].Cantidad\"", formularioEdicion);
+                Assert.Contains("<option selected=\"selected\" value=\"" + e.Cliente.IdPersona + "\">", formularioEdicion);
                 var modelo = (DocumentoElectronicoModel)((ViewResult)resultado).Model;
                 var linea15 = modelo.Items.Single(c => c.IdProducto == e.Iva15.IdProducto);
                 linea15.Cantidad = 3;
@@ -160,7 +162,8 @@ namespace ZalviDex.Tests
 
                 // El A4 es el RIDE que escribió el envío; el POS se genera al pedirlo.
                 Assert.Equal(System.IO.File.ReadAllBytes(System.IO.Path.Combine(BaseDatos.Carpeta, @"C:\PruebasFacturacion\pdf\" + clave + ".pdf")), ((FileContentResult)a4).FileContents);
-                Assert.StartsWith("%PDF", Texto(pos));
+                Assert.Contains("(PRUEBAS)Tj", MaestrosTests.Casos.TextoPdf(((FileContentResult)a4).FileContents));
+                Assert.Contains("(PRUEBAS)Tj", MaestrosTests.Casos.TextoPdf(((FileContentResult)pos).FileContents));
                 Assert.True(System.IO.File.Exists(System.IO.Path.Combine(BaseDatos.Carpeta, @"C:\PruebasFacturacion\POS\\" + clave + ".pdf")));
                 Assert.Contains("<estado>AUTORIZADO</estado>", Texto(xml));
                 Assert.Contains(clave, Texto(xml));

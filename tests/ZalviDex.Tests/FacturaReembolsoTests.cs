@@ -131,10 +131,13 @@ namespace ZalviDex.Tests
                         Valor("totalImpuestoReembolso"), Valor("importeTotal"), Valor("identificacionProveedorReembolso"), Valor("tipoProveedorReembolso"), Valor("secuencialDocReembolso")));
 
                     Assert.True(Controlador(1001).ImpresionRide(id).Result);
-                    Assert.Equal("%PDF", Encoding.ASCII.GetString(File.ReadAllBytes(Path.Combine(BaseDatos.Carpeta, @"C:\PruebasFacturacion\pdf\" + clave + ".pdf")), 0, 4));
+                    Assert.Contains(ambiente == "1" ? "(PRUEBAS)Tj" : "(PRODUCCION)Tj", MaestrosTests.Casos.TextoPdf(File.ReadAllBytes(Path.Combine(BaseDatos.Carpeta, @"C:\PruebasFacturacion\pdf\" + clave + ".pdf"))));
                     var eml = Directory.GetFiles(SitioAspNet.CarpetaCorreos, "*.eml").Select(File.ReadAllText).Single(c => c.Contains(clave + ".pdf"));
                     Assert.Contains("\r\nTo: maria@ejemplo.ec\r\n", eml);
                     Assert.Contains(clave + ".xml\"", eml);
+                    var otraVez = Controlador(1001);
+                    Assert.Equal("RevisionDocumento", ((RedirectToRouteResult)otraVez.EnviarDocumentoManualSri_FacturaReembolso(id).Result).RouteValues["action"]);
+                    Assert.Contains("El documento se encuentra autorizado.", (string)otraVez.TempData["notification"]);
                 }
                 SitioAspNet.Ajuste("AmbienteSri", "1");
                 SriPendientesTests.Casos.Ajuste("SriRecepcionPruebas", recepcionPruebas);

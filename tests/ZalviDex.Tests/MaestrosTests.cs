@@ -120,7 +120,7 @@ namespace ZalviDex.Tests
 
                 var pdf = (FileContentResult)SitioAspNet.Controlador<TransportistaController>(703).ReporteMaestroTransportista("PDF");
                 Assert.Equal(("application/pdf", "Portafolio Transportista.pdf"), (pdf.ContentType, pdf.FileDownloadName));
-                var contenido = Encoding.GetEncoding("iso-8859-1").GetString(new iTextSharp.text.pdf.PdfReader(pdf.FileContents).GetPageContent(1));
+                var contenido = TextoPdf(pdf.FileContents);
                 Assert.Contains("(rptMaestroTransportista)Tj", contenido);
                 Assert.Contains("(1790098765001)Tj", contenido);
                 Assert.Contains("(Carga Andina)Tj", contenido);
@@ -198,6 +198,9 @@ namespace ZalviDex.Tests
                     controller.ModelState.AddModelError(error.MemberName, error.Message);
                 accion(controller, modelo);
             }
+
+            /// <summary>El contenido de la primera página de un PDF (cada texto como "(texto)Tj").</summary>
+            internal static string TextoPdf(byte[] pdf) => Encoding.GetEncoding("iso-8859-1").GetString(new iTextSharp.text.pdf.PdfReader(pdf).GetPageContent(1));
 
             /// <summary>La página (o el parcial) que devuelve la acción, dibujada con su vista Razor.</summary>
             internal static string Html(Controller controller, ActionResult resultado, string vista)

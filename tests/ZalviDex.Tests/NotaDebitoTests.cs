@@ -70,7 +70,10 @@ namespace ZalviDex.Tests
                 nota.ValorMotivo = 20m;
                 Assert.Equal("EditarDocumentoElectronico", ((RedirectToRouteResult)Controlador(980).EditarDocumentoElectronico(nota)).RouteValues["action"]);
                 var edicion = Controlador(980);
-                Assert.Contains("001-001-000000009", MaestrosTests.Casos.Html(edicion, edicion.EditarDocumentoElectronico(id), "EditarDocumentoElectronico"));
+                var formularioEdicion = MaestrosTests.Casos.Html(edicion, edicion.EditarDocumentoElectronico(id), "EditarDocumentoElectronico");
+                Assert.Contains("001-001-000000009", formularioEdicion);
+                Assert.Contains("<option selected=\"selected\" value=\"" + e.Cliente.IdPersona + "\">", formularioEdicion);
+                Assert.Contains("<option selected=\"selected\" value=\"4\">", formularioEdicion);
                 var listado = Controlador(980);
                 var pagina = (ViewResult)listado.Index(null, null, null, null, "noenviados", null);
                 Assert.Contains("Intereses por mora", MaestrosTests.Casos.Html(listado, pagina, "Index"));
@@ -81,6 +84,9 @@ namespace ZalviDex.Tests
                 {
                     var archivo = (FileContentResult)Controlador(980).ReportDocumentosElectronicos(new ListarNotasDebitoViewModel { FechaDesde = DateTime.Today.AddDays(-1), FechaHasta = DateTime.Today, ExtensionDoc = formato });
                     Assert.True(archivo.FileContents.Length > 0);
+                    if (formato == "EXCEL")
+                        using (var libro = new System.IO.Compression.ZipArchive(new MemoryStream(archivo.FileContents)))
+                            Assert.Contains(libro.Entries, h => System.Text.RegularExpressions.Regex.IsMatch(new StreamReader(h.Open()).ReadToEnd(), "<v>23(\\.0+)?</v>"));
                 }
             }
 
@@ -112,7 +118,8 @@ namespace ZalviDex.Tests
                     nota.Descendants("numDocModificado").Single().Value, nota.Descendants("razon").Single().Value, nota.Descendants("baseImponible").Single().Value, nota.Descendants("valor").First().Value, nota.Descendants("valorTotal").Single().Value));
 
                 var ride = Controlador(981).GenerarRideNc(id, 981).Result;
-                Assert.Equal((clave + ".pdf", "%PDF"), (ride.FileDownloadName, Encoding.ASCII.GetString(ride.FileContents, 0, 4)));
+                Assert.Equal(clave + ".pdf", ride.FileDownloadName);
+                Assert.Contains("(PRUEBAS)Tj", MaestrosTests.Casos.TextoPdf(ride.FileContents));
                 Assert.Equal("\"OK\"", Newtonsoft.Json.JsonConvert.SerializeObject(Controlador(981).EnvioCorreoAsync(id, "cobranzas.nd981@ejemplo.ec").Result.Data));
                 foreach (var destino in new[] { "maria@ejemplo.ec", "cobranzas.nd981@ejemplo.ec" })
                 {

@@ -91,12 +91,14 @@ namespace ZalviDex.Tests
 
             public void OrdenYSecuencia()
             {
-                var emisora = Empresa(811, "0990000711001", 1);
+                // La empresa emisora, registrada como la registra el programa (con su tipo de documento "Orden de facturación").
+                Assert.True(new Efacturity.Logic.Usuarios.ConfiguracionesUsuariosClient().CreaUsuarioEmpresa(new Efacturity.Models.General.ConfiguracionUsuarioViewModels.PerfilUsuarioViewModel { Ruc = "0990000711001", RazonSocial = "Emisora S.A.", IdTipoPlan = 3 }, 811).Exitoso);
                 var receptora = Empresa(812, "1790012345001", 41);
+                long idEmisora;
                 using (var db = BaseDatos.Contexto())
                 {
-                    db.TipoDocumentos.Add(new TipoDocumento { Activo = true, IdEmpresa = emisora.PuntoVenta.IdEmpresa, Nombre = "Orden de facturación", DocumentoSri = false, SecuenciaDocumento = 3 });
-                    db.Personas.Add(new Persona { Activo = true, IdEmpresa = emisora.PuntoVenta.IdEmpresa.Value, IdTipoTipoPersona = 2, IdTipoIdentificacion = 1, Ruc = "1790012345001", RazonSocial = "Receptora S.A." });
+                    idEmisora = db.Empresas.Single(c => c.Ruc == "0990000711001").IdEmpresa;
+                    db.Personas.Add(new Persona { Activo = true, IdEmpresa = idEmisora, IdTipoTipoPersona = 2, IdTipoIdentificacion = 1, Ruc = "1790012345001", RazonSocial = "Receptora S.A." });
                     db.SaveChanges();
                 }
                 var archivo = new ArchivoSubido("orden.xlsx", "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet",
@@ -116,9 +118,9 @@ namespace ZalviDex.Tests
                 using (var db = BaseDatos.Contexto())
                 {
                     var d = db.DocumentoCabecera.Find(documento);
-                    Assert.Equal((emisora.PuntoVenta.IdEmpresa, receptora.PuntoVenta.IdEmpresa, "001-001-000000041", 115m), (d.IdEmpresa.Value, d.IdEmpresaReceptora.Value, d.Secuencial, d.ComprobantevTotal));
+                    Assert.Equal((idEmisora, receptora.PuntoVenta.IdEmpresa.Value, "001-001-000000041", 115m), (d.IdEmpresa.Value, d.IdEmpresaReceptora.Value, d.Secuencial, d.ComprobantevTotal));
                     Assert.Equal(42, db.SecuenciaDocumentos.Single(c => c.IdEmpresa == receptora.PuntoVenta.IdEmpresa).SecuenciaDocumento);
-                    Assert.Equal(4, db.TipoDocumentos.Single(c => c.IdEmpresa == emisora.PuntoVenta.IdEmpresa).SecuenciaDocumento);
+                    Assert.Equal(2, db.TipoDocumentos.Single(c => c.IdEmpresa == idEmisora).SecuenciaDocumento);
                 }
             }
 
@@ -164,12 +166,15 @@ namespace ZalviDex.Tests
                         Assert.Equal((clave, "05", "0912345678", "19"), (f.Descendants("claveAcceso").Single().Value, f.Descendants("tipoIdentificacionComprador").Single().Value, f.Descendants("identificacionComprador").Single().Value, f.Descendants("formaPago").Single().Value));
                         Assert.Equal(new[] { "4 20 3", "0 5.5 0" }, f.Descendants("totalImpuesto").Select(t => t.Element("codigoPorcentaje").Value + " " + decimal.Parse(t.Element("baseImponible").Value, System.Globalization.CultureInfo.InvariantCulture).ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) + " " + decimal.Parse(t.Element("valor").Value, System.Globalization.CultureInfo.InvariantCulture).ToString("0.##", System.Globalization.CultureInfo.InvariantCulture)));
                         Assert.Equal(new[] { "20", "5.5" }, f.Descendants("detalle").Select(t => decimal.Parse(t.Element("precioTotalSinImpuesto").Value, System.Globalization.CultureInfo.InvariantCulture).ToString("0.##", System.Globalization.CultureInfo.InvariantCulture)));
-                        Assert.Equal("%PDF", Encoding.ASCII.GetString(File.ReadAllBytes(Path.Combine(BaseDatos.Carpeta, @"C:\PruebasFacturacion\pdf\" + clave + ".pdf")), 0, 4));
+                        Assert.Contains(ambiente == "1" ? "(PRUEBAS)Tj" : "(PRODUCCION)Tj", MaestrosTests.Casos.TextoPdf(File.ReadAllBytes(Path.Combine(BaseDatos.Carpeta, @"C:\PruebasFacturacion\pdf\" + clave + ".pdf"))));
                         Assert.True(File.Exists(Path.Combine(BaseDatos.Carpeta, "BarCode", "0990000721001", "BarCode", "FAC", clave + ".jpeg")));
                         var eml = Directory.GetFiles(SitioAspNet.CarpetaCorreos, "*.eml").Select(File.ReadAllText).Single(c => c.Contains(clave + ".pdf"));
                         Assert.Contains("\r\nTo: maria@ejemplo.ec\r\n", eml);
                         Assert.Contains(clave + ".xml\"", eml);
                     }
+                    var otraVez = Controlador(821);
+                    Assert.Equal("RevisionDocumento", ((RedirectToRouteResult)otraVez.EnviarDocumentoManualSri(id).Result).RouteValues["action"]);
+                    Assert.Contains("El documento se encuentra autorizado.", (string)otraVez.TempData["notification"]);
                 }
                 Ambiente("1");
             }

@@ -30,7 +30,7 @@ namespace ZalviDex.Tests
         {
             private static ProformaController Controlador(long idUsuario) => SitioAspNet.Controlador<ProformaController>(idUsuario);
 
-            /// <summary>Empresa con plan, secuencia "Proforma" de la empresa (y de facturas), un cliente y dos productos: IVA 15 % y 0 %.</summary>
+            /// <summary>Empresa con plan, secuencia "Proforma" de la empresa (dada en Numeración de documentos) y de facturas, un cliente y dos productos: IVA 15 % y 0 %.</summary>
             private static (PuntoVenta PuntoVenta, Persona Cliente, Producto Iva15, Producto Iva0) Empresa(long idUsuario, string ruc, long secuencia)
             {
                 var puntoVenta = BaseDatos.Empresa(idUsuario);
@@ -39,12 +39,16 @@ namespace ZalviDex.Tests
                     var empresa = db.Empresas.Find(puntoVenta.IdEmpresa);
                     empresa.Ruc = ruc; empresa.IdUsuario = idUsuario;
                     db.PlanesxUsuarios.Add(new PlanesxUsuarios { Activo = true, IdEmpresa = empresa.IdEmpresa, IdUsuario = idUsuario, IdTipoPlan = 3, FechaInicialPlan = DateTime.Now.AddDays(-1), FechaFinalPlan = DateTime.Now.AddYears(1) });
-                    db.SecuenciaDocumentos.Add(new SecuenciaDocumentos { Activo = true, IdEmpresa = empresa.IdEmpresa, IdTipoDocumento = 1, SecuenciaDocumento = secuencia, CantidadCaracteres = 9 });
                     db.SecuenciaDocumentos.Add(new SecuenciaDocumentos { Activo = true, IdEmpresa = empresa.IdEmpresa, IdEstablecimiento = puntoVenta.IdEstablecimiento, IdPuntoVenta = puntoVenta.IdPuntoVenta, IdTipoDocumento = 2, SecuenciaDocumento = 1, CantidadCaracteres = 9 });
                     var cliente = db.Personas.Add(new Persona { Activo = true, IdEmpresa = empresa.IdEmpresa, IdTipoTipoPersona = 1, IdTipoIdentificacion = 2, Ruc = "0912345678", RazonSocial = "María Pérez", Direccion = "Urdesa Central", Correo = "cliente" + idUsuario + "@ejemplo.ec" });
                     var iva15 = db.Productos.Add(new Producto { Activo = true, IdEmpresa = empresa.IdEmpresa, IdTipoArticulo = 1, IdImpuesto = 4, IdUnidadMedida = 1, Codigo = "P1", Nombre = "Abono 15", Precio = 10m });
                     var iva0 = db.Productos.Add(new Producto { Activo = true, IdEmpresa = empresa.IdEmpresa, IdTipoArticulo = 1, IdImpuesto = 2, IdUnidadMedida = 1, Codigo = "P2", Nombre = "Semilla 0", Precio = 5.5m });
                     db.SaveChanges();
+                    // El tipo "Proforma" de la lista de Numeración de documentos, sin establecimiento ni punto de venta.
+                    var numeracion = SitioAspNet.Controlador<NumeracionDocumentosController>(idUsuario);
+                    numeracion.Registrar();
+                    var proforma = ((SelectList)numeracion.ViewBag.IdTipoDocumento).Single(t => t.Text.Trim() == "Proforma").Value;
+                    SitioAspNet.Controlador<NumeracionDocumentosController>(idUsuario).Registrar(new AgricolaData.ViewModel.ItemNumeracionDocumentoVIewModel { IdTipoDocumento = long.Parse(proforma), Secuencia = secuencia });
                     return (puntoVenta, cliente, iva15, iva0);
                 }
             }

@@ -108,7 +108,7 @@ namespace ZalviDex.Tests
                 var ride = Path.Combine(BaseDatos.Carpeta, @"C:\PruebasFacturacion\pdf\" + pendiente.ClaveAccesoXML + ".pdf");
                 File.Delete(ride);
                 Assert.True(Controlador(940).ReporetGenerarFacturaIva8(pendiente.IdDocumentoCabecera).Result);
-                Assert.Equal("%PDF", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(ride), 0, 4));
+                Assert.Contains("(PRUEBAS)Tj", MaestrosTests.Casos.TextoPdf(File.ReadAllBytes(ride)));
 
                 // La empresa del comprador guarda su clave del SRI y recibe la factura autorizada entre sus comprobantes.
                 var (comprador, idEmpresa) = Identidad.EmpresaConPlan(e.Cliente.Ruc, 3);

@@ -78,7 +78,7 @@ namespace AgricolaMVC.Controllers
 
                 DateTime date = DateTime.Now;
 
-                var Ambiente = "PRODUCCION";
+                var Ambiente = DocumentoCabecera.ClaveAccesoXML?.Length == 49 && DocumentoCabecera.ClaveAccesoXML[23] == '1' ? "PRUEBAS" : "PRODUCCION";
                 var emision = "NORMAL";
 
                 string electronica = "";

@@ -417,7 +417,7 @@ namespace ZalviDex.Clases
         }
         public SelectList ListarComboTipoDocumento(long? ID = null)
         {
-            var beans = _context.TipoDocumentos.Where(x => x.Activo == true && x.DocumentoSri == true).ToList();
+            var beans = _context.TipoDocumentos.Where(x => x.Activo == true && (x.DocumentoSri == true || x.Nombre == "Proforma")).ToList();
             beans.Add(new TipoDocumento
             {
                 IdTipoDocumento = 0,

@@ -29,9 +29,9 @@ namespace ZalviDex.Clases
                 {
                     List<DocumentoDetalle> ListaDetalle = _context.DocumentoDetalles.Where(c => c.Activo && c.IdDocumentoCabecera == Cabecera.IdDocumentoCabecera).ToList();
 
-                    if (Cabecera.DocAutorizado == true)
+                    if (Cabecera.DocAnulado == true)
                     {
-                        modelo.Exitoso = true;
+                        modelo.Exitoso = false;
                         modelo.Mensaje = "Error. La factura se encuentra anulada.";
                         return modelo;
                     }
@@ -483,9 +483,9 @@ namespace ZalviDex.Clases
                 {
                     List<DocumentoFacturaReembolsoDetalle> ListaDetalle = _context.DocumentoFacturaReembolsoDetalles.Where(c => c.Activo && c.IdDocumentoFacturaReembolsoCabecera == Cabecera.IdDocumentoFacturaReembolsoCabecera).ToList();
 
-                    if (Cabecera.DocAutorizado == true)
+                    if (Cabecera.DocAnulado == true)
                     {
-                        modelo.Exitoso = true;
+                        modelo.Exitoso = false;
                         modelo.Mensaje = "Error. La factura se encuentra anulada.";
                         return modelo;
                     }
@@ -1802,9 +1802,9 @@ namespace ZalviDex.Clases
                 {
                     List<DocumentoDetalleLiquidacion> ListaDetalle = _context.DocumentoDetalleLiquidaciones.Where(c => c.Activo && c.IdDocumentoCabeceraLiquidacion == CabeceraLiquidacion.IdDocumentoCabeceraLiquidacion).ToList();
 
-                    if (CabeceraLiquidacion.DocAutorizado == true)
+                    if (CabeceraLiquidacion.DocAnulado == true)
                     {
-                        modelo.Exitoso = true;
+                        modelo.Exitoso = false;
                         modelo.Mensaje = "Error. La liquidación se encuentra anulada.";
                         return modelo;
                     }

@@ -236,6 +236,8 @@ namespace Efacturity.Logic.Usuarios
                 empresa = _context.Empresas.Add(new Empresa { Activo = true, IdUsuario = idUsuario, FechaCreacion = DateTime.Now, UsuarioCreacion = UsuarioActual() });
                 _context.SaveChanges();
                 _context.UsuariosxEmpresas.Add(new UsuariosxEmpresa { Activo = true, IdEmpresa = empresa.IdEmpresa, IdUsuario = idUsuario, TodosEstablecimientos = true, FechaCreacion = DateTime.Now, UsuarioCreacion = UsuarioActual() });
+                // La numeración de sus órdenes de facturación (OrdenFacturacion/Registrar la lee y la avanza).
+                _context.TipoDocumentos.Add(new TipoDocumento { Activo = true, IdEmpresa = empresa.IdEmpresa, Nombre = "Orden de facturación", DocumentoSri = false, SecuenciaDocumento = 1, FechaCreacion = DateTime.Now, UsuarioCreacion = UsuarioActual() });
             }
             else
             {

@@ -50,6 +50,8 @@ namespace ZalviDex.Controllers
                 empresa.AmbienteSRI = modelo.AmbienteSRI;
                 _context.Empresas.Add(empresa);
                 _context.SaveChanges();
+                _context.TipoDocumentos.Add(new TipoDocumento { Activo = true, IdEmpresa = empresa.IdEmpresa, Nombre = "Orden de facturación", DocumentoSri = false, SecuenciaDocumento = 1, FechaCreacion = DateTime.Now, UsuarioCreacion = UserName });
+                _context.SaveChanges();
 
                 TempData["notification"] = alertController.Alerts("Registro", "Se ha registrado la Empresa con éxito", Services.Enum.NotificationType.success);
 
