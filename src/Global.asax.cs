@@ -75,6 +75,11 @@ namespace ZalviDex
             return new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim(ClaimTypes.Name, ticket.Name), new Claim(ClaimTypes.NameIdentifier, ticket.UserData) }, "Forms"));
         }
 
+        protected void Application_PreRequestHandlerExecute(object sender, EventArgs e)
+        {
+            SynchronizationContext.SetSynchronizationContext(new ContextoPeticion(Context));
+        }
+
         protected void Application_EndRequest(object sender, EventArgs e)
         {
             OwinContext.Dispose(Context.Items);
