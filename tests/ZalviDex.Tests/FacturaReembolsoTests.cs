@@ -130,8 +130,8 @@ namespace ZalviDex.Tests
                     Assert.Equal(("41", "34.50", "30.00", "4.50", "28.50", "0992222222001", "02", "000000123"), (Valor("codDocReembolso"), Valor("totalComprobantesReembolso"), Valor("totalBaseImponibleReembolso"),
                         Valor("totalImpuestoReembolso"), Valor("importeTotal"), Valor("identificacionProveedorReembolso"), Valor("tipoProveedorReembolso"), Valor("secuencialDocReembolso")));
 
-                    Assert.True(Controlador(1001).ImpresionRide(id).Result);
-                    Assert.Contains(ambiente == "1" ? "(PRUEBAS)Tj" : "(PRODUCCION)Tj", MaestrosTests.Casos.TextoPdf(File.ReadAllBytes(Path.Combine(BaseDatos.Carpeta, @"C:\PruebasFacturacion\pdf\" + clave + ".pdf"))));
+                    var ride = (FileContentResult)Controlador(1001).DownloadFile(id).Result;
+                    Assert.Contains(ambiente == "1" ? "(PRUEBAS)Tj" : "(PRODUCCION)Tj", MaestrosTests.Casos.TextoPdf(ride.FileContents));
                     var eml = Directory.GetFiles(SitioAspNet.CarpetaCorreos, "*.eml").Select(File.ReadAllText).Single(c => c.Contains(clave + ".pdf"));
                     Assert.Contains("\r\nTo: maria@ejemplo.ec\r\n", eml);
                     Assert.Contains(clave + ".xml\"", eml);

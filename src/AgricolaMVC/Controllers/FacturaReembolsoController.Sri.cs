@@ -150,6 +150,14 @@ namespace AgricolaMVC.Controllers
             return documento.DocAutorizado == true && await GenerarPdfAsync(documento.IdDocumentoFacturaReembolsoCabecera);
         }
 
+        /// <summary>Descarga el RIDE de la factura de reembolso autorizada (enlace RIDE de la lista); se genera si aún no existe.</summary>
+        public async Task<System.Web.Mvc.ActionResult> DownloadFile(long IdDocumentoFacturaReembolsoCabecera)
+        {
+            await GenerarPdfAsync(IdDocumentoFacturaReembolsoCabecera);
+            string clave = _context.DocumentoFacturaReembolsoCabeceras.Where(c => c.IdDocumentoFacturaReembolsoCabecera == IdDocumentoFacturaReembolsoCabecera).Select(c => c.ClaveAccesoXML).First();
+            return File(System.IO.File.ReadAllBytes(@"C:\PruebasFacturacion\pdf\" + clave + ".pdf"), "application/pdf", clave + ".pdf");
+        }
+
         /// <summary>El RIDE (C:\PruebasFacturacion\pdf\{clave}.pdf); uno ya generado no se vuelve a generar.</summary>
         private Task<bool> GenerarPdfAsync(long IdDocumentoFacturaReembolsoCabecera)
         {
