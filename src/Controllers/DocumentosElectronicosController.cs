@@ -500,7 +500,7 @@ namespace ZalviDex.Controllers
                 ReportParameter[] rplistFijos = new ReportParameter[33];
 
                 #region Campos del reporte
-                string Par_Ambiente = elecDoc.ClaveAccesoXML?.Length == 49 && elecDoc.ClaveAccesoXML[23] == '1' ? "PRUEBAS" : "PRODUCCION";
+                string Par_Ambiente = FacturacionClass.Ambiente(elecDoc.ClaveAccesoXML);
                 string Par_Emision = "NORMAL";
                 rplist[0] = new ReportParameter("Par_EmpresaRuc", elecDoc.Par_EmpresaRuc);
                 rplist[1] = new ReportParameter("Par_Secuencial", elecDoc.Par_Secuencial);
@@ -721,7 +721,7 @@ namespace ZalviDex.Controllers
                 ReportParameter[] rplistFijos = new ReportParameter[33];
 
                 #region Campos del reporte
-                string Par_Ambiente = elecDoc.ClaveAccesoXML?.Length == 49 && elecDoc.ClaveAccesoXML[23] == '1' ? "PRUEBAS" : "PRODUCCION";
+                string Par_Ambiente = FacturacionClass.Ambiente(elecDoc.ClaveAccesoXML);
                 string Par_Emision = "NORMAL";
 
                 rplistFijos[0] = new ReportParameter("Par_EmpresaRuc", elecDoc.Par_EmpresaRuc);

@@ -110,7 +110,7 @@ namespace AgricolaMVC.Controllers
                 ReportParameter[] parametersPRINT = new ReportParameter[33];
 
                 var fecha = DateTime.Now;
-                string Ambiente = reporte.ClaveAccesoXML?.Length == 49 && reporte.ClaveAccesoXML[23] == '1' ? "PRUEBAS" : "PRODUCCION";
+                string Ambiente = ZalviDex.Clases.FacturacionClass.Ambiente(reporte.ClaveAccesoXML);
                 string Tipo = "NORMAL";
 
                 parameters[0] = new ReportParameter("Par_EmpresaRuc", reporte.Par_EmpresaRuc);

@@ -131,7 +131,7 @@ namespace AgricolaMVC.Controllers
                     ReportParameter[] rptsPOS = new ReportParameter[33];
 
                     DateTime fechaEmision = DateTime.Now;
-                    string AmbienteSRI = cabecera.ClaveAccesoXML?.Length == 49 && cabecera.ClaveAccesoXML[23] == '1' ? "PRUEBAS" : "PRODUCCION";
+                    string AmbienteSRI = ZalviDex.Clases.FacturacionClass.Ambiente(cabecera.ClaveAccesoXML);
                     string TipoEmision = "NORMAL";
                     rpts[0] = new ReportParameter("Par_EmpresaRuc", cabecera.Par_EmpresaRuc);
                     rpts[1] = new ReportParameter("Par_Secuencial", cabecera.Par_Secuencial);

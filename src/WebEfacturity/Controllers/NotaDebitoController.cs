@@ -495,7 +495,7 @@ namespace ZalviDex.Controllers
                     new ReportParameter(parameterName:"Secuencial", values:documentos.Secuencial, gatherInternally:false),
                     new ReportParameter(parameterName:"ClaveAcceso", values:documentos.ClaveAccesoXML, gatherInternally:false),
                     new ReportParameter(parameterName:"FechaHoraAutorizacion",values:documentos.FechaAutorizacion.ToString(), gatherInternally:false),
-                    new ReportParameter(parameterName:"Ambiente", values:(documentos.ClaveAccesoXML?.Length == 49 && documentos.ClaveAccesoXML[23] == '1' ? "PRUEBAS" : "PRODUCCION"), gatherInternally:false),
+                    new ReportParameter(parameterName:"Ambiente", values:(FacturacionClass.Ambiente(documentos.ClaveAccesoXML)), gatherInternally:false),
                     new ReportParameter(parameterName:"Emision", values:("NORMAL"), gatherInternally: false),
                     new ReportParameter(parameterName:"EmpresaRazonSocial", values:documentos.Empresa.RazonSocial.ToString(), gatherInternally:false),
                     new ReportParameter(parameterName:"EmpresaNombreComercial", values:documentos.Empresa.NombreComercial.ToString(), gatherInternally:false),

@@ -78,7 +78,7 @@ namespace AgricolaMVC.Controllers
 
                 DateTime date = DateTime.Now;
 
-                var Ambiente = DocumentoCabecera.ClaveAccesoXML?.Length == 49 && DocumentoCabecera.ClaveAccesoXML[23] == '1' ? "PRUEBAS" : "PRODUCCION";
+                var Ambiente = ZalviDex.Clases.FacturacionClass.Ambiente(DocumentoCabecera.ClaveAccesoXML);
                 var emision = "NORMAL";
 
                 string electronica = "";

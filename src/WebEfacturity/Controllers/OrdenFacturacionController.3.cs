@@ -84,7 +84,7 @@ namespace AgricolaMVC.Controllers
                 var dsReportFactura = new ReportDataSource("DsReporte",
                     dsFactura.vwDetalleFactura.ToList());
                 ReportParameter[] reportParameters = new ReportParameter[55];
-                string Par_Ambiente = ReporteFormularioMontosPagar.ClaveAccesoXML?.Length == 49 && ReporteFormularioMontosPagar.ClaveAccesoXML[23] == '1' ? "PRUEBAS" : "PRODUCCION";
+                string Par_Ambiente = ZalviDex.Clases.FacturacionClass.Ambiente(ReporteFormularioMontosPagar.ClaveAccesoXML);
                 string Par_Emision = "NORMAL";
 
                 reportParameters[0] =

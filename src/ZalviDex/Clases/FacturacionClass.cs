@@ -28,6 +28,9 @@ namespace ZalviDex.Clases
         public string ClaveAcceso(string fecha, string tipoComprobante, string rucEmpresa, string ambiente, string estab, string ptoEmi, string secuencial, string codigoNumerico)
             => new CFuncionesComprobantesElectronicos().ClaveAcceso(fecha, tipoComprobante, rucEmpresa.Trim(), ambiente, estab, ptoEmi, secuencial, codigoNumerico);
 
+        /// <summary>El ambiente que dice la clave de acceso (su dígito 24: 1 pruebas, 2 producción), como lo imprime el RIDE.</summary>
+        public static string Ambiente(string claveAcceso) => claveAcceso?.Length == 49 && claveAcceso[23] == '1' ? "PRUEBAS" : "PRODUCCION";
+
         /// <summary>
         /// Guarda el archivo de notificación en la carpeta ArchivosNotificacion (bajo la carpeta de trabajo) y devuelve su
         /// registro, sin guardar; null si no llegó archivo o no se pudo guardar.

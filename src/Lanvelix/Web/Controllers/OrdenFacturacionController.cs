@@ -165,7 +165,7 @@ namespace AgricolaMVC.Controllers
                 ReportParameter[] par = new ReportParameter[53];
                 ReportParameter[] Parametros = new ReportParameter[31];
                 DateTime fecha = DateTime.Now;
-                string ambiente = DocumentoCabecera.ClaveAccesoXML?.Length == 49 && DocumentoCabecera.ClaveAccesoXML[23] == '1' ? "PRUEBAS" : "PRODUCCION";
+                string ambiente = ZalviDex.Clases.FacturacionClass.Ambiente(DocumentoCabecera.ClaveAccesoXML);
                 string tipoEmision = "NORMAL";
                 string OblgConta = "";
                 if (DocumentoCabecera.Empresa.ObligadoLlevarContabilidad != null)
