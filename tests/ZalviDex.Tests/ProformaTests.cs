@@ -19,7 +19,7 @@ namespace ZalviDex.Tests
             => SitioAspNet.Correr<Casos>(nameof(Casos.CrearEditarListar));
 
         [Fact]
-        public void Imprimir_la_proforma_escribe_su_PDF_y_los_correos_del_cliente_y_la_empresa_lo_llevan_una_vez()
+        public void Imprimir_la_proforma_escribe_su_PDF_los_correos_del_cliente_y_la_empresa_lo_llevan_una_vez_y_se_imprime_otra_vez()
             => SitioAspNet.Correr<Casos>(nameof(Casos.ImprimirYCorreo));
 
         [Fact]
@@ -112,6 +112,13 @@ namespace ZalviDex.Tests
                 Assert.Contains("Proforma_000000001.pdf\"", cliente);
                 Assert.Contains(Convert.ToBase64String(pdf.FileContents).Substring(0, 60), cliente.Replace("\r\n", ""));
                 Assert.Contains(correos, c => c.Contains("\r\nTo: empresa@ejemplo.ec\r\n") && c.Contains("Proforma_000000001.pdf\""));
+
+                // Tras los correos (los de la impresión y "Enviar correo") el PDF ya no queda abierto: imprimirla otra vez lo reescribe entero.
+                Assert.Equal("OK", Controlador(922).EnvioCorreoAsync(id, "otro922@ejemplo.ec").Result.Data);
+                File.Open(escrito, FileMode.Open, FileAccess.Write).Dispose();
+                var otra = (FileContentResult)Controlador(922).ReportProformaAsync(id).Result;
+                Assert.Equal("%PDF", Encoding.ASCII.GetString(otra.FileContents, 0, 4));
+                Assert.Equal(otra.FileContents, File.ReadAllBytes(escrito));
             }
 
             public void FacturaDesdeProforma()

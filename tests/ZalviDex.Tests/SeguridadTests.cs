@@ -104,14 +104,24 @@ namespace ZalviDex.Tests
         [Fact]
         public async Task CreateUserEmpresa_no_crea_un_usuario_mas_de_los_que_da_el_plan()
         {
-            var (dueno, _) = Identidad.EmpresaConPlan("0990000003001", 1);
+            _ = Identidad.Correos;
+            var plan = new AgricolaData.Entities.TipoPlanes { Activo = true, Codigo = "P2U", Nombre = "Plan Dos", CantUsuarios = 2, DuracionMeses = 12 };
+            using (var db = BaseDatos.Contexto())
+            {
+                db.TipoPlanes.Add(plan);
+                db.SaveChanges();
+            }
+            var (dueno, _) = Identidad.EmpresaConPlan("0990000003001", plan.IdTipoPlan);
+            RegisterNewUserViewModel Modelo(string cedula) => new RegisterNewUserViewModel { IdRol = Identidad.IdRol("Vendedor"), Identificacion = cedula, Nombres = "Luis", Apellidos = "Mora", Celular = "0992222222", Email = cedula + "@ejemplo.ec", IdEstablecimiento = 0 };
+
+            var primero = Identidad.Controlador(new AdministracionController(), dueno.Id);
+            await primero.CreateUserEmpresa(Modelo("0911111112"));
             var administracion = Identidad.Controlador(new AdministracionController(), dueno.Id);
-            var modelo = new RegisterNewUserViewModel { IdRol = Identidad.IdRol("Vendedor"), Identificacion = "0911111111", Nombres = "Luis", Apellidos = "Mora", Celular = "0992222222", Email = "luis@ejemplo.ec", IdEstablecimiento = 0 };
+            var resultado = await administracion.CreateUserEmpresa(Modelo("0911111111"));
 
-            var resultado = await administracion.CreateUserEmpresa(modelo);
-
+            Assert.Contains("Se registro correctamente", (string)primero.TempData["notification"]);
             Assert.Equal("CreateUser", Assert.IsType<RedirectToRouteResult>(resultado).RouteValues["action"]);
-            Assert.Contains("tiene una capacidad de 1 usuario(s)", (string)administracion.TempData["notification"]);
+            Assert.Contains("(PLAN DOS), tiene una capacidad de 2 usuario(s)", (string)administracion.TempData["notification"]);
             Assert.Null(Identidad.Buscar("0911111111_Vendedor"));
         }
 

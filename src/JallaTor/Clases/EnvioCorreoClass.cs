@@ -35,6 +35,7 @@ namespace ZalviDex.Clases
                 string correo = documento?.Persona?.Correo ?? "";
                 string correo2 = documento?.Persona?.Correo2 ?? "";
                 using (MailMessage mail = new MailMessage())
+                using (mail.Attachments)
                 {
                     mail.From = new MailAddress("noreply@facturacion.example", documento.Empresa.RazonSocial);
                     mail.To.Add(correo);
@@ -68,6 +69,7 @@ namespace ZalviDex.Clases
                 string correo = documento?.Persona?.Correo ?? "";
                 string correo2 = documento?.Persona?.Correo2 ?? "";
                 using (MailMessage mail = new MailMessage())
+                using (mail.Attachments)
                 {
                     EmailEnvioFacturaViewModel model = new EmailEnvioFacturaViewModel();
                     System.Web.HttpContext context = System.Web.HttpContext.Current;
@@ -120,6 +122,7 @@ namespace ZalviDex.Clases
                 string correo2 = documento?.Persona?.Correo ?? "";
                 string correo3 = documento?.Persona?.Correo2 ?? "";
                 using (MailMessage mail = new MailMessage())
+                using (mail.Attachments)
                 {
                     EmailEnvioFacturaViewModel model = new EmailEnvioFacturaViewModel();
                     System.Web.HttpContext context = System.Web.HttpContext.Current;
@@ -181,6 +184,7 @@ namespace ZalviDex.Clases
                 Empresa empresa = _context.Empresas.FirstOrDefault(c => c.IdEmpresa == documento.IdEmpresa);
                 string correo2 = correo ?? "";
                 using (MailMessage mail = new MailMessage())
+                using (mail.Attachments)
                 {
                     EmailEnvioFacturaViewModel model = new EmailEnvioFacturaViewModel();
                     System.Web.HttpContext context = System.Web.HttpContext.Current;
@@ -233,6 +237,7 @@ namespace ZalviDex.Clases
                 Empresa empresa = _context.Empresas.FirstOrDefault(c => c.IdEmpresa == documento.IdEmpresa);
                 string correo2 = correo ?? "";
                 using (MailMessage mail = new MailMessage())
+                using (mail.Attachments)
                 {
                     EmailEnvioFacturaViewModel model = new EmailEnvioFacturaViewModel();
                     System.Web.HttpContext context = System.Web.HttpContext.Current;
@@ -286,6 +291,7 @@ namespace ZalviDex.Clases
                 Empresa empresa = _context.Empresas.FirstOrDefault(c => c.IdEmpresa == documento.IdEmpresa);
                 string correo2 = correo ?? "";
                 using (MailMessage mail = new MailMessage())
+                using (mail.Attachments)
                 {
                     EmailEnvioFacturaViewModel model = new EmailEnvioFacturaViewModel();
                     System.Web.HttpContext context = System.Web.HttpContext.Current;
@@ -340,6 +346,7 @@ namespace ZalviDex.Clases
                 string correo = documento?.Persona?.Correo ?? "";
                 string correo2 = documento?.Persona?.Correo2 ?? "";
                 using (MailMessage mail = new MailMessage())
+                using (mail.Attachments)
                 {
                     EmailEnvioFacturaViewModel model = new EmailEnvioFacturaViewModel();
                    
@@ -399,6 +406,7 @@ namespace ZalviDex.Clases
                 Empresa empresa = _context.Empresas.FirstOrDefault(c => c.IdEmpresa == documento.IdEmpresa);
                 string correo2 = correo ?? "";
                 using (MailMessage mail = new MailMessage())
+                using (mail.Attachments)
                 {
                     EmailEnvioFacturaViewModel model = new EmailEnvioFacturaViewModel();
                     System.Web.HttpContext context = System.Web.HttpContext.Current;
@@ -453,6 +461,7 @@ namespace ZalviDex.Clases
                 string correo = empresa.Correo ?? "";
                 string correo2 = empresa.Correo2 ?? "";
                 using (MailMessage mail = new MailMessage())
+                using (mail.Attachments)
                 {
                     EmailEnvioFacturaViewModel model = new EmailEnvioFacturaViewModel();
                     System.Web.HttpContext context = System.Web.HttpContext.Current;
@@ -504,6 +513,7 @@ namespace ZalviDex.Clases
                 DocumentoCabeceraLiquidacion documento = _context.DocumentoCabeceraLiquidaciones.FirstOrDefault(c => c.IdDocumentoCabeceraLiquidacion == IdDocumentoCabeceraLiquidacion);                
                 string correo2 = correo ?? "";
                 using (MailMessage mail = new MailMessage())
+                using (mail.Attachments)
                 {
                     EmailEnvioFacturaViewModel model = new EmailEnvioFacturaViewModel();
                     System.Web.HttpContext context = System.Web.HttpContext.Current;
@@ -557,6 +567,7 @@ namespace ZalviDex.Clases
                 string correo = empresa.Correo ?? "";
                 string correo2 = empresa.Correo2 ?? "";
                 using (MailMessage mail = new MailMessage())
+                using (mail.Attachments)
                 {
                     EmailEnvioFacturaViewModel model = new EmailEnvioFacturaViewModel();
                     System.Web.HttpContext context = System.Web.HttpContext.Current;
@@ -609,6 +620,7 @@ namespace ZalviDex.Clases
                 string correo = documento?.Persona?.Correo ?? "";
                 string correo2 = documento?.Persona?.Correo2 ?? "";
                 using (MailMessage mail = new MailMessage())
+                using (mail.Attachments)
                 {
                     EmailEnvioFacturaViewModel model = new EmailEnvioFacturaViewModel();
                     System.Web.HttpContext context = System.Web.HttpContext.Current;
@@ -660,6 +672,7 @@ namespace ZalviDex.Clases
                 Empresa empresa = _context.Empresas.FirstOrDefault(c => c.IdEmpresa == documento.IdEmpresa);
                 string correo2 = correo ?? "";
                 using (MailMessage mail = new MailMessage())
+                using (mail.Attachments)
                 {
                     EmailEnvioFacturaViewModel model = new EmailEnvioFacturaViewModel();
                     System.Web.HttpContext context = System.Web.HttpContext.Current;
@@ -712,6 +725,7 @@ namespace ZalviDex.Clases
                 string correo = empresa.Correo ?? "";
                 string correo2 = empresa.Correo2 ?? "";
                 using (MailMessage mail = new MailMessage())
+                using (mail.Attachments)
                 {
                     EmailEnvioFacturaViewModel model = new EmailEnvioFacturaViewModel();
                     System.Web.HttpContext context = System.Web.HttpContext.Current;
@@ -762,6 +776,7 @@ namespace ZalviDex.Clases
                 FacturaCompraCabeceraTexto documento = _context.FacturaCompraCabeceraTextos.FirstOrDefault(c => c.IdFacturaCompraCabeceraTexto == IdFacturaCompraCabeceraTexto);
                 string correo2 = correo ?? "";
                 using (MailMessage mail = new MailMessage())
+                using (mail.Attachments)
                 {
                     EmailEnvioFacturaViewModel model = new EmailEnvioFacturaViewModel();
                     System.Web.HttpContext context = System.Web.HttpContext.Current;
@@ -811,6 +826,7 @@ namespace ZalviDex.Clases
                 DocumentoCabeceraRetencion documento = _context.DocumentoCabeceraRetenciones.FirstOrDefault(c => c.IdDocumentoCabeceraRetencion == IdDocumentoCabeceraRetencion);                
                 string correo2 = correo ?? "";
                 using (MailMessage mail = new MailMessage())
+                using (mail.Attachments)
                 {
                     EmailEnvioFacturaViewModel model = new EmailEnvioFacturaViewModel();
                     System.Web.HttpContext context = System.Web.HttpContext.Current;
@@ -862,6 +878,7 @@ namespace ZalviDex.Clases
                 string correo = persona.Correo ?? "";
                 string correo2 = persona.Correo2 ?? "";
                 using (MailMessage mail = new MailMessage())
+                using (mail.Attachments)
                 {
                     EmailEnvioFacturaViewModel model = new EmailEnvioFacturaViewModel();
                     System.Web.HttpContext context = System.Web.HttpContext.Current;
@@ -914,6 +931,7 @@ namespace ZalviDex.Clases
                 Persona persona = _context.Personas.FirstOrDefault(c => c.IdPersona == documento.IdPersona);
                 string correo2 = correo ?? "";
                 using (MailMessage mail = new MailMessage())
+                using (mail.Attachments)
                 {
                     EmailEnvioFacturaViewModel model = new EmailEnvioFacturaViewModel();
                     System.Web.HttpContext context = System.Web.HttpContext.Current;

@@ -740,6 +740,7 @@ namespace ZalviDex.Controllers
                 destino = correo;
                 destino2 = correo2;
                 using (MailMessage mail = new MailMessage())
+                using (mail.Attachments)
                 {
 
                     EmailEnvioFacturaViewModel modelMail = new EmailEnvioFacturaViewModel();
@@ -807,6 +808,7 @@ namespace ZalviDex.Controllers
                 destino = correo;
                 destino2 = correo2;
                 using (MailMessage mail = new MailMessage())
+                using (mail.Attachments)
                 {
 
                     EmailEnvioFacturaViewModel modelMail = new EmailEnvioFacturaViewModel();

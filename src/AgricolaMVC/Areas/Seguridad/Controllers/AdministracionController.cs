@@ -878,7 +878,7 @@ namespace AgricolaMVC.Areas.Seguridad.Controllers
                         TempData["notification"] = alertController.Alerts("Registro Usuario Empresa", "El usuario "+UserName+", ya se encuentra registrado." , NotificationType.success);
                         return RedirectToAction("CreateUser");
                     }
-                    else  if (EmpresaUserLogeado.Count() >= tipoplanes.CantUsuarios)
+                    else  if (_context.UsuariosxEmpresas.Count(c => c.Activo && c.IdEmpresa == PlanContratado.IdEmpresa) >= tipoplanes.CantUsuarios)
                     {
                         TempData["notification"] = alertController.Alerts("Registro Usuario Empresa", "No se pudo crear su usuario, debido a que el plan con el que ud. cuenta (" + tipoplanes.Nombre.ToUpper() + "), tiene una capacidad de " + tipoplanes.CantUsuarios + " usuario(s)", NotificationType.error);
                         return RedirectToAction("CreateUser");
