@@ -55,37 +55,45 @@ namespace AgricolaMVC.Controllers
                 }
 
                 DateTime fechaEmision = modelo.FechaEmision;
+                bool datosCorrectos = true;
 
-                if (fechaEmision.ToString() == "1/1/0001 12:00:00 AM")
+                if (fechaEmision == DateTime.MinValue)
                 {
                     TempData["notification"] = alertController.Alerts("Registro", "Verifique que la fecha de emisión sea correcta.", NotificationType.error);
+                    datosCorrectos = false;
                 }
                 if (modelo.DiasCredito == null || modelo.DiasCredito <= 0)
                 {
                     TempData["notification"] = alertController.Alerts("Registro", "Verifique que los días de crédito sean correctos.", NotificationType.error);
+                    datosCorrectos = false;
                 }
                 if (modelo.IdFormaPago == null || modelo.IdFormaPago <= 0)
                 {
                     TempData["notification"] = alertController.Alerts("Registro", "Verifique que la forma de pago sea correcta.", NotificationType.error);
+                    datosCorrectos = false;
                 }
                 if (modelo.IdEstablecimiento == null || modelo.IdEstablecimiento <= 0)
                 {
                     TempData["notification"] = alertController.Alerts("Registro", "Verifique que el establecimiento sea el correcto.", NotificationType.error);
+                    datosCorrectos = false;
                 }
                 if (modelo.IdPuntoVenta == null || modelo.IdPuntoVenta <= 0)
                 {
                     TempData["notification"] = alertController.Alerts("Registro", "Verifique que el punto de venta sea el correcto.", NotificationType.error);
+                    datosCorrectos = false;
                 }
                 if (modelo.IdPersona <= 0)
                 {
                     TempData["notification"] = alertController.Alerts("Registro", "Verifique que la persona sea la correcta.", NotificationType.error);
+                    datosCorrectos = false;
                 }
                 if (modelo.Items.Count() == 0)
                 {
                     TempData["notification"] = alertController.Alerts("Registro", "Factura debe tener al menos un item agregado.", NotificationType.error);
+                    datosCorrectos = false;
                 }
 
-                if (ModelState.IsValid)
+                if (ModelState.IsValid && datosCorrectos)
                 {
 
                     var respuesta = documentosElectronicosClient.CrearDocumento(modelo);
@@ -141,6 +149,7 @@ namespace AgricolaMVC.Controllers
             catch (Exception e)
             {
                 _logger.Error(e.Message);
+                TempData["notification"] = alertController.Alerts("Registro", e.Message, NotificationType.error);
                 ViewBag.IdEmpresa = classCombos.ListarComboEmpresa();
                 ViewBag.IdEstablecimiento = classCombos.ListarComboEstablecimientoxEmpresa(modelo.IdEstablecimiento, _usuarioxEmpresa.IdEmpresa);
                 modelo.NumeroDecimales = decimales_a_mostrar;

@@ -98,7 +98,7 @@ namespace ZalviDex
             public decimal TotalIva0 { get => Leer<decimal>(); set => Escribir(value); }
             public decimal TotalIva12 { get => Leer<decimal>(); set => Escribir(value); }
             public decimal TotalIva5 { get => Leer<decimal>(); set => Escribir(value); }
-            /// <summary>Texto: los controladores guardan aquí el RUC del documento (item.RUC).</summary>
+            /// <summary>Texto: el IVA 8 % del documento (OrdenFacturacionController); DocumentosElectronicosController guarda aquí el RUC (item.RUC).</summary>
             public string TotalIva8 { get => Leer<string>(); set => Escribir(value); }
             public decimal TotalIva82 { get => Leer<decimal>(); set => Escribir(value); }
             public decimal TotalDescuento { get => Leer<decimal>(); set => Escribir(value); }

@@ -68,6 +68,25 @@ namespace ZalviDex.Tests
                 var sinItems = vacia.RegistrarDocumento(new DocumentoElectronicoModel { IdPersona = e.Cliente.IdPersona, IdEstablecimiento = e.PuntoVenta.IdEstablecimiento, IdPuntoVenta = e.PuntoVenta.IdPuntoVenta, IdFormaPago = 1 });
 
                 Assert.Equal("RevisionDocumento", redirige.RouteValues["action"]);
+                Assert.IsType<FileContentResult>(Controlador(801).ReportGenerarFacturaReport((long)redirige.RouteValues["id"]));
+                DocumentoElectronicoModel Prueba(int dias, decimal cantidad) => new DocumentoElectronicoModel { IdPersona = e.Cliente.IdPersona, IdEstablecimiento = e.PuntoVenta.IdEstablecimiento, IdPuntoVenta = e.PuntoVenta.IdPuntoVenta, IdFormaPago = 1, FechaEmision = DateTime.Now, DiasCredito = dias, Items = { new ItemDocumentCabeceraModel { IdProducto = e.Iva15.IdProducto, Cantidad = cantidad, Precio = 10m } } };
+                var sinCredito = Controlador(801);
+                Assert.IsType<ViewResult>(sinCredito.RegistrarDocumentoPrueba(Prueba(0, 1)));
+                Assert.Contains("Verifique que los días de crédito sean correctos.", (string)sinCredito.TempData["notification"]);
+                var cantidadCero = Controlador(801);
+                Assert.IsType<ViewResult>(cantidadCero.RegistrarDocumentoPrueba(Prueba(30, 0)));
+                Assert.Contains("Verifique la cantidad, el precio y el descuento de cada item.", (string)cantidadCero.TempData["notification"]);
+                long idProforma;
+                using (var db = BaseDatos.Contexto())
+                {
+                    var retirado = db.Productos.Add(new Producto { Activo = false, IdEmpresa = e.PuntoVenta.IdEmpresa.Value, IdTipoArticulo = 1, IdImpuesto = 4, Codigo = "P3", Nombre = "Abono retirado", Precio = 7m });
+                    var proforma = db.ProformaCabeceras.Add(new ProformaCabecera { Activo = true, IdEmpresa = e.PuntoVenta.IdEmpresa, IdPersona = e.Cliente.IdPersona, FechaEmision = DateTime.Now, Secuencial = "000000001", ComprobantevSubtotal12 = 7m, ComprobantevIvatotal = 1.05m, ComprobantevTotal = 8.05m });
+                    db.SaveChanges();
+                    db.ProformaDetalles.Add(new ProformaDetalle { Activo = true, IdProformaCabecera = proforma.IdProformaCabecera, IdProducto = retirado.IdProducto, Cantidad = 1, Precio = 7m, SubTotal = 7m, Total = 8.05m });
+                    db.SaveChanges();
+                    idProforma = proforma.IdProformaCabecera;
+                }
+                Assert.Equal(8.05m, ((DocumentoElectronicoModel)((ViewResult)Controlador(801).RegistrarDocumento(idProforma)).Model).Items.Single().Total);
                 var revision = (DocumentoElectronicoModel)((ViewResult)Controlador(801).RevisionDocumento((long)redirige.RouteValues["id"])).Model;
                 Assert.Equal(("001-001-000000005", 20m, 5.5m, 3m, 25.5m, 28.5m), (revision.Secuencial, revision.ComprobantevSubtotal12.Value, revision.ComprobantevSubtotal0, revision.ComprobantevIvatotal, revision.ComprobantevSubtotal, revision.ComprobantevTotal));
                 Assert.Equal(new[] { 23m, 5.5m }, revision.Items.OrderBy(c => c.IdProducto).Select(c => c.Total));
@@ -110,11 +129,15 @@ namespace ZalviDex.Tests
                 var formularioSecuencia = (DocumentoElectronicoModel)((ViewResult)Controlador(812).OrdenAgregarSecuencia(documento)).Model;
                 var numerada = (RedirectToRouteResult)Controlador(812).OrdenAgregarSecuencia(new DocumentoElectronicoModel { IdDocumentoCabecera = documento, IdEstablecimiento = receptora.PuntoVenta.IdEstablecimiento, IdPuntoVenta = receptora.PuntoVenta.IdPuntoVenta, IdFormaPago = 1 });
                 var ordenes = (ZalviDex.Models.ListarDocumentosElectronicosViewModel)((ViewResult)Controlador(812).ListarOrdenes(null, null, null, null, null, null)).Model;
+                var excel = (FileContentResult)Controlador(812).ReportDocumentosElectronicos(new ZalviDex.Models.ListarDocumentosElectronicosViewModel { FechaDesde = DateTime.Today, FechaHasta = DateTime.Today, TipoSeleccionTab = "", ExtensionDoc = "EXCEL" });
 
                 Assert.Equal((1, 1), (cargada.CantidadFilasArchivo, cargada.FilasCorrectas));
                 Assert.Equal(100m, formularioSecuencia.ComprobantevSubtotal12);
                 Assert.Equal(documento, numerada.RouteValues["id"]);
                 Assert.Equal("001-001-000000041", Assert.Single(ordenes.DocumentoElectronicos).Secuencial);
+                using (var libro = new ZipArchive(new MemoryStream(excel.FileContents)))
+                    // El RUC de la receptora va en sus dos columnas (Ruc, RucEmpresa), no en la del IVA 8 %.
+                    Assert.Equal(2, libro.Entries.Where(h => h.FullName.StartsWith("xl/worksheets/")).Sum(h => System.Text.RegularExpressions.Regex.Matches(new StreamReader(h.Open()).ReadToEnd(), "1790012345001").Count));
                 using (var db = BaseDatos.Contexto())
                 {
                     var d = db.DocumentoCabecera.Find(documento);
@@ -171,6 +194,9 @@ namespace ZalviDex.Tests
                         var eml = Directory.GetFiles(SitioAspNet.CarpetaCorreos, "*.eml").Select(File.ReadAllText).Single(c => c.Contains(clave + ".pdf"));
                         Assert.Contains("\r\nTo: maria@ejemplo.ec\r\n", eml);
                         Assert.Contains(clave + ".xml\"", eml);
+                        Assert.True(Controlador(821).ReporetGenerarFacturaIva8(id).Result);
+                        var iva8 = new iTextSharp.text.pdf.PdfReader(Path.Combine(BaseDatos.Carpeta, @"C:\PruebasFacturacion\pdf\" + clave + ".pdf"));
+                        Assert.Contains("(Par_FormaPago)Tj", string.Concat(Enumerable.Range(1, iva8.NumberOfPages).Select(n => Encoding.GetEncoding("iso-8859-1").GetString(iva8.GetPageContent(n)))));
                     }
                     var otraVez = Controlador(821);
                     Assert.Equal("RevisionDocumento", ((RedirectToRouteResult)otraVez.EnviarDocumentoManualSri(id).Result).RouteValues["action"]);

@@ -299,9 +299,9 @@ namespace AgricolaMVC.Controllers
                             string pathPOS = Path.Combine(Server.MapPath("~/Plantillas"), "rptFacturaPOS.rdlc");
                             Microsoft.Reporting.WebForms.LocalReport localReportPOS = new Microsoft.Reporting.WebForms.LocalReport();
 
-                            if (System.IO.File.Exists(path))
+                            if (System.IO.File.Exists(pathPOS))
                             {
-                                localReport.ReportPath = path;
+                                localReportPOS.ReportPath = pathPOS;
                             }
                             else
                             {

@@ -132,7 +132,7 @@ namespace AgricolaMVC.Controllers
                     singlerow.TotalDescuento = item.TotalDescuento;
                     singlerow.SubTotal = item.ComprobantevSubtotal;
                     singlerow.FormaPago = item.NombreFormaPago;
-                    singlerow.TotalIva8 = item.RUC;
+                    singlerow.TotalIva8 = item.ComprobantevIvatotal8.ToString();
                     dsReporte.vwDetalleDocumento.AddvwDetalleDocumentoRow(singlerow);
                 }
 

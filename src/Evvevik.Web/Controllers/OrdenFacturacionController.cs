@@ -121,7 +121,7 @@ namespace AgricolaMVC.Controllers
                 foreach (var item in modelo.Items)
                 {
                     item.Productos = catalogosClient.GetProductos(empresa.IdEmpresa);
-                    item.NombreProducto = item.Productos.FirstOrDefault(x => x.IdProducto == item.IdProducto).Nombre;
+                    item.NombreProducto = item.Productos.FirstOrDefault(x => x.IdProducto == item.IdProducto)?.Nombre;
                     item.Productos = item.Productos.Where(x => x.IdProducto != item.IdProducto).ToList();
                 }
 

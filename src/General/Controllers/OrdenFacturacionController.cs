@@ -33,8 +33,15 @@ namespace AgricolaMVC.Controllers
                 UnidadMedida getUnidades = _context.UnidadMedidas
                     .FirstOrDefault(c => c.Activo == true && c.Nombre == "Unidad");
 
+                long IdUsuario = User.Identity.GetUserId<long>();
+                UsuariosxEmpresa getLocalEmisor = _context.UsuariosxEmpresas.FirstOrDefault(c => c.Activo && c.IdUsuario == IdUsuario);
                 DocumentoCabecera getDocumento = _context.DocumentoCabecera
-                    .FirstOrDefault(c => c.IdDocumentoCabecera == modelo.IdDocumentoCabecera);
+                    .FirstOrDefault(c => c.IdDocumentoCabecera == modelo.IdDocumentoCabecera && (c.IdEmpresa == getLocalEmisor.IdEmpresa || c.IdEmpresaReceptora == getLocalEmisor.IdEmpresa));
+                if (getDocumento == null)
+                {
+                    TempData["notification"] = alertController.Alerts("Registro", "No existe el documento.", ZalviDex.Services.Enum.NotificationType.error);
+                    return RedirectToAction("ListarOrdenes");
+                }
                 Establecimiento getEstablecimiento = _context.Establecimientos
                     .FirstOrDefault(c => c.Activo && c.IdEstablecimiento == modelo.IdEstablecimiento);
                 PuntoVenta getPuntoVenta = _context.PuntoVentas.FirstOrDefault(c => c.Activo && c.IdPuntoVenta == modelo.IdPuntoVenta);
@@ -75,7 +82,7 @@ namespace AgricolaMVC.Controllers
                             ZalviDex.Services.Enum.NotificationType.success);
 
                         ViewBag.IdEstablecimiento = classCombos.ListarComboEstablecimiento(modelo.IdEstablecimiento, getDocumento.IdEmpresaReceptora);
-                        ViewBag.IdPuntoVenta = classCombos.ListarComboPuntoVentaxEmpresa(modelo.IdPuntoVenta, getDocumento.IdEmpresaReceptora);
+                        ViewBag.IdPuntoVenta = classCombos.ListarComboPuntoVentaxEmpresa(modelo.IdPuntoVenta, modelo.IdEstablecimiento);
 
                         return RedirectToAction("OrdenAgregarSecuencia", new
                         {
@@ -84,7 +91,7 @@ namespace AgricolaMVC.Controllers
                     }
                 }
                 ViewBag.IdEstablecimiento = classCombos.ListarComboEstablecimiento(modelo.IdEstablecimiento, getDocumento.IdEmpresaReceptora);
-                ViewBag.IdPuntoVenta = classCombos.ListarComboPuntoVentaxEmpresa(modelo.IdPuntoVenta, getDocumento.IdEmpresaReceptora);
+                ViewBag.IdPuntoVenta = classCombos.ListarComboPuntoVentaxEmpresa(modelo.IdPuntoVenta, modelo.IdEstablecimiento);
                 TempData["notification"] = alertController.Alerts("Registro", "Verifique que todos los datos ingresados sean correctos.",
                     ZalviDex.Services.Enum.NotificationType.error);
                 return View(modelo);

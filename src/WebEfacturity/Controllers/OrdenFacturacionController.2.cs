@@ -24,7 +24,12 @@ namespace AgricolaMVC.Controllers
                 long IdUsuario = User.Identity.GetUserId<long>();
                 UsuariosxEmpresa usuarioEmpresa = _context.UsuariosxEmpresas.FirstOrDefault(c => c.Activo && c.IdUsuario == IdUsuario);
                 UsuariosxEmpresa usuarioEmpresaFact = _context.UsuariosxEmpresas.FirstOrDefault(c => c.IdEmpresa == usuarioEmpresa.IdEmpresa);
-                DocumentoCabecera DocumentoCabecera = _context.DocumentoCabecera.FirstOrDefault(c => c.Activo && c.IdDocumentoCabecera == IdDocumentoCabecera);
+                DocumentoCabecera DocumentoCabecera = _context.DocumentoCabecera.FirstOrDefault(c => c.Activo && c.IdDocumentoCabecera == IdDocumentoCabecera && (c.IdEmpresa == usuarioEmpresa.IdEmpresa || c.IdEmpresaReceptora == usuarioEmpresa.IdEmpresa));
+                if (DocumentoCabecera == null)
+                {
+                    TempData["notification"] = alertController.Alerts("Error", "No existe el documento.", ZalviDex.Services.Enum.NotificationType.error);
+                    return RedirectToAction("Index", "DocumentosElectronicos");
+                }
                 List<DocumentoDetalle> DocumentoDetalles = _context.DocumentoDetalles.Where(c => c.Activo && c.IdDocumentoCabecera == IdDocumentoCabecera).ToList();
 
                 var reporteData = new ZalviDex.DsReporte();
@@ -146,7 +151,7 @@ namespace AgricolaMVC.Controllers
 
                 string empresaNotas = "";
 
-                if (DocumentoCabecera.Descripcion != "")
+                if (!string.IsNullOrEmpty(DocumentoCabecera.Descripcion))
                 {
                     empresaNotas = DocumentoCabecera.Descripcion;
                 }

@@ -32,6 +32,11 @@ namespace AgricolaMVC.Controllers
             long IdUsuario = User.Identity.GetUserId<long>();
             DocumentoElectronicoModel documento = new DocumentoElectronicoModel();
             UsuariosxEmpresa usuarioEmpresa = _context.UsuariosxEmpresas.Where(c => c.Activo == true && c.IdUsuario == IdUsuario).FirstOrDefault();
+            if (usuarioEmpresa == null)
+            {
+                TempData["notification"] = alertController.Alerts("Registro Factura", "El usuario no pertenece a una empresa.", ZalviDex.Services.Enum.NotificationType.error);
+                return RedirectToAction("Index", "Home", new { area = "" });
+            }
 
             Empresa Empresa = _context.Empresas.Where(c => c.Activo == true && c.IdEmpresa == usuarioEmpresa.IdEmpresa).FirstOrDefault();
             if (IdProforma>0)
@@ -49,7 +54,7 @@ namespace AgricolaMVC.Controllers
                     ItemDocumentCabeceraModel itemGrid = new ItemDocumentCabeceraModel();
                     itemGrid.Productos = catalogosClient.GetProductos(Empresa.IdEmpresa);
                     item.Productos = catalogosClient.GetProductos(Empresa.IdEmpresa);
-                    itemGrid.NombreProducto = item.Productos.FirstOrDefault(x => x.IdProducto == item.IdProducto).Nombre;
+                    itemGrid.NombreProducto = item.Productos.FirstOrDefault(x => x.IdProducto == item.IdProducto)?.Nombre;
                     itemGrid.Productos = item.Productos.Where(x => x.IdProducto != item.IdProducto).ToList();
                     itemGrid.IdProducto = item.IdProducto;
                     itemGrid.Subtotal = item.Cantidad * item.Precio - item.Descuento;

@@ -35,7 +35,7 @@ namespace Efacturity.Logic.OrdenFacturacion
                 NombrePersona = c.Persona?.RazonSocial, RUC = c.Persona?.Ruc, NombreEmpresa = c.Empresa?.RazonSocial, NombreEmpresaReceptora = c.EmpresaReceptora?.RazonSocial,
                 NombreFormaPago = c.FormaPago?.Nombre, TipoDocumento = "Factura",
                 ComprobantevSubtotal = c.ComprobantevSubtotal, ComprobantevSubtotal0 = c.ComprobantevSubtotal0, ComprobantevSubtotal12 = c.ComprobantevSubtotal12,
-                ComprobantevIvatotal = c.ComprobantevIvatotal, TotalDescuento = c.ComprobantevDescuentoTotal, ComprobantevTotal = c.ComprobantevTotal
+                ComprobantevIvatotal = c.ComprobantevIvatotal, ComprobantevIvatotal8 = c.ComprobantevIvatotalIva8 ?? 0, TotalDescuento = c.ComprobantevDescuentoTotal, ComprobantevTotal = c.ComprobantevTotal
             }).ToList();
             switch ((string.IsNullOrEmpty(estado) ? tab : estado)?.ToLower())
             {

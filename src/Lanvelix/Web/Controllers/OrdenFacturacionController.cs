@@ -59,7 +59,11 @@ namespace AgricolaMVC.Controllers
                 var empresa = _context.UsuariosxEmpresas.FirstOrDefault(c => c.IdEmpresa == usuarioEmpresa.IdEmpresa);
 
                 DocumentoCabecera DocumentoCabecera = _context.DocumentoCabecera.FirstOrDefault(c => c.Activo
-                                      && c.IdDocumentoCabecera == IdDocumentoCabecera);
+                                      && c.IdDocumentoCabecera == IdDocumentoCabecera && (c.IdEmpresa == usuarioEmpresa.IdEmpresa || c.IdEmpresaReceptora == usuarioEmpresa.IdEmpresa));
+                if (DocumentoCabecera == null)
+                {
+                    return false;
+                }
 
                 List<DocumentoDetalle> listadoDetalle = _context.DocumentoDetalles.Where(c => c.Activo
                  && c.IdDocumentoCabecera == IdDocumentoCabecera).ToList();
@@ -162,7 +166,7 @@ namespace AgricolaMVC.Controllers
                     return false;
                 }
                 ReportDataSource reportDataSource = new ReportDataSource("DsReporte", dsreporte.vwDetalleFactura.ToList());
-                ReportParameter[] par = new ReportParameter[53];
+                ReportParameter[] par = new ReportParameter[54];
                 ReportParameter[] Parametros = new ReportParameter[31];
                 DateTime fecha = DateTime.Now;
                 string ambiente = ZalviDex.Clases.FacturacionClass.Ambiente(DocumentoCabecera.ClaveAccesoXML);
@@ -320,7 +324,7 @@ namespace AgricolaMVC.Controllers
                 par[27] = new ReportParameter("Par_ImagenEmpresa", RutaLogoEmpresa, false);
                 par[28] = new ReportParameter("Par_Correo", DocumentoCabecera.Persona.Correo, false);
                 par[29] = new ReportParameter("Par_Regimen", Rimpre, false);
-                par[30] = new ReportParameter("Par_FormaPago", DocumentoCabecera?.FormaPago?.Nombre ?? "", false);
+                par[53] = new ReportParameter("Par_FormaPago", DocumentoCabecera?.FormaPago?.Nombre ?? "", false);
 
                 Parametros[25] = new ReportParameter("Par_Notas", notas, false);
                 Parametros[26] = new ReportParameter("Par_ImagenCodigoBarras", RutaCodigoBarraseReport, false);
@@ -620,9 +624,9 @@ namespace AgricolaMVC.Controllers
                         LocalReport rPOS = new LocalReport();
                         LocalReport sPOS = new LocalReport();
                         string pathPOS = System.IO.Path.Combine(Server.MapPath("~/Plantillas"), "rptFacturaPOS.rdlc");
-                        if (System.IO.File.Exists(path))
+                        if (System.IO.File.Exists(pathPOS))
                         {
-                            r.ReportPath = path;
+                            rPOS.ReportPath = pathPOS;
                         }
                         else
                         {

@@ -154,7 +154,7 @@ namespace AgricolaMVC.Controllers {
 
             }else
             {
-                ViewBag.IdPuntoVenta = classCombos.ListarComboPuntoVentaxEmpresa(null,documento.IdPuntoVenta);
+                ViewBag.IdPuntoVenta = classCombos.ListarComboPuntoVentaxEmpresa(null,documento.IdEstablecimiento);
             }
             ViewBag.IdFormaPago = classCombos.ListarComboFormaPago(documento.IdFormaPago);          
             return View(Model);
