@@ -19,6 +19,16 @@ namespace ZalviDex.Tests
                 SitioAspNet.Usuario(1);
                 return new EnvioCorreoClass().EnviarCorreoAsync(idFactura).Result;
             }
+
+            /// <summary>Lo que recibe el usuario que descarga el XML autorizado de la factura.</summary>
+            public string DescargarXml(long idFactura)
+            {
+                var salida = new StringWriter();
+                HttpContext.Current = new HttpContext(new SimpleWorkerRequest("", "", salida));
+                Assert.True(new EnvioCorreoClass().DescargarXMLAsync(idFactura).Result);
+                HttpContext.Current.Response.Flush();
+                return salida.ToString();
+            }
         }
 
         [Fact]
@@ -41,6 +51,8 @@ namespace ZalviDex.Tests
             Assert.Contains(Convert.ToBase64String(Encoding.UTF8.GetBytes("<factura id=\"comprobante\"/>")), eml);
             Assert.Contains(factura.ClaveAccesoXML + ".pdf\"\r\ncontent-transfer-encoding: base64\r\ncontent-disposition: attachment", eml);
             Assert.Contains(Convert.ToBase64String(Encoding.UTF8.GetBytes("%PDF-1.4 RIDE")), eml);
+
+            Assert.Contains("<factura id=\"comprobante\"/>", sitio.DescargarXml(factura.IdDocumentoCabecera));
         }
     }
 }

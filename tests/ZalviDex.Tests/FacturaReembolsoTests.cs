@@ -141,6 +141,11 @@ namespace ZalviDex.Tests
                 }
                 SitioAspNet.Ajuste("AmbienteSri", "1");
                 SriPendientesTests.Casos.Ajuste("SriRecepcionPruebas", recepcionPruebas);
+
+                // Un cliente sin correo: la factura llega al correo que se escribe.
+                using (var db = BaseDatos.Contexto()) { db.Personas.Find(e.Cliente.IdPersona).Correo = ""; db.SaveChanges(); }
+                Assert.True(new ZalviDex.Clases.EnvioCorreoClass().EnviarCorreoReembolsoAsync(incompleta, "contabilidad@reembolso.ec").Result);
+                Assert.Single(Directory.GetFiles(SitioAspNet.CarpetaCorreos, "*.eml").Select(File.ReadAllText), c => c.Contains("\r\nTo: contabilidad@reembolso.ec\r\n"));
             }
         }
     }

@@ -128,7 +128,10 @@ namespace ZalviDex.Clases
                     System.Web.HttpContext context = System.Web.HttpContext.Current;
                     EmailServerManager.MailService mailService = new EmailServerManager.MailService();
                     mail.From = new MailAddress("noreply@facturacion.example", documento.Empresa.RazonSocial);
-                    mail.To.Add(correo2);
+                    if (!string.IsNullOrEmpty(correo2))
+                    {
+                        mail.To.Add(correo2);
+                    }
                     if (!string.IsNullOrEmpty(correo))
                     {
                         mail.To.Add(correo);
@@ -350,12 +353,14 @@ namespace ZalviDex.Clases
                 {
                     EmailEnvioFacturaViewModel model = new EmailEnvioFacturaViewModel();
                    
-                    if (System.Web.HttpContext.Current == null)
+                    System.Web.HttpContext anterior = System.Web.HttpContext.Current;
+                    if (CurrentHttpContext == null)
                     {
-                        HttpContext context = new HttpContext(new HttpRequest(String.Empty, "http://localhost:8081", String.Empty), new HttpResponse(new System.IO.StringWriter()));
-                        System.Web.HttpContext.Current = context;
+                        HttpContext context = anterior ?? new HttpContext(new HttpRequest(String.Empty, "http://localhost:8081", String.Empty), new HttpResponse(new System.IO.StringWriter()));
+                        CurrentHttpContext = context;
                         
                     }
+                    System.Web.HttpContext.Current = CurrentHttpContext;
                     System.Web.HttpContext context2 = System.Web.HttpContext.Current;
                     EmailServerManager.MailService mailService = new EmailServerManager.MailService();
                     mail.From = new MailAddress("noreply@facturacion.example", documento.Empresa.RazonSocial);
@@ -365,6 +370,7 @@ namespace ZalviDex.Clases
                     model.Proveedor = empresa.RazonSocial.ToUpper();
                     mail.Body = mailService.mailService.RenderViewToString(new ZalviDex.Controllers.MailerController(), "BillSendedTemplate",
                         "~/Views/EmailTemplates/BillSendedTemplate.cshtml", model, context2);
+                    System.Web.HttpContext.Current = anterior;
                     mail.Body += "\n\n\nNota: Este es un correo automático, favor dirigir sus inquietudes a: soporte@facturacion.example";
                     mail.IsBodyHtml = true;
 					try
@@ -420,14 +426,6 @@ namespace ZalviDex.Clases
                         "~/Views/EmailTemplates/ProformaTemplate.cshtml", model, context);
                     mail.Body += "\n\n\nNota: Este es un correo automático, favor dirigir sus inquietudes a: soporte@facturacion.example";
                     mail.IsBodyHtml = true;
-					try
-					{
-						mail.Attachments.Add(new System.Net.Mail.Attachment(@"C:\PruebasFacturacion\Proforma\" + documento.Empresa.Ruc + @"\Proforma_" + documento.Secuencial + ".pdf"));
-					}
-					catch (Exception es)
-					{
-						_logger.Error("Error al procesar el reporte: StackTrace " + es.StackTrace + " Message: " + es.Message);
-					}
 					try
 					{
 						mail.Attachments.Add(new System.Net.Mail.Attachment(@"C:\PruebasFacturacion\Proforma\" + documento.Empresa.Ruc + @"\Proforma_" + documento.Secuencial + ".pdf"));
@@ -992,10 +990,11 @@ namespace ZalviDex.Clases
 
                 string LOCAL_FILE = null;
 
-                WebClient objClientD = new WebClient();
+                HttpResponse objClientD = HttpContext.Current.Response;
 
                 LOCAL_FILE = carpetaDownload + AZURE_REPORT;
-                objClientD.DownloadFile(LOCAL_FILE, FTP_FILENAME);
+                objClientD.AppendHeader("Content-Disposition", "attachment; filename=" + FTP_FILENAME);
+                objClientD.WriteFile(LOCAL_FILE, true);
                 return true;
 
             }
@@ -1019,10 +1018,11 @@ namespace ZalviDex.Clases
 
                 string LOCAL_FILE = null;
 
-                WebClient objClientD = new WebClient();
+                HttpResponse objClientD = HttpContext.Current.Response;
 
                 LOCAL_FILE = carpetaDownload + AZURE_REPORT;
-                objClientD.DownloadFile(LOCAL_FILE, FTP_FILENAME);
+                objClientD.AppendHeader("Content-Disposition", "attachment; filename=" + FTP_FILENAME);
+                objClientD.WriteFile(LOCAL_FILE, true);
                 return true;
 
             }
@@ -1048,7 +1048,7 @@ namespace ZalviDex.Clases
             try
             {
                 Servidor.Host = "mail.agencia.example";
-                Servidor.Port = 465;
+                Servidor.Port = 587;
                 Servidor.EnableSsl = true;
                 Servidor.UseDefaultCredentials = false;
                 Servidor.Credentials = Credenciales;
