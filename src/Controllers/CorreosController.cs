@@ -46,11 +46,11 @@ namespace ZalviDex.Controllers
                 long.TryParse(_idUsuario, out idUsuario);
             }
 
-            var existe = _context.Users.FirstOrDefault(c => c.Id == 1);
+            var existe = _context.Users.FirstOrDefault(c => c.Id == idUsuario);
             #endregion
             if (existe != null)
             {
-                var ordenes = _context.OrdenFacturacions.Where(c => c.Activo == true).ToList();
+                var ordenes = _context.OrdenFacturacions.Where(c => c.Activo == true && _context.UsuariosxEmpresas.Any(u => u.Activo && u.IdUsuario == idUsuario && u.IdEmpresa == c.IdEmpresa)).ToList();
                 if (ordenes != null)
                 {
                     Model.Ordenes = ordenes.Select(c => new ItemOrdenFacturacionViewModel()
@@ -95,7 +95,7 @@ namespace ZalviDex.Controllers
                 smtp.Port = int.Parse(System.Configuration.ConfigurationManager.AppSettings["SmtpPort"]);
                 smtp.Credentials = new System.Net.NetworkCredential("remitente@correo.example", "<SMTP_PASSWORD>");
                 smtp.EnableSsl = true;
-                smtp.Send(correo);
+                await smtp.SendMailAsync(correo);
 
                 return true;
               
