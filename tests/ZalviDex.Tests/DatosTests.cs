@@ -113,6 +113,7 @@ namespace ZalviDex.Tests
             Assert.Equal(new[] { "0", "1", "2", "3", "4", "5" }, combo.Select(i => i.Value));
             Assert.Equal(new[] { "Tipo de Identificación", "Ruc", "Cedula", "Pasaporte", "Venta a consumidor final", "Identificacion del exterior" }, combo.Select(i => i.Text));
             Assert.True(combo.Single(i => i.Value == "1").Selected);
+            Assert.Equal(new[] { " Tipo Regimen", "01 Régimen General", "02 Régimen RIMPE" }, new ClassCombos().ListarComboTipoRegimen().Select(i => i.Text));
         }
     }
 }

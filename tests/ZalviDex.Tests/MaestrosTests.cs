@@ -27,6 +27,10 @@ namespace ZalviDex.Tests
             => SitioAspNet.Correr<Casos>(nameof(Casos.Transportista));
 
         [Fact]
+        public void Sin_empresa_activa_las_listas_de_transportistas_y_unidades_de_medida_salen_vacias()
+            => SitioAspNet.Correr<Casos>(nameof(Casos.SinEmpresa));
+
+        [Fact]
         public void La_carga_de_personas_desde_xlsx_registra_las_filas_que_siguen_a_una_sin_RUC()
             => SitioAspNet.Correr<Casos>(nameof(Casos.CargaPersonas));
 
@@ -63,6 +67,9 @@ namespace ZalviDex.Tests
                 Assert.Contains("Hubo un error en el registro. Verifique nuevamente la data ingresada. Debe ingresar la Razon Social.", (string)sinRazonSocial.TempData["notification"]);
 
                 SitioAspNet.Controlador<PersonasController>(701).Eliminar(id);
+                var otraVez = SitioAspNet.Controlador<PersonasController>(701);
+                otraVez.Eliminar(id);
+                Assert.Contains("Se ha producido un error al eliminar el registro de persona.<br>La persona no existe.", (string)otraVez.TempData["notification"]);
                 using (var db = BaseDatos.Contexto())
                 {
                     var eliminada = db.Personas.Find(id);
@@ -92,8 +99,21 @@ namespace ZalviDex.Tests
                 Enviar(SitioAspNet.Controlador<ProductoController>(702), edicion, (c, m) => c.Editar(m));
                 var editado = ((ListarProductosViewModel)((ViewResult)SitioAspNet.Controlador<ProductoController>(702).Listar(guardado.IdProducto)).Model).Productos.Single();
                 Assert.Equal(("IVA 0%", 9.25m), (editado.NombreImpuesto, editado.Precio));
+                edicion.Precio = -1m;
+                var rechazada = SitioAspNet.Controlador<ProductoController>(702);
+                Enviar(rechazada, edicion, (c, m) => c.Editar(m));
+                Assert.Contains("Se ha producido un error al actualizar el registro de producto.<br>El precio no puede ser negativo.", (string)rechazada.TempData["notification"]);
+                using (var db = BaseDatos.Contexto())
+                {
+                    db.Empresas.Single(e => e.IdUsuario == 702).NumDecimales = 5;
+                    db.SaveChanges();
+                }
+                Assert.Equal(9.25m, ((ItemProductoViewModel)((PartialViewResult)SitioAspNet.Controlador<ProductoController>(702).Editar(guardado.IdProducto)).Model).Precio);
 
                 SitioAspNet.Controlador<ProductoController>(702).Eliminar(guardado.IdProducto);
+                var otraVez = SitioAspNet.Controlador<ProductoController>(702);
+                otraVez.Eliminar(guardado.IdProducto);
+                Assert.Contains("Se ha producido un error al eliminar el registro de producto.<br>El producto no existe.", (string)otraVez.TempData["notification"]);
                 Assert.Empty(((ListarProductosViewModel)((ViewResult)SitioAspNet.Controlador<ProductoController>(702).Listar(null)).Model).Productos);
                 using (var db = BaseDatos.Contexto())
                     Assert.False(db.Productos.Find(guardado.IdProducto).Activo);
@@ -115,6 +135,9 @@ namespace ZalviDex.Tests
                 edicion.Matricula = "PBA-5678";
                 Enviar(SitioAspNet.Controlador<TransportistaController>(703), edicion, (c, m) => c.Editar(m));
                 SitioAspNet.Controlador<TransportistaController>(703).Eliminar(ids["1102233445"]);
+                var otraVez = SitioAspNet.Controlador<TransportistaController>(703);
+                otraVez.Eliminar(ids["1102233445"]);
+                Assert.Contains("Se ha producido un error al eliminar el registro del transportista.<br>El transportista no existe.", (string)otraVez.TempData["notification"]);
                 var quedan = ((ListarTransportistaViewModel)((ViewResult)SitioAspNet.Controlador<TransportistaController>(703).Listar(null)).Model).Transportistas;
                 Assert.Equal("PBA-5678", Assert.Single(quedan).Matricula);
 
@@ -128,15 +151,20 @@ namespace ZalviDex.Tests
                 Assert.DoesNotContain("(1102233445)Tj", contenido);
             }
 
+            public void SinEmpresa()
+            {
+                Assert.Empty(((ListarTransportistaViewModel)((ViewResult)SitioAspNet.Controlador<TransportistaController>(706).Listar(null)).Model).Transportistas);
+                Assert.Empty(((ListarUnidadesMedidaViewModel)((ViewResult)SitioAspNet.Controlador<UnidadMedidaController>(706).Listar(null)).Model).Unidades);
+            }
+
             public void CargaPersonas()
             {
                 var idEmpresa = EmpresaRegistrada(704);
-                // La fila sin RUC va primero: el código busca a la persona por RUC con Contains, y un RUC vacío
-                // coincidiría con la primera persona ya registrada de la empresa (master-data.md §4, 12-13).
-                var archivo = Xlsx(
-                    new[] { "TipoPersona", "TipoIdentificacion", "RucCedula", "RazonSocial", "NombreComercial", "Direccion", "Telefono", "Correo1", "Correo2" },
-                    new[] { "NATURAL", "Cedula", "", "Sin identificación", "", "Loja", "072111111", "sinid@ejemplo.ec", "" },
+                // La fila sin RUC va después de Ana: la persona se busca por su RUC exacto, y un RUC vacío no es el de Ana.
+                var cabecera = new[] { "TipoPersona", "TipoIdentificacion", "RucCedula", "RazonSocial", "NombreComercial", "Direccion", "Telefono", "Correo1", "Correo2" };
+                var archivo = Xlsx(cabecera,
                     new[] { "NATURAL", "Cedula", "0923456789", "Ana Torres", "Tienda Ana", "Cdla. Kennedy, Guayaquil", "042222222", "ana@ejemplo.ec", "ana2@ejemplo.ec" },
+                    new[] { "NATURAL", "Cedula", "", "Sin identificación", "", "Loja", "072111111", "sinid@ejemplo.ec", "" },
                     new[] { "JURIDICA", "Ruc", "0992345678001", "Distribuidora Costa S.A.", "Discosta", "Av. Quito 200, Guayaquil", "043333333", "ventas@discosta.ec", "" });
                 var personas = SitioAspNet.Controlador<PersonasController>(704);
 
@@ -151,14 +179,19 @@ namespace ZalviDex.Tests
                     Assert.Equal(("Distribuidora Costa S.A.", "Jurídica", "Ruc"), (costa.RazonSocial, costa.TipoPersona.Nombre, costa.TipoIdentificacion.Descripcion));
                     Assert.Equal(3, db.ArchivoPersonas.Count(a => a.IdEmpresa == idEmpresa));
                 }
+                var filas = new ZalviDex.Clases.ArchivoPersonaClass().RegistrarArchivoAsync(new ArchivoSubido("personas.xlsx", TipoXlsx, Xlsx(cabecera, new[] { "NATURAL", "Cedula", "1712345678", "Luis Paz", "", "Quito", "022", "luis@ejemplo.ec", "" })), idEmpresa, 704).Result;
+                Assert.True(Assert.Single(filas).CreadaCorrecta);
+                var sinCorreo2 = SitioAspNet.Controlador<PersonasController>(704);
+                Assert.Contains("Verifique que todos los datos ingresados sean correctos.", Html(sinCorreo2, sinCorreo2.CargarPersonas(new FormCollection(), new ArchivoSubido("personas.xlsx", TipoXlsx, Xlsx(cabecera.Take(8).ToArray(), new[] { "NATURAL", "Cedula", "1798765432", "Eva Ruiz", "", "Quito", "022", "eva@ejemplo.ec" }))).Result, "CargarPersonas"));
             }
 
             public void CargaProductos()
             {
                 var idEmpresa = EmpresaRegistrada(705);
-                var archivo = Xlsx(
-                    new object[] { "Tipo", "Nombre", "Precio", "Impuesto", "UnidadMedida", "Codigo", "CodigoAuxiliar", "PrecioManual" },
+                var cabecera = new object[] { "Tipo", "Nombre", "Precio", "Impuesto", "UnidadMedida", "Codigo", "CodigoAuxiliar", "PrecioManual" };
+                var archivo = Xlsx(cabecera,
                     new object[] { "BIEN", "Clavos 2 pulgadas", 3.5, "IVA 12%", "Caja de cartón", "CLAV-02", "7861", "NO" },
+                    new object[] { "BIEN", "Tuercas", 0.1, "IVA 15%", "Caja", "TUER-01", "", "NO" },
                     new object[] { "SERVICIO", "Corte de madera", "5", "IVA 0%", "Unidad", "CORT-01", "", "SI" },
                     new object[] { "BIEN", "Pintura", 18.9, "IVA 13%", "Unidad", "PINT-01", "", "NO" });
                 var productos = SitioAspNet.Controlador<ProductoController>(705);
@@ -172,8 +205,13 @@ namespace ZalviDex.Tests
                 var corte = lista.Single(p => p.Codigo == "CORT-01");
                 Assert.Equal(("IVA 0%", "Unidad", 5m, true), (corte.NombreImpuesto, corte.NombreUnidadMedida, corte.Precio, corte.PrecioManual));
                 Assert.DoesNotContain(lista, p => p.Codigo == "PINT-01" && p.NombreImpuesto != null);
+                Assert.Equal("Caja", lista.Single(p => p.Codigo == "TUER-01").NombreUnidadMedida);
                 using (var db = BaseDatos.Contexto())
-                    Assert.Equal(3, db.ArchivoProductos.Count(a => a.IdEmpresa == idEmpresa));
+                    Assert.Equal(4, db.ArchivoProductos.Count(a => a.IdEmpresa == idEmpresa));
+                var filas = new ZalviDex.Clases.ArchivoProductoClass().RegistrarArchivoAsync(new ArchivoSubido("productos.xlsx", TipoXlsx, Xlsx(cabecera, new object[] { "BIEN", "Brocas", 2.5, "IVA 15%", "Unidad", "BROC-01", "", "NO" })), idEmpresa, 705).Result;
+                Assert.True(Assert.Single(filas).CreadaCorrecta);
+                var sinPrecioManual = SitioAspNet.Controlador<ProductoController>(705);
+                Assert.Contains("Verifique que todos los datos ingresados sean correctos.", Html(sinPrecioManual, sinPrecioManual.CargarProductos(new FormCollection(), new ArchivoSubido("productos.xlsx", TipoXlsx, Xlsx(cabecera.Take(7).ToArray(), new object[] { "BIEN", "Lijas", 0.5, "IVA 15%", "Unidad", "LIJA-01", "" }))).Result, "CargarProductos"));
             }
 
             /// <summary>Una empresa como la deja su registro: su dueño es el usuario y trabaja con 2 decimales.</summary>

@@ -110,7 +110,7 @@ namespace ZalviDex.Clases
 
                                 //BUSCAR SI EXISTE EL CLIENTE, SI NO EXISTE CREAR UNO NUEVO
                                 var ClienteExistente =
-                                    _context.Personas.FirstOrDefault(c => c.Activo && c.Ruc.Contains(filaRucCedula) && c.IdEmpresa == IdEmpresa);
+                                    _context.Personas.FirstOrDefault(c => c.Activo && c.Ruc == filaRucCedula && c.IdEmpresa == IdEmpresa);
 
                                 if (ClienteExistente == null)
                                 {
@@ -250,6 +250,8 @@ namespace ZalviDex.Clases
                                     _context.SaveChanges();
 
                                 }
+                                colorResult.CreadaCorrecta = true;
+                                listaItemFilaArchivo.Add(colorResult);
                             }
                         }
 
@@ -260,6 +262,8 @@ namespace ZalviDex.Clases
                 {
                     var excepcion = "";
                     excepcion = ex.InnerException?.ToString();
+                    _logger.Error("ArchivoPersonaClass - RegistrarArchivoAsync: " + ex.Message + " ST: " + ex.StackTrace);
+                    throw;
                 }
             }
             return listaItemFilaArchivo;

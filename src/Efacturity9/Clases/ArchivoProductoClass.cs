@@ -125,7 +125,7 @@ namespace ZalviDex.Clases
                                 var tipoIdentificacionBien = _context.TipoArticulos.FirstOrDefault(c => c.Activo && c.Nombre == "Bien");
                                 var tipoIdentificacionServicio = _context.TipoArticulos.FirstOrDefault(c => c.Activo && c.Nombre == "Servicio");
 
-                                var unidadMedida =  _context.UnidadMedidas.FirstOrDefault(c => c.Nombre.Contains(filaUnidadMedida));
+                                var unidadMedida =  _context.UnidadMedidas.FirstOrDefault(c => c.Activo == true && c.Nombre == filaUnidadMedida && (c.IdEmpresa == null || c.IdEmpresa == IdEmpresa));
                                 if(unidadMedida == null)
                                 {
                                     //SI NO SE ENCUENTRA EN LA BASE, SE AÑADE
@@ -141,7 +141,7 @@ namespace ZalviDex.Clases
                                     _context.SaveChanges();
                                 }
 
-                                unidadMedida =  _context.UnidadMedidas.FirstOrDefault(c => c.Nombre.Contains(filaUnidadMedida));
+                                unidadMedida =  _context.UnidadMedidas.FirstOrDefault(c => c.Activo == true && c.Nombre == filaUnidadMedida && (c.IdEmpresa == null || c.IdEmpresa == IdEmpresa));
 
                                 ProductoExistente.IdUnidadMedida = unidadMedida.IdUnidadMedida;
 
@@ -201,6 +201,8 @@ namespace ZalviDex.Clases
 
                                 //SI SE GENERA EL PRODUCTO, GENERAR EL REGISTRO DE IMPUESTO POR FECHA DEL PRODUCTO
                                 ClaseProducto.RegistroEdicionImpuestoPorFecha(ProductoExistente, ProductoExistente.IdImpuesto);
+                                colorResult.CreadaCorrecta = true;
+                                listaItemFilaArchivo.Add(colorResult);
 
                             }
                         }
@@ -208,8 +210,10 @@ namespace ZalviDex.Clases
                         return listaItemFilaArchivo;
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    _logger.Error("ArchivoProductoClass - RegistrarArchivoAsync: " + ex.Message + " ST: " + ex.StackTrace);
+                    throw;
                 }
             }
             return listaItemFilaArchivo;

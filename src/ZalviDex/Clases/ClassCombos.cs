@@ -313,7 +313,7 @@ namespace ZalviDex.Clases
                 IdRegimen = c.IdRegimen,
                 Descripcion = c.Codigo + " " + c.Descripcion
             }).ToList();
-            return new SelectList(beandos.OrderBy(c => c.IdRegimen), "IdRegimen", "Nombre", ID);
+            return new SelectList(beandos.OrderBy(c => c.IdRegimen), "IdRegimen", "Descripcion", ID);
         }
         public SelectList ListarComboTipoEmision(long? ID = null)
         {

@@ -97,7 +97,9 @@ namespace ZalviDex.Controllers
         }
         public PartialViewResult Editar(long IdProducto)
         {
-            var itemdata = _context.Productos.FirstOrDefault(c => c.Activo && c.IdProducto == IdProducto);
+            var IdUsuario = User.Identity.GetUserId<long>();
+            var empresaActual = _context.UsuariosxEmpresas.FirstOrDefault(c => c.IdUsuario == IdUsuario);
+            var itemdata = _context.Productos.FirstOrDefault(c => c.Activo && c.IdProducto == IdProducto && c.IdEmpresa == empresaActual.IdEmpresa);
             if (itemdata != null)
             {
                 var empresaDato = _context.Empresas.FirstOrDefault(c => c.IdEmpresa == itemdata.IdEmpresa);
@@ -123,6 +125,7 @@ namespace ZalviDex.Controllers
                     IdImpuesto = itemdata.IdImpuesto,
                     Codigo = itemdata.Codigo,
                     Nombre = itemdata.Nombre,
+                    Precio = itemdata.Precio,
                     PrecioManual = itemdata.PrecioManual ?? false,
                 };
 
@@ -206,7 +209,14 @@ namespace ZalviDex.Controllers
                     ViewBag.IdUnidadMedida = classCombos.ListarComboTipoUnidadMedida(modelo.IdUnidadMedida, empresaActual.IdEmpresa);
                     ViewBag.IdImpuesto = classCombos.ListarComboImpuesto(modelo.IdImpuesto, false);
 
-                    TempData["notification"] = alertController.Alerts("Actualización", "Se ha actualizado el registro del producto con éxito", ZalviDex.Services.Enum.NotificationType.success);
+                    if (respuesta.Exitoso)
+                    {
+                        TempData["notification"] = alertController.Alerts("Actualización", "Se ha actualizado el registro del producto con éxito", ZalviDex.Services.Enum.NotificationType.success);
+                    }
+                    else
+                    {
+                        TempData["notification"] = alertController.Alerts("Actualización", "Se ha producido un error al actualizar el registro de producto.<br>" + respuesta.Mensaje, ZalviDex.Services.Enum.NotificationType.error);
+                    }
                     ModelState.Clear();
                     Response.Headers.Add("RedirectSuccess", Url.Action("Listar"));
                     return PartialView("Editar", modelo);
@@ -228,12 +238,21 @@ namespace ZalviDex.Controllers
                 return PartialView("Editar", modelo);
             }
         }
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult Eliminar(long IdProducto)
         {
             try
             {
                 Efacturity.Logic.General.ModeloBaseRespuesta respuesta = ClaseProducto.EliminarProducto(IdProducto);
-                TempData["notification"] = alertController.Alerts("Eliminacion", "Se ha eliminado el registro de producto.", ZalviDex.Services.Enum.NotificationType.success);
+                if (respuesta.Exitoso)
+                {
+                    TempData["notification"] = alertController.Alerts("Eliminacion", "Se ha eliminado el registro de producto.", ZalviDex.Services.Enum.NotificationType.success);
+                }
+                else
+                {
+                    TempData["notification"] = alertController.Alerts("Eliminacion", "Se ha producido un error al eliminar el registro de producto.<br>" + respuesta.Mensaje, ZalviDex.Services.Enum.NotificationType.error);
+                }
                 return RedirectToAction("Listar");
             }
             catch (Exception ex)

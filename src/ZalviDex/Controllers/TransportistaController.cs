@@ -46,7 +46,7 @@ namespace ZalviDex.Controllers
             var provider = ClaseTransportista.ConsultaTransportista();
             
             var IdUsuario = provider.IdUsuario ?? 0;
-            var UsuariosEmpresa = _context.UsuariosxEmpresas.Where(c => c.Activo == true && c.IdUsuario == IdUsuario).FirstOrDefault();
+            var UsuariosEmpresa = _context.UsuariosxEmpresas.Where(c => c.Activo == true && c.IdUsuario == IdUsuario).FirstOrDefault() ?? new UsuariosxEmpresa();
             var Transportista = _context.Transportistas.Where(c => c.IdEmpresa == UsuariosEmpresa.IdEmpresa).FirstOrDefault();
             List<AgricolaData.Entities.Transportista> listTransportista = new List<AgricolaData.Entities.Transportista>();
             if (IdTransportista != null && IdTransportista > 0)
@@ -204,6 +204,8 @@ namespace ZalviDex.Controllers
             return PartialView("Editar", modelo);
         }
 
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult Eliminar(long IdTransportista)
         {
 
@@ -215,6 +217,11 @@ namespace ZalviDex.Controllers
                     return RedirectToAction("Listar");
                 }
                 var transportista = ClaseTransportista.EliminarTransportista(IdTransportista);
+                if (!transportista.Exitoso)
+                {
+                    TempData["notification"] = alertController.Alerts("Eliminacion", "Se ha producido un error al eliminar el registro del transportista.<br>" + transportista.Mensaje, Services.Enum.NotificationType.error);
+                    return RedirectToAction("Listar");
+                }
 
                 TempData["notification"] = alertController.Alerts("Eliminacion", "Se ha eliminado el registro del transportista.", Services.Enum.NotificationType.success);
                 return RedirectToAction("Listar");

@@ -30,7 +30,7 @@ namespace ZalviDex.Controllers
         {
             ListarUnidadesMedidaViewModel modelo = new ListarUnidadesMedidaViewModel();
             var resultado = ClaseUnidadMedida.ConsultaUsuario();
-            UsuariosxEmpresa IdUsuario = _context.UsuariosxEmpresas.Where(c => c.IdUsuario == resultado.IdUsuario).FirstOrDefault();
+            UsuariosxEmpresa IdUsuario = _context.UsuariosxEmpresas.Where(c => c.IdUsuario == resultado.IdUsuario).FirstOrDefault() ?? new UsuariosxEmpresa();
             modelo = ClaseUnidadMedida.ListarUnidadesMedidaEmpresa(IdUsuario.IdEmpresa);
             return View(modelo);
         }
@@ -107,6 +107,8 @@ namespace ZalviDex.Controllers
             return RedirectToAction("Listar");
         }
 
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult Eliminar(long IdUnidadMedida)
         {
             try

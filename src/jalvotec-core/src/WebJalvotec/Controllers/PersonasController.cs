@@ -158,7 +158,9 @@ namespace ZalviDex.Controllers
 
         public ActionResult Editar(long IdPersona)
         {
-            Persona Model = _context.Personas.FirstOrDefault(c => c.Activo == true && c.IdPersona == IdPersona);
+            long IdUsuario = ClasePersona.ConsultaUsuario().IdUsuario.GetValueOrDefault();
+            UsuariosxEmpresa UsuarioEmpresa = _context.UsuariosxEmpresas.FirstOrDefault(c => c.IdUsuario == IdUsuario);
+            Persona Model = _context.Personas.FirstOrDefault(c => c.Activo == true && c.IdPersona == IdPersona && c.IdEmpresa == UsuarioEmpresa.IdEmpresa);
 
             ItemPersonaViewModel item = new ItemPersonaViewModel();
             {
@@ -272,12 +274,21 @@ namespace ZalviDex.Controllers
             return PartialView("Editar", modelo);
         }
 
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult Eliminar(long IdPersona)
         {
             try
             {
                 var response = ClasePersona.EliminarPersona(IdPersona);
-                TempData["notification"] = alertController.Alerts("Eliminacion", "Se ha eliminado el registro de persona.", NotificationType.success);
+                if (response.Exitoso)
+                {
+                    TempData["notification"] = alertController.Alerts("Eliminacion", "Se ha eliminado el registro de persona.", NotificationType.success);
+                }
+                else
+                {
+                    TempData["notification"] = alertController.Alerts("Eliminacion", "Se ha producido un error al eliminar el registro de persona.<br>" + response.Mensaje, NotificationType.error);
+                }
                 return RedirectToAction("Listar");
             }
             catch (Exception ex)
