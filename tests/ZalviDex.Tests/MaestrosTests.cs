@@ -181,6 +181,9 @@ namespace ZalviDex.Tests
                 }
                 var filas = new ZalviDex.Clases.ArchivoPersonaClass().RegistrarArchivoAsync(new ArchivoSubido("personas.xlsx", TipoXlsx, Xlsx(cabecera, new[] { "NATURAL", "Cedula", "1712345678", "Luis Paz", "", "Quito", "022", "luis@ejemplo.ec", "" })), idEmpresa, 704).Result;
                 Assert.True(Assert.Single(filas).CreadaCorrecta);
+                BaseDatos.Empresa(707);
+                var otroUsuario = SitioAspNet.Controlador<PersonasController>(707);
+                Assert.Contains("Se registraron correctamente los personas", Html(otroUsuario, otroUsuario.CargarPersonas(new FormCollection(), new ArchivoSubido("personas.xlsx", TipoXlsx, Xlsx(cabecera, new[] { "NATURAL", "Cedula", "1709876543", "Rosa Vera", "", "Quito", "022", "rosa@ejemplo.ec", "" }))).Result, "CargarPersonas"));
                 var sinCorreo2 = SitioAspNet.Controlador<PersonasController>(704);
                 Assert.Contains("Verifique que todos los datos ingresados sean correctos.", Html(sinCorreo2, sinCorreo2.CargarPersonas(new FormCollection(), new ArchivoSubido("personas.xlsx", TipoXlsx, Xlsx(cabecera.Take(8).ToArray(), new[] { "NATURAL", "Cedula", "1798765432", "Eva Ruiz", "", "Quito", "022", "eva@ejemplo.ec" }))).Result, "CargarPersonas"));
             }

@@ -464,7 +464,8 @@ namespace ZalviDex.Controllers
                 ModeloBaseRespuesta UsuarioCompleto = ClasePersona.ConsultaUsuario();
                 long IdUsuario = UsuarioCompleto.IdUsuario.GetValueOrDefault();
 
-                Empresa UsuarioEmpresa = _context.Empresas.FirstOrDefault(c => c.Activo == true && c.IdUsuario == IdUsuario);
+                UsuariosxEmpresa UsuarioxEmpresa = _context.UsuariosxEmpresas.FirstOrDefault(c => c.Activo && c.IdUsuario == IdUsuario);
+                Empresa UsuarioEmpresa = _context.Empresas.FirstOrDefault(c => c.Activo == true && c.IdEmpresa == UsuarioxEmpresa.IdEmpresa);
 
                 if (upload != null && upload.ContentLength > 0)
                 {
