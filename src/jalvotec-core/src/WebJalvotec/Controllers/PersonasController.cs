@@ -158,7 +158,9 @@ namespace ZalviDex.Controllers
 
         public ActionResult Editar(long IdPersona)
         {
-            Persona Model = _context.Personas.FirstOrDefault(c => c.Activo == true && c.IdPersona == IdPersona);
+            long IdUsuario = ClasePersona.ConsultaUsuario().IdUsuario.GetValueOrDefault();
+            UsuariosxEmpresa UsuarioEmpresa = _context.UsuariosxEmpresas.FirstOrDefault(c => c.IdUsuario == IdUsuario);
+            Persona Model = _context.Personas.FirstOrDefault(c => c.Activo == true && c.IdPersona == IdPersona && c.IdEmpresa == UsuarioEmpresa.IdEmpresa);
 
             ItemPersonaViewModel item = new ItemPersonaViewModel();
             {
@@ -272,12 +274,21 @@ namespace ZalviDex.Controllers
             return PartialView("Editar", modelo);
         }
 
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult Eliminar(long IdPersona)
         {
             try
             {
                 var response = ClasePersona.EliminarPersona(IdPersona);
-                TempData["notification"] = alertController.Alerts("Eliminacion", "Se ha eliminado el registro de persona.", NotificationType.success);
+                if (response.Exitoso)
+                {
+                    TempData["notification"] = alertController.Alerts("Eliminacion", "Se ha eliminado el registro de persona.", NotificationType.success);
+                }
+                else
+                {
+                    TempData["notification"] = alertController.Alerts("Eliminacion", "Se ha producido un error al eliminar el registro de persona.<br>" + response.Mensaje, NotificationType.error);
+                }
                 return RedirectToAction("Listar");
             }
             catch (Exception ex)
@@ -453,7 +464,8 @@ namespace ZalviDex.Controllers
                 ModeloBaseRespuesta UsuarioCompleto = ClasePersona.ConsultaUsuario();
                 long IdUsuario = UsuarioCompleto.IdUsuario.GetValueOrDefault();
 
-                Empresa UsuarioEmpresa = _context.Empresas.FirstOrDefault(c => c.Activo == true && c.IdUsuario == IdUsuario);
+                UsuariosxEmpresa UsuarioxEmpresa = _context.UsuariosxEmpresas.FirstOrDefault(c => c.Activo && c.IdUsuario == IdUsuario);
+                Empresa UsuarioEmpresa = _context.Empresas.FirstOrDefault(c => c.Activo == true && c.IdEmpresa == UsuarioxEmpresa.IdEmpresa);
 
                 if (upload != null && upload.ContentLength > 0)
                 {
