@@ -26,10 +26,12 @@ namespace ZalviDex.Tests
             var sinEstablecimiento = BaseDatos.FacturaCompleta(f => f.IdEstablecimiento = null);
             var sinFirma = BaseDatos.FacturaCompleta();
             var sinSecuencia = BaseDatos.FacturaCompleta();
+            var sinDetalle = BaseDatos.FacturaCompleta();
             using (var db = BaseDatos.Contexto())
             {
                 db.Tbdatosfacturacionelectronicas.Single(c => c.FkEmpresa == sinFirma.IdEmpresa).Activo = false;
                 db.SecuenciaDocumentos.Single(c => c.IdEmpresa == sinSecuencia.IdEmpresa).Activo = false;
+                db.DocumentoDetalles.Single(c => c.IdDocumentoCabecera == sinDetalle.IdDocumentoCabecera).Activo = false;
                 db.SaveChanges();
             }
             var validar = new ValidarDocumentosClass();
@@ -37,6 +39,18 @@ namespace ZalviDex.Tests
             Assert.Equal("El establecimiento no puede estar vacío.", Rechazo(validar, sinEstablecimiento));
             Assert.Equal("Error. No se ha cargado la firma electrónica.", Rechazo(validar, sinFirma));
             Assert.Equal("Error. No existe secuencia para el documento.", Rechazo(validar, sinSecuencia));
+            Assert.Equal("Error. Número de articulos de la factura no puede ser vacío.", Rechazo(validar, sinDetalle));
+        }
+
+        [Fact]
+        public void La_factura_que_el_SRI_no_autorizo_muestra_su_error_al_validarla_despues_del_envio()
+        {
+            var devuelta = BaseDatos.FacturaCompleta(f => { f.DocXmlGenerado = true; f.DocFirmado = true; f.MensajeErrorDocAutorizado = "DEVUELTA: 39 FIRMA INVALIDA"; });
+
+            var respuesta = new ValidarDocumentosClass().ValidacionFacturaDespuesEnvio(devuelta.IdDocumentoCabecera);
+
+            Assert.False(respuesta.Exitoso);
+            Assert.Equal("Error.El documento no se autorizo de forma correcta en el SRI.DEVUELTA: 39 FIRMA INVALIDA", respuesta.Mensaje);
         }
 
         private static string Rechazo(ValidarDocumentosClass validar, DocumentoCabecera factura)

@@ -141,6 +141,12 @@ namespace ZalviDex.Tests
                 }
                 SitioAspNet.Ajuste("AmbienteSri", "1");
                 SriPendientesTests.Casos.Ajuste("SriRecepcionPruebas", recepcionPruebas);
+
+                long sinLineas = Crear(1001, Reembolso(e));
+                using (var db = BaseDatos.Contexto()) { db.DocumentoFacturaReembolsoDetalles.Where(c => c.IdDocumentoFacturaReembolsoCabecera == sinLineas).ToList().ForEach(c => c.Activo = false); db.SaveChanges(); }
+                var vacia = Controlador(1001);
+                Assert.Equal("RevisionDocumento", ((RedirectToRouteResult)vacia.EnviarDocumentoManualSri_FacturaReembolso(sinLineas).Result).RouteValues["action"]);
+                Assert.Contains("Error. Número de articulos de la factura no puede ser vacío.", (string)vacia.TempData["notification"]);
             }
         }
     }

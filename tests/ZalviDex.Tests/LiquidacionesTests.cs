@@ -149,6 +149,11 @@ namespace ZalviDex.Tests
                 Assert.Equal((2, 1, 1), (todos.NumDocTotales, todos.NumDocCobrados, todos.NumDocAnulados));
                 var lista = (ListarDocumentosLiquidacionesViewModel)((ViewResult)Controlador(961).Index(null, null, null, null, "cobrados", null)).Model;
                 Assert.Equal(ids[0], lista.DocumentoElectronicos.Single().IdDocumentoCabeceraLiquidacion);
+
+                var vacia = Crear(961, e);
+                using (var db = BaseDatos.Contexto()) { db.DocumentoDetalleLiquidaciones.Where(c => c.IdDocumentoCabeceraLiquidacion == vacia).ToList().ForEach(c => c.Activo = false); db.SaveChanges(); }
+                var sinLineas = new ZalviDex.Clases.ValidarDocumentosClass().ValidacionLiquidacionAntesEnvio(vacia);
+                Assert.Equal((false, "Error. Número de articulos de la liquidación no puede ser vacío."), (sinLineas.Exitoso, sinLineas.Mensaje));
             }
         }
     }

@@ -88,6 +88,10 @@ namespace ZalviDex.Tests
                         using (var libro = new System.IO.Compression.ZipArchive(new MemoryStream(archivo.FileContents)))
                             Assert.Contains(libro.Entries, h => System.Text.RegularExpressions.Regex.IsMatch(new StreamReader(h.Open()).ReadToEnd(), "<v>23(\\.0+)?</v>"));
                 }
+
+                using (var db = BaseDatos.Contexto()) { db.NotaDebitoCabeceras.Find(id).DocAnulado = true; db.SaveChanges(); }
+                var anulada = new ZalviDex.Clases.ValidarDocumentosClass().ValidacionNotaDebitoAntesEnvio(id);
+                Assert.Equal((false, "Error. La nota de débito  se encuentra anulada."), (anulada.Exitoso, anulada.Mensaje));
             }
 
             public void EnvioSri()

@@ -109,7 +109,7 @@ namespace ZalviDex.Clases
 
                         if (listaDetallesFactura.Count() <= 0)
                         {
-                            modelo.Exitoso = true;
+                            modelo.Exitoso = false;
                             modelo.Mensaje = "Error. Número de articulos de la factura no puede ser vacío.";
                             return modelo;
                         }
@@ -562,7 +562,7 @@ namespace ZalviDex.Clases
 
                         if (listaDetallesFactura.Count() <= 0)
                         {
-                            modelo.Exitoso = true;
+                            modelo.Exitoso = false;
                             modelo.Mensaje = "Error. Número de articulos de la factura no puede ser vacío.";
                             return modelo;
                         }
@@ -1023,8 +1023,8 @@ namespace ZalviDex.Clases
 
                 if (NcCabecera.DocAnulado == true)
                 {
-                    modelo.Exitoso = true;
-                    modelo.Mensaje = "Error. La nota de credito no se encuentra anulada.";
+                    modelo.Exitoso = false;
+                    modelo.Mensaje = "Error. La nota de credito se encuentra anulada.";
                     return modelo;
                 }
 
@@ -1221,7 +1221,7 @@ namespace ZalviDex.Clases
 
                 if (CabeceraNotaDebito.DocAnulado == true)
                 {
-                    modelo.Exitoso = true;
+                    modelo.Exitoso = false;
                     modelo.Mensaje = "Error. La nota de débito  se encuentra anulada.";
                     return modelo;
                 }
@@ -1650,7 +1650,7 @@ namespace ZalviDex.Clases
             modelo.Exitoso = true;
             try
             {
-                DocumentoCabecera Cabecera = _context.DocumentoCabecera.FirstOrDefault(c => c.Activo == true && c.DocAutorizado == true && c.EsOrdenFacturacionCargada != true && c.IdDocumentoCabecera == IdDocumentoCabecera);
+                DocumentoCabecera Cabecera = _context.DocumentoCabecera.FirstOrDefault(c => c.Activo == true && c.EsOrdenFacturacionCargada != true && c.IdDocumentoCabecera == IdDocumentoCabecera);
 
                 if (Cabecera != null)
                 {
@@ -1885,7 +1885,7 @@ namespace ZalviDex.Clases
 
                     if (listaDetallesLiquidacion.Count() <= 0)
                     {
-                        modelo.Exitoso = true;
+                        modelo.Exitoso = false;
                         modelo.Mensaje = "Error. Número de articulos de la liquidación no puede ser vacío.";
                         return modelo;
                     }
