@@ -76,7 +76,17 @@ namespace ZalviDex.Tests
                     var guardada = db.DocumentoCabecera.Find(revision.IdDocumentoCabecera);
                     Assert.Equal((20m, 5.5m, 3m, 28.5m), (guardada.ComprobantevSubtotal12.Value, guardada.ComprobantevSubtotal0, guardada.ComprobantevIvatotal, guardada.ComprobantevTotal));
                     Assert.Equal(6, db.SecuenciaDocumentos.Single(c => c.IdEmpresa == e.PuntoVenta.IdEmpresa).SecuenciaDocumento);
+                    db.Personas.Find(e.Cliente.IdPersona).IdUsuario = 801;
+                    db.SaveChanges();
                 }
+                // El XML por GetXmlFacturaAsync: clave con el RUC del emisor; base del IVA; base, código, tarifa y valor de cada línea.
+                var funciones = new ZalviDex.Clases.CFuncionesComprobantesElectronicos();
+                var xml = XDocument.Parse(funciones.GetXmlFacturaAsync((int)revision.IdDocumentoCabecera, false, "01", e.Cliente.IdPersona).OuterXml).Root;
+                string Numero(XElement x) => decimal.Parse(x.Value, System.Globalization.CultureInfo.InvariantCulture).ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
+                Assert.Equal(("0990000701001", "20"), (xml.Descendants("claveAcceso").Single().Value.Substring(10, 13), Numero(xml.Descendants("totalImpuesto").Single().Element("baseImponible"))));
+                Assert.Equal(new[] { "20 4 15 20 3", "5.5 0 0 5.5 0" }, xml.Descendants("detalle").Select(d => string.Join(" ", new[] { d.Element("precioTotalSinImpuesto"), d.Descendants("codigoPorcentaje").Single(),
+                    d.Descendants("tarifa").Single(), d.Descendants("baseImponible").Single(), d.Descendants("valor").Single() }.Select(Numero))));
+                Assert.Null(funciones.GetXmlFacturaManualAsync(0, false, 0));
                 Assert.IsType<ViewResult>(sinItems);
                 Assert.Contains("Factura debe tener al menos un item agregado.", (string)vacia.TempData["notification"]);
             }

@@ -149,7 +149,7 @@ namespace ZalviDex.Clases
                                     TbrutasXml _rutainformacionxml = _context.TbrutasXmls.FirstOrDefault(c => c.FkComprobanteVenta == itemPendiente.IdDocumentoCabecera);
 
 
-                                    cFuncionesComprobantes.xmlAutorizado(_rutainformacionxml.RutaFirmado, @"C:\PruebasFacturacion\documentosautorizados\" + itemPendiente.ClaveAccesoXML + ".xml", RespuestaAutorizacion.Comprobantes[0].Estado, itemPendiente.ClaveAccesoXML, RespuestaAutorizacion.Comprobantes[0].FechaAutorizacion);
+                                    if (!cFuncionesComprobantes.xmlAutorizado(_rutainformacionxml.RutaFirmado, @"C:\PruebasFacturacion\documentosautorizados\" + itemPendiente.ClaveAccesoXML + ".xml", RespuestaAutorizacion.Comprobantes[0].Estado, itemPendiente.ClaveAccesoXML, RespuestaAutorizacion.Comprobantes[0].FechaAutorizacion)) continue;
                                     itemCabecera.pathDocAutorizado = @"C:\PruebasFacturacion\documentosautorizados\" + itemPendiente.ClaveAccesoXML + ".xml";
                                     itemCabecera.FechaAutorizacion = DateTime.TryParse(Fechaaut, out DateTime fechaAutorizacion) ? fechaAutorizacion : DateTime.Now;
                                     itemCabecera.DocAutorizado = true;
@@ -267,6 +267,7 @@ namespace ZalviDex.Clases
             try
             {
                 string html = "";
+                RespuestaAutorizacion = new CRespuestaAutorizacion();
                 XmlDocument xmlEnvelope = new XmlDocument();
 
                 //* Url del Web Services de PRODUCCION  */

@@ -124,7 +124,7 @@ namespace ZalviDex.Clases
                 {
                     CLAVE_ACCESO = ClaveAcceso(GetXml.FechaCreacion.Value.ToString("ddMMyyyy"),
                                   "01", /*TIPO COMPROBANTE - LONGITUD -->2*/
-                                  FacturaCliente.Ruc, /*RUC - LONGITUD --> 13*/
+                                  emisor.Ruc, /*RUC DEL EMISOR - LONGITUD --> 13*/
                                   "1", /*AMBIENTE - PRUEBA --> 1 - PRODUCCION -->2*/
                                   partes[0].ToString(), /*ESTABLECIMIENTO - LONGITUD -->3*/
                                   partes[1].ToString(), /*PTO.EMISION - LONGITUD --> 3*/
@@ -142,7 +142,7 @@ namespace ZalviDex.Clases
                 {
                     CLAVE_ACCESO = ClaveAcceso(GetXml.FechaCreacion.Value.ToString("ddMMyyyy"),
                                  "01", /*TIPO COMPROBANTE - LONGITUD -->2*/
-                                  FacturaCliente.Ruc, /*RUC - LONGITUD --> 13*/
+                                  emisor.Ruc, /*RUC DEL EMISOR - LONGITUD --> 13*/
                                   "2", /*AMBIENTE - PRUEBA --> 1 - PRODUCCION -->2*/
                                   partes[0].ToString(), /*ESTABLECIMIENTO - LONGITUD -->3*/
                                   partes[1].ToString(), /*PTO.EMISION - LONGITUD --> 3*/
@@ -232,7 +232,7 @@ namespace ZalviDex.Clases
                         item = new XElement("totalImpuesto");
                         item.Add(new XElement("codigo", "2"));//IVA
                         item.Add(new XElement("codigoPorcentaje", "2"));//Porcentaje12
-                        item.Add(new XElement("baseImponible", GetXml.ComprobantevSubtotal0));
+                        item.Add(new XElement("baseImponible", GetXml.ComprobantevSubtotal12));
                         item.Add(new XElement("valor", GetXml.ComprobantevIvatotal));
                         totalImpuesto.Add(item);
                         infoFactura.Add(totalImpuesto);
@@ -269,14 +269,14 @@ namespace ZalviDex.Clases
                             detalle.Add(new XElement("cantidad", item.Cantidad));
                             detalle.Add(new XElement("precioUnitario", item.Precio));
                             detalle.Add(new XElement("descuento", "0.00"));
-                            detalle.Add(new XElement("precioTotalSinImpuesto", GetXml.ComprobantevTotal));
+                            detalle.Add(new XElement("precioTotalSinImpuesto", item.SubTotal));
                             XElement impuesto = new XElement("impuestos");
                             var impuestoItem = new XElement("impuesto");
                             impuestoItem = new XElement("impuesto");
                             impuestoItem.Add(new XElement("codigo", "2"));
                             impuestoItem.Add(new XElement("codigoPorcentaje", "0"));
                             impuestoItem.Add(new XElement("tarifa", "0"));
-                            impuestoItem.Add(new XElement("baseImponible", GetXml.ComprobantevTotal));
+                            impuestoItem.Add(new XElement("baseImponible", item.SubTotal));
                             impuestoItem.Add(new XElement("valor", "0.00"));
                             impuesto.Add(impuestoItem);
                             detalle.Add(impuesto);
@@ -292,25 +292,25 @@ namespace ZalviDex.Clases
                             detalle.Add(new XElement("cantidad", item.Cantidad));
                             detalle.Add(new XElement("precioUnitario", item.Precio));
                             detalle.Add(new XElement("descuento", "0.00"));
-                            detalle.Add(new XElement("precioTotalSinImpuesto", GetXml.ComprobantevSubtotal));
+                            detalle.Add(new XElement("precioTotalSinImpuesto", item.SubTotal));
                             XElement impuesto = new XElement("impuestos");
                             var impuestoItem = new XElement("impuesto");
                             impuestoItem = new XElement("impuesto");
                             impuestoItem.Add(new XElement("codigo", "2"));
                             if(productos != null)
-                            if (productos.Impuesto?.Tarifa == 0)
+                            if ((productos.Impuesto?.Tarifa ?? 0) == 0)
                             {
                                 impuestoItem.Add(new XElement("codigoPorcentaje", "0"));
                                 impuestoItem.Add(new XElement("tarifa", "0"));
-                                impuestoItem.Add(new XElement("baseImponible", GetXml.ComprobantevTotal));
-                                impuestoItem.Add(new XElement("valor", GetXml.ComprobantevTotal));
+                                impuestoItem.Add(new XElement("baseImponible", item.SubTotal));
+                                impuestoItem.Add(new XElement("valor", "0.00"));
                             }
                             else
                             {
-                                impuestoItem.Add(new XElement("codigoPorcentaje", "2"));
-                                impuestoItem.Add(new XElement("tarifa", "12"));
-                                impuestoItem.Add(new XElement("baseImponible", item.Total));
-                                impuestoItem.Add(new XElement("valor", ((item.Total * productos.Impuesto.Tarifa)/porcentajeIVA)));
+                                impuestoItem.Add(new XElement("codigoPorcentaje", productos.Impuesto.Codigo));
+                                impuestoItem.Add(new XElement("tarifa", productos.Impuesto.Tarifa));
+                                impuestoItem.Add(new XElement("baseImponible", item.SubTotal));
+                                impuestoItem.Add(new XElement("valor", item.Total - item.SubTotal));
 
                             }
                            
@@ -357,13 +357,13 @@ namespace ZalviDex.Clases
            
                 var xmlDocument = new XDocument(new XDeclaration("1.0", "UTF-8", "yes"));
                 var GetXml = _context.DocumentoCabecera.FirstOrDefault(c => c.IdDocumentoCabecera == ComprobanteID);
-                var FacturaCliente = _context.Personas.FirstOrDefault(c => c.IdPersona == GetXml.IdPersona);
-                var receptor = _context.Empresas.FirstOrDefault(c => c.IdEmpresa == GetXml.IdEmpresa);
                 if (GetXml == null)
                 {
                     xmlDocument = null;
                     return GetXmlDocument(null);
                 }
+                var FacturaCliente = _context.Personas.FirstOrDefault(c => c.IdPersona == GetXml.IdPersona);
+                var receptor = _context.Empresas.FirstOrDefault(c => c.IdEmpresa == GetXml.IdEmpresa);
                 var emisor = _context.Empresas.FirstOrDefault(c => c.IdEmpresa == GetXml.Empresa.IdEmpresa);
                 if (emisor == null)
                 {
@@ -558,7 +558,7 @@ namespace ZalviDex.Clases
                             impuestoItem = new XElement("impuesto");
                             impuestoItem.Add(new XElement("codigo", "2"));
 
-                            if (productos.Impuesto?.Tarifa == 0)
+                            if ((productos.Impuesto?.Tarifa ?? 0) == 0)
                             {
                                 impuestoItem.Add(new XElement("codigoPorcentaje", productos.Impuesto?.Codigo ?? "0"));
                                 impuestoItem.Add(new XElement("tarifa", "0"));
@@ -628,7 +628,7 @@ namespace ZalviDex.Clases
             var respuesta = cSriws.AutorizacionComprobantePrueba(claveAcceso);
             return respuesta;
         }
-        public void xmlAutorizado(string patchCData, string patchOUT,
+        public bool xmlAutorizado(string patchCData, string patchOUT,
          string estadoAutorizado, string numeroAutorizado, string fechaAutorizado)
         {
             try
@@ -676,7 +676,7 @@ namespace ZalviDex.Clases
                     // GUARDAMOS EL XML YA AUTORIZADO CON RESPECTO FORMATO REQUERIDO
 
                     xmlDoc.Save(patchOUT);
-
+                    return true;
                 }
 
             }
@@ -685,6 +685,7 @@ namespace ZalviDex.Clases
                 string e = "";
 
             }
+            return false;
         }
         public CRespuestaAutorizacion AutorizacionComprobante(string claveAcceso)
         {
