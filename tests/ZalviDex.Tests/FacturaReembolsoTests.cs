@@ -146,6 +146,12 @@ namespace ZalviDex.Tests
                 using (var db = BaseDatos.Contexto()) { db.Personas.Find(e.Cliente.IdPersona).Correo = ""; db.SaveChanges(); }
                 Assert.True(new ZalviDex.Clases.EnvioCorreoClass().EnviarCorreoReembolsoAsync(incompleta, "contabilidad@reembolso.ec").Result);
                 Assert.Single(Directory.GetFiles(SitioAspNet.CarpetaCorreos, "*.eml").Select(File.ReadAllText), c => c.Contains("\r\nTo: contabilidad@reembolso.ec\r\n"));
+
+                long sinLineas = Crear(1001, Reembolso(e));
+                using (var db = BaseDatos.Contexto()) { db.DocumentoFacturaReembolsoDetalles.Where(c => c.IdDocumentoFacturaReembolsoCabecera == sinLineas).ToList().ForEach(c => c.Activo = false); db.SaveChanges(); }
+                var vacia = Controlador(1001);
+                Assert.Equal("RevisionDocumento", ((RedirectToRouteResult)vacia.EnviarDocumentoManualSri_FacturaReembolso(sinLineas).Result).RouteValues["action"]);
+                Assert.Contains("Error. Número de articulos de la factura no puede ser vacío.", (string)vacia.TempData["notification"]);
             }
         }
     }
