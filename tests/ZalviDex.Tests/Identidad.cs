@@ -54,6 +54,12 @@ namespace ZalviDex.Tests
             return System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(cuerpo.Replace("\r\n", "")));
         }
 
+        /// <summary>La contraseña que trae el correo de bienvenida de ese destinatario.</summary>
+        public static string ClaveDelCorreo(string destinatario)
+        {
+            return System.Text.RegularExpressions.Regex.Match(CorreoPara(destinatario), "Contraseña: ([^<]*)<").Groups[1].Value;
+        }
+
         /// <summary>El controlador con una petición real (con sesión) del usuario idUsuario (0: nadie).</summary>
         public static T Controlador<T>(T controlador, long idUsuario = 0) where T : Controller
         {

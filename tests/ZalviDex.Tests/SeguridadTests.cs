@@ -81,12 +81,14 @@ namespace ZalviDex.Tests
                 var empresa = db.UsuariosxEmpresas.Single(c => c.IdUsuario == usuario.Id).Empresa;
                 Assert.Equal("Ferretería Sur", empresa.NombreComercial);
             }
-            Assert.Contains("Usuario: 1790000002001</p><p>Contraseña: 1790000002001", Identidad.CorreoPara("ferreteria@ejemplo.ec"));
+            Assert.Contains("Usuario: 1790000002001</p>", Identidad.CorreoPara("ferreteria@ejemplo.ec"));
+            await IngresaConLaClaveDelCorreo("1790000002001", "ferreteria@ejemplo.ec");
         }
 
         [Fact]
         public async Task El_registro_externo_del_area_crea_el_administrador_de_empresa_y_lleva_a_iniciar_sesion()
         {
+            _ = Identidad.Correos;
             var (dueno, _) = Identidad.EmpresaConPlan("0990000007001", 2);
             var modelo = new UsuarioExternoViewModel { Ruc = "1790000005001", NombreComercial = "Panadería Norte", Movil = "0993333333", Correo = "panaderia@ejemplo.ec" };
 
@@ -99,6 +101,7 @@ namespace ZalviDex.Tests
             {
                 Assert.False(db.UsuariosxEmpresas.Any(c => c.IdUsuario == usuario.Id)); // no entra a la empresa de quien lo registró
             }
+            await IngresaConLaClaveDelCorreo("1790000005001", "panaderia@ejemplo.ec");
         }
 
         [Fact]
@@ -143,6 +146,15 @@ namespace ZalviDex.Tests
                 Assert.Equal(idEmpresa, db.UsuariosxEmpresas.Single(c => c.IdUsuario == usuario.Id).IdEmpresa);
             }
             Assert.Contains("Usuario: 0922222222_Contador", Identidad.CorreoPara("eva@ejemplo.ec"));
+            await IngresaConLaClaveDelCorreo("0922222222_Contador", "eva@ejemplo.ec");
+        }
+
+        /// <summary>La primera contraseña que llega por correo no es el nombre de usuario (ni el RUC), y con ella se inicia sesión.</summary>
+        private static async Task IngresaConLaClaveDelCorreo(string usuario, string correo)
+        {
+            var clave = Identidad.ClaveDelCorreo(correo);
+            Assert.DoesNotContain(usuario.Split('_')[0], clave);
+            Assert.IsType<RedirectToRouteResult>(await Identidad.Controlador(new SeguridadController()).Login(new LoginViewModel { Usuario = usuario, Contrasena = clave }));
         }
     }
 }

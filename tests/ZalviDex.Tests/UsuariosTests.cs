@@ -18,7 +18,7 @@ namespace ZalviDex.Tests
         [Fact]
         public async Task El_administrador_crea_un_usuario_con_su_rol_lo_ve_en_su_rol_y_se_lo_cambia()
         {
-            var (dueno, _) = Identidad.EmpresaConPlan("0990000010001", 2);
+            var (dueno, idEmpresa) = Identidad.EmpresaConPlan("0990000010001", 2);
             var administracion = Identidad.Controlador(new AdministracionController(), dueno.Id);
             var modelo = new RegisterNewUserViewModel { IdRol = Identidad.IdRol("Digitador"), Usuario = "rosa.vera", Contrasena = "Digita123", Identificacion = "0933333333", Nombres = "Rosa", Apellidos = "Vera", Celular = "0995555555", Email = "rosa@ejemplo.ec" };
 
@@ -30,6 +30,10 @@ namespace ZalviDex.Tests
 
             Assert.Equal(new[] { "Contador", "Digitador", "Vendedor" }, porRol.Select(r => r.Nombre));
             Assert.Contains("rosa.vera", porRol.Single(r => r.Nombre == "Digitador").Usuarios.Select(u => u.Usuario));
+            using (var db = BaseDatos.Contexto())
+            {
+                Assert.Equal(idEmpresa, db.UsuariosxEmpresas.Single(c => c.IdUsuario == rosa.Id).IdEmpresa); // entra a la empresa de quien lo registró
+            }
             Assert.Equal("IndexSeguridades", Assert.IsType<RedirectToRouteResult>(editado).RouteValues["action"]);
             rosa = Identidad.Buscar("rosa.vera");
             Assert.Equal("Vendedor", Identidad.Rol(rosa));
@@ -109,9 +113,11 @@ namespace ZalviDex.Tests
         {
             _ = Identidad.Correos;
             var usuario = Identidad.Usuario("1790000014001", "1790000014001", "Administrador Empresa");
-            var modelo = new PerfilUsuarioViewModel { Ruc = "1790000014001", RazonSocial = "Textiles Andes S.A.", NombreComercial = "Textiles Andes", Ciudad = "Ambato", Correo = "textiles@ejemplo.ec", EsContribuyenteGeneral = true, NumDecimales = 2 };
+            var modelo = new PerfilUsuarioViewModel { Ruc = "1790000014001", RazonSocial = "Textiles Andes S.A.", NombreComercial = "Textiles Andes", Ciudad = "Ambato", Correo = "textiles@ejemplo.ec", EsContribuyenteSimplificadoSociedades = true, NumDecimales = 2 };
 
             await Identidad.Controlador(new UsuarioController()).RegistrarUsuarioEmpresa(modelo);
+            var clave = Identidad.ClaveDelCorreo("textiles@ejemplo.ec");
+            var ingreso = await Identidad.Controlador(new SeguridadController()).Login(new LoginViewModel { Usuario = "1790000014001", Contrasena = clave });
             var lista = (ListarUsuarioEmpresaViewModel)Assert.IsType<ViewResult>(Identidad.Controlador(new UsuarioController()).ListarUsuarioEmpresa(null, null, null)).Model;
             var empresa = lista.Empresas.Single(e => e.Ruc == "1790000014001");
             await Identidad.Controlador(new UsuarioController()).RenovarPlanEmpresa(new PerfilUsuarioRenovarPlanViewModel { Ruc = "1790000014001", IdEmpresa = empresa.IdEmpresa, IdTipoPlan = 3 });
@@ -123,8 +129,18 @@ namespace ZalviDex.Tests
             Assert.Null(empresa.Plan);
             Assert.Equal("Plan Ilimitado", renovada.Plan);
             Assert.Contains("Usuario: 1790000014001", Identidad.CorreoPara("textiles@ejemplo.ec"));
+            Assert.NotEqual("1790000014001", clave);
+            Assert.IsType<RedirectToRouteResult>(ingreso);
             Assert.DoesNotContain(((ListarUsuarioEmpresaViewModel)((ViewResult)Identidad.Controlador(new UsuarioController()).ListarUsuarioEmpresa(null, null, null)).Model).Empresas, e => e.Ruc == "1790000014001");
             Assert.Null(Identidad.Buscar("1790000014001"));
+        }
+
+        [Fact]
+        public void El_formulario_de_empresa_cliente_se_llena_con_datos_del_SRI_sin_tipo_de_persona()
+        {
+            var vista = Identidad.Controlador(new UsuarioController()).RegistrarUsuarioEmpresa(new Efacturity.Logic.Services.DatosPersonaSri { razonSocial = "Bazar Sur", personaSociedad = null });
+
+            Assert.Equal("Bazar Sur", ((PerfilUsuarioViewModel)Assert.IsType<ViewResult>(vista).Model).RazonSocial);
         }
     }
 }

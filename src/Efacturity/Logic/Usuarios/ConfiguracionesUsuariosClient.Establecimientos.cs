@@ -48,6 +48,8 @@ namespace Efacturity.Logic.Usuarios
             var establecimiento = EstablecimientoDeLaEmpresa(modelo.IdEstablecimiento);
             if (modelo.ArchivoLogo != null && modelo.ArchivoLogo.ContentLength > 0)
             {
+                if (!ExtensionesLogo.Contains(Path.GetExtension(modelo.ArchivoLogo.FileName).ToLower()))
+                    throw new InvalidOperationException("El logo debe ser una imagen (" + string.Join(", ", ExtensionesLogo) + ").");
                 Directory.CreateDirectory(server);
                 foreach (var anterior in Directory.GetFiles(server, establecimiento.IdEstablecimiento + ".*")) File.Delete(anterior);
                 modelo.ArchivoLogo.SaveAs(Path.Combine(server, establecimiento.IdEstablecimiento + Path.GetExtension(modelo.ArchivoLogo.FileName)));

@@ -25,6 +25,17 @@ namespace Efacturity.Logic.Usuarios
     {
         private Logger _logger = LogManager.GetLogger("AppDomainLog");
 
+        /// <summary>Las extensiones de imagen que se aceptan para un logo (se guarda en una carpeta que el sitio sirve).</summary>
+        public static readonly string[] ExtensionesLogo = { ".png", ".jpg", ".jpeg", ".gif", ".bmp" };
+
+        /// <summary>La primera contraseña de un usuario nuevo, al azar; se le envía por correo.</summary>
+        public string GenerarContrasena()
+        {
+            var bytes = new byte[9];
+            using (var azar = System.Security.Cryptography.RandomNumberGenerator.Create()) azar.GetBytes(bytes);
+            return Convert.ToBase64String(bytes).Replace('+', 'x').Replace('/', 'z');
+        }
+
         public PerfilUsuarioViewModel CargarDatosEmpresa()
         {
             return CargarDatosUsuarioEmpresa(GetIdUsuario());
@@ -218,10 +229,13 @@ namespace Efacturity.Logic.Usuarios
             {
                 cambios();
                 _context.SaveChanges();
+                _context.Database.CurrentTransaction?.Commit();
                 return new ModeloBaseRespuesta();
             }
             catch (Exception ex)
             {
+                _context.Database.CurrentTransaction?.Rollback();
+                _context.ChangeTracker.Entries().ToList().ForEach(e => e.State = System.Data.Entity.EntityState.Detached);
                 _logger.Error("USUARIOS: " + ex.Message + " STACKTRACE:" + ex.StackTrace);
                 return new ModeloBaseRespuesta { Exitoso = false, Mensaje = "Ocurrió un error al guardar los datos." };
             }
@@ -233,6 +247,8 @@ namespace Efacturity.Logic.Usuarios
             var empresa = EmpresaDe(idUsuario);
             if (empresa == null)
             {
+                // La empresa nueva necesita su id ya aquí: Guardar confirma la transacción con todo lo demás, o la deshace si algo falla.
+                _context.Database.BeginTransaction();
                 empresa = _context.Empresas.Add(new Empresa { Activo = true, IdUsuario = idUsuario, FechaCreacion = DateTime.Now, UsuarioCreacion = UsuarioActual() });
                 _context.SaveChanges();
                 _context.UsuariosxEmpresas.Add(new UsuariosxEmpresa { Activo = true, IdEmpresa = empresa.IdEmpresa, IdUsuario = idUsuario, TodosEstablecimientos = true, FechaCreacion = DateTime.Now, UsuarioCreacion = UsuarioActual() });

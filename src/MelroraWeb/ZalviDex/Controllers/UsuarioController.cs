@@ -117,6 +117,12 @@ namespace ZalviDex.Controllers
                 if (modelo.ArchivoLogo != null)
                 {
                     SubPath = Server.MapPath("/LogosEmpresas/" + modelo.Ruc + "/");
+                    // La carpeta del logo es la del RUC, dentro de /LogosEmpresas/; el logo, una imagen.
+                    if (Path.GetDirectoryName(Path.GetDirectoryName(SubPath)) != Path.GetDirectoryName(Server.MapPath("/LogosEmpresas/")) || !ConfiguracionesUsuariosClient.ExtensionesLogo.Contains(Path.GetExtension(modelo.ArchivoLogo.FileName).ToLower()))
+                    {
+                        TempData["notification"] = alertController.Alerts("Registro", "Verifique sus datos. El logo debe ser una imagen (" + string.Join(", ", ConfiguracionesUsuariosClient.ExtensionesLogo) + ") y el RUC un número valido", NotificationType.error);
+                        return RedirectToAction("Perfil", "Usuario", new { area = "" });
+                    }
                     if (!Directory.Exists(SubPath))
                     {
                         Directory.CreateDirectory(SubPath);
@@ -197,15 +203,15 @@ namespace ZalviDex.Controllers
                 else
                     modelo.ObligadollevarContabilidad = true;
 
-                if (GetDatosSri.personaSociedad.ToUpper() == "PERSONA NATURAL")
+                if (GetDatosSri.personaSociedad?.ToUpper() == "PERSONA NATURAL")
                 {
                     var TipoPersona = _context.TipoPersonas.FirstOrDefault(c => c.Activo && c.Nombre == "Natural");
-                    modelo.IdTipoPersona = TipoPersona.IdTipoPersona;
+                    modelo.IdTipoPersona = TipoPersona?.IdTipoPersona ?? 0;
                 }
                 else
                 {
                     var TipoPersona = _context.TipoPersonas.FirstOrDefault(c => c.Activo && c.Nombre == "Jurídica");
-                    modelo.IdTipoPersona = TipoPersona.IdTipoPersona;
+                    modelo.IdTipoPersona = TipoPersona?.IdTipoPersona ?? 0;
                 }
                 modelo.EsContribuyenteEspecial = false;
                 modelo.NumerodeResolucion = "";
@@ -237,7 +243,6 @@ namespace ZalviDex.Controllers
             return View(modelo);
         }
 
-        [AllowAnonymous]
         [HttpPost]
         public async Task<ActionResult> RegistrarUsuarioEmpresa(PerfilUsuarioViewModel modelo)
         {
@@ -246,7 +251,7 @@ namespace ZalviDex.Controllers
             {
                 var ApplicationUser = RazorIdentityHelper.GetUserByCedula(modelo.Ruc);
 
-                if (!modelo.EsContribuyenteEspecial && !modelo.EsContribuyenteRimpe && !modelo.EsContribuyenteGeneral)
+                if (!modelo.EsContribuyenteEspecial && !modelo.EsContribuyenteRimpe && !modelo.EsContribuyenteGeneral && !modelo.EsContribuyenteSimplificadoSociedades)
                 {
                     TempData["notification"] = alertController.Alerts("Registro", "Verifique los datos ingresados. Debe de seleccionar por lo menos un Regimen", NotificationType.error);
                     return RedirectToAction("Perfil", "Usuario", new { area = "" });
@@ -254,11 +259,13 @@ namespace ZalviDex.Controllers
 
 
                 ModeloBaseRespuesta respuestaCreacion = configuracionUsuarioClient.CreaUsuarioEmpresa(modelo, ApplicationUser.Id);
+                var contrasena = configuracionUsuarioClient.GenerarContrasena();
+                await UserManager.ManualResetPasswordAsync(ApplicationUser.Id, contrasena);
 
                 var nuevoUsuario = new Credenciales()
                 {
                     UserName = modelo.Ruc,
-                    Password = modelo.Ruc
+                    Password = contrasena
                 };
 
                 await new MailService().SendWelcomeEmail(modelo.Correo, nuevoUsuario);
@@ -290,7 +297,6 @@ namespace ZalviDex.Controllers
 
             return View(modelo);
         }
-        [AllowAnonymous]
         [HttpPost]
         public async Task<ActionResult> EditarUsuarioEmpresa(PerfilUsuarioViewModel modelo)
         {
@@ -570,7 +576,8 @@ namespace ZalviDex.Controllers
                 Email = model.Correo
             };
 
-            var adminresult = await UserManager.CreateAsync(nuevoUsuario, model.Ruc);
+            var contrasena = configuracionUsuarioClient.GenerarContrasena();
+            var adminresult = await UserManager.CreateAsync(nuevoUsuario, contrasena);
             var IdUsuarioSesion = User.Identity.GetUserId<long>();
             var IdEmpresa = RazorIdentityHelper.GetEmpresaUsuarioId(IdUsuarioSesion, nuevoUsuario.Id);
 
@@ -585,7 +592,7 @@ namespace ZalviDex.Controllers
                 var nuevaCuenta = new Credenciales()
                 {
                     UserName = model.Ruc,
-                    Password = model.Ruc,
+                    Password = contrasena,
                 };
 
                 var mailService = new MailService();
@@ -609,7 +616,8 @@ namespace ZalviDex.Controllers
                 Email = model.Correo
             };
 
-            var adminresult = await UserManager.CreateAsync(nuevoUsuario, model.Ruc);
+            var contrasena = configuracionUsuarioClient.GenerarContrasena();
+            var adminresult = await UserManager.CreateAsync(nuevoUsuario, contrasena);
             var IdUsuarioSesion = User.Identity.GetUserId<long>();
             var IdEmpresa = RazorIdentityHelper.GetEmpresaUsuarioId(IdUsuarioSesion, nuevoUsuario.Id);
 
@@ -624,7 +632,7 @@ namespace ZalviDex.Controllers
                 var nuevaCuenta = new Credenciales()
                 {
                     UserName = model.Ruc,
-                    Password = model.Ruc,
+                    Password = contrasena,
                 };
 
                 var mailService = new MailService();

@@ -307,9 +307,9 @@ namespace AgricolaMVC.Areas.Seguridad.Controllers
             };
             var result = await UserManager.CreateAsync(nuevoUsuario, model.Contrasena);
             var newUserId = nuevoUsuario.Id;
-            var idEmpresa = RazorIdentityHelper.GetEmpresaUsuarioId(newUserId, nuevoUsuario.Id);
             if (result.Succeeded)
             {
+                var idEmpresa = RazorIdentityHelper.GetEmpresaUsuarioId(User.Identity.GetUserId<long>(), newUserId);
                 var roleInDb = await RoleManager.FindByIdAsync(model.IdRol);
                 await UserManager.AddToRoleAsync(nuevoUsuario.Id, roleInDb.Name);
 
@@ -351,7 +351,8 @@ namespace AgricolaMVC.Areas.Seguridad.Controllers
                     Cedula = model.Ruc,
                     Email = model.Correo,
                 };
-              var result =  await UserManager.CreateAsync(nuevoUsuario, model.Ruc);
+                var contrasena = claseUsuario.GenerarContrasena();
+              var result =  await UserManager.CreateAsync(nuevoUsuario, contrasena);
                 var UserId = User.Identity.GetUserId<long>();
                 var idEmpresa = RazorIdentityHelper.GetEmpresaUsuarioId(UserId, nuevoUsuario.Id);
 
@@ -360,6 +361,7 @@ namespace AgricolaMVC.Areas.Seguridad.Controllers
                     BaseUserRole role = RoleManager.FindByName("Administrador Empresa");
                     var roleInDb = await RoleManager.FindByIdAsync(role.Id);
                     await UserManager.AddToRoleAsync(nuevoUsuario.Id, roleInDb.Name);
+                    await new MailService().SendWelcomeEmail(model.Correo, new Credenciales { UserName = model.Ruc, Password = contrasena });
 
                     return RedirectToAction("IniciarSesion");
                 }
@@ -709,7 +711,8 @@ namespace AgricolaMVC.Areas.Seguridad.Controllers
                 Cedula = model.Ruc,
                 Email = model.Correo,               
             };
-            var result = await UserManager.CreateAsync(nuevoUsuario, model.Ruc);
+            var contrasena = claseUsuario.GenerarContrasena();
+            var result = await UserManager.CreateAsync(nuevoUsuario, contrasena);
             var UserId = User.Identity.GetUserId<long>();
             var idEmpresa = RazorIdentityHelper.GetEmpresaUsuarioId(UserId, nuevoUsuario.Id);
 
@@ -718,6 +721,7 @@ namespace AgricolaMVC.Areas.Seguridad.Controllers
 
                 var roleInDb = await RoleManager.FindByIdAsync(role.Id);
                 await UserManager.AddToRoleAsync(nuevoUsuario.Id, roleInDb.Name);
+                await new MailService().SendWelcomeEmail(model.Correo, new Credenciales { UserName = model.Usuario, Password = contrasena });
                 return true;
             }
             return false;
@@ -897,7 +901,8 @@ namespace AgricolaMVC.Areas.Seguridad.Controllers
                                 Cedula = model.Identificacion.Trim(),
                                 Email = model.Email.Trim(),
                             };
-                            result = await UserManager.CreateAsync(nuevoUsuario, UserName.Trim());
+                            var contrasena = claseUsuario.GenerarContrasena();
+                            result = await UserManager.CreateAsync(nuevoUsuario, contrasena);
                             var newUserId = nuevoUsuario.Id;
                             if (result.Succeeded)
                             {
@@ -920,6 +925,7 @@ namespace AgricolaMVC.Areas.Seguridad.Controllers
                                 }
                                 else
                                 {
+                                    UsuarioEmpxempresarial = new UsuariosxEmpresa { Activo = true, FechaCreacion = DateTime.Now, UsuarioCreacion = User.Identity.Name };
                                     UsuarioEmpxempresarial.IdEmpresa = idEmpresa;
                                     UsuarioEmpxempresarial.IdUsuario = nuevoUsuario.Id;
                                     if (model.IdEstablecimiento == 0 || model.IdEstablecimiento == null)
@@ -930,9 +936,9 @@ namespace AgricolaMVC.Areas.Seguridad.Controllers
                                     {
                                         UsuarioEmpxempresarial.IdEstablecimiento = model.IdEstablecimiento.GetValueOrDefault();
                                         UsuarioEmpxempresarial.TodosEstablecimientos = false;
-                                        _context.UsuariosxEmpresas.Add(UsuarioEmpxempresarial);                                        
                                     }
-
+                                    _context.UsuariosxEmpresas.Add(UsuarioEmpxempresarial);
+                                    _context.SaveChanges();
                                 }
 
 
@@ -940,7 +946,7 @@ namespace AgricolaMVC.Areas.Seguridad.Controllers
                                 await UserManager.AddToRoleAsync(nuevoUsuario.Id, roleInDb.Name);
                                 //////////////////MANDAR MAIL///////////////////
                                 var mailService = new MailService();//---------------------MAIL-----CONTRASENA-SIN-ENCRIPTAR
-                                Credenciales credenciales = new Credenciales { UserName = nuevoUsuario.UserName, Password = nuevoUsuario.UserName }; 
+                                Credenciales credenciales = new Credenciales { UserName = nuevoUsuario.UserName, Password = contrasena }; 
                                 await mailService.SendWelcomeEmail(nuevoUsuario.Email, credenciales);
 								TempData["notification"] = alertController.Alerts("Registro Usuario Empresa", "Se registro correctamente el nuevo usuario. Las credenciales, fueron enviadas al correo: " + model.Email, NotificationType.success);
                                 ModelState.Clear();
