@@ -24,6 +24,10 @@ namespace ZalviDex.Tests
         public void La_factura_autorizada_da_su_RIDE_A4_y_POS_su_XML_la_lista_se_exporta_y_se_envia_por_correo()
             => SitioAspNet.Correr<Casos>(nameof(Casos.DescargasYCorreo));
 
+        [Fact]
+        public void Las_facturas_creadas_a_la_vez_en_un_punto_de_venta_llevan_numeros_distintos()
+            => SitioAspNet.Correr<Casos>(nameof(Casos.FacturasALaVez));
+
         public class Casos : SitioAspNet.EnSitio
         {
             private static DocumentosElectronicosController Controlador(long idUsuario) => SitioAspNet.Controlador<DocumentosElectronicosController>(idUsuario);
@@ -49,6 +53,16 @@ namespace ZalviDex.Tests
 
             private static ListarDocumentosElectronicosViewModel Lista(long idUsuario, string estado = null, string codigo = null, long? formaPago = null)
                 => (ListarDocumentosElectronicosViewModel)((ViewResult)Controlador(idUsuario).Index(null, null, null, null, estado, codigo, formaPago)).Model;
+
+            public void FacturasALaVez()
+            {
+                var e = OrdenFacturacionTests.Casos.Empresa(907, "0990000907001", 1);
+                var inicio = new System.Threading.Barrier(6);
+                var ids = Enumerable.Range(0, 6).Select(_ => System.Threading.Tasks.Task.Factory.StartNew(() => { inicio.SignalAndWait(); return Facturas(907, e, 1).Single(); },
+                    System.Threading.Tasks.TaskCreationOptions.LongRunning)).ToArray().Select(h => h.Result).ToList();
+                using (var db = BaseDatos.Contexto())
+                    Assert.Equal(6, db.DocumentoCabecera.Where(c => ids.Contains(c.IdDocumentoCabecera)).Select(c => c.Secuencial).Distinct().Count());
+            }
 
             public void ContadoresYFiltros()
             {

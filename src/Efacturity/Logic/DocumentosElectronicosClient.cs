@@ -57,6 +57,7 @@ namespace Efacturity.Logic
             if (usuario == null) { respuesta.Mensaje = "El usuario no pertenece a una empresa."; return respuesta; }
             long IdEmpresa = usuario.IdEmpresa;
             var items = (modelo.Items ?? new List<ItemDocumentCabeceraModel>()).Where(c => c != null && c.IdProducto > 0).ToList();
+            using var transaccion = _context.Database.BeginTransaction(); // el número se lee y se incrementa sin que otro documento lo tome a la vez
             var (persona, establecimiento, puntoVenta, tipoDocumento, secuencia, productos) = ValidarNuevaFactura(modelo, IdEmpresa, items, respuesta);
             if (respuesta.Mensaje != null) return respuesta;
 
@@ -92,6 +93,7 @@ namespace Efacturity.Logic
 
             GuardarInformacionAdicional(modelo, IdEmpresa, tipoDocumento.IdTipoDocumento, cabecera.IdDocumentoCabecera);
             _context.SaveChanges();
+            transaccion.Commit();
 
             respuesta.Exitoso = true;
             respuesta.IdDocumentoCabecera = cabecera.IdDocumentoCabecera;

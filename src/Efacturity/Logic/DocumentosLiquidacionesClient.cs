@@ -142,6 +142,7 @@ namespace Efacturity.Logic
             var respuesta = new DocumentoElectronicoLiquidacionModel { Exitoso = false };
             var tipoDocumento = _context.TipoDocumentos.FirstOrDefault(c => c.Activo && c.Codigo == CodigoLiquidacion && c.DocumentoSri == true);
             var error = Validar(modelo, IdEmpresa, out var lineas);
+            using var transaccion = _context.Database.BeginTransaction(); // el número se lee y se incrementa sin que otro documento lo tome a la vez
             var secuencia = error != null ? null : _context.SecuenciaDocumentos.FirstOrDefault(c => c.Activo && c.IdEmpresa == IdEmpresa && c.IdTipoDocumento == tipoDocumento.IdTipoDocumento
                 && c.IdEstablecimiento == modelo.IdEstablecimiento && c.IdPuntoVenta == modelo.IdPuntoVenta);
             if (error == null && secuencia == null) error = "No hay numeración de liquidaciones de compra para el establecimiento y punto de venta escogidos.";
@@ -160,6 +161,7 @@ namespace Efacturity.Logic
             secuencia.SecuenciaDocumento = secuencia.SecuenciaDocumento + 1;
             _context.DocumentoCabeceraLiquidaciones.Add(cabecera);
             Guardar(cabecera, lineas);
+            transaccion.Commit();
 
             respuesta.Exitoso = true;
             respuesta.IdDocumentoCabeceraLiquidacion = cabecera.IdDocumentoCabeceraLiquidacion;

@@ -82,6 +82,7 @@ namespace Efacturity.Logic.DocumentosNotaDebito
             var respuesta = new NotaDebitoModel { Exitoso = false };
             var tipoDocumento = _context.TipoDocumentos.FirstOrDefault(c => c.Activo && c.Codigo == CodigoNotaDebito && c.DocumentoSri == true);
             var error = Validar(modelo, IdEmpresa, out var impuesto);
+            using var transaccion = _context.Database.BeginTransaction(); // el número se lee y se incrementa sin que otro documento lo tome a la vez
             var secuencia = error != null ? null : _context.SecuenciaDocumentos.FirstOrDefault(c => c.Activo && c.IdEmpresa == IdEmpresa && c.IdTipoDocumento == tipoDocumento.IdTipoDocumento
                 && c.IdEstablecimiento == modelo.IdEstablecimiento && c.IdPuntoVenta == modelo.IdPuntoVenta);
             if (error == null && secuencia == null) error = "No hay numeración de notas de débito para el establecimiento y punto de venta escogidos.";
@@ -101,6 +102,7 @@ namespace Efacturity.Logic.DocumentosNotaDebito
             cabecera.ClaveAccesoXML = ClaveAcceso(cabecera, IdEmpresa);
             _context.NotaDebitoCabeceras.Add(cabecera);
             _context.SaveChanges();
+            transaccion.Commit();
 
             respuesta.Exitoso = true;
             respuesta.IdNotaDebitoCabecera = cabecera.IdNotaDebitoCabecera;
