@@ -127,7 +127,8 @@ namespace ZalviDex.Controllers
         {
             try
             {
-                var cab = _context.DocumentoCabecera.FirstOrDefault(c => c.IdDocumentoCabecera == IdDocumentoCabecera);
+                long IdEmpresa = documentosElectronicosClient.GetIdEmpresa();
+                var cab = _context.DocumentoCabecera.FirstOrDefault(c => c.IdDocumentoCabecera == IdDocumentoCabecera && c.IdEmpresa == IdEmpresa);
                 string CompleteName = "";
                 string ruta = "";
                 #region extension pdf
@@ -435,6 +436,7 @@ namespace ZalviDex.Controllers
             return Json(respuesta);
         }
 
+        [NonAction]
         public ActionResult ReportGenerarFacturaReport(long IdDocumentoCabecera, string rutaArchivo)
         {
             try
@@ -658,6 +660,7 @@ namespace ZalviDex.Controllers
 
         }
 
+        [NonAction]
         public ActionResult ReportGenerarFacturaPosReport(long IdDocumentoCabecera, string rutaArchivo)
         {
             string _idEmpresa = "";

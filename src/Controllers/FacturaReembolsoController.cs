@@ -81,6 +81,7 @@ namespace AgricolaMVC.Controllers
             var numDocRecibidos = documentosElectronicos.Count(x => (x.DocFirmado ?? false));
             var numeroDocumentos = documentosElectronicosClient.GetConteoDocumentos(documentosElectronicos.ToList());
             var empresa = _context.UsuariosxEmpresas.FirstOrDefault(c => (c.Activo == true) && (c.IdUsuario == IdUsuario));
+            if (empresa == null) { TempData["notification"] = alertController.Alerts("Facturas de reembolso", "El usuario no pertenece a una empresa.", ZalviDex.Services.Enum.NotificationType.error); return RedirectToAction("Index", "Home"); }
             #endregion
 
             ViewBag.IdTipoDocumento = classCombos.ListarComboTipoDocumentoSRI(idTipoDoc, empresa.IdEmpresa);

@@ -53,6 +53,12 @@ namespace ZalviDex.Tests
             public void Crear()
             {
                 var e = OrdenFacturacionTests.Casos.Empresa(1000, "0990001000001", 8);
+                foreach (var abrir in new Func<FacturaReembolsoController, ActionResult>[] { c => c.RegistrarDocumento(), c => c.Index(null, null, null, null, null, null, null) })
+                {
+                    var sinEmpresa = Controlador(1002);
+                    Assert.Equal("Home", ((RedirectToRouteResult)abrir(sinEmpresa)).RouteValues["controller"]);
+                    Assert.Contains("El usuario no pertenece a una empresa.", (string)sinEmpresa.TempData["notification"]);
+                }
                 var formulario = Controlador(1000);
                 Assert.Contains("Items2[0].IdTipoDocumentoObjetoRetencion", MaestrosTests.Casos.Html(formulario, formulario.RegistrarDocumento(), "RegistrarDocumento"));
 
@@ -65,7 +71,8 @@ namespace ZalviDex.Tests
                     Assert.Contains(mensaje, (string)rechazo.TempData["notification"]);
                 }
 
-                long id = Crear(1000, Reembolso(e));
+                var aCredito = Reembolso(e); aCredito.DiasCredito = 30;
+                long id = Crear(1000, aCredito);
                 var revision = Controlador(1000);
                 var vista = (ViewResult)revision.RevisionDocumento(id);
                 Assert.Contains("001-002-000000123", MaestrosTests.Casos.Html(revision, vista, "RevisionDocumento"));
@@ -88,6 +95,7 @@ namespace ZalviDex.Tests
                 Assert.Contains("Enviar al SRI", MaestrosTests.Casos.Html(listado, pagina, "Index"));
                 var lista = (ListarDocumentosElectronicosViewModel)pagina.Model;
                 Assert.Equal((id, 39.5m, 1), (lista.DocumentoElectronicos.Single().IdDocumentoCabecera, lista.DocumentoElectronicos.Single().ComprobantevTotal, lista.NumDocNoEnviados));
+                Assert.Equal(lista.DocumentoElectronicos.Single().FechaEmision.AddDays(30), lista.DocumentoElectronicos.Single().FechaVencimiento);
                 Assert.Equal(new[] { "001-001-000000008" }, ((SelectList)listado.ViewBag.IdCodDocumento).Select(c => c.Value).Where(c => c.StartsWith("001")));
             }
 
@@ -141,6 +149,25 @@ namespace ZalviDex.Tests
                 }
                 SitioAspNet.Ajuste("AmbienteSri", "1");
                 SriPendientesTests.Casos.Ajuste("SriRecepcionPruebas", recepcionPruebas);
+
+                // Firmada pero no recibida (el SRI no respondió), se edita y la firma falla: no se envía el XML firmado antes de editarla.
+                long pendiente = Crear(1001, Reembolso(e));
+                SriPendientesTests.Casos.Ajuste("SriRecepcionPruebas", "http://127.0.0.1:9/");
+                Controlador(1001).EnviarDocumentoManualSri_FacturaReembolso(pendiente).Wait();
+                SriPendientesTests.Casos.Ajuste("SriRecepcionPruebas", recepcionPruebas);
+                var editado = (DocumentoElectronicoFacturadorModel)((ViewResult)Controlador(1001).EditarDocumentoElectronico(pendiente)).Model;
+                editado.Items[0].Cantidad = 3;
+                Controlador(1001).EditarDocumentoElectronico(editado);
+                using (var db = BaseDatos.Contexto())
+                {
+                    db.Tbdatosfacturacionelectronicas.Single(c => c.Activo && c.FkEmpresa == e.PuntoVenta.IdEmpresa).Dfecontrasena = "otra";
+                    db.SaveChanges();
+                }
+                var fallida = Controlador(1001);
+                fallida.EnviarDocumentoManualSri_FacturaReembolso(pendiente).Wait();
+                Assert.Contains("no se envio al SRI", (string)fallida.TempData["notification"]);
+                using (var db = BaseDatos.Contexto())
+                    Assert.Equal((false, (bool?)null), (db.DocumentoFacturaReembolsoCabeceras.Find(pendiente).DocFirmado.Value, db.DocumentoFacturaReembolsoCabeceras.Find(pendiente).DocAutorizado));
             }
         }
     }

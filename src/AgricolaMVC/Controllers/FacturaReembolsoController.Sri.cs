@@ -154,7 +154,8 @@ namespace AgricolaMVC.Controllers
         public async Task<System.Web.Mvc.ActionResult> DownloadFile(long IdDocumentoFacturaReembolsoCabecera)
         {
             await GenerarPdfAsync(IdDocumentoFacturaReembolsoCabecera);
-            string clave = _context.DocumentoFacturaReembolsoCabeceras.Where(c => c.IdDocumentoFacturaReembolsoCabecera == IdDocumentoFacturaReembolsoCabecera).Select(c => c.ClaveAccesoXML).First();
+            long IdEmpresa = documentosElectronicosClient.GetIdEmpresa();
+            string clave = _context.DocumentoFacturaReembolsoCabeceras.Where(c => c.IdDocumentoFacturaReembolsoCabecera == IdDocumentoFacturaReembolsoCabecera && c.IdEmpresa == IdEmpresa).Select(c => c.ClaveAccesoXML).First();
             return File(System.IO.File.ReadAllBytes(@"C:\PruebasFacturacion\pdf\" + clave + ".pdf"), "application/pdf", clave + ".pdf");
         }
 

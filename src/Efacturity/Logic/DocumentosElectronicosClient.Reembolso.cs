@@ -226,7 +226,7 @@ namespace Efacturity.Logic
             {
                 IdDocumentoCabecera = c.IdDocumentoFacturaReembolsoCabecera, IdEmpresa = c.IdEmpresa, IdTipoDocumento = c.IdTipoDocumento, IdPersona = c.IdPersona,
                 IdEstablecimiento = c.IdEstablecimiento, IdPuntoVenta = c.IdPuntoVenta, IdFormaPago = c.IdFormaPago, Secuencial = c.Secuencial, ClaveAccesoXML = c.ClaveAccesoXML,
-                FechaEmision = c.FechaEmision, FechaVencimiento = c.FechaEmision, DiasCredito = c.DiasCredito, TipoDocumento = "Factura de reembolso",
+                FechaEmision = c.FechaEmision, FechaVencimiento = c.FechaEmision.AddDays(c.DiasCredito ?? 0), DiasCredito = c.DiasCredito, TipoDocumento = "Factura de reembolso",
                 DocEnviar = c.DocEnviar, DocFirmado = c.DocFirmado, DocAutorizado = c.DocAutorizado, DocAnulado = c.DocAnulado,
                 NombrePersona = c.Persona?.RazonSocial, RUC = c.Persona?.Ruc, NombreFormaPago = c.FormaPago?.Nombre,
                 ComprobantevSubtotal = t.ComprobantevSubtotal, ComprobantevSubtotal0 = t.ComprobantevSubtotal0, ComprobantevSubtotal12 = t.ComprobantevSubtotal12,

@@ -461,7 +461,9 @@ namespace ZalviDex.Controllers
                 string rdlcLocation = "";
 
                 UsuariosxEmpresa regEmpresa = _context.UsuariosxEmpresas.Where(c => c.IdUsuario == IdUsuario).FirstOrDefault();
-                NotaDebitoCabecera documentos = _context.NotaDebitoCabeceras.Where(c => c.Activo && c.IdNotaDebitoCabecera == IdNotaDebitoCabecera).FirstOrDefault();
+                long IdEmpresa = documentosElectronicosClient.GetIdEmpresa();
+                NotaDebitoCabecera documentos = _context.NotaDebitoCabeceras.Where(c => c.Activo && c.IdNotaDebitoCabecera == IdNotaDebitoCabecera && c.IdEmpresa == IdEmpresa).FirstOrDefault();
+                if (documentos == null) return null;
                 UsuariosxEmpresa usuariosxEmpresa = _context.UsuariosxEmpresas.Where(c => c.Activo && c.IdUsuario == IdUsuario).FirstOrDefault();
 
                 var dsReporte = new DsReporte();
@@ -515,7 +517,7 @@ namespace ZalviDex.Controllers
                     new ReportParameter(parameterName:"Par_Iva12",values:(documentos.ComprobantevIvatotal.ToString()), gatherInternally: false),
                     new ReportParameter(parameterName:"Par_Total", values:(documentos.ComprobantevTotal.ToString()), gatherInternally: false),
                     new ReportParameter(parameterName:"Par_Email", values:documentos.Info2Email.ToString(), gatherInternally:false),
-                    new ReportParameter(parameterName:"Par_Notas", values:documentos.Descripcion.ToString(), gatherInternally:false),
+                    new ReportParameter(parameterName:"Par_Notas", values:documentos.Descripcion ?? "", gatherInternally:false),
                     new ReportParameter(parameterName:"Par_FormaPago", values:documentos.FormaPago.Nombre.ToString(), gatherInternally:false),
                     new ReportParameter(parameterName:"Par_DocModificaSecuencia", values:documentos.DocumentoModificaSecuencial.ToString(), gatherInternally:false),
                     new ReportParameter(parameterName:"Par_DocModificaFechaEmision", values:documentos.DocumentoModificaFechaAutorizacion.ToString(), gatherInternally:false),
@@ -641,6 +643,7 @@ namespace ZalviDex.Controllers
                     update.pathDocFirmado = ex.Message;
                     update.DocFirmado = false;
                     _context.SaveChanges();
+                    throw;
                 }
 
                 //enviar documento a recepcion

@@ -146,6 +146,7 @@ namespace AgricolaMVC.Controllers
                     comprobante.pathDocFirmado = ex.Message;
                     comprobante.DocFirmado = false;
                     var six = await _context.SaveChangesAsync();
+                    throw;
                 }
 
                 RespuestaRecepcionSri resultadoRecepcionSri = new RespuestaRecepcionSri();

@@ -16,6 +16,7 @@ namespace AgricolaMVC.Controllers
             impuestosId = documentosElectronicosClient.getIdImpuestosList();
 
             var usuarioEmpresa = _context.UsuariosxEmpresas.FirstOrDefault(c => c.Activo && c.IdUsuario == IdUsuario);
+            if (usuarioEmpresa == null) { TempData["notification"] = alertController.Alerts("Registro Factura", "El usuario no pertenece a una empresa.", ZalviDex.Services.Enum.NotificationType.error); return RedirectToAction("Index", "Home"); }
 
             var Empresa = _context.Empresas.FirstOrDefault(c => c.Activo && c.IdEmpresa == usuarioEmpresa.IdEmpresa);
 

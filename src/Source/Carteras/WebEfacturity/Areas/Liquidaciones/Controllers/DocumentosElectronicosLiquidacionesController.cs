@@ -788,6 +788,7 @@ namespace ZalviDex.Areas.Liquidaciones.Controllers
                     doc2.pathDocFirmado = ex.Message;
                     doc2.DocFirmado = false;
                     _context.SaveChanges();
+                    throw;
                 }
 
                 RespuestaRecepcionSri respuestaEnvio = new RespuestaRecepcionSri();
@@ -859,7 +860,8 @@ namespace ZalviDex.Areas.Liquidaciones.Controllers
             {
                 try
                 {
-                    var documento = _context.DocumentoCabeceraLiquidaciones.FirstOrDefault(c => c.IdDocumentoCabeceraLiquidacion == IdDocumentoCabeceraLiquidacion);
+                    long IdEmpresa = documentosLiquidacionesClient.GetIdEmpresa();
+                    var documento = _context.DocumentoCabeceraLiquidaciones.FirstOrDefault(c => c.IdDocumentoCabeceraLiquidacion == IdDocumentoCabeceraLiquidacion && c.IdEmpresa == IdEmpresa);
 
                     string filename = "";
                     string path = "";
@@ -910,7 +912,8 @@ namespace ZalviDex.Areas.Liquidaciones.Controllers
                 report.EnableExternalImages = true;
                 string ruta = "";
                 var empresaxUsuario = _context.UsuariosxEmpresas.FirstOrDefault(c => c.IdUsuario == IdUsuario);
-                var documento = _context.DocumentoCabeceraLiquidaciones.FirstOrDefault(c => c.Activo == true && c.IdDocumentoCabeceraLiquidacion == IdDocumentoCabeceraLiquidacion);
+                long IdEmpresa = documentosLiquidacionesClient.GetIdEmpresa();
+                var documento = _context.DocumentoCabeceraLiquidaciones.FirstOrDefault(c => c.Activo == true && c.IdDocumentoCabeceraLiquidacion == IdDocumentoCabeceraLiquidacion && c.IdEmpresa == IdEmpresa);
                 var detalle = _context.DocumentoDetalleLiquidaciones.Where(c => c.Activo == true && c.IdDocumentoCabeceraLiquidacion == IdDocumentoCabeceraLiquidacion).ToList();
                 UsuariosxEmpresa empresa = _context.UsuariosxEmpresas.FirstOrDefault(c => c.Activo == true && c.IdUsuario == IdUsuario);
 
