@@ -22,6 +22,7 @@ namespace Efacturity.Logic
             if (usuario == null) { respuesta.Mensaje = "El usuario no pertenece a una empresa."; return respuesta; }
             long IdEmpresa = usuario.IdEmpresa;
             var items = (modelo.Items ?? new List<ItemDocumentCabeceraModel>()).Where(c => c != null && c.IdProducto > 0).ToList();
+            using var transaccion = _context.Database.BeginTransaction(); // el número se lee y se incrementa sin que otro documento lo tome a la vez
             var (persona, establecimiento, puntoVenta, tipoDocumento, secuencia, productos) = ValidarNuevaFactura(modelo, IdEmpresa, items, respuesta);
             respuesta.Mensaje = respuesta.Mensaje ?? ValidarComprobantes(modelo.Items2);
             if (respuesta.Mensaje != null) return respuesta;
@@ -40,6 +41,7 @@ namespace Efacturity.Logic
             GuardarLineasYComprobantes(cabecera, items, productos, modelo.Items2);
             GuardarInformacionAdicional(modelo, IdEmpresa, tipoDocumento.IdTipoDocumento, cabecera.IdDocumentoFacturaReembolsoCabecera);
             _context.SaveChanges();
+            transaccion.Commit();
 
             respuesta.Exitoso = true;
             respuesta.IdDocumentoCabecera = cabecera.IdDocumentoFacturaReembolsoCabecera;
@@ -224,7 +226,7 @@ namespace Efacturity.Logic
             {
                 IdDocumentoCabecera = c.IdDocumentoFacturaReembolsoCabecera, IdEmpresa = c.IdEmpresa, IdTipoDocumento = c.IdTipoDocumento, IdPersona = c.IdPersona,
                 IdEstablecimiento = c.IdEstablecimiento, IdPuntoVenta = c.IdPuntoVenta, IdFormaPago = c.IdFormaPago, Secuencial = c.Secuencial, ClaveAccesoXML = c.ClaveAccesoXML,
-                FechaEmision = c.FechaEmision, FechaVencimiento = c.FechaEmision, DiasCredito = c.DiasCredito, TipoDocumento = "Factura de reembolso",
+                FechaEmision = c.FechaEmision, FechaVencimiento = c.FechaEmision.AddDays(c.DiasCredito ?? 0), DiasCredito = c.DiasCredito, TipoDocumento = "Factura de reembolso",
                 DocEnviar = c.DocEnviar, DocFirmado = c.DocFirmado, DocAutorizado = c.DocAutorizado, DocAnulado = c.DocAnulado,
                 NombrePersona = c.Persona?.RazonSocial, RUC = c.Persona?.Ruc, NombreFormaPago = c.FormaPago?.Nombre,
                 ComprobantevSubtotal = t.ComprobantevSubtotal, ComprobantevSubtotal0 = t.ComprobantevSubtotal0, ComprobantevSubtotal12 = t.ComprobantevSubtotal12,
