@@ -31,6 +31,10 @@ namespace ZalviDex.Tests
             => SitioAspNet.Correr<Casos>(nameof(Casos.OrdenYSecuencia));
 
         [Fact]
+        public void La_orden_sin_IVA_escogido_o_no_objeto_de_IVA_para_una_empresa_sin_usuario_crea_su_documento_con_su_total_y_el_archivo_danado_no_se_da_por_cargado()
+            => SitioAspNet.Correr<Casos>(nameof(Casos.OrdenSinIvaNoObjetoYDanada));
+
+        [Fact]
         public void La_factura_completa_se_firma_y_el_SRI_la_autoriza_en_los_dos_ambientes_con_su_XML_su_RIDE_y_el_correo()
             => SitioAspNet.Correr<Casos>(nameof(Casos.EnvioSri));
 
@@ -121,6 +125,35 @@ namespace ZalviDex.Tests
                     Assert.Equal((idEmisora, receptora.PuntoVenta.IdEmpresa.Value, "001-001-000000041", 115m), (d.IdEmpresa.Value, d.IdEmpresaReceptora.Value, d.Secuencial, d.ComprobantevTotal));
                     Assert.Equal(42, db.SecuenciaDocumentos.Single(c => c.IdEmpresa == receptora.PuntoVenta.IdEmpresa).SecuenciaDocumento);
                     Assert.Equal(2, db.TipoDocumentos.Single(c => c.IdEmpresa == idEmisora).SecuenciaDocumento);
+                }
+            }
+
+            public void OrdenSinIvaNoObjetoYDanada()
+            {
+                // La receptora no tiene usuario con su RUC ni es aún cliente de la emisora; la orden sin IVA escogido deja el combo en 0.
+                Assert.True(new Efacturity.Logic.Usuarios.ConfiguracionesUsuariosClient().CreaUsuarioEmpresa(new Efacturity.Models.General.ConfiguracionUsuarioViewModels.PerfilUsuarioViewModel { Ruc = "0990000713001", RazonSocial = "Emisora Dos S.A.", IdTipoPlan = 3 }, 813).Exitoso);
+                Empresa(814, "1790012346001", 1);
+                (OrdenFacturacionController Controlador, ActionResult Vista) Cargar(string impuesto, byte[] libro)
+                {
+                    var controlador = Controlador(813);
+                    return (controlador, controlador.Registrar(new FormCollection { { "IdTipoArticulo", "2" }, { "IdImpuesto", impuesto }, { "FechaMaximaFacturacion", DateTime.Now.AddDays(10).ToString("yyyy-MM-dd") }, { "DetalleFacturas", "Orden" } },
+                        new ArchivoSubido("orden.xlsx", "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet", libro)).Result);
+                }
+                long Documento(string impuesto) => ((ItemOrdenFacturacionViewModel)((ViewResult)Cargar(impuesto, Xlsx(new[] { "Fila", "Ruc", "Detalle", "Cantidad", "Valor", "Total" }, new object[] { 1, "1790012346001", "Flete", 1, 100, 100 })).Vista).Model).NuevosDocumentos.Single().IdDocumentoGenerado.Value;
+
+                var sinIva = Documento("0");
+                var noObjeto = Documento("6");
+                var danado = Cargar("4", Encoding.ASCII.GetBytes("Fila;Ruc;Detalle")).Controlador;
+
+                Assert.Contains("Verifique que todos los datos ingresados sean correctos.", (string)danado.TempData["notification"]);
+                using (var db = BaseDatos.Contexto())
+                {
+                    var d = db.DocumentoCabecera.Find(sinIva);
+                    Assert.Equal((100m, 100m, 100m), (d.ComprobantevSubtotal0, d.ComprobantevSubtotal, d.ComprobantevTotal));
+                    d = db.DocumentoCabecera.Find(noObjeto);
+                    Assert.Equal((0m, 100m, 100m, 100m), (d.ComprobantevSubtotal0, d.ComprobantevSubtotalNoIva.Value, d.ComprobantevSubtotal, d.ComprobantevTotal));
+                    var idEmisora = db.Empresas.Single(c => c.Ruc == "0990000713001").IdEmpresa;
+                    Assert.Equal(3, db.TipoDocumentos.Single(c => c.IdEmpresa == idEmisora).SecuenciaDocumento);
                 }
             }
 

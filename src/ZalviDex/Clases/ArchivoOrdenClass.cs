@@ -34,6 +34,7 @@ namespace ZalviDex.Clases
             var lista = new List<ItemFilaArchivoViewModel>();
 
             var listaCreada = new List<FilasOrdenFacturacion>();
+            DbContextTransaction transaccion = null;
             string CadenaSinEnter = Detail.TrimEnd('\r', '\n');
             if (upload != null && upload.ContentLength > 0)
             {
@@ -87,6 +88,7 @@ namespace ZalviDex.Clases
                             {
                                 Cabecera.IdRegimen = IdRegimen;
                             }
+                            transaccion = _context.Database.BeginTransaction();
                             _context.OrdenFacturacions.Add(Cabecera);
                             _context.SaveChanges();
                             var Contador = 0;
@@ -228,7 +230,7 @@ namespace ZalviDex.Clases
                                     .FirstOrDefault(c => c.Activo && c.Nombre == "Servicio");
 
                                 var impuesto = _context.Impuestos
-                                    .FirstOrDefault(c => c.IdImpuesto == IdImpuesto);
+                                    .FirstOrDefault(c => c.IdImpuesto == IdImpuesto) ?? new Impuesto { Tarifa = 0 };
 
                                 if (existe_persona == null && existe_empresa != null)
                                 {
@@ -241,21 +243,22 @@ namespace ZalviDex.Clases
                                     persona.EsContribuyenteEspecial = false;
                                     persona.Identificacion = existe_empresa.Ruc;
                                     persona.Ruc = existe_empresa.Ruc;
-                                    persona.RazonSocial = usuarioUsuario.Nombres + " " + usuarioUsuario.Apellidos;
-                                    persona.NombreComercial = usuarioUsuario.Nombres + " " + usuarioUsuario.Apellidos;
+                                    persona.RazonSocial = usuarioUsuario != null ? usuarioUsuario.Nombres + " " + usuarioUsuario.Apellidos : existe_empresa.RazonSocial;
+                                    persona.NombreComercial = usuarioUsuario != null ? usuarioUsuario.Nombres + " " + usuarioUsuario.Apellidos : existe_empresa.RazonSocial;
                                     persona.Direccion = "";
-                                    persona.Telefono = usuarioUsuario.Celular;
+                                    persona.Telefono = usuarioUsuario?.Celular;
                                     persona.Extranjero = false;
-                                    persona.Correo = usuarioUsuario.Email;
+                                    persona.Correo = usuarioUsuario?.Email ?? existe_empresa.Correo;
                                     persona.Correo2 = "";
-                                    persona.IdUsuario = usuarioUsuario.Id;
+                                    persona.IdUsuario = usuarioUsuario?.Id;
                                     persona.NumIdentificacion = existe_empresa.Ruc;
-                                    persona.IdEmpresa = existe_empresa.IdEmpresa;
+                                    persona.IdEmpresa = IdEmpresa;
                                     persona.Activo = true;
                                     persona.FechaCreacion = DateTime.Now;
                                     persona.UsuarioCreacion = "SYSTEM";
                                     _context.Personas.Add(persona);
                                     _context.SaveChanges();
+                                    existe_persona = persona;
                                 }
 
                                 if (existe_empresa != null && existe_persona != null)
@@ -383,7 +386,7 @@ namespace ZalviDex.Clases
                                                     ComprobantevIvatotal = ComprobantevIvatotal + documentoDetalle.SubTotal;
                                                 }
 
-                                                if (impuesto.Tarifa == 0)
+                                                if (impuesto.Tarifa == 0 && impuesto.Nombre != "NO OBJETO DE IVA")
                                                 {
                                                     ComprobantevSubtotal0 = ComprobantevSubtotal0 + documentoDetalle.SubTotal;
                                                 }
@@ -439,13 +442,15 @@ namespace ZalviDex.Clases
                                 }
                             }
 
+                        transaccion.Commit();
                         return lista;
                         }
 
                     }
                 catch (Exception e)
                 {
-
+                    transaccion?.Rollback();
+                    throw;
                 }
 
 
