@@ -23,6 +23,10 @@ namespace ZalviDex.Tests
             => SitioAspNet.Correr<Casos>(nameof(Casos.ImprimirYCorreo));
 
         [Fact]
+        public void La_proforma_con_un_producto_no_objeto_de_IVA_sin_unidad_da_su_subtotal_se_imprime_y_su_edicion_invalida_queda_en_el_formulario()
+            => SitioAspNet.Correr<Casos>(nameof(Casos.NoObjetoSinUnidad));
+
+        [Fact]
         public void La_factura_hecha_desde_la_proforma_lleva_su_cliente_y_sus_lineas()
             => SitioAspNet.Correr<Casos>(nameof(Casos.FacturaDesdeProforma));
 
@@ -119,6 +123,33 @@ namespace ZalviDex.Tests
                 var otra = (FileContentResult)Controlador(922).ReportProformaAsync(id).Result;
                 Assert.Equal("%PDF", Encoding.ASCII.GetString(otra.FileContents, 0, 4));
                 Assert.Equal(otra.FileContents, File.ReadAllBytes(escrito));
+            }
+
+            public void NoObjetoSinUnidad()
+            {
+                var e = Empresa(924, "0990000924001", 1);
+                var flete = new Producto { Activo = true, IdEmpresa = e.Iva15.IdEmpresa, IdTipoArticulo = 2, IdImpuesto = 6, Codigo = "P3", Nombre = "Flete", Precio = 4m };
+                using (var db = BaseDatos.Contexto())
+                {
+                    db.Productos.Add(flete);
+                    db.SaveChanges();
+                }
+                var modelo = (CotizacionModel)((ViewResult)Controlador(924).Registrar()).Model;
+                modelo.IdPersona = e.Cliente.IdPersona;
+                modelo.Items.Add(new ItemCotizacionCabeceraModel { IdProducto = e.Iva15.IdProducto, Cantidad = 2, Precio = 10m, Descuento = 10m });
+                modelo.Items.Add(new ItemCotizacionCabeceraModel { IdProducto = flete.IdProducto, Cantidad = 1, Precio = 4m });
+                var id = (long)((RedirectToRouteResult)Controlador(924).Registrar(modelo)).RouteValues["id"];
+
+                var revision = (CotizacionModel)((ViewResult)Controlador(924).Revision(id)).Model;
+                var pdf = (FileContentResult)Controlador(924).ReportProformaAsync(id).Result;
+                var invalida = Controlador(924);
+                invalida.ModelState.AddModelError("FechaEmision", "The FechaEmision field is required.");
+                revision.Descripcion = "Con flete";
+                var formulario = Assert.IsType<ViewResult>(invalida.EditarDocumentoElectronico(revision));
+
+                Assert.Equal((22m, 24.7m), (revision.ComprobantevSubtotal, revision.ComprobantevTotal));
+                Assert.Equal("%PDF", Encoding.ASCII.GetString(pdf.FileContents, 0, 4));
+                Assert.Equal("Con flete", ((CotizacionModel)formulario.Model).Descripcion);
             }
 
             public void FacturaDesdeProforma()

@@ -120,7 +120,7 @@ namespace Efacturity.Logic.Cotizacion
                 Secuencial = proforma.Secuencial, FechaEmision = proforma.FechaEmision, FechaVencimiento = proforma.FechaEmision, DiasCredito = 0,
                 PorcentajeDescuento = proforma.PorcentajeDescuento, NumeroDecimales = empresa?.NumDecimales ?? 2,
                 Descripcion = proforma.Descripcion, IdPersona = proforma.IdPersona, NombrePersona = proforma.Persona?.RazonSocial,
-                ComprobantevSubtotal = proforma.ComprobantevSubtotal0 + (proforma.ComprobantevSubtotal12 ?? 0) + proforma.ComprobantevSubtotal5,
+                ComprobantevSubtotal = proforma.ComprobantevSubSinImpuesto ?? 0,
                 ComprobantevSubtotal0 = proforma.ComprobantevSubtotal0, ComprobantevSubtotal12 = proforma.ComprobantevSubtotal12,
                 ComprobantevIvatotal = proforma.ComprobantevIvatotal, TotalDescuento = proforma.ComprobantevDescuentoTotal, ComprobantevTotal = proforma.ComprobantevTotal,
                 TieneComprobantevSubtotalIva5 = proforma.ComprobantevSubtotal5 > 0

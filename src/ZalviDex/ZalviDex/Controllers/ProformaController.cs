@@ -6,6 +6,7 @@ using ZalviDex.Models;
 using ZalviDex.Models.Account;
 using ZalviDex.Models.Combos;
 using ZalviDex.Services.Enum;
+using AgricolaMVC.Views.Helpers;
 using ApoloData;
 using Efacturity.Logic;
 using Efacturity.Logic.Cotizacion;
@@ -62,7 +63,8 @@ namespace ZalviDex.Controllers
         {
 
 
-            bool res = await dlCorreo.EnviarCorreoClienteAsync(IdDocumentoCabecera, correo);
+            var IdEmpresa = User.Identity.GetEmpresaId();
+            bool res = _context.ProformaCabeceras.Any(c => c.IdProformaCabecera == IdDocumentoCabecera && c.IdEmpresa == IdEmpresa) && await dlCorreo.EnviarCorreoClienteAsync(IdDocumentoCabecera, correo);
 
             if (res )
             {
@@ -552,9 +554,9 @@ namespace ZalviDex.Controllers
 
 
                 var IdUsuario = User.Identity.GetUserId<long>();
-                var usuario = _context.UsuariosxEmpresas.FirstOrDefault(c => c.IdUsuario == IdUsuario);
+                var usuario = _context.UsuariosxEmpresas.FirstOrDefault(c => c.Activo && c.IdUsuario == IdUsuario);
 
-                var proforma = _context.ProformaCabeceras.FirstOrDefault(c => c.Activo && c.IdProformaCabecera == IdProformaCabecera);
+                var proforma = _context.ProformaCabeceras.FirstOrDefault(c => c.Activo && c.IdProformaCabecera == IdProformaCabecera && c.IdEmpresa == usuario.IdEmpresa);
 
                 List<ProformaDetalle> proformaDetalle = _context.ProformaDetalles
                     .Where(c => c.Activo && c.IdProformaCabecera == IdProformaCabecera).ToList();
@@ -572,7 +574,7 @@ namespace ZalviDex.Controllers
 
                     reporte.DescripcionProducto = item?.Producto?.Nombre ?? "";
                     reporte.Cantidad = item.Cantidad;
-                    reporte.NombreUnidadMedida = item.UnidadMedida.Nombre;
+                    reporte.NombreUnidadMedida = item.UnidadMedida?.Nombre ?? "";
                     reporte.Precio = item.Precio;
                     reporte.Descuento = item.Descuento;
                     reporte.SubTotal = item.SubTotal;
@@ -729,7 +731,8 @@ namespace ZalviDex.Controllers
 
             try
             {
-                var documento = _context.ProformaCabeceras.FirstOrDefault(c => c.IdProformaCabecera == IdProformaCabecera);
+                var IdEmpresa = User.Identity.GetEmpresaId();
+                var documento = _context.ProformaCabeceras.FirstOrDefault(c => c.IdProformaCabecera == IdProformaCabecera && c.IdEmpresa == IdEmpresa);
                 var empresa = _context.Empresas.FirstOrDefault(c => c.IdEmpresa == documento.IdEmpresa);
                 var destino = "";
                 var destino2 = "";
@@ -797,7 +800,8 @@ namespace ZalviDex.Controllers
 
             try
             {
-                var documento = _context.ProformaCabeceras.FirstOrDefault(c => c.IdProformaCabecera == IdProformaCabecera);
+                var IdEmpresa = User.Identity.GetEmpresaId();
+                var documento = _context.ProformaCabeceras.FirstOrDefault(c => c.IdProformaCabecera == IdProformaCabecera && c.IdEmpresa == IdEmpresa);
                 var empresa = _context.Empresas.FirstOrDefault(c => c.IdEmpresa == documento.IdEmpresa);
                 var destino = "";
                 var destino2 = "";
@@ -1022,7 +1026,7 @@ namespace ZalviDex.Controllers
 
                 TempData["notification"] = alertController.Alerts("Error", "Error al guardar cambios, revise todos los datos ingresados", NotificationType.error);
 
-                return RedirectToAction("EditarDocumentoElectronico", new { id = modelo.IdProformaCabecera });
+                return View(modelo);
             }
             catch (Exception ex)
             {
