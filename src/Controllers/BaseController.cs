@@ -29,11 +29,18 @@ namespace ZalviDex.Controllers
         AlertController alertController = new AlertController();
 
 
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult Eliminar (long id)
         {
 
-
-            var ObjArchivo = _context.Tbdatosfacturacionelectronicas.Find(id);
+            long IdUsuario = User.Identity.GetUserId<long>();
+            var ObjArchivo = _context.Tbdatosfacturacionelectronicas.FirstOrDefault(c => c.Id == id && c.IdUsuario == IdUsuario);
+            if (ObjArchivo == null)
+            {
+                TempData["notification"] = alertController.Alerts("Firma Electrónica - Eliminar", "No se encontró la firma electrónica", ZalviDex.Services.Enum.NotificationType.error);
+                return RedirectToAction("RegistrarArchivo");
+            }
             ObjArchivo.Activo = false;
             ObjArchivo.FechaEliminacion = DateTime.Now;
             ObjArchivo.UsuarioEliminacion = User.Identity.Name;

@@ -35,6 +35,8 @@ namespace ZalviDex.Controllers
             return View(modelo);
         }
 
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult Eliminar(long IdSecuenciaDocumento)
         {
             try
@@ -43,7 +45,8 @@ namespace ZalviDex.Controllers
                 if (Session["_UserName"] != null)
                     UserName = Session["_UserName"].ToString();
 
-                var ObjDocumento = _context.SecuenciaDocumentos.Find(IdSecuenciaDocumento);
+                long IdEmpresa = NumeracionClass.GetIdEmpresa();
+                var ObjDocumento = _context.SecuenciaDocumentos.FirstOrDefault(c => c.IdSecuenciaDocumento == IdSecuenciaDocumento && c.IdEmpresa == IdEmpresa);
                 ObjDocumento.Activo = false;
                 ObjDocumento.FechaEliminacion = DateTime.Now;
                 ObjDocumento.UsuarioEliminacion = UserName;

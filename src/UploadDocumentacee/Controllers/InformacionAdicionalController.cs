@@ -196,6 +196,8 @@ namespace ZalviDex.Controllers
             return RedirectToAction("Listar");
         }
 
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult Eliminar(long IdCamposInformacionAdicional)
         {
             try

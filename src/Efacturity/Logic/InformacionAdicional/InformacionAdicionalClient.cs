@@ -19,12 +19,14 @@ namespace Efacturity.Logic.InformacionAdicional
 
         public ItemCamposAdicionalesViewModel EditarCamposInformacionAdicional(long IdCamposInformacionAdicional)
         {
-            return Item(_context.CamposInformacionAdicionals.Find(IdCamposInformacionAdicional));
+            long IdEmpresa = GetIdEmpresa();
+            return Item(_context.CamposInformacionAdicionals.FirstOrDefault(c => c.IdCamposInformacionAdicional == IdCamposInformacionAdicional && c.IdEmpresa == IdEmpresa));
         }
 
         public ItemCamposAdicionalesViewModel GuardarEditarCamposInformacionAdicional(ItemCamposAdicionalesViewModel modelo)
         {
-            var campos = _context.CamposInformacionAdicionals.Find(modelo.IdCamposInformacionAdicional);
+            long IdEmpresa = GetIdEmpresa();
+            var campos = _context.CamposInformacionAdicionals.FirstOrDefault(c => c.IdCamposInformacionAdicional == modelo.IdCamposInformacionAdicional && c.IdEmpresa == IdEmpresa);
             campos.IdTipoDocumento = modelo.IdTipoDocumento;
             campos.NombreInformacionAdicional_1 = modelo.NombreInformacionAdicional_1;
             campos.NombreInformacionAdicional_2 = modelo.NombreInformacionAdicional_2;
@@ -44,7 +46,8 @@ namespace Efacturity.Logic.InformacionAdicional
 
         public ModeloBaseRespuesta EliminarInfoAdicional(long IdCamposInformacionAdicional)
         {
-            var campos = _context.CamposInformacionAdicionals.Find(IdCamposInformacionAdicional);
+            long IdEmpresa = GetIdEmpresa();
+            var campos = _context.CamposInformacionAdicionals.FirstOrDefault(c => c.IdCamposInformacionAdicional == IdCamposInformacionAdicional && c.IdEmpresa == IdEmpresa);
             campos.Activo = false;
             campos.UsuarioEliminacion = "SYSTEM";
             campos.FechaEliminacion = DateTime.Now;
