@@ -71,9 +71,9 @@ namespace ZalviDex.Controllers
             var modelo = _context.SecuenciaDocumentos.FirstOrDefault(c => c.Activo && c.IdEmpresa == IdEmpresa && c.IdEstablecimiento == IdEstablecimiento && c.IdPuntoVenta == IdPuntoVenta && c.IdTipoDocumento == ID);
             long NuevoNumeroDocumento = 0;
 
-            NuevoNumeroDocumento = modelo.SecuenciaDocumento;
+            NuevoNumeroDocumento = modelo?.SecuenciaDocumento ?? 0;
             _modelo.Secuencia = NuevoNumeroDocumento;
-            _modelo.IdDocumentosSimplexDomus = modelo.IdSecuenciaDocumento;
+            _modelo.IdDocumentosSimplexDomus = modelo?.IdSecuenciaDocumento ?? 0;
 
             return Json(_modelo, JsonRequestBehavior.AllowGet);
         }

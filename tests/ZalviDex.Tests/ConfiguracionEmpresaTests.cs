@@ -22,6 +22,10 @@ namespace ZalviDex.Tests
         public void La_firma_electronica_con_clave_equivocada_se_rechaza_y_con_la_correcta_queda_activa_con_sus_fechas()
             => SitioAspNet.Correr<Casos>(nameof(Casos.FirmaElectronica));
 
+        [Fact]
+        public void La_informacion_adicional_se_registra_una_por_tipo_de_documento()
+            => SitioAspNet.Correr<Casos>(nameof(Casos.InformacionAdicionalPorTipo));
+
         public class Casos : SitioAspNet.EnSitio
         {
             public static T Controlador<T>(long idUsuario) where T : Controller, new() => SitioAspNet.Controlador<T>(idUsuario);
@@ -36,9 +40,11 @@ namespace ZalviDex.Tests
                 nueva.Secuencia = 20;
                 numeracion.Registrar(nueva);
                 var json = (DetalleSaldosViewModel)numeracion.GeSecuencia(2, puntoVenta.IdEstablecimiento, puntoVenta.IdPuntoVenta).Data;
+                var sinSecuencia = (DetalleSaldosViewModel)numeracion.GeSecuencia(4, puntoVenta.IdEstablecimiento, puntoVenta.IdPuntoVenta).Data;
                 var lista = (ListarNumeracionDocumentosViewModel)((ViewResult)Controlador<NumeracionDocumentosController>(501).Listar()).Model;
 
                 Assert.Equal(20, json.Secuencia);
+                Assert.Equal((0L, 0L), (sinSecuencia.Secuencia, sinSecuencia.IdDocumentosSimplexDomus));
                 var secuencia = Assert.Single(lista.Secuencias);
                 Assert.Equal(json.IdDocumentosSimplexDomus, secuencia.IdSecuenciaDocumento);
                 Assert.Equal(("Factura", "001", "001", 20L), (secuencia.TipoDocumento, secuencia.Establecimiento, secuencia.PuntoVenta, secuencia.Secuencia));
@@ -65,6 +71,16 @@ namespace ZalviDex.Tests
                     Assert.Equal("clave-p12", firma.Dfecontrasena);
                     Assert.Equal(p12, File.ReadAllBytes(firma.Dfeubicacionarchivop12));
                 }
+            }
+
+            public void InformacionAdicionalPorTipo()
+            {
+                BaseDatos.Empresa(idUsuario: 504);
+                Controlador<InformacionAdicionalController>(504).Registrar(new ItemCamposAdicionalesViewModel { IdTipoDocumento = 2, NombreInformacionAdicional_1 = "Vendedor" });
+                Controlador<InformacionAdicionalController>(504).Registrar(new ItemCamposAdicionalesViewModel { IdTipoDocumento = 4, NombreInformacionAdicional_1 = "Contrato" });
+
+                var campos = ((ListarCamposAdicionalesViewModel)((ViewResult)Controlador<InformacionAdicionalController>(504).Listar()).Model).Campos;
+                Assert.Equal(new[] { (2L, "Vendedor"), (4L, "Contrato") }, campos.Select(c => (c.IdTipoDocumento, c.NombreInformacionAdicional_1)).OrderBy(c => c.Item1));
             }
 
             public void SecuenciaDeProforma()

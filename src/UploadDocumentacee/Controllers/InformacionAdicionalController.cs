@@ -59,7 +59,7 @@ namespace ZalviDex.Controllers
                 }
                 else
                 {
-                    var CamposInformacionAdicional = _context.CamposInformacionAdicionals.FirstOrDefault(c => c.Activo && c.IdEmpresa == IdEmpresa);
+                    var CamposInformacionAdicional = _context.CamposInformacionAdicionals.FirstOrDefault(c => c.Activo && c.IdEmpresa == IdEmpresa && c.IdTipoDocumento == modelo.IdTipoDocumento);
                     if (CamposInformacionAdicional == null)
                     {
                         CamposInformacionAdicional vNumeracion = new CamposInformacionAdicional();
