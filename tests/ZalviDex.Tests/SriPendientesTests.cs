@@ -51,6 +51,11 @@ namespace ZalviDex.Tests
                 Assert.Equal(("0991234567001", "COMERCIAL ANDINA"), ((string)empresa.numeroRuc, (string)empresa.nombreComercial));
                 Assert.Null((string)Datos(ConfiguracionEmpresaTests.Casos.Controlador<ZalviDex.Controllers.UsuarioController>(941).GetDatosSri("0999999999001")).razonSocial);
                 Assert.Equal("", (string)Datos(ConfiguracionEmpresaTests.Casos.Controlador<ZalviDex.Controllers.PersonasController>(941).GetDatosSri("0999999999001")).razonSocial);
+                // Una dirección equivocada: el stand-in responde "no encontrado" en texto, no en JSON.
+                var url = ConfigurationManager.AppSettings["SriConsultaRuc"];
+                Ajuste("SriConsultaRuc", url + "-equivocada");
+                try { Assert.Equal("No se pudo consultar el RUC en el SRI.", new Efacturity.Logic.Services.CConsultaSri().GetRucSri("0991234567001").Error); }
+                finally { Ajuste("SriConsultaRuc", url); }
             }
 
             public void AlteradaYPendiente()

@@ -25,9 +25,9 @@ namespace Efacturity.Logic.Services
                     return new JavaScriptSerializer().Deserialize<DatosPersonaSri>(cliente.DownloadString(url + "?ruc=" + Uri.EscapeDataString(ruc)));
                 }
             }
-            catch (WebException ex) when ((ex.Response as HttpWebResponse)?.StatusCode == HttpStatusCode.NotFound)
+            catch (WebException ex) when ((ex.Response as HttpWebResponse)?.StatusCode == HttpStatusCode.NotFound && ex.Response.ContentType.Contains("json"))
             {
-                // Un RUC que el SRI no tiene: su respuesta trae el mensaje en Error.
+                // Un RUC que el SRI no tiene: su respuesta (JSON) trae el mensaje en Error; otro "no encontrado" es un error de la consulta.
                 using (var lector = new StreamReader(ex.Response.GetResponseStream(), Encoding.UTF8))
                     return new JavaScriptSerializer().Deserialize<DatosPersonaSri>(lector.ReadToEnd());
             }
