@@ -62,7 +62,7 @@ namespace ZalviDex.Controllers
             try
             {
                 String rutaSubida = "";
-                foreach (var upload in uploads)
+                foreach (var upload in uploads ?? new List<HttpPostedFileBase>())
                 {
                     if (upload != null &&
                     (upload.ContentType == "image/png" || upload.ContentType == "image/jpeg" || upload.ContentType == "image/jpg") 
