@@ -35,6 +35,8 @@ namespace ZalviDex.Controllers
             return View(modelo);
         }
 
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult Eliminar(long IdSecuenciaDocumento)
         {
             try
@@ -43,7 +45,8 @@ namespace ZalviDex.Controllers
                 if (Session["_UserName"] != null)
                     UserName = Session["_UserName"].ToString();
 
-                var ObjDocumento = _context.SecuenciaDocumentos.Find(IdSecuenciaDocumento);
+                long IdEmpresa = NumeracionClass.GetIdEmpresa();
+                var ObjDocumento = _context.SecuenciaDocumentos.FirstOrDefault(c => c.IdSecuenciaDocumento == IdSecuenciaDocumento && c.IdEmpresa == IdEmpresa);
                 ObjDocumento.Activo = false;
                 ObjDocumento.FechaEliminacion = DateTime.Now;
                 ObjDocumento.UsuarioEliminacion = UserName;
@@ -68,9 +71,9 @@ namespace ZalviDex.Controllers
             var modelo = _context.SecuenciaDocumentos.FirstOrDefault(c => c.Activo && c.IdEmpresa == IdEmpresa && c.IdEstablecimiento == IdEstablecimiento && c.IdPuntoVenta == IdPuntoVenta && c.IdTipoDocumento == ID);
             long NuevoNumeroDocumento = 0;
 
-            NuevoNumeroDocumento = modelo.SecuenciaDocumento;
+            NuevoNumeroDocumento = modelo?.SecuenciaDocumento ?? 0;
             _modelo.Secuencia = NuevoNumeroDocumento;
-            _modelo.IdDocumentosSimplexDomus = modelo.IdSecuenciaDocumento;
+            _modelo.IdDocumentosSimplexDomus = modelo?.IdSecuenciaDocumento ?? 0;
 
             return Json(_modelo, JsonRequestBehavior.AllowGet);
         }
