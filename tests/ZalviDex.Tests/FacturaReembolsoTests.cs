@@ -75,7 +75,10 @@ namespace ZalviDex.Tests
                 long id = Crear(1000, aCredito);
                 var revision = Controlador(1000);
                 var vista = (ViewResult)revision.RevisionDocumento(id);
-                Assert.Contains("001-002-000000123", MaestrosTests.Casos.Html(revision, vista, "RevisionDocumento"));
+                var paginaRevision = MaestrosTests.Casos.Html(revision, vista, "RevisionDocumento");
+                Assert.Contains("001-002-000000123", paginaRevision);
+                // Su envío es el de la factura de reembolso; el de la factura (OrdenFacturacion) no está en este controlador.
+                Assert.DoesNotContain("/FacturaReembolso/EnviarDocumentoManualSri?", paginaRevision);
                 var r = (DocumentoElectronicoFacturadorModel)vista.Model;
                 Assert.Equal(("001-001-000000008", 20m, 5.5m, 3m, 28.5m), (r.Secuencial, r.ComprobantevSubtotal12.Value, r.ComprobantevSubtotal0, r.ComprobantevIvatotal, r.ComprobantevTotal));
                 Assert.Equal((30m, 4.5m, "0992222222001"), (r.Items2.Sum(c => c.BaseImponible), r.Items2.Sum(c => c.ValorImpuesto), r.Items2.Single().IdentificacionProveedor));

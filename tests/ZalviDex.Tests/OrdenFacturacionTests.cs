@@ -91,7 +91,10 @@ namespace ZalviDex.Tests
                     idProforma = proforma.IdProformaCabecera;
                 }
                 Assert.Equal(8.05m, ((DocumentoElectronicoModel)((ViewResult)Controlador(801).RegistrarDocumento(idProforma)).Model).Items.Single().Total);
-                var revision = (DocumentoElectronicoModel)((ViewResult)Controlador(801).RevisionDocumento((long)redirige.RouteValues["id"])).Model;
+                var paginaRevision = Controlador(801);
+                var vistaRevision = (ViewResult)paginaRevision.RevisionDocumento((long)redirige.RouteValues["id"]);
+                Assert.Contains("/OrdenFacturacion/EnviarDocumentoManualSri?IdDocumentoCabecera=" + redirige.RouteValues["id"], MaestrosTests.Casos.Html(paginaRevision, vistaRevision, "RevisionDocumento"));
+                var revision = (DocumentoElectronicoModel)vistaRevision.Model;
                 Assert.Equal(("001-001-000000005", 20m, 5.5m, 3m, 25.5m, 28.5m), (revision.Secuencial, revision.ComprobantevSubtotal12.Value, revision.ComprobantevSubtotal0, revision.ComprobantevIvatotal, revision.ComprobantevSubtotal, revision.ComprobantevTotal));
                 Assert.Equal(new[] { 23m, 5.5m }, revision.Items.OrderBy(c => c.IdProducto).Select(c => c.Total));
                 using (var db = BaseDatos.Contexto())
