@@ -481,6 +481,8 @@ namespace ZalviDex.Controllers
         #endregion
         #region Eliminar Usuario Empresa
 
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult Eliminar(Int64 IdUsuario)
         {
             try

@@ -103,6 +103,8 @@ namespace AgricolaMVC.Areas.Seguridad.Controllers
                 }
             }
         }
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult Eliminar(long id)
         {
             var registroNotificacion = _context.MensajeArchivoNotificacions.Find(id);
@@ -672,6 +674,8 @@ namespace AgricolaMVC.Areas.Seguridad.Controllers
 
 
 
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult EliminarUser(long IdUsuario)
         {
             try

@@ -242,6 +242,8 @@ namespace ZalviDex.Controllers
             return Json(modelo);
         }
 
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult EliminarEstablecimiento(long IdEstablecimiento)
         {
             try
@@ -330,6 +332,8 @@ namespace ZalviDex.Controllers
             }
         }
 
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult EliminarPuntoVenta(long IdPuntoVenta)
         {
             try
