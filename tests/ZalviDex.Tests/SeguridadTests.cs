@@ -150,7 +150,7 @@ namespace ZalviDex.Tests
         }
 
         /// <summary>La primera contraseña que llega por correo no es el nombre de usuario (ni el RUC), y con ella se inicia sesión.</summary>
-        private static async Task IngresaConLaClaveDelCorreo(string usuario, string correo)
+        internal static async Task IngresaConLaClaveDelCorreo(string usuario, string correo)
         {
             var clave = Identidad.ClaveDelCorreo(correo);
             Assert.DoesNotContain(usuario.Split('_')[0], clave);

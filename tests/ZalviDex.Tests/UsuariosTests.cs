@@ -116,8 +116,7 @@ namespace ZalviDex.Tests
             var modelo = new PerfilUsuarioViewModel { Ruc = "1790000014001", RazonSocial = "Textiles Andes S.A.", NombreComercial = "Textiles Andes", Ciudad = "Ambato", Correo = "textiles@ejemplo.ec", EsContribuyenteSimplificadoSociedades = true, NumDecimales = 2 };
 
             await Identidad.Controlador(new UsuarioController()).RegistrarUsuarioEmpresa(modelo);
-            var clave = Identidad.ClaveDelCorreo("textiles@ejemplo.ec");
-            var ingreso = await Identidad.Controlador(new SeguridadController()).Login(new LoginViewModel { Usuario = "1790000014001", Contrasena = clave });
+            await SeguridadTests.IngresaConLaClaveDelCorreo("1790000014001", "textiles@ejemplo.ec");
             var lista = (ListarUsuarioEmpresaViewModel)Assert.IsType<ViewResult>(Identidad.Controlador(new UsuarioController()).ListarUsuarioEmpresa(null, null, null)).Model;
             var empresa = lista.Empresas.Single(e => e.Ruc == "1790000014001");
             await Identidad.Controlador(new UsuarioController()).RenovarPlanEmpresa(new PerfilUsuarioRenovarPlanViewModel { Ruc = "1790000014001", IdEmpresa = empresa.IdEmpresa, IdTipoPlan = 3 });
@@ -129,8 +128,6 @@ namespace ZalviDex.Tests
             Assert.Null(empresa.Plan);
             Assert.Equal("Plan Ilimitado", renovada.Plan);
             Assert.Contains("Usuario: 1790000014001", Identidad.CorreoPara("textiles@ejemplo.ec"));
-            Assert.NotEqual("1790000014001", clave);
-            Assert.IsType<RedirectToRouteResult>(ingreso);
             Assert.DoesNotContain(((ListarUsuarioEmpresaViewModel)((ViewResult)Identidad.Controlador(new UsuarioController()).ListarUsuarioEmpresa(null, null, null)).Model).Empresas, e => e.Ruc == "1790000014001");
             Assert.Null(Identidad.Buscar("1790000014001"));
         }
