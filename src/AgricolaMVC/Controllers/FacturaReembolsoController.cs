@@ -1,172 +1,146 @@
-using AgricolaData;
 using AgricolaData.Entities;
-using AgricolaData.ViewModel;
 using ZalviDex.Clases;
 using ZalviDex.Controllers;
 using ZalviDex.Models;
-using ZalviDex.Models.Common;
-using ZalviDex.Services.Enum;
-using Base.Comun.Util;
-using Base.Infraestructure.Data.DbEnum;
+using ZalviDex.Util;
+using ApoloData;
+using ApoloProcess;
+using ApoloReport;
 using Efacturity.Logic;
+using Efacturity.Logic.OrdenFacturacion;
+using Efacturity.Logic.Productos;
+using Efacturity.Logic.Services;
 using Efacturity.Models;
-using Efacturity.Models.General;
-using ExcelDataReader;
+using Efacturity.Models.Services;
+using Efacturity.Models.Services.Responses;
 using Microsoft.AspNet.Identity;
-using Newtonsoft.Json;
 using NLog;
 using System;
-using System.Configuration;
-using System.Data;
 using System.Linq;
-using System.Linq.Expressions;
 using System.Web;
 using System.Web.Mvc;
-using static ZalviDex.Models.Common.Constante;
+using WebEfacturity.Classes;
+using WebEfacturity.Infraestructure.Util;
 
 namespace AgricolaMVC.Controllers
 {
     public partial class FacturaReembolsoController : Controller
     {
-        [HttpPost]
-        public ActionResult RegistrarDocumento(Efacturity.Models.DocumentoElectronicoFacturadorModel modelo)
+        private DocumentosElectronicosClient documentosElectronicosClient;
+        private CatalogosClient catalogosClient;
+        private readonly CFuncionesComprobantesElectronicos cFuncionesComprobantes;
+        private readonly Logger _logger = LogManager.GetLogger("AppDomainLog");
+        private readonly Logger _log = LogManager.GetLogger("DebugLogger");
+        private readonly Logger _logM = LogManager.GetLogger("MonitorDomainLog");
+        private readonly ZalviDex.Clases.ClassCombos classCombos = new ZalviDex.Clases.ClassCombos();
+        private readonly ArchivoOrdenClass dlArchivo = new ArchivoOrdenClass();
+        private readonly FacturacionClass facturacionClass = new FacturacionClass();
+        private readonly EnvioCorreoClass dlCorreo = new EnvioCorreoClass();
+        private readonly ProductosClient ClaseProducto = new ProductosClient();
+        private ConteoDocumentosClass conteoDocumentosClass;
+        private Context _context = new Context();
+        private ImpuestosId impuestosId = new ImpuestosId();
+        private readonly OrdenFacturacionClient ClaseOrdenFacturacion = new OrdenFacturacionClient();
+        private readonly AlertController alertController = new AlertController();
+        private readonly PersonasClient ClasePersona = new PersonasClient();
+        private readonly WebApiRest.Services.PassStoreKS.Signer firma = new WebApiRest.Services.PassStoreKS.Signer();
+        private readonly WhatsAppMensajeClass WhatsAppMensaje = new WhatsAppMensajeClass();
+        private readonly ValidarDocumentosClass ValidarFactura = new ValidarDocumentosClass();
+        private ZalviDex.Services.Enum.NotificationType tipoNotificacion = ZalviDex.Services.Enum.NotificationType.success;
+        private string mensajeResultadoAutorizacion = "El documento se envio correctamente al SRI";
+
+        public FacturaReembolsoController()
         {
-            var p = new Persona();
-            long IdUsuario = User.Identity.GetUserId<long>();
-            var usuarioxEmpresa = _context.UsuariosxEmpresas
-                .FirstOrDefault(c => c.Activo && c.IdUsuario == IdUsuario);
-            var empresa = _context.Empresas.FirstOrDefault(c => c.Activo && c.IdEmpresa == usuarioxEmpresa.IdEmpresa);
-            var NumeroDecimales = empresa.NumDecimales ?? 2;
-            try
-            {
-                modelo.NumeroDecimales = NumeroDecimales;
-                bool verificarCantidadDocumentos = string.IsNullOrEmpty(System.Web.Configuration.WebConfigurationManager.AppSettings["VerificarCantidadDocumentos"]) ? true :
-                    System.Convert.ToBoolean(System.Web.Configuration.WebConfigurationManager.AppSettings["VerificarCantidadDocumentos"]);
-                var telfSoporte = System.Web.Configuration.WebConfigurationManager.AppSettings["TelefonoSoporte"] ?? "0990000000";
-                if (IdUsuario > 0)
-                {
-                    p = _context.Personas.FirstOrDefault(c => c.Activo && c.IdUsuario == IdUsuario && c.IdPersona == modelo.IdPersona);
-                }
-
-                var conteo = conteoDocumentosClass.ConteoDocumentosAutorizados(empresa.IdEmpresa, TipoDocumentoPlan.Factura);
-
-                if (conteo.PlanCaducado && verificarCantidadDocumentos)
-                {
-                    TempData["notification"] = alertController.Alerts("Registro Factura", conteoDocumentosClass.getMensajePlanCaducado() + telfSoporte, NotificationType.error);
-                    return RedirectToAction("Index", "Home", new { MenuActivo = "" });
-                }
-
-                if (ModelState.IsValid)
-                {
-                    var documento = documentosElectronicosClient.CrearDocumentoReembolso(modelo, null);
-                    if (documento.Exitoso)
-                    {
-                        TempData["notification"] = alertController.Alerts("Registro", "Se registro correctamente el Documento", NotificationType.success);
-                        return RedirectToAction("RevisionDocumento", "FacturaReembolso", new { id = documento.IdDocumentoCabecera });
-                    }
-                    else
-                    {
-                        TempData["notification"] = alertController.Alerts("Registro Factura", documento.Mensaje, NotificationType.error);
-                    }
-                }
-                else
-                {
-                    TempData["notification"] = alertController.Alerts("Registro Factura", "Revise que los datos ingresados sean correctos.", NotificationType.error);
-                }
-
-
-                ViewBag.IdEmpresa = classCombos.ListarComboEmpresa(null);
-                if (usuarioxEmpresa != null)
-                {
-                    if (usuarioxEmpresa.TodosEstablecimientos == true)
-                    {
-                        ViewBag.IdEstablecimiento = classCombos.ListarComboEstablecimientoxEmpresa(modelo.IdEstablecimiento, usuarioxEmpresa.IdEmpresa);
-                    }
-                    else
-                    {
-                        ViewBag.IdEstablecimiento = classCombos.ListarComboEstablecimientoxEmpresa(modelo.IdEstablecimiento, usuarioxEmpresa.IdEmpresa, usuarioxEmpresa.IdEstablecimiento);
-                    }
-                }
-                else
-                {
-                    ViewBag.IdEstablecimiento = classCombos.ListarComboEstablecimientoxEmpresa(modelo.IdEstablecimiento, usuarioxEmpresa.IdEmpresa, usuarioxEmpresa.IdEstablecimiento);
-                }
-                modelo.NumeroDecimales = NumeroDecimales;
-                if (modelo.IdEstablecimiento != null && modelo.IdEstablecimiento > 0)
-                {
-                    ViewBag.IdPuntoVenta = classCombos.ListarComboPuntoVentaxEmpresa(modelo.IdPuntoVenta, modelo.IdEstablecimiento);
-                }
-                else
-                {
-                    ViewBag.IdPuntoVenta = classCombos.ListarComboPuntoVenta(modelo.IdPuntoVenta, empresa.IdEmpresa);
-                }
-
-                ViewBag.IdFormaPago = classCombos.ListarComboFormaPago(modelo.IdFormaPago);
-                ViewBag.IdPersona = classCombos.ListarComboProveedoresFactura(null, empresa.IdEmpresa);
-                ViewBag.IdTiposEmision = classCombos.ListarComboTipoEmision();
-                ViewBag.IdTipoIdentificacion = classCombos.ListarComboTipoIdentificacion();
-                ViewBag.IdTipoTipoPersona = classCombos.ListarComboTipoPersona();
-                ViewBag.IdTipoDocumentoObjetoRetencion = classCombos.ListarComboTipoDocumentoObjetoRetencion();
-                foreach (var item in modelo.Items)
-                {
-                    item.Productos = catalogosClient.GetProductos(empresa.IdEmpresa);
-                    item.NombreProducto = item.Productos.FirstOrDefault(x => x.IdProducto == item.IdProducto).Nombre;
-                    item.Productos = item.Productos.Where(x => x.IdProducto != item.IdProducto).ToList();
-                }
-
-                foreach (var item in modelo.Items2)
-                {
-                    item.Codigos = classCombos.ListarComboImpuesto(null, false).Select(e => new CodigoRetencionModel() { IdCodigoRetencion = Convert.ToInt64(e.Value), Codigo = e.Text }).ToList();
-                    if (item.IdCodigoRetencion > 0)
-                    {
-                        item.CodigoRetencion = classCombos.ListarComboImpuesto(null, false).FirstOrDefault(e => Convert.ToInt64(e.Value) == item.IdCodigoRetencion).Text;
-                    }
-                }
-
-                return View(modelo);
-            }
-            catch (Exception ex)
-            {
-                _log.Error("OrdenFacturacion - RegistrarDocumento: " + ex.Message);
-                TempData["notification"] = alertController.Alerts("Registro", "Hubo un error. Notificar al área de Soporte.", NotificationType.error);
-                return RedirectToAction("Index", "FacturaReembolso", new { MenuActivo = "" });
-            }
+            _context = new Context();
+            conteoDocumentosClass = new ConteoDocumentosClass();
+            documentosElectronicosClient = new DocumentosElectronicosClient();
+            catalogosClient = new CatalogosClient();
+            cFuncionesComprobantes = new CFuncionesComprobantesElectronicos();
         }
-        public string ClaveAcceso(string fecha, string tipoComprobante, string rucEmpresa, string producionPrueba, string estab, string ptoEmi, string secuencial, string idcod)
+
+        public ActionResult Index(DateTime? desde, DateTime? hasta, long? idTipoDoc, long? idPersona, string estado, string codigo, long? IdFormaPago)
         {
-            try
+            if (!desde.HasValue)
             {
-                int N = 0;
-                int f = 7;
-                string v = (fecha + tipoComprobante + rucEmpresa + producionPrueba + estab + ptoEmi + secuencial + idcod) + "1";
-                char[] n = v.ToCharArray();
-                foreach (var d in n)
-                {
-                    N += Convert.ToInt32(d.ToString()) * f;
-                    f--;
-                    if (f == 1)
-                    {
-                        f = 7;
-                    }
-                }
-                int RstDiv = N % 11;
-                RstDiv = 11 - RstDiv;
-                if (RstDiv == 11)
-                {
-                    RstDiv = 0;
-                }
-
-                if (RstDiv == 10)
-                {
-                    RstDiv = 1;
-                }
-
-                return v = "" + v + RstDiv;
+                //Se obtiene el primer día del mes actual
+                desde = new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1);
             }
-            catch (Exception)
+            if (!hasta.HasValue)
             {
-                throw;
+                hasta = desde.Value.AddMonths(1).AddDays(-1);
             }
+
+            long IdUsuario = User.Identity.GetUserId<long>();
+
+            var documentosElectronicos = documentosElectronicosClient.ListarDocumentosReembolsoElectronicos(desde, hasta, estado, "", codigo, idTipoDoc, idPersona, IdFormaPago);
+
+            #region numDocs
+            var numDocTotales = documentosElectronicos.Count();
+            var numDocEnviados = documentosElectronicos.Count(x => (x.DocAutorizado ?? false));
+            var numDocFirmados = documentosElectronicos.Count(x => (x.DocFirmado ?? false));
+            var numDocRecibidos = documentosElectronicos.Count(x => (x.DocFirmado ?? false));
+            var numeroDocumentos = documentosElectronicosClient.GetConteoDocumentos(documentosElectronicos.ToList());
+            var empresa = _context.UsuariosxEmpresas.FirstOrDefault(c => (c.Activo == true) && (c.IdUsuario == IdUsuario));
+            if (empresa == null) { TempData["notification"] = alertController.Alerts("Facturas de reembolso", "El usuario no pertenece a una empresa.", ZalviDex.Services.Enum.NotificationType.error); return RedirectToAction("Index", "Home"); }
+            #endregion
+
+            ViewBag.IdTipoDocumento = classCombos.ListarComboTipoDocumentoSRI(idTipoDoc, empresa.IdEmpresa);
+            ViewBag.IdPersona = classCombos.ListarComboProveedoresFactura(idPersona, empresa.IdEmpresa);
+            ViewBag.IdCodDocumento = classCombos.ListarNumDocReembolso(documentosElectronicos.Where(x => !string.IsNullOrEmpty(x.Secuencial)).Select(x => x.Secuencial).ToList(), codigo);
+            ViewBag.IdFormaPago = classCombos.ListarComboFormaPago(IdFormaPago);
+
+            ListarDocumentosElectronicosViewModel model = new ListarDocumentosElectronicosViewModel
+            {
+                DocumentoElectronicos = documentosElectronicos.ToList(),
+                FechaDesde = desde ?? DateTime.Now.Date,
+                FechaHasta = hasta ?? DateTime.Now.Date,
+                IdTipoDocumento = idTipoDoc,
+                IdPersona = idPersona,
+                NumDocEnviados = numDocEnviados,
+                NumDocFirmados = numDocFirmados,
+                NumDocRecibidos = numDocRecibidos,
+                NumDocTotales = numDocTotales,
+                NumDocEmitidos = numeroDocumentos.NumDocsEmitidos,
+                NumDocNoEnviados = numeroDocumentos.NumDocsNoEnviados,
+                NumDocAnulados = numeroDocumentos.NumDocsAnulados,
+                NumDocCobrados = numeroDocumentos.NumDocsCobrados,
+                TipoSeleccionTab = estado ?? "",
+                NumDocumentosError = numeroDocumentos.NumDocsErrores,
+                ImpresionPos = empresa?.Empresa?.ImpresionPos ?? false
+            };
+
+            return View(model);
+        }
+
+        [HttpPost]
+        public JsonResult ValidarPorcentajeCodigo(long id, string valor, string baseImponible, string FechaAplica)
+        {
+            #region Tarifa
+            var tarifa = _context.Impuestos.Find(id);
+            var CalculoSiHayBase = (Convert.ToDecimal(baseImponible) * ((tarifa.Tarifa ?? 0) / 100));
+
+            #endregion
+
+            PeticionPorcentajeCodigoModel resultado = new PeticionPorcentajeCodigoModel
+            {
+                Exitoso = true,
+                Mensaje = "",
+                CalculoSiHayBase = CalculoSiHayBase.ToString("F"),
+                Porcentaje = CalculoSiHayBase
+            };
+
+            return Json(resultado);
+        }
+
+        public JsonResult GetCodigosRetencion(string tipoSeleccion, string AplicaImpuesto)
+        {
+            SelectList comboTarifaRetencion = classCombos.ListarComboImpuesto(null, false);
+            return Json(comboTarifaRetencion);
+        }
+        public JsonResult GetDescripcionCodigo(string tipoSeleccion, string AplicaImpuesto)
+        {
+            SelectList comboTarifaRetencion = classCombos.ListarComboImpuesto(null, false);
+            return Json(comboTarifaRetencion);
         }
     }
 }
