@@ -587,7 +587,7 @@ namespace ZalviDex.Controllers
             var DatosSri = new DatosPersonaSriJalvotec();
             if (ruc.Length == 13)
             {
-                var IdPersona = User.Identity.GetUserId<long>();
+                var IdUsuario = User.Identity.GetUserId<long>();
                 DatosPersonaSri dtPersonaSri = ConsultaRuc.GetRucSri(ruc);
 
                 if (dtPersonaSri != null)
