@@ -30,8 +30,8 @@ namespace ZalviDex.Controllers
         {
             ListarUnidadesMedidaViewModel modelo = new ListarUnidadesMedidaViewModel();
             var resultado = ClaseUnidadMedida.ConsultaUsuario();
-            UsuariosxEmpresa IdUsuario = _context.UsuariosxEmpresas.Where(c => c.IdUsuario == resultado.IdUsuario).FirstOrDefault() ?? new UsuariosxEmpresa();
-            modelo = ClaseUnidadMedida.ListarUnidadesMedidaEmpresa(IdUsuario.IdEmpresa);
+            UsuariosxEmpresa UsuarioEmpresa = _context.UsuariosxEmpresas.Where(c => c.IdUsuario == resultado.IdUsuario).FirstOrDefault() ?? new UsuariosxEmpresa();
+            modelo = ClaseUnidadMedida.ListarUnidadesMedidaEmpresa(UsuarioEmpresa.IdEmpresa);
             return View(modelo);
         }
 
@@ -59,16 +59,16 @@ namespace ZalviDex.Controllers
                 }
                 else
                 {
-                    UnidadMedida sp = new UnidadMedida();
+                    UnidadMedida unidadMedida = new UnidadMedida();
 
-                    sp.IdEmpresa = consultaEmpresa;
-                    sp.Codigo = modelo.Codigo;
-                    sp.Nombre = modelo.Nombre;
-                    sp.Activo = true;
-                    sp.UsuarioCreacion = "SYSTEM";
-                    sp.FechaCreacion = DateTime.Now;
+                    unidadMedida.IdEmpresa = consultaEmpresa;
+                    unidadMedida.Codigo = modelo.Codigo;
+                    unidadMedida.Nombre = modelo.Nombre;
+                    unidadMedida.Activo = true;
+                    unidadMedida.UsuarioCreacion = "SYSTEM";
+                    unidadMedida.FechaCreacion = DateTime.Now;
 
-                    _context.UnidadMedidas.Add(sp);
+                    _context.UnidadMedidas.Add(unidadMedida);
                     _context.SaveChanges();
                     Mensajes = "Se registro una nueva Información Adicional, de manera exitosa";
                     TempData["notification"] = alertController.Alerts("InformacionAdicional - Registro", Mensajes, NotificationType.success);
