@@ -43,9 +43,9 @@ namespace ZalviDex.Controllers
         public ActionResult Listar(long? IdTransportista) 
         {
             ListarTransportistaViewModel viewModel = new ListarTransportistaViewModel();
-            var provider = ClaseTransportista.ConsultaTransportista();
+            var usuario = ClaseTransportista.ConsultaTransportista();
             
-            var IdUsuario = provider.IdUsuario ?? 0;
+            var IdUsuario = usuario.IdUsuario ?? 0;
             var UsuariosEmpresa = _context.UsuariosxEmpresas.Where(c => c.Activo == true && c.IdUsuario == IdUsuario).FirstOrDefault() ?? new UsuariosxEmpresa();
             var Transportista = _context.Transportistas.Where(c => c.IdEmpresa == UsuariosEmpresa.IdEmpresa).FirstOrDefault();
             List<AgricolaData.Entities.Transportista> listTransportista = new List<AgricolaData.Entities.Transportista>();
@@ -128,8 +128,8 @@ namespace ZalviDex.Controllers
 
         private bool PerteneceAEmpresa(long? IdTransportista)
         {
-            var provider = ClaseTransportista.ConsultaTransportista();
-            var IdUsuario = provider.IdUsuario ?? 0;
+            var usuario = ClaseTransportista.ConsultaTransportista();
+            var IdUsuario = usuario.IdUsuario ?? 0;
             var UsuariosEmpresa = _context.UsuariosxEmpresas.Where(c => c.Activo == true && c.IdUsuario == IdUsuario).FirstOrDefault();
             if (UsuariosEmpresa == null)
                 return false;
@@ -216,10 +216,10 @@ namespace ZalviDex.Controllers
                     TempData["notification"] = alertController.Alerts("Eliminacion", "Se ha producido un error al eliminar el registro del transportista.", Services.Enum.NotificationType.error);
                     return RedirectToAction("Listar");
                 }
-                var transportista = ClaseTransportista.EliminarTransportista(IdTransportista);
-                if (!transportista.Exitoso)
+                var respuesta = ClaseTransportista.EliminarTransportista(IdTransportista);
+                if (!respuesta.Exitoso)
                 {
-                    TempData["notification"] = alertController.Alerts("Eliminacion", "Se ha producido un error al eliminar el registro del transportista.<br>" + transportista.Mensaje, Services.Enum.NotificationType.error);
+                    TempData["notification"] = alertController.Alerts("Eliminacion", "Se ha producido un error al eliminar el registro del transportista.<br>" + respuesta.Mensaje, Services.Enum.NotificationType.error);
                     return RedirectToAction("Listar");
                 }
 
