@@ -114,7 +114,7 @@ namespace ZalviDex.Clases
                                     }
                                 }
 
-                                var ProductoExistente = new Producto();
+                                var nuevoProducto = new Producto();
 
                                 var impuestoActual =  _context.Impuestos.FirstOrDefault(c => c.Activo && c.Nombre == "IVA 12%");
                                 var impuestoIva15Descripcion =  _context.Impuestos.FirstOrDefault(c => c.Activo && c.Nombre == "IVA 15%");
@@ -122,8 +122,8 @@ namespace ZalviDex.Clases
                                 var impuestoNoObjetoIvaDescripcion = _context.Impuestos.FirstOrDefault(c => c.Activo && c.Nombre == "NO OBJETO DE IVA");
 
 
-                                var tipoIdentificacionBien = _context.TipoArticulos.FirstOrDefault(c => c.Activo && c.Nombre == "Bien");
-                                var tipoIdentificacionServicio = _context.TipoArticulos.FirstOrDefault(c => c.Activo && c.Nombre == "Servicio");
+                                var tipoArticuloBien = _context.TipoArticulos.FirstOrDefault(c => c.Activo && c.Nombre == "Bien");
+                                var tipoArticuloServicio = _context.TipoArticulos.FirstOrDefault(c => c.Activo && c.Nombre == "Servicio");
 
                                 var unidadMedida =  _context.UnidadMedidas.FirstOrDefault(c => c.Activo == true && c.Nombre == filaUnidadMedida && (c.IdEmpresa == null || c.IdEmpresa == IdEmpresa));
                                 if(unidadMedida == null)
@@ -143,64 +143,64 @@ namespace ZalviDex.Clases
 
                                 unidadMedida =  _context.UnidadMedidas.FirstOrDefault(c => c.Activo == true && c.Nombre == filaUnidadMedida && (c.IdEmpresa == null || c.IdEmpresa == IdEmpresa));
 
-                                ProductoExistente.IdUnidadMedida = unidadMedida.IdUnidadMedida;
+                                nuevoProducto.IdUnidadMedida = unidadMedida.IdUnidadMedida;
 
                                 if (filaImpuesto.Trim().ToUpper() == "IVA 12%")
                                 {
-                                    ProductoExistente.IdImpuesto = impuestoActual.IdImpuesto;
+                                    nuevoProducto.IdImpuesto = impuestoActual.IdImpuesto;
                                 }
                                 else if (filaImpuesto.Trim().ToUpper() == "IVA 15%")
                                 {
-                                    ProductoExistente.IdImpuesto = impuestoIva15Descripcion.IdImpuesto;
+                                    nuevoProducto.IdImpuesto = impuestoIva15Descripcion.IdImpuesto;
                                 }
                                 else if (filaImpuesto.Trim().ToUpper() == "IVA 0%")
                                 {
-                                    ProductoExistente.IdImpuesto = impuestoIva0Descripcion.IdImpuesto;
+                                    nuevoProducto.IdImpuesto = impuestoIva0Descripcion.IdImpuesto;
                                 }
                                 else if (filaImpuesto.Trim().ToUpper() == "NO OBJETO DE IVA")
                                 {
-                                    ProductoExistente.IdImpuesto = impuestoNoObjetoIvaDescripcion.IdImpuesto;
+                                    nuevoProducto.IdImpuesto = impuestoNoObjetoIvaDescripcion.IdImpuesto;
                                 }
 
                                 var ValorPrecioDecimal = (decimal)0;
                                 decimal.TryParse(filaPrecio, out ValorPrecioDecimal);
 
-                                ProductoExistente.Codigo = filaCodigo;
-                                ProductoExistente.Nombre = filaNombre;
-                                ProductoExistente.Precio = ValorPrecioDecimal;
-                                ProductoExistente.CodigoAuxiliar = filaCodigoAuxiliar;
-                                ProductoExistente.Descripcion = filaNombre;
-                                ProductoExistente.ProductoIva = "";
+                                nuevoProducto.Codigo = filaCodigo;
+                                nuevoProducto.Nombre = filaNombre;
+                                nuevoProducto.Precio = ValorPrecioDecimal;
+                                nuevoProducto.CodigoAuxiliar = filaCodigoAuxiliar;
+                                nuevoProducto.Descripcion = filaNombre;
+                                nuevoProducto.ProductoIva = "";
 
-                                ProductoExistente.IdEmpresa = IdEmpresa;
-                                ProductoExistente.IdEstablecimiento = IdEstablecimiento;
+                                nuevoProducto.IdEmpresa = IdEmpresa;
+                                nuevoProducto.IdEstablecimiento = IdEstablecimiento;
 
                                 if(filaTipo != null && filaTipo.Trim().ToUpper() == "BIEN")
                                 {
-                                    ProductoExistente.IdTipoArticulo = tipoIdentificacionBien.IdTipoArticulo;
+                                    nuevoProducto.IdTipoArticulo = tipoArticuloBien.IdTipoArticulo;
                                 }
                                 else if(filaTipo.ToUpper() != null && filaTipo.Trim().ToUpper() == "SERVICIO")
                                 {
-                                    ProductoExistente.IdTipoArticulo = tipoIdentificacionServicio.IdTipoArticulo;
+                                    nuevoProducto.IdTipoArticulo = tipoArticuloServicio.IdTipoArticulo;
                                 }
 
                                 if (filaPrecioManual.Trim().ToUpper() == "SI")
                                 {
-                                    ProductoExistente.PrecioManual = true;
+                                    nuevoProducto.PrecioManual = true;
                                 }
                                 else
                                 {
-                                    ProductoExistente.PrecioManual = false;
+                                    nuevoProducto.PrecioManual = false;
                                 }
 
-                                ProductoExistente.Activo = true;
-                                ProductoExistente.UsuarioCreacion = "SYSTEM";
-                                ProductoExistente.FechaCreacion = DateTime.Now;
-                                _context.Productos.Add(ProductoExistente);
+                                nuevoProducto.Activo = true;
+                                nuevoProducto.UsuarioCreacion = "SYSTEM";
+                                nuevoProducto.FechaCreacion = DateTime.Now;
+                                _context.Productos.Add(nuevoProducto);
                                 _context.SaveChanges();
 
                                 //SI SE GENERA EL PRODUCTO, GENERAR EL REGISTRO DE IMPUESTO POR FECHA DEL PRODUCTO
-                                ClaseProducto.RegistroEdicionImpuestoPorFecha(ProductoExistente, ProductoExistente.IdImpuesto);
+                                ClaseProducto.RegistroEdicionImpuestoPorFecha(nuevoProducto, nuevoProducto.IdImpuesto);
                                 colorResult.CreadaCorrecta = true;
                                 listaItemFilaArchivo.Add(colorResult);
 
