@@ -5,7 +5,7 @@ using Efacturity.Logic.General;
 
 namespace Efacturity.Logic
 {
-    /// <summary>Los transportistas de la empresa del usuario que inició sesión (así se escribe el nombre en el código).</summary>
+    /// <summary>Los transportistas de la empresa del usuario que inició sesión.</summary>
     public class TranspostistaClient : ClienteBase
     {
         private const string NoExiste = "El transportista no existe.";
