@@ -358,9 +358,7 @@ namespace ZalviDex.Clases
 
             var items = cabFC.Where(x => !string.IsNullOrEmpty(x.Secuencial)).Select(x => x.Secuencial);
 
-            var fc = items;
-
-            var nuevos = fc.Select(c => new { Name = c, Value = c }).ToList();
+            var nuevos = items.Select(c => new { Name = c, Value = c }).ToList();
 
             nuevos.Add(new { Name = "Seleccione un codigo", Value = "Seleccione un código" });
             return new SelectList(nuevos.OrderByDescending(x => x.Value), "Name", "Value");
@@ -709,9 +707,7 @@ namespace ZalviDex.Clases
 
             var items = cabFC.Where(x => !string.IsNullOrEmpty(x.Secuencial)).Select(x => x.Secuencial);
 
-            var fc = items;
-
-            var nuevos = fc.Select(c => new { Name = c, Value = c }).ToList();
+            var nuevos = items.Select(c => new { Name = c, Value = c }).ToList();
 
             nuevos.Add(new { Name = "Seleccione un codigo", Value = "Seleccione un codigo" });
             return new SelectList(nuevos.OrderByDescending(x => x.Value), "Name", "Value");
@@ -727,8 +723,7 @@ namespace ZalviDex.Clases
             var cabFC = _context.DocumentoCabecera.Where(x => x.Activo == true && x.IdEmpresa == Empresa.IdEmpresa);
 
             var items = cabFC.Where(x => !string.IsNullOrEmpty(x.Secuencial)).Select(x => x.Secuencial);
-            var fc = items;
-            var nuevos = fc.Select(c => new { Name = c, Value = c }).ToList();
+            var nuevos = items.Select(c => new { Name = c, Value = c }).ToList();
             nuevos.Add(new { Name = "Seleccione un codigo", Value = "Seleccione un codigo" });
             return new SelectList(nuevos.OrderByDescending(x => x.Value), "Name", "Value");
         }
@@ -744,9 +739,7 @@ namespace ZalviDex.Clases
 
             var items = cabFC.Where(x => !string.IsNullOrEmpty(x.Secuencial)).Select(x => x.Secuencial);
 
-            var fc = items;
-
-            var nuevos = fc.Select(c => new { Name = c, Value = c }).ToList();
+            var nuevos = items.Select(c => new { Name = c, Value = c }).ToList();
 
             nuevos.Add(new { Name = "Seleccione un codigo", Value = "Seleccione un codigo" });
             return new SelectList(nuevos.OrderByDescending(x => x.Value), "Name", "Value");
@@ -762,9 +755,7 @@ namespace ZalviDex.Clases
 
             var items = cabFC.Where(x => !string.IsNullOrEmpty(x.Secuencial)).Select(x => x.Secuencial);
 
-            var fc = items;
-
-            var nuevos = fc.Select(c => new { Name = c, Value = c }).ToList();
+            var nuevos = items.Select(c => new { Name = c, Value = c }).ToList();
 
             nuevos.Add(new { Name = "Seleccione un codigo", Value = "Seleccione un codigo" });
             return new SelectList(nuevos.OrderByDescending(x => x.Value), "Name", "Value");
@@ -780,9 +771,7 @@ namespace ZalviDex.Clases
 
             var items = cabFC.Where(x => !string.IsNullOrEmpty(x.Secuencial)).Select(x => x.Secuencial);
 
-            var fc = items;
-
-            var nuevos = fc.Select(c => new { Name = c, Value = c }).ToList();
+            var nuevos = items.Select(c => new { Name = c, Value = c }).ToList();
 
             nuevos.Add(new { Name = "Seleccione un codigo", Value = "Seleccione un codigo" });
             return new SelectList(nuevos.OrderByDescending(x => x.Value), "Name", "Value");
@@ -798,9 +787,7 @@ namespace ZalviDex.Clases
 
             var items = cabFC.Where(x => !string.IsNullOrEmpty(x.Secuencial)).Select(x => x.Secuencial);
 
-            var fc = items;
-
-            var nuevos = fc.Select(c => new { Name = c, Value = c }).ToList();
+            var nuevos = items.Select(c => new { Name = c, Value = c }).ToList();
 
             nuevos.Add(new { Name = "Seleccione un codigo", Value = "Seleccione un código" });
             return new SelectList(nuevos.OrderByDescending(x => x.Value), "Name", "Value");
@@ -816,9 +803,7 @@ namespace ZalviDex.Clases
 
             var items = cabFC.Where(x => !string.IsNullOrEmpty(x.Secuencial)).Select(x => x.Secuencial);
 
-            var fc = items;
-
-            var nuevos = fc.Select(c => new { Name = c, Value = c }).ToList();
+            var nuevos = items.Select(c => new { Name = c, Value = c }).ToList();
 
             nuevos.Add(new { Name = "Seleccione un codigo", Value = "Seleccione un codigo" });
             return new SelectList(nuevos.OrderByDescending(x => x.Value), "Name", "Value");
