@@ -613,20 +613,17 @@ namespace ZalviDex.Clases
         public CRespuestaRecepcion RecepcionComprobantePrueba(string path)
         {
             byte[] manual_bytes = File.ReadAllBytes(path);
-            var respuesta = cSriws.RecepcionComprobantePrueba(System.Convert.ToBase64String(manual_bytes));
-            return respuesta;
+            return cSriws.RecepcionComprobantePrueba(System.Convert.ToBase64String(manual_bytes));
         }
         public CRespuestaRecepcion RecepcionComprobanteProducccion(string path)
         {
             byte[] manual_bytes = File.ReadAllBytes(path);
-            var respuesta = cSriws.RecepcionComprobanteooffline(System.Convert.ToBase64String(manual_bytes));
-            return respuesta;
+            return cSriws.RecepcionComprobanteooffline(System.Convert.ToBase64String(manual_bytes));
         }
         public CRespuestaAutorizacion AutorizacionComprobantePrueba(string claveAcceso)
         {
 
-            var respuesta = cSriws.AutorizacionComprobantePrueba(claveAcceso);
-            return respuesta;
+            return cSriws.AutorizacionComprobantePrueba(claveAcceso);
         }
         public bool xmlAutorizado(string patchCData, string patchOUT,
          string estadoAutorizado, string numeroAutorizado, string fechaAutorizado)
@@ -691,8 +688,7 @@ namespace ZalviDex.Clases
         {
 
 
-            var respuesta = cSriws.AutorizacionComprobanteoffline(claveAcceso);
-            return respuesta;
+            return cSriws.AutorizacionComprobanteoffline(claveAcceso);
         }
 
     }
