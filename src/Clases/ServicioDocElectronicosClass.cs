@@ -135,8 +135,8 @@ namespace ZalviDex.Clases
                         XDocument objetocomp = XDocument.Parse(Aut[0].Comprobante.ToString());
                         if (!string.IsNullOrEmpty(objetocomp.ToString()))
                         {
-                            razonSocialCliente = objetocomp.Descendants("razonSocial").Select(item => (string)item.Value).FirstOrDefault();
-                            clave = objetocomp.Descendants("ruc").Select(item => (string)item.Value).FirstOrDefault();
+                            razonSocialCliente = objetocomp.Descendants("razonSocial").Select(item => item.Value).FirstOrDefault();
+                            clave = objetocomp.Descendants("ruc").Select(item => item.Value).FirstOrDefault();
 
                             string rutaArchivoXML = @"C:\FacturasSRI\";
 
@@ -180,7 +180,7 @@ namespace ZalviDex.Clases
                         else if (Aut[0].Comprobante.ToString().Contains("LiquidacionCompra"))
                         {
                             XDocument objetocomp = XDocument.Parse(Aut[0].Comprobante.ToString());
-                            string codDocReembolso = objetocomp.Descendants("codDocReembolso").Select(item => (string)item.Value).FirstOrDefault();
+                            string codDocReembolso = objetocomp.Descendants("codDocReembolso").Select(item => item.Value).FirstOrDefault();
                             if (codDocReembolso == "41")
                             {
                                 TipoComprobante = "Liquidación de compras por reembolso  Codigo  41";
