@@ -984,16 +984,14 @@ namespace ZalviDex.Clases
 
                 string carpetaDownload;
                 carpetaDownload = @"C:\PruebasFacturacion\documentosautorizados\";
-                string FTP_FILENAME = documento.ClaveAccesoXML + ".xml";
-
-                string AZURE_REPORT = FTP_FILENAME;
+                string FILE_NAME = documento.ClaveAccesoXML + ".xml";
 
                 string LOCAL_FILE = null;
 
                 HttpResponse objClientD = HttpContext.Current.Response;
 
-                LOCAL_FILE = carpetaDownload + AZURE_REPORT;
-                objClientD.AppendHeader("Content-Disposition", "attachment; filename=" + FTP_FILENAME);
+                LOCAL_FILE = carpetaDownload + FILE_NAME;
+                objClientD.AppendHeader("Content-Disposition", "attachment; filename=" + FILE_NAME);
                 objClientD.WriteFile(LOCAL_FILE, true);
                 return true;
 
@@ -1012,16 +1010,14 @@ namespace ZalviDex.Clases
 
                 string carpetaDownload;
                 carpetaDownload = @"C:\PruebasFacturacion\pdf\";
-                string FTP_FILENAME = documento.ClaveAccesoXML + ".pdf";
-
-                string AZURE_REPORT = FTP_FILENAME;
+                string FILE_NAME = documento.ClaveAccesoXML + ".pdf";
 
                 string LOCAL_FILE = null;
 
                 HttpResponse objClientD = HttpContext.Current.Response;
 
-                LOCAL_FILE = carpetaDownload + AZURE_REPORT;
-                objClientD.AppendHeader("Content-Disposition", "attachment; filename=" + FTP_FILENAME);
+                LOCAL_FILE = carpetaDownload + FILE_NAME;
+                objClientD.AppendHeader("Content-Disposition", "attachment; filename=" + FILE_NAME);
                 objClientD.WriteFile(LOCAL_FILE, true);
                 return true;
 
