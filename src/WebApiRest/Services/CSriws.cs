@@ -39,8 +39,8 @@ namespace WebApiRest.Services
         private static CRespuestaRecepcion RecibirEn(string direccion, string base64) =>
             Leer<CRespuestaRecepcion>(Enviar(direccion, new XElement(Recepcion + "validarComprobante", new XElement("xml", base64))), "RespuestaRecepcionComprobante");
 
-        private static CRespuestaAutorizacion Autorizar(string url, string claveAcceso) =>
-            Leer<CRespuestaAutorizacion>(Enviar(ConfigurationManager.AppSettings[url], new XElement(Autorizacion + "autorizacionComprobante", new XElement("claveAccesoComprobante", claveAcceso))), "RespuestaAutorizacionComprobante");
+        private static CRespuestaAutorizacion Autorizar(string clave, string claveAcceso) =>
+            Leer<CRespuestaAutorizacion>(Enviar(ConfigurationManager.AppSettings[clave], new XElement(Autorizacion + "autorizacionComprobante", new XElement("claveAccesoComprobante", claveAcceso))), "RespuestaAutorizacionComprobante");
 
         private static XDocument Enviar(string direccion, XElement operacion)
         {
