@@ -88,27 +88,27 @@ namespace ZalviDex.Clases
             int porcentajeIVA = 100;
            
                 var xmlDocument = new XDocument(new XDeclaration("1.0", "UTF-8", "yes"));
-                var GetXml = _context.DocumentoCabecera.FirstOrDefault(c => c.IdDocumentoCabecera == ComprobanteID);
+                var documento = _context.DocumentoCabecera.FirstOrDefault(c => c.IdDocumentoCabecera == ComprobanteID);
                 var usuarioRecpetor = _context.Personas.FirstOrDefault(c => c.IdPersona == IdPersona);
                 var emisor = _context.Empresas.FirstOrDefault(c => c.IdUsuario == usuarioRecpetor.IdUsuario);
-                if (GetXml == null)
+                if (documento == null)
                 {
                     xmlDocument = null;
                     return GetXmlDocument(null);
                 }
-                var receptor = _context.Empresas.FirstOrDefault(c => c.IdEmpresa == GetXml.Empresa.IdEmpresa);
+                var receptor = _context.Empresas.FirstOrDefault(c => c.IdEmpresa == documento.Empresa.IdEmpresa);
                 if (receptor == null)
                 {
                     xmlDocument = null;
                     return GetXmlDocument(null);
                 }
-                var FacturaCliente = _context.Personas.FirstOrDefault(c => c.IdPersona == GetXml.IdPersona);
+                var FacturaCliente = _context.Personas.FirstOrDefault(c => c.IdPersona == documento.IdPersona);
                 if (FacturaCliente == null)
                 {
                     xmlDocument = null;
                     return GetXmlDocument(null);
                 }
-                var facturaDescripcion = _context.DocumentoDetalles.Where(c => c.IdDocumentoCabecera == GetXml.IdDocumentoCabecera).ToList();
+                var facturaDescripcion = _context.DocumentoDetalles.Where(c => c.IdDocumentoCabecera == documento.IdDocumentoCabecera).ToList();
                 if (facturaDescripcion == null)
                 {
                     xmlDocument = null;
@@ -119,10 +119,10 @@ namespace ZalviDex.Clases
                 Random random = new Random();
                 string Codnumerico = random.Next(0, 100000000).ToString("D8");
                 string ambiente = ConfigurationManager.AppSettings["AmbienteSri"];
-                string[] partes = GetXml.Secuencial.Split('-');
+                string[] partes = documento.Secuencial.Split('-');
                 if (ambiente == "1")
                 {
-                    CLAVE_ACCESO = ClaveAcceso(GetXml.FechaCreacion.Value.ToString("ddMMyyyy"),
+                    CLAVE_ACCESO = ClaveAcceso(documento.FechaCreacion.Value.ToString("ddMMyyyy"),
                                   "01", /*TIPO COMPROBANTE - LONGITUD -->2*/
                                   emisor.Ruc, /*RUC DEL EMISOR - LONGITUD --> 13*/
                                   "1", /*AMBIENTE - PRUEBA --> 1 - PRODUCCION -->2*/
@@ -134,13 +134,13 @@ namespace ZalviDex.Clases
 
                     //GUARDAR LA CLAVE DE ACCESO GENERADA 
 
-                    GetXml.ClaveAccesoXML = CLAVE_ACCESO;
+                    documento.ClaveAccesoXML = CLAVE_ACCESO;
                     _context.SaveChanges();
                 }
 
                 else
                 {
-                    CLAVE_ACCESO = ClaveAcceso(GetXml.FechaCreacion.Value.ToString("ddMMyyyy"),
+                    CLAVE_ACCESO = ClaveAcceso(documento.FechaCreacion.Value.ToString("ddMMyyyy"),
                                  "01", /*TIPO COMPROBANTE - LONGITUD -->2*/
                                   emisor.Ruc, /*RUC DEL EMISOR - LONGITUD --> 13*/
                                   "2", /*AMBIENTE - PRUEBA --> 1 - PRODUCCION -->2*/
@@ -152,7 +152,7 @@ namespace ZalviDex.Clases
 
                     //GUARDAR LA CLAVE DE ACCESO GENERADA 
 
-                    GetXml.ClaveAccesoXML = CLAVE_ACCESO;
+                    documento.ClaveAccesoXML = CLAVE_ACCESO;
                     _context.SaveChanges();
                 }
 
@@ -204,23 +204,23 @@ namespace ZalviDex.Clases
                     }
                     XElement infoFactura = new XElement(
                        "infoFactura",
-                           new XElement("fechaEmision", GetXml.FechaCreacion.Value.ToString("dd/MM/yyyy")),
+                           new XElement("fechaEmision", documento.FechaCreacion.Value.ToString("dd/MM/yyyy")),
                            new XElement("dirEstablecimiento", emisor.Direccion),
                            new XElement("obligadoContabilidad", _ObligadoLlevarContabilidad),
                            new XElement("tipoIdentificacionComprador", tipoIdentificacionComprador),
-                           new XElement("razonSocialComprador", GetXml.Empresa.RazonSocial),
-                           new XElement("identificacionComprador", GetXml.Empresa.Ruc),
-                           new XElement("direccionComprador", GetXml.Empresa.Direccion),
-                           new XElement("totalSinImpuestos", GetXml.ComprobantevSubtotal),
+                           new XElement("razonSocialComprador", documento.Empresa.RazonSocial),
+                           new XElement("identificacionComprador", documento.Empresa.Ruc),
+                           new XElement("direccionComprador", documento.Empresa.Direccion),
+                           new XElement("totalSinImpuestos", documento.ComprobantevSubtotal),
                            new XElement("totalDescuento", "0.00"));
-                    if (GetXml.ComprobantevIvatotal == 0.00m)
+                    if (documento.ComprobantevIvatotal == 0.00m)
                     {
                         XElement totalImpuesto = new XElement("totalConImpuestos");
                         var item = new XElement("totalImpuesto");
                         item = new XElement("totalImpuesto");
                         item.Add(new XElement("codigo", "2"));
                         item.Add(new XElement("codigoPorcentaje", "0"));
-                        item.Add(new XElement("baseImponible", GetXml.ComprobantevSubtotal0));
+                        item.Add(new XElement("baseImponible", documento.ComprobantevSubtotal0));
                         item.Add(new XElement("valor", "0.00"));
                         totalImpuesto.Add(item);
                         infoFactura.Add(totalImpuesto);
@@ -232,20 +232,20 @@ namespace ZalviDex.Clases
                         item = new XElement("totalImpuesto");
                         item.Add(new XElement("codigo", "2"));//IVA
                         item.Add(new XElement("codigoPorcentaje", "2"));//Porcentaje12
-                        item.Add(new XElement("baseImponible", GetXml.ComprobantevSubtotal12));
-                        item.Add(new XElement("valor", GetXml.ComprobantevIvatotal));
+                        item.Add(new XElement("baseImponible", documento.ComprobantevSubtotal12));
+                        item.Add(new XElement("valor", documento.ComprobantevIvatotal));
                         totalImpuesto.Add(item);
                         infoFactura.Add(totalImpuesto);
                     }
                     infoFactura.Add(new XElement("propina", "0.00"));
-                    infoFactura.Add(new XElement("importeTotal", GetXml.ComprobantevTotal));
+                    infoFactura.Add(new XElement("importeTotal", documento.ComprobantevTotal));
                     infoFactura.Add(new XElement("moneda", "DÓLAR"));
 
                     XElement pagos = new XElement("pagos");
                     var pago = new XElement("pago");
                     pago = new XElement("pago");
                     pago.Add(new XElement("formaPago", "20"));
-                    pago.Add(new XElement("total", GetXml.ComprobantevTotal));
+                    pago.Add(new XElement("total", documento.ComprobantevTotal));
                     pago.Add(new XElement("plazo", "1"));
                     pago.Add(new XElement("unidadTiempo", "dias"));
                     pagos.Add(pago);
@@ -265,7 +265,7 @@ namespace ZalviDex.Clases
                               "detalle");
                             detalle.Add(new XElement("codigoPrincipal", "001"));
                             detalle.Add(new XElement("codigoAuxiliar", "001"));
-                            detalle.Add(new XElement("descripcion", GetXml.Descripcion ?? " "));
+                            detalle.Add(new XElement("descripcion", documento.Descripcion ?? " "));
                             detalle.Add(new XElement("cantidad", item.Cantidad));
                             detalle.Add(new XElement("precioUnitario", item.Precio));
                             detalle.Add(new XElement("descuento", "0.00"));
@@ -356,27 +356,27 @@ namespace ZalviDex.Clases
             int porcentajeIVA = 100;
            
                 var xmlDocument = new XDocument(new XDeclaration("1.0", "UTF-8", "yes"));
-                var GetXml = _context.DocumentoCabecera.FirstOrDefault(c => c.IdDocumentoCabecera == ComprobanteID);
-                if (GetXml == null)
+                var documento = _context.DocumentoCabecera.FirstOrDefault(c => c.IdDocumentoCabecera == ComprobanteID);
+                if (documento == null)
                 {
                     xmlDocument = null;
                     return GetXmlDocument(null);
                 }
-                var FacturaCliente = _context.Personas.FirstOrDefault(c => c.IdPersona == GetXml.IdPersona);
-                var receptor = _context.Empresas.FirstOrDefault(c => c.IdEmpresa == GetXml.IdEmpresa);
-                var emisor = _context.Empresas.FirstOrDefault(c => c.IdEmpresa == GetXml.Empresa.IdEmpresa);
+                var FacturaCliente = _context.Personas.FirstOrDefault(c => c.IdPersona == documento.IdPersona);
+                var receptor = _context.Empresas.FirstOrDefault(c => c.IdEmpresa == documento.IdEmpresa);
+                var emisor = _context.Empresas.FirstOrDefault(c => c.IdEmpresa == documento.Empresa.IdEmpresa);
                 if (emisor == null)
                 {
                     xmlDocument = null;
                     return GetXmlDocument(null);
                 }
-                var emisorManual = _context.Personas.FirstOrDefault(c => c.IdPersona == GetXml.IdPersona);
+                var emisorManual = _context.Personas.FirstOrDefault(c => c.IdPersona == documento.IdPersona);
                 if (emisorManual == null)
                 {
                     xmlDocument = null;
                     return GetXmlDocument(null);
                 }
-                var facturaDescripcion = _context.DocumentoDetalles.Where(c => c.IdDocumentoCabecera == GetXml.IdDocumentoCabecera).ToList();
+                var facturaDescripcion = _context.DocumentoDetalles.Where(c => c.IdDocumentoCabecera == documento.IdDocumentoCabecera).ToList();
                 if (facturaDescripcion == null)
                 {
                     xmlDocument = null;
@@ -387,16 +387,16 @@ namespace ZalviDex.Clases
                 Random random = new Random();
                 string Codnumerico = random.Next(0, 100000000).ToString("D8");
                 string ambiente = ConfigurationManager.AppSettings["AmbienteSri"];
-                string[] partes = GetXml.Secuencial.Split('-');
-                if (!string.IsNullOrEmpty(GetXml.ClaveAccesoXML))
+                string[] partes = documento.Secuencial.Split('-');
+                if (!string.IsNullOrEmpty(documento.ClaveAccesoXML))
                 {
-                    CLAVE_ACCESO = GetXml.ClaveAccesoXML;
+                    CLAVE_ACCESO = documento.ClaveAccesoXML;
                 }
                 else if (ambiente == "1")
                 {
-                    CLAVE_ACCESO = ClaveAcceso(GetXml.FechaCreacion.Value.ToString("ddMMyyyy"),
+                    CLAVE_ACCESO = ClaveAcceso(documento.FechaCreacion.Value.ToString("ddMMyyyy"),
                                   "01", /*TIPO COMPROBANTE - LONGITUD -->2*/
-                                  GetXml.Empresa.Ruc, /*RUC DEL EMISOR - LONGITUD --> 13*/
+                                  documento.Empresa.Ruc, /*RUC DEL EMISOR - LONGITUD --> 13*/
                                   ambiente, /*AMBIENTE - PRUEBA --> 1 - PRODUCCION -->2*/
                                   partes[0].ToString(), /*ESTABLECIMIENTO - LONGITUD -->3*/
                                   partes[1].ToString(), /*PTO.EMISION - LONGITUD --> 3*/
@@ -406,13 +406,13 @@ namespace ZalviDex.Clases
 
                     //GUARDAR LA CLAVE DE ACCESO GENERADA 
 
-                    GetXml.ClaveAccesoXML = CLAVE_ACCESO;
+                    documento.ClaveAccesoXML = CLAVE_ACCESO;
                     _context.SaveChanges();
                 }
 
                 else
                 {
-                    CLAVE_ACCESO = ClaveAcceso(GetXml.FechaCreacion.Value.ToString("ddMMyyyy"),
+                    CLAVE_ACCESO = ClaveAcceso(documento.FechaCreacion.Value.ToString("ddMMyyyy"),
                                  "01", /*TIPO COMPROBANTE - LONGITUD -->2*/
                                  receptor.Ruc, /*RUC DEL EMISOR - LONGITUD --> 13*/
                                   ambiente, /*AMBIENTE - PRUEBA --> 1 - PRODUCCION -->2*/
@@ -424,7 +424,7 @@ namespace ZalviDex.Clases
 
                     //GUARDAR LA CLAVE DE ACCESO GENERADA 
 
-                    GetXml.ClaveAccesoXML = CLAVE_ACCESO;
+                    documento.ClaveAccesoXML = CLAVE_ACCESO;
                     _context.SaveChanges();
                 }
 
@@ -476,15 +476,15 @@ namespace ZalviDex.Clases
                     }
                     XElement infoFactura = new XElement(
                        "infoFactura",
-                           new XElement("fechaEmision", GetXml.FechaEmision.ToString("dd/MM/yyyy")),
+                           new XElement("fechaEmision", documento.FechaEmision.ToString("dd/MM/yyyy")),
                            new XElement("dirEstablecimiento", receptor.Direccion),
                            new XElement("obligadoContabilidad", _ObligadoLlevarContabilidad),
                            new XElement("tipoIdentificacionComprador", tipoIdentificacionComprador),
                            new XElement("razonSocialComprador", FacturaCliente.RazonSocial),
                            new XElement("identificacionComprador", FacturaCliente.Ruc),
                            new XElement("direccionComprador", FacturaCliente.Direccion),
-                           new XElement("totalSinImpuestos", GetXml.ComprobantevSubtotal),
-                           new XElement("totalDescuento", GetXml.ComprobantevDescuentoTotal));
+                           new XElement("totalSinImpuestos", documento.ComprobantevSubtotal),
+                           new XElement("totalDescuento", documento.ComprobantevDescuentoTotal));
                     // UN totalImpuesto POR TARIFA, CON LA BASE Y EL IVA DE SUS LINEAS
                     XElement totalImpuesto = new XElement("totalConImpuestos");
                     foreach (var tarifa in facturaDescripcion.GroupBy(c => _context.Productos.Where(p => p.IdProducto == c.IdProducto).Select(p => p.Impuesto.Codigo).FirstOrDefault() ?? "0"))
@@ -498,14 +498,14 @@ namespace ZalviDex.Clases
                     }
                     infoFactura.Add(totalImpuesto);
                     infoFactura.Add(new XElement("propina", "0.00"));
-                    infoFactura.Add(new XElement("importeTotal", GetXml.ComprobantevTotal));
+                    infoFactura.Add(new XElement("importeTotal", documento.ComprobantevTotal));
                     infoFactura.Add(new XElement("moneda", "DÓLAR"));
 
                     XElement pagos = new XElement("pagos");
                     var pago = new XElement("pago");
                     pago = new XElement("pago");
-                    pago.Add(new XElement("formaPago", GetXml.FormaPago?.Codigo ?? "20"));
-                    pago.Add(new XElement("total", GetXml.ComprobantevTotal));
+                    pago.Add(new XElement("formaPago", documento.FormaPago?.Codigo ?? "20"));
+                    pago.Add(new XElement("total", documento.ComprobantevTotal));
                     pago.Add(new XElement("plazo", "1"));
                     pago.Add(new XElement("unidadTiempo", "dias"));
                     pagos.Add(pago);
@@ -525,7 +525,7 @@ namespace ZalviDex.Clases
                               "detalle");
                             detalle.Add(new XElement("codigoPrincipal", "001"));
                             detalle.Add(new XElement("codigoAuxiliar", "001"));
-                            detalle.Add(new XElement("descripcion", GetXml.Descripcion ?? " "));
+                            detalle.Add(new XElement("descripcion", documento.Descripcion ?? " "));
                             detalle.Add(new XElement("cantidad", item.Cantidad));
                             detalle.Add(new XElement("precioUnitario", item.Precio));
                             detalle.Add(new XElement("descuento", item.ValorDescuento ?? 0m));
