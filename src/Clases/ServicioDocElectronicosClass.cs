@@ -121,7 +121,7 @@ namespace ZalviDex.Clases
                     {
                         Fechaaut = Aut[0].FechaAutorizacion.ToString();
                     }
-                    string clave = "", razonSocialCliente = "";
+                    string ruc = "", razonSocialCliente = "";
                     string doc;
 
                     if (Aut[0].Comprobante == null)
@@ -136,7 +136,7 @@ namespace ZalviDex.Clases
                         if (!string.IsNullOrEmpty(objetocomp.ToString()))
                         {
                             razonSocialCliente = objetocomp.Descendants("razonSocial").Select(item => item.Value).FirstOrDefault();
-                            clave = objetocomp.Descendants("ruc").Select(item => item.Value).FirstOrDefault();
+                            ruc = objetocomp.Descendants("ruc").Select(item => item.Value).FirstOrDefault();
 
                             string rutaArchivoXML = @"C:\FacturasSRI\";
 
@@ -266,7 +266,7 @@ namespace ZalviDex.Clases
         {
             try
             {
-                string html = "";
+                string xml = "";
                 RespuestaAutorizacion = new CRespuestaAutorizacion();
                 XmlDocument xmlEnvelope = new XmlDocument();
 
@@ -291,8 +291,8 @@ namespace ZalviDex.Clases
                     using (StreamReader reader = new StreamReader(response.GetResponseStream()))
                     {
 
-                        html = reader.ReadToEnd();
-                        XDocument xmldocu = XDocument.Parse(html);
+                        xml = reader.ReadToEnd();
+                        XDocument xmldocu = XDocument.Parse(xml);
 
                         List<XElement> ListaItems = xmldocu.Descendants("RespuestaAutorizacionComprobante").ToList();
 
