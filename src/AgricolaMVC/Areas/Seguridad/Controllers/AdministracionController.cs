@@ -429,12 +429,12 @@ namespace AgricolaMVC.Areas.Seguridad.Controllers
 
                 var EmpresaUsuario = usuarioEmpresaQuery.FirstOrDefault().Empresa;
 
-                var clavePreviadoceQuery = string.IsNullOrEmpty(EmpresaUsuario.ClavePortalSRI);
+                var sinClavePrevia = string.IsNullOrEmpty(EmpresaUsuario.ClavePortalSRI);
 
                 EmpresaUsuario.ClavePortalSRI = viewModel.Contrasena;
                 _context.SaveChanges();
 
-                if(clavePreviadoceQuery)
+                if(sinClavePrevia)
                 {
                     var mestotal = DateTime.Now.Month;
 
@@ -869,9 +869,9 @@ namespace AgricolaMVC.Areas.Seguridad.Controllers
 
                     if (model.IdEstablecimiento != null && model.IdEstablecimiento == 0)
                     {
-                        foreach (var asd in UsuariosEmpxEntities)
+                        foreach (var usuarioEmpresa in UsuariosEmpxEntities)
                         {
-                            if (asd.IdUsuario == IdUserLogeado)
+                            if (usuarioEmpresa.IdUsuario == IdUserLogeado)
                             {
                                 var UsuEmpx = _context.UsuariosxEmpresas.FirstOrDefault(c => c.Activo && c.IdUsuario == IdUserLogeado);
                                 UsuEmpx.TodosEstablecimientos = true;
