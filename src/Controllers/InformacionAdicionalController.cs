@@ -16,7 +16,7 @@ namespace ZalviDex.Controllers
     {
         private Context _context;
         private readonly NLog.Logger _logger = NLog.LogManager.GetLogger("AppDomainLog");
-        Efacturity.Logic.InformacionAdicional.InformacionAdicionalClient NumeracionClass = new Efacturity.Logic.InformacionAdicional.InformacionAdicionalClient();
+        Efacturity.Logic.InformacionAdicional.InformacionAdicionalClient ClaseInformacionAdicional = new Efacturity.Logic.InformacionAdicional.InformacionAdicionalClient();
         AlertController alertController = new AlertController();
         ClassCombos classCombos = new ClassCombos();
         public InformacionAdicionalController()
@@ -27,14 +27,14 @@ namespace ZalviDex.Controllers
         public ActionResult Listar()
         {
             ListarCamposAdicionalesViewModel modelo = new ListarCamposAdicionalesViewModel();
-            modelo = NumeracionClass.ListarCamposInformacionAdicional();
+            modelo = ClaseInformacionAdicional.ListarCamposInformacionAdicional();
             return View(modelo);
         }
 
         public ActionResult Registrar()
         {
             ItemCamposAdicionalesViewModel modelo = new ItemCamposAdicionalesViewModel();
-            long IdEmpresa = NumeracionClass.GetIdEmpresa();
+            long IdEmpresa = ClaseInformacionAdicional.GetIdEmpresa();
             ViewBag.IdTipoDocumento = classCombos.ListarComboTipoDocumentoFacturaSRI();
             return PartialView("Registrar", modelo);
         }
@@ -44,8 +44,8 @@ namespace ZalviDex.Controllers
         {
             try
             {
-                long IdEmpresa = NumeracionClass.GetIdEmpresa();
-                long IdUsuario = NumeracionClass.GetIdUsuario();
+                long IdEmpresa = ClaseInformacionAdicional.GetIdEmpresa();
+                long IdUsuario = ClaseInformacionAdicional.GetIdUsuario();
                 string vMensage = "";
                 bool vError = false;
                 if (modelo.IdTipoDocumento == 0)
@@ -175,7 +175,7 @@ namespace ZalviDex.Controllers
         public ActionResult Editar(long IdCamposInformacionAdicional)
         {
             ItemCamposAdicionalesViewModel modelo = new ItemCamposAdicionalesViewModel();
-            modelo = NumeracionClass.EditarCamposInformacionAdicional(IdCamposInformacionAdicional);
+            modelo = ClaseInformacionAdicional.EditarCamposInformacionAdicional(IdCamposInformacionAdicional);
             ViewBag.IdTipoDocumento = classCombos.ListarComboTipoDocumentoFacturaSRI(2);
             return PartialView("Editar", modelo);
         }
@@ -185,7 +185,7 @@ namespace ZalviDex.Controllers
         {
             try
             {
-                ItemCamposAdicionalesViewModel response = NumeracionClass.GuardarEditarCamposInformacionAdicional(modelo);
+                ItemCamposAdicionalesViewModel response = ClaseInformacionAdicional.GuardarEditarCamposInformacionAdicional(modelo);
                 TempData["notification"] = alertController.Alerts("Actualización", "Se ha actualizado el registro del producto con éxito", NotificationType.success);
             }
             catch (Exception ex)
@@ -202,7 +202,7 @@ namespace ZalviDex.Controllers
         {
             try
             {
-                ModeloBaseRespuesta response = NumeracionClass.EliminarInfoAdicional(IdCamposInformacionAdicional);
+                ModeloBaseRespuesta response = ClaseInformacionAdicional.EliminarInfoAdicional(IdCamposInformacionAdicional);
                 TempData["notification"] = alertController.Alerts("Eliminacion", "Se ha eliminado el registro.", NotificationType.success);
                 return RedirectToAction("Listar");
             }
