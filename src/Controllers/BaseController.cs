@@ -91,11 +91,9 @@ namespace ZalviDex.Controllers
 
                             archivo = ClaseArchivo.ConfigurarArchivoP12(password);
 
-                            var responseP12 = await ClaseFacturacion.SubirArchivoP12(archivo, archivoFirmaElectronica);
-                            var resultado = responseP12;
+                            var resultado = await ClaseFacturacion.SubirArchivoP12(archivo, archivoFirmaElectronica);
 
-                            var responseValidaP12 = await ClaseFacturacion.FirmaXmlValidador(resultado);
-                            var resultadoArchivos = responseValidaP12;
+                            var resultadoArchivos = await ClaseFacturacion.FirmaXmlValidador(resultado);
 
                             if (resultadoArchivos == null)
                             {
@@ -161,7 +159,7 @@ namespace ZalviDex.Controllers
                 Item.FechaCarga = archivo.FechaCreacion.GetValueOrDefault();
                 Item.CompanyIssuer = archivo.CompanyIssuerCommonName;
 
-                Item.ValidoHasta = ValidoHasta.ToString("dd/MM/yyyy HH:mm"); ;
+                Item.ValidoHasta = ValidoHasta.ToString("dd/MM/yyyy HH:mm");
                 Item.FechaEmitido = ValidoDesde.ToString("dd/MM/yyyy HH:mm");
 
                 Model.Items.Add(Item);
