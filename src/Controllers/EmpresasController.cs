@@ -141,8 +141,7 @@ namespace ZalviDex.Controllers
                 if (usuariosEmpr != null)
                 {
                     var idUsuario = usuariosEmpr.IdUsuario;
-                    var trae = RazorIdentityHelper.GetUserNameById(idUsuario);
-                    item.NombreUsuario = trae;
+                    item.NombreUsuario = RazorIdentityHelper.GetUserNameById(idUsuario);
                 }
             }
 
