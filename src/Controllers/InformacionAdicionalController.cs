@@ -62,103 +62,103 @@ namespace ZalviDex.Controllers
                     var CamposInformacionAdicional = _context.CamposInformacionAdicionals.FirstOrDefault(c => c.Activo && c.IdEmpresa == IdEmpresa && c.IdTipoDocumento == modelo.IdTipoDocumento);
                     if (CamposInformacionAdicional == null)
                     {
-                        CamposInformacionAdicional vNumeracion = new CamposInformacionAdicional();
-                        vNumeracion.IdEmpresa = IdEmpresa;
-                        vNumeracion.IdTipoDocumento = modelo.IdTipoDocumento;
+                        CamposInformacionAdicional vCampos = new CamposInformacionAdicional();
+                        vCampos.IdEmpresa = IdEmpresa;
+                        vCampos.IdTipoDocumento = modelo.IdTipoDocumento;
                         if (modelo.NombreInformacionAdicional_1 != null && modelo.NombreInformacionAdicional_1.Trim() != "")
                         {
-                            vNumeracion.NombreInformacionAdicional_1 = modelo.NombreInformacionAdicional_1.Trim();
+                            vCampos.NombreInformacionAdicional_1 = modelo.NombreInformacionAdicional_1.Trim();
                         }
                         if (modelo.NombreInformacionAdicional_2 != null && modelo.NombreInformacionAdicional_2.Trim() != "")
                         {
-                            vNumeracion.NombreInformacionAdicional_2 = modelo.NombreInformacionAdicional_2.Trim();
+                            vCampos.NombreInformacionAdicional_2 = modelo.NombreInformacionAdicional_2.Trim();
                         }
                         if (modelo.NombreInformacionAdicional_3 != null && modelo.NombreInformacionAdicional_3.Trim() != "")
                         {
-                            vNumeracion.NombreInformacionAdicional_3 = modelo.NombreInformacionAdicional_3.Trim();
+                            vCampos.NombreInformacionAdicional_3 = modelo.NombreInformacionAdicional_3.Trim();
                         }
                         if (modelo.NombreInformacionAdicional_4 != null && modelo.NombreInformacionAdicional_4.Trim() != "")
                         {
-                            vNumeracion.NombreInformacionAdicional_4 = modelo.NombreInformacionAdicional_4.Trim();
+                            vCampos.NombreInformacionAdicional_4 = modelo.NombreInformacionAdicional_4.Trim();
                         }
                         if (modelo.NombreInformacionAdicional_5 != null && modelo.NombreInformacionAdicional_5.Trim() != "")
                         {
-                            vNumeracion.NombreInformacionAdicional_5 = modelo.NombreInformacionAdicional_5.Trim();
+                            vCampos.NombreInformacionAdicional_5 = modelo.NombreInformacionAdicional_5.Trim();
                         }
                         if (modelo.NombreInformacionAdicional_6 != null && modelo.NombreInformacionAdicional_6.Trim() != "")
                         {
-                            vNumeracion.NombreInformacionAdicional_6 = modelo.NombreInformacionAdicional_6.Trim();
+                            vCampos.NombreInformacionAdicional_6 = modelo.NombreInformacionAdicional_6.Trim();
                         }
                         if (modelo.NombreInformacionAdicional_7 != null && modelo.NombreInformacionAdicional_7.Trim() != "")
                         {
-                            vNumeracion.NombreInformacionAdicional_7 = modelo.NombreInformacionAdicional_7.Trim();
+                            vCampos.NombreInformacionAdicional_7 = modelo.NombreInformacionAdicional_7.Trim();
                         }
                         if (modelo.NombreInformacionAdicional_8 != null && modelo.NombreInformacionAdicional_8.Trim() != "")
                         {
-                            vNumeracion.NombreInformacionAdicional_8 = modelo.NombreInformacionAdicional_8.Trim();
+                            vCampos.NombreInformacionAdicional_8 = modelo.NombreInformacionAdicional_8.Trim();
                         }
                         if (modelo.NombreInformacionAdicional_9 != null && modelo.NombreInformacionAdicional_9.Trim() != "")
                         {
-                            vNumeracion.NombreInformacionAdicional_9 = modelo.NombreInformacionAdicional_9.Trim();
+                            vCampos.NombreInformacionAdicional_9 = modelo.NombreInformacionAdicional_9.Trim();
                         }
                         if (modelo.NombreInformacionAdicional_10 != null && modelo.NombreInformacionAdicional_10.Trim() != "")
                         {
-                            vNumeracion.NombreInformacionAdicional_10 = modelo.NombreInformacionAdicional_10.Trim();
+                            vCampos.NombreInformacionAdicional_10 = modelo.NombreInformacionAdicional_10.Trim();
                         }
-                        vNumeracion.Activo = true;
-                        vNumeracion.UsuarioCreacion = "SYSTEM";
-                        vNumeracion.FechaCreacion = DateTime.Now;
-                        _context.CamposInformacionAdicionals.Add(vNumeracion);
+                        vCampos.Activo = true;
+                        vCampos.UsuarioCreacion = "SYSTEM";
+                        vCampos.FechaCreacion = DateTime.Now;
+                        _context.CamposInformacionAdicionals.Add(vCampos);
                         _context.SaveChanges();
                         vMensage = "Se registro una nueva Información Adicional, de manera exitosa";
                     }
                     else
                     {
-                        CamposInformacionAdicional vNumeracion = CamposInformacionAdicional;
-                        vNumeracion.IdTipoDocumento = modelo.IdTipoDocumento;
+                        CamposInformacionAdicional vCampos = CamposInformacionAdicional;
+                        vCampos.IdTipoDocumento = modelo.IdTipoDocumento;
                         if (modelo.NombreInformacionAdicional_1 != null && modelo.NombreInformacionAdicional_1.Trim() != "")
                         {
-                            vNumeracion.NombreInformacionAdicional_1 = modelo.NombreInformacionAdicional_1.Trim();
+                            vCampos.NombreInformacionAdicional_1 = modelo.NombreInformacionAdicional_1.Trim();
                         }
                         if (modelo.NombreInformacionAdicional_2 != null && modelo.NombreInformacionAdicional_2.Trim() != "")
                         {
-                            vNumeracion.NombreInformacionAdicional_2 = modelo.NombreInformacionAdicional_2.Trim();
+                            vCampos.NombreInformacionAdicional_2 = modelo.NombreInformacionAdicional_2.Trim();
                         }
                         if (modelo.NombreInformacionAdicional_3 != null && modelo.NombreInformacionAdicional_3.Trim() != "")
                         {
-                            vNumeracion.NombreInformacionAdicional_3 = modelo.NombreInformacionAdicional_3.Trim();
+                            vCampos.NombreInformacionAdicional_3 = modelo.NombreInformacionAdicional_3.Trim();
                         }
                         if (modelo.NombreInformacionAdicional_4 != null && modelo.NombreInformacionAdicional_4.Trim() != "")
                         {
-                            vNumeracion.NombreInformacionAdicional_4 = modelo.NombreInformacionAdicional_4.Trim();
+                            vCampos.NombreInformacionAdicional_4 = modelo.NombreInformacionAdicional_4.Trim();
                         }
                         if (modelo.NombreInformacionAdicional_5 != null && modelo.NombreInformacionAdicional_5.Trim() != "")
                         {
-                            vNumeracion.NombreInformacionAdicional_5 = modelo.NombreInformacionAdicional_5.Trim();
+                            vCampos.NombreInformacionAdicional_5 = modelo.NombreInformacionAdicional_5.Trim();
                         }
                         if (modelo.NombreInformacionAdicional_6 != null && modelo.NombreInformacionAdicional_6.Trim() != "")
                         {
-                            vNumeracion.NombreInformacionAdicional_6 = modelo.NombreInformacionAdicional_6.Trim();
+                            vCampos.NombreInformacionAdicional_6 = modelo.NombreInformacionAdicional_6.Trim();
                         }
                         if (modelo.NombreInformacionAdicional_7 != null && modelo.NombreInformacionAdicional_7.Trim() != "")
                         {
-                            vNumeracion.NombreInformacionAdicional_7 = modelo.NombreInformacionAdicional_7.Trim();
+                            vCampos.NombreInformacionAdicional_7 = modelo.NombreInformacionAdicional_7.Trim();
                         }
                         if (modelo.NombreInformacionAdicional_8 != null && modelo.NombreInformacionAdicional_8.Trim() != "")
                         {
-                            vNumeracion.NombreInformacionAdicional_8 = modelo.NombreInformacionAdicional_8.Trim();
+                            vCampos.NombreInformacionAdicional_8 = modelo.NombreInformacionAdicional_8.Trim();
                         }
                         if (modelo.NombreInformacionAdicional_9 != null && modelo.NombreInformacionAdicional_9.Trim() != "")
                         {
-                            vNumeracion.NombreInformacionAdicional_9 = modelo.NombreInformacionAdicional_9.Trim();
+                            vCampos.NombreInformacionAdicional_9 = modelo.NombreInformacionAdicional_9.Trim();
                         }
                         if (modelo.NombreInformacionAdicional_10 != null && modelo.NombreInformacionAdicional_10.Trim() != "")
                         {
-                            vNumeracion.NombreInformacionAdicional_10 = modelo.NombreInformacionAdicional_10.Trim();
+                            vCampos.NombreInformacionAdicional_10 = modelo.NombreInformacionAdicional_10.Trim();
                         }
-                        vNumeracion.Activo = true;
-                        vNumeracion.UsuarioModificacion = "SYSTEM";
-                        vNumeracion.FechaModificacion = DateTime.Now;
+                        vCampos.Activo = true;
+                        vCampos.UsuarioModificacion = "SYSTEM";
+                        vCampos.FechaModificacion = DateTime.Now;
                         vMensage = "Se edito la la Información Adicional, de manera exitosa";
                         _context.SaveChanges();
                     }
