@@ -173,7 +173,7 @@ namespace AgricolaMVC.Controllers
                             serviceUrl1 = ConfiguracionGeneral.GetSoapAddressRecepcion();
                         }
 
-                        var result = useDevtoysSoap.SendDocument(xmlByte, serviceUrl1);
+                        var result = cSriws.SendDocument(xmlByte, serviceUrl1);
                     });
                 }
 

@@ -22,7 +22,7 @@ namespace AgricolaMVC.Controllers
     {
         private RespuestaRecepcionSri respuestaRecepcion;
         private RespuestaAutorizacionSri respuestaAutorizacionSri;
-        private readonly CSriws useDevtoysSoap = new CSriws();
+        private readonly CSriws cSriws = new CSriws();
 
         /// <summary>Escribe el XML sin firmar de la factura de reembolso y registra su ruta en TbrutasXml.</summary>
         private async Task GenerarXmlReembolso(DocumentoFacturaReembolsoCabecera d, string claveAcceso)
@@ -109,7 +109,7 @@ namespace AgricolaMVC.Controllers
         /// <summary>Envía el XML firmado a la recepción del SRI (la de pruebas si no se da otra dirección).</summary>
         private Task<RespuestaRecepcionSri> EnviarComprobanteSri(string rutaFirmado, string direccion)
         {
-            var recepcion = useDevtoysSoap.SendDocument(System.IO.File.ReadAllBytes(rutaFirmado), string.IsNullOrEmpty(direccion) ? ConfiguracionGeneral.GetSoapAddressPruebasRecepcion() : direccion);
+            var recepcion = cSriws.SendDocument(System.IO.File.ReadAllBytes(rutaFirmado), string.IsNullOrEmpty(direccion) ? ConfiguracionGeneral.GetSoapAddressPruebasRecepcion() : direccion);
             return Task.FromResult(DocElectLiquidacionCompraClass.Recepcion(recepcion, "FacturaReembolso " + rutaFirmado, _logger));
         }
 
@@ -117,7 +117,7 @@ namespace AgricolaMVC.Controllers
         private async Task<RespuestaAutorizacionSri> ConsultarAutorizacion(int IdDocumentoFacturaReembolsoCabecera)
         {
             var documento = _context.DocumentoFacturaReembolsoCabeceras.First(c => c.IdDocumentoFacturaReembolsoCabecera == IdDocumentoFacturaReembolsoCabecera);
-            var autorizacion = useDevtoysSoap.AutorizacionComprobantePrueba(documento.ClaveAccesoXML);
+            var autorizacion = cSriws.AutorizacionComprobantePrueba(documento.ClaveAccesoXML);
             if (await Autorizar(documento, autorizacion) && await dlCorreo.EnviarCorreoReembolsoAsync(documento.IdDocumentoFacturaReembolsoCabecera, ""))
             {
                 documento.DocEnviar = true;
@@ -127,13 +127,13 @@ namespace AgricolaMVC.Controllers
             return new RespuestaAutorizacionSri { Estado = aut?.Estado ?? "", NumeroAutorizacion = aut?.NumeroAutorizacion, FechaAutorizacion = aut?.FechaAutorizacion };
         }
 
-        /// <summary>Autorización del comprobante que se envió con useDevtoysSoap (producción con AmbienteSri 2, pruebas con otro valor); true si el SRI lo autorizó.</summary>
+        /// <summary>Autorización del comprobante que se envió con cSriws (producción con AmbienteSri 2, pruebas con otro valor); true si el SRI lo autorizó.</summary>
         private Task<bool> EnviarComprobanteAutorizar()
         {
-            var documento = _context.DocumentoFacturaReembolsoCabeceras.First(c => c.ClaveAccesoXML == useDevtoysSoap.ClaveAccesoEnviada);
+            var documento = _context.DocumentoFacturaReembolsoCabeceras.First(c => c.ClaveAccesoXML == cSriws.ClaveAccesoEnviada);
             return Autorizar(documento, ConfigurationManager.AppSettings["AmbienteSri"] == "2"
-                ? useDevtoysSoap.AutorizacionComprobanteoffline(documento.ClaveAccesoXML)
-                : useDevtoysSoap.AutorizacionComprobantePrueba(documento.ClaveAccesoXML));
+                ? cSriws.AutorizacionComprobanteoffline(documento.ClaveAccesoXML)
+                : cSriws.AutorizacionComprobantePrueba(documento.ClaveAccesoXML));
         }
 
         /// <summary>Con la autorización AUTORIZADO guarda el XML autorizado (donde lo adjunta el correo), la fecha y el RIDE.</summary>
