@@ -822,7 +822,7 @@ namespace ZalviDex.Areas.Liquidaciones.Controllers
 
                     if (autorizar)
                     {
-                        _context.Entry(DocumentoCabecera).Reload(); // slip 5: la autorización se guardó en otro contexto
+                        _context.Entry(DocumentoCabecera).Reload(); // la autorización se guardó en otro contexto
                         var generarPDF = GenerarArchivoAsync(IdDocumentoCabeceraLiquidacion, IdUsuario);
                         bool enviar = await dlCorreo.EnviarCorreoLiquidacionCompra(IdDocumentoCabeceraLiquidacion, DocumentoCabecera.Persona.Correo);
                         if (enviar)
