@@ -816,8 +816,7 @@ namespace ZalviDex.Areas.Liquidaciones.Controllers
                     autorizarDto.Id = comprobanteId;
                     var autorizar = Task.Run(async () =>
                     {
-                        bool r = ambiente == "1" ? await ClaseDocELectronicos.AutorizacionPrueba(autorizarDto) : await ClaseDocELectronicos.AutorizacionComprobanteoffline(xmlClaveAcceso, IdDocumentoCabeceraLiquidacion, RutaFirmado);
-                        return r;
+                        return ambiente == "1" ? await ClaseDocELectronicos.AutorizacionPrueba(autorizarDto) : await ClaseDocELectronicos.AutorizacionComprobanteoffline(xmlClaveAcceso, IdDocumentoCabeceraLiquidacion, RutaFirmado);
                     }).GetAwaiter().GetResult();
 
                     if (autorizar)
