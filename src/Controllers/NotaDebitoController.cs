@@ -653,8 +653,7 @@ namespace ZalviDex.Controllers
                 {
                     respuestaRecepcion = Task.Run(async () =>
                     {
-                        var respuesta = await facturacionNdClass.RecepcionPruebaAsync(IdNotaDebitoCabecera);
-                        return respuesta;
+                        return await facturacionNdClass.RecepcionPruebaAsync(IdNotaDebitoCabecera);
                     }).GetAwaiter().GetResult();
 
                 }
@@ -691,8 +690,7 @@ namespace ZalviDex.Controllers
 
                     var respuestaAutorizacionSri = Task.Run(async () =>
                     {
-                        var respuesta = await facturacionNdClass.AutorizacionPrueba(autorizacionDto);
-                        return respuesta;
+                        return await facturacionNdClass.AutorizacionPrueba(autorizacionDto);
                     }).GetAwaiter().GetResult();
 
                     var respuestapdf = facturacionNdClass.GenerarPdfAsync(IdNotaDebitoCabecera);
