@@ -291,8 +291,8 @@ namespace ZalviDex.Controllers
 
                 long IdUsuario = User.Identity.GetUserId<long>();
                 UsuariosxEmpresa regEmpresa = _context.UsuariosxEmpresas.Where(c => c.IdUsuario == IdUsuario).FirstOrDefault();
-                TipoDocumento tipoDocumentoLiquidacion = _context.TipoDocumentos.Where(c => c.Nombre == "Nota de débito").FirstOrDefault();
-                var documentos = documentosElectronicosClient.ListarNotasDebito(model.FechaDesde, model.FechaHasta, "", "", model.CodigoOrdenFacturacion, tipoDocumentoLiquidacion.IdTipoDocumento, null);
+                TipoDocumento tipoDocumentoNotaDebito = _context.TipoDocumentos.Where(c => c.Nombre == "Nota de débito").FirstOrDefault();
+                var documentos = documentosElectronicosClient.ListarNotasDebito(model.FechaDesde, model.FechaHasta, "", "", model.CodigoOrdenFacturacion, tipoDocumentoNotaDebito.IdTipoDocumento, null);
                 int totalDocumentos = documentos.Count();
 
                 UsuariosxEmpresa usuariosxEmpresa = _context.UsuariosxEmpresas.Where(c => c.Activo && c.IdUsuario == IdUsuario).FirstOrDefault();
@@ -659,15 +659,15 @@ namespace ZalviDex.Controllers
                 }
                 else
                 {
-                    var nCreditoCabecera = _context.TbrutasXmls.Where(c => c.IdNotaDebitoCabecera == DocumentoCabecera.IdNotaDebitoCabecera).FirstOrDefault();
+                    var rutasXml = _context.TbrutasXmls.Where(c => c.IdNotaDebitoCabecera == DocumentoCabecera.IdNotaDebitoCabecera).FirstOrDefault();
 
-                    if (nCreditoCabecera == null)
+                    if (rutasXml == null)
                     {
                         return null;
                     }
 
 
-                    byte[] xmlByte = System.IO.File.ReadAllBytes(nCreditoCabecera.RutaFirmado);
+                    byte[] xmlByte = System.IO.File.ReadAllBytes(rutasXml.RutaFirmado);
 
                     Task.Run(async () =>
                     {
