@@ -52,10 +52,10 @@ namespace ZalviDex.Controllers
 
             var IdUsuario = User.Identity.GetUserId<long>();
             var data = documentosElectronicosClient.ListarDocumentosElectronicos(desde, hasta, estado, "", codigo, idTipoDoc, idPersona, IdFormaPago);
-            var numDocEnviados = data.Count();
-            var numDocFirmados = data.Count(x => x.DocAutorizado == true);
+            var numDocTotales = data.Count();
+            var numDocEnviados = data.Count(x => x.DocAutorizado == true);
+            var numDocFirmados = data.Count(x => x.DocFirmado == true);
             var numDocRecibidos = data.Count(x => x.DocFirmado == true);
-            var NumDocumentosErrorCorreo = data.Count(x => x.DocFirmado == true);
 
             var conteos = documentosElectronicosClient.GetConteoDocumentos(data.ToList());
             var dataUser = _context.UsuariosxEmpresas.FirstOrDefault(c => c.Activo && c.IdUsuario == IdUsuario);
@@ -70,10 +70,10 @@ namespace ZalviDex.Controllers
                 FechaHasta = hasta ?? DateTime.Now.Date,
                 IdTipoDocumento = idTipoDoc ?? null,
                 IdPersona = idPersona ?? null,
-                NumDocEnviados = numDocFirmados,
-                NumDocFirmados = numDocRecibidos,
-                NumDocRecibidos = NumDocumentosErrorCorreo,
-                NumDocTotales = numDocEnviados,
+                NumDocEnviados = numDocEnviados,
+                NumDocFirmados = numDocFirmados,
+                NumDocRecibidos = numDocRecibidos,
+                NumDocTotales = numDocTotales,
                 NumDocEmitidos = conteos.NumDocsEmitidos,
                 NumDocNoEnviados = conteos.NumDocsNoEnviados,
                 NumDocAnulados = conteos.NumDocsAnulados,
@@ -227,7 +227,7 @@ namespace ZalviDex.Controllers
                 var data = documentosElectronicosClient
                            .ListarDocumentosElectronicos(model.FechaDesde, model.FechaHasta, "", model.TipoSeleccionTab,
                            model.CodigoOrdenFacturacion, model.IdTipoDocumento, model.IdPersona, null);
-                var numDocEnviados = data.Count();
+                var numDocTotales = data.Count();
 
 
                 //Obtiene los datos de la Empresa del usuario que inició session.
