@@ -459,14 +459,14 @@ namespace ZalviDex.Controllers
                 BarcodeLib.Barcode barCode = new Barcode();
                 barCode.IncludeLabel = true;
                 System.Drawing.Image imgCB = barCode.Encode(BarcodeLib.TYPE.CODE128, elecDoc.ClaveAccesoXML, System.Drawing.Color.Black, System.Drawing.Color.White, 900, 100);
-                var imgsvecbarrar = Path.Combine(pathRutaCarpetaBarCode, elecDoc.ClaveAccesoXML + ".jpeg");
+                var rutaImgBarCode = Path.Combine(pathRutaCarpetaBarCode, elecDoc.ClaveAccesoXML + ".jpeg");
                 using (MemoryStream m = new MemoryStream())
                 {
                     imgCB.Save(m, ImageFormat.Jpeg);
                     System.Drawing.Image returnImage = System.Drawing.Image.FromStream(m);
-                    returnImage.Save(imgsvecbarrar);
+                    returnImage.Save(rutaImgBarCode);
                 }
-                string _cadImgBarCode = string.Concat("file:///", imgsvecbarrar);
+                string _cadImgBarCode = string.Concat("file:///", rutaImgBarCode);
 
 
                 DsReporte dsDetalle = new DsReporte();
@@ -684,14 +684,14 @@ namespace ZalviDex.Controllers
 
                 barCode.IncludeLabel = true;
                 System.Drawing.Image imgCB = barCode.Encode(BarcodeLib.TYPE.CODE128, elecDoc.ClaveAccesoXML, System.Drawing.Color.Black, System.Drawing.Color.White, 900, 100);
-                var imgsvecbarrar = Path.Combine(pathRutaCarpetaBarCode, elecDoc.ClaveAccesoXML + ".jpeg");
+                var rutaImgBarCode = Path.Combine(pathRutaCarpetaBarCode, elecDoc.ClaveAccesoXML + ".jpeg");
                 using (MemoryStream m = new MemoryStream())
                 {
                     imgCB.Save(m, ImageFormat.Jpeg);
                     System.Drawing.Image returnImage = System.Drawing.Image.FromStream(m);
-                    returnImage.Save(imgsvecbarrar);
+                    returnImage.Save(rutaImgBarCode);
                 }
-                string _cadImgBarCode = string.Concat("file:///", imgsvecbarrar);
+                string _cadImgBarCode = string.Concat("file:///", rutaImgBarCode);
 
                 DsReporte dsDetalle = new DsReporte();
                 foreach (var detalledoc in elecDoc.DetalleDocumentoElectronico)
