@@ -663,7 +663,7 @@ namespace ZalviDex.Controllers
         [NonAction]
         public ActionResult ReportGenerarFacturaPosReport(long IdDocumentoCabecera, string rutaArchivo)
         {
-            string _idEmpresa = "";
+            string numeroFactura = "";
             try
             {
 
@@ -674,7 +674,7 @@ namespace ZalviDex.Controllers
                 var IdUsuario = User.Identity.GetUserId<long>();
                 ReporteDocumentoElectronico elecDoc = new ReporteDocumentoElectronico();
                 documentosElectronicosClient.GetDatosReporteDocumentosElectronicos(ref elecDoc, IdDocumentoCabecera, IdUsuario);
-                _idEmpresa = elecDoc.Par_EmpresaRuc + " Sec: " + elecDoc.Par_Secuencial;
+                numeroFactura = elecDoc.Par_EmpresaRuc + " Sec: " + elecDoc.Par_Secuencial;
 
                 var pathRutaCarpetaBarCode = Path.Combine(pathRaizBarCode, elecDoc.Par_EmpresaRuc.Trim(), "BarCode", "FAC");
                 if (!Directory.Exists(pathRutaCarpetaBarCode))
@@ -813,7 +813,7 @@ namespace ZalviDex.Controllers
             }
             catch (ReportViewerException rvEx)
             {
-                _logger.Error($"DocumentosElectronicosController - PosReportException:: {rvEx.Message} {rvEx.InnerException?.Message}\nEmpresa {_idEmpresa} " + " ST: " + rvEx.StackTrace);
+                _logger.Error($"DocumentosElectronicosController - PosReportException:: {rvEx.Message} {rvEx.InnerException?.Message}\nEmpresa {numeroFactura} " + " ST: " + rvEx.StackTrace);
                 throw rvEx;
             }
             catch (Exception e)
