@@ -173,14 +173,14 @@ namespace ZalviDex.Controllers
                 //***Se descarga en XMl el archivo documento
                 var fileBytes = System.IO.File.ReadAllBytes(ruta + "\\" + CompleteName);
 
-                string fileName = MimeMapping.GetMimeMapping(CompleteName);
+                string mimeType = MimeMapping.GetMimeMapping(CompleteName);
                 var cd = new System.Net.Mime.ContentDisposition
                 {
                     FileName = CompleteName,
                     Inline = true,
                 };
                 Response.AppendHeader("Content-Disposition", cd.ToString());
-                return File(fileBytes, fileName);
+                return File(fileBytes, mimeType);
 
             }
             catch (Exception ex)

@@ -878,7 +878,7 @@ namespace ZalviDex.Areas.Liquidaciones.Controllers
                     }
 
                     byte[] fileBytes = System.IO.File.ReadAllBytes(path + filename);
-                    string fileName = MimeMapping.GetMimeMapping(filename);
+                    string mimeType = MimeMapping.GetMimeMapping(filename);
                     ContentDisposition cd = new ContentDisposition
                     {
                         FileName = filename,
@@ -886,7 +886,7 @@ namespace ZalviDex.Areas.Liquidaciones.Controllers
                         Inline = true
                     };
                     Response.AppendHeader("Content-Disposition", cd.ToString());
-                    return File(fileBytes, fileName);
+                    return File(fileBytes, mimeType);
                 }
                 catch (Exception)
                 {
