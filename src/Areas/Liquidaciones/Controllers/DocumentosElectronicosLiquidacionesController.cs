@@ -96,7 +96,7 @@ namespace ZalviDex.Areas.Liquidaciones.Controllers
             ViewBag.IdPersona = classCombos.ListarComboProveedoresLiquidaciones(idPersona, usuarioEmpresa.IdEmpresa);
             ViewBag.IdCodDocumento = classCombos.ListarNumDocLiquidaciones(r.Where(x => !string.IsNullOrEmpty(x.Secuencial)).Select(x => x.Secuencial).ToList(), codigo);
 
-            var model = documentosLiquidacionesClient.GetConteoDocumentos(r.ToList());
+            var conteos = documentosLiquidacionesClient.GetConteoDocumentos(r.ToList());
             var obj = new ListarDocumentosLiquidacionesViewModel
             {
                 DocumentoElectronicos = r.ToList(),
@@ -108,12 +108,12 @@ namespace ZalviDex.Areas.Liquidaciones.Controllers
                 NumDocFirmados = docsFirmados,
                 NumDocRecibidos = docsRecibidos,
                 NumDocTotales = totalDocumentos,
-                NumDocEmitidos = model.NumDocsEmitidos,
-                NumDocNoEnviados = model.NumDocsNoEnviados,
-                NumDocAnulados = model.NumDocsAnulados,
-                NumDocCobrados = model.NumDocsCobrados,
+                NumDocEmitidos = conteos.NumDocsEmitidos,
+                NumDocNoEnviados = conteos.NumDocsNoEnviados,
+                NumDocAnulados = conteos.NumDocsAnulados,
+                NumDocCobrados = conteos.NumDocsCobrados,
                 TipoSeleccionTab = estado ?? "",
-                NumDocumentosError = model.NumDocsErrores
+                NumDocumentosError = conteos.NumDocsErrores
             };
             obj.FechaDesde = desde;
             obj.FechaHasta = hasta;
