@@ -29,10 +29,10 @@ namespace AgricolaMVC.Controllers
             try
             {
                 var DocumentoCabecera = _context.DocumentoFacturaReembolsoCabeceras.FirstOrDefault(c => c.Activo == true && c.IdDocumentoFacturaReembolsoCabecera == IdDocumentoFacturaReembolsoCabecera);
-                ModeloBaseRespuesta result1 = ValidarFactura.ValidacionFacturaReembolsoAntesEnvio(IdDocumentoFacturaReembolsoCabecera);
-                if (!result1.Exitoso)
+                ModeloBaseRespuesta validacion = ValidarFactura.ValidacionFacturaReembolsoAntesEnvio(IdDocumentoFacturaReembolsoCabecera);
+                if (!validacion.Exitoso)
                 {
-                    TempData["notification"] = alertController.Alerts("Información", result1.Mensaje, NotificationType.error);
+                    TempData["notification"] = alertController.Alerts("Información", validacion.Mensaje, NotificationType.error);
                     return RedirectToAction("RevisionDocumento", new { id = IdDocumentoFacturaReembolsoCabecera });
                 }
 
@@ -166,14 +166,14 @@ namespace AgricolaMVC.Controllers
                     {
                         System.Diagnostics.Trace.TraceInformation("xmlByte");
                         firmaXmlDto.SecuenciaDocumento = xmlClaveAcceso;
-                        var serviceUrl1 = "";
-                        serviceUrl1 = ConfiguracionGeneral.GetSoapAddressPruebasRecepcion();
+                        var serviceUrl = "";
+                        serviceUrl = ConfiguracionGeneral.GetSoapAddressPruebasRecepcion();
                         if (ambienteSri == "2")
                         {
-                            serviceUrl1 = ConfiguracionGeneral.GetSoapAddressRecepcion();
+                            serviceUrl = ConfiguracionGeneral.GetSoapAddressRecepcion();
                         }
 
-                        var result = cSriws.SendDocument(xmlByte, serviceUrl1);
+                        var result = cSriws.SendDocument(xmlByte, serviceUrl);
                     });
                 }
 
