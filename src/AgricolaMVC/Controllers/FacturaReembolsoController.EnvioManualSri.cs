@@ -145,7 +145,7 @@ namespace AgricolaMVC.Controllers
                     var comprobante = _context.DocumentoFacturaReembolsoCabeceras.FirstOrDefault(c => c.IdDocumentoFacturaReembolsoCabecera == firmaXmlDto.Id);
                     comprobante.pathDocFirmado = ex.Message;
                     comprobante.DocFirmado = false;
-                    var six = await _context.SaveChangesAsync();
+                    await _context.SaveChangesAsync();
                     throw;
                 }
 
