@@ -775,18 +775,18 @@ namespace ZalviDex.Areas.Liquidaciones.Controllers
                         await firma.Sign(comprobanteFirmar.RutaGenerado, @"C:\PruebasFacturacion\\" + empresa.Ruc.Trim() + @"\\LC\\documentosfirmados\\" + DocumentoCabecera.ClaveAccesoXML + ".xml", rutasdatosFE.Dfeubicacionarchivop12, rutasdatosFE.Dfecontrasena);
                         return;
                     }).GetAwaiter().GetResult();
-                    var doc1 = _context.DocumentoCabeceraLiquidaciones.FirstOrDefault(c => c.IdDocumentoCabeceraLiquidacion == firmarDto.Id);
-                    doc1.pathDocFirmado = @"C:\PruebasFacturacion\\" + empresa.Ruc.Trim() + @"\\LC\\documentosfirmados\\" + xmlClaveAcceso + ".xml";
+                    var documento = _context.DocumentoCabeceraLiquidaciones.FirstOrDefault(c => c.IdDocumentoCabeceraLiquidacion == firmarDto.Id);
+                    documento.pathDocFirmado = @"C:\PruebasFacturacion\\" + empresa.Ruc.Trim() + @"\\LC\\documentosfirmados\\" + xmlClaveAcceso + ".xml";
                     comprobanteFirmar.RutaFirmado = @"C:\PruebasFacturacion\\" + empresa.Ruc.Trim() + @"\\LC\\documentosfirmados\\" + xmlClaveAcceso + ".xml";
                     RutaFirmado = comprobanteFirmar.RutaFirmado;
-                    doc1.DocFirmado = true;
+                    documento.DocFirmado = true;
                     _context.SaveChanges();
                 }
                 catch (Exception ex)
                 {
-                    var doc2 = _context.DocumentoCabeceraLiquidaciones.FirstOrDefault(c => c.IdDocumentoCabeceraLiquidacion == firmarDto.Id);
-                    doc2.pathDocFirmado = ex.Message;
-                    doc2.DocFirmado = false;
+                    var documento = _context.DocumentoCabeceraLiquidaciones.FirstOrDefault(c => c.IdDocumentoCabeceraLiquidacion == firmarDto.Id);
+                    documento.pathDocFirmado = ex.Message;
+                    documento.DocFirmado = false;
                     _context.SaveChanges();
                     throw;
                 }
