@@ -1000,7 +1000,7 @@ namespace ZalviDex.Areas.Liquidaciones.Controllers
                 }
 
                 var rutaImg = "";
-                var rutaLogo = "file:///" + rutaImgbarCode;
+                var cadImgBarCode = "file:///" + rutaImgbarCode;
                 if (documento.Empresa.RutaImagen != null && documento.Empresa.RutaImagen != "")
                 {
                     rutaImg = "file:///" + documento.Empresa.RutaImagen;
