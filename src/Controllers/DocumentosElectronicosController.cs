@@ -52,10 +52,10 @@ namespace ZalviDex.Controllers
 
             var IdUsuario = User.Identity.GetUserId<long>();
             var data = documentosElectronicosClient.ListarDocumentosElectronicos(desde, hasta, estado, "", codigo, idTipoDoc, idPersona, IdFormaPago);
-            var numDocEnviados = data.Count();
-            var numDocFirmados = data.Count(x => x.DocAutorizado == true);
+            var numDocTotales = data.Count();
+            var numDocEnviados = data.Count(x => x.DocAutorizado == true);
+            var numDocFirmados = data.Count(x => x.DocFirmado == true);
             var numDocRecibidos = data.Count(x => x.DocFirmado == true);
-            var NumDocumentosErrorCorreo = data.Count(x => x.DocFirmado == true);
 
             var conteos = documentosElectronicosClient.GetConteoDocumentos(data.ToList());
             var dataUser = _context.UsuariosxEmpresas.FirstOrDefault(c => c.Activo && c.IdUsuario == IdUsuario);
@@ -70,10 +70,10 @@ namespace ZalviDex.Controllers
                 FechaHasta = hasta ?? DateTime.Now.Date,
                 IdTipoDocumento = idTipoDoc ?? null,
                 IdPersona = idPersona ?? null,
-                NumDocEnviados = numDocFirmados,
-                NumDocFirmados = numDocRecibidos,
-                NumDocRecibidos = NumDocumentosErrorCorreo,
-                NumDocTotales = numDocEnviados,
+                NumDocEnviados = numDocEnviados,
+                NumDocFirmados = numDocFirmados,
+                NumDocRecibidos = numDocRecibidos,
+                NumDocTotales = numDocTotales,
                 NumDocEmitidos = conteos.NumDocsEmitidos,
                 NumDocNoEnviados = conteos.NumDocsNoEnviados,
                 NumDocAnulados = conteos.NumDocsAnulados,
@@ -173,14 +173,14 @@ namespace ZalviDex.Controllers
                 //***Se descarga en XMl el archivo documento
                 var fileBytes = System.IO.File.ReadAllBytes(ruta + "\\" + CompleteName);
 
-                string fileName = MimeMapping.GetMimeMapping(CompleteName);
+                string mimeType = MimeMapping.GetMimeMapping(CompleteName);
                 var cd = new System.Net.Mime.ContentDisposition
                 {
                     FileName = CompleteName,
                     Inline = true,
                 };
                 Response.AppendHeader("Content-Disposition", cd.ToString());
-                return File(fileBytes, fileName);
+                return File(fileBytes, mimeType);
 
             }
             catch (Exception ex)
@@ -227,7 +227,7 @@ namespace ZalviDex.Controllers
                 var data = documentosElectronicosClient
                            .ListarDocumentosElectronicos(model.FechaDesde, model.FechaHasta, "", model.TipoSeleccionTab,
                            model.CodigoOrdenFacturacion, model.IdTipoDocumento, model.IdPersona, null);
-                var numDocEnviados = data.Count();
+                var numDocTotales = data.Count();
 
 
                 //Obtiene los datos de la Empresa del usuario que inició session.
@@ -459,14 +459,14 @@ namespace ZalviDex.Controllers
                 BarcodeLib.Barcode barCode = new Barcode();
                 barCode.IncludeLabel = true;
                 System.Drawing.Image imgCB = barCode.Encode(BarcodeLib.TYPE.CODE128, elecDoc.ClaveAccesoXML, System.Drawing.Color.Black, System.Drawing.Color.White, 900, 100);
-                var imgsvecbarrar = Path.Combine(pathRutaCarpetaBarCode, elecDoc.ClaveAccesoXML + ".jpeg");
+                var rutaImgBarCode = Path.Combine(pathRutaCarpetaBarCode, elecDoc.ClaveAccesoXML + ".jpeg");
                 using (MemoryStream m = new MemoryStream())
                 {
                     imgCB.Save(m, ImageFormat.Jpeg);
                     System.Drawing.Image returnImage = System.Drawing.Image.FromStream(m);
-                    returnImage.Save(imgsvecbarrar);
+                    returnImage.Save(rutaImgBarCode);
                 }
-                string _cadImgBarCode = string.Concat("file:///", imgsvecbarrar);
+                string _cadImgBarCode = string.Concat("file:///", rutaImgBarCode);
 
 
                 DsReporte dsDetalle = new DsReporte();
@@ -663,7 +663,7 @@ namespace ZalviDex.Controllers
         [NonAction]
         public ActionResult ReportGenerarFacturaPosReport(long IdDocumentoCabecera, string rutaArchivo)
         {
-            string _idEmpresa = "";
+            string numeroFactura = "";
             try
             {
 
@@ -674,7 +674,7 @@ namespace ZalviDex.Controllers
                 var IdUsuario = User.Identity.GetUserId<long>();
                 ReporteDocumentoElectronico elecDoc = new ReporteDocumentoElectronico();
                 documentosElectronicosClient.GetDatosReporteDocumentosElectronicos(ref elecDoc, IdDocumentoCabecera, IdUsuario);
-                _idEmpresa = elecDoc.Par_EmpresaRuc + " Sec: " + elecDoc.Par_Secuencial;
+                numeroFactura = elecDoc.Par_EmpresaRuc + " Sec: " + elecDoc.Par_Secuencial;
 
                 var pathRutaCarpetaBarCode = Path.Combine(pathRaizBarCode, elecDoc.Par_EmpresaRuc.Trim(), "BarCode", "FAC");
                 if (!Directory.Exists(pathRutaCarpetaBarCode))
@@ -684,14 +684,14 @@ namespace ZalviDex.Controllers
 
                 barCode.IncludeLabel = true;
                 System.Drawing.Image imgCB = barCode.Encode(BarcodeLib.TYPE.CODE128, elecDoc.ClaveAccesoXML, System.Drawing.Color.Black, System.Drawing.Color.White, 900, 100);
-                var imgsvecbarrar = Path.Combine(pathRutaCarpetaBarCode, elecDoc.ClaveAccesoXML + ".jpeg");
+                var rutaImgBarCode = Path.Combine(pathRutaCarpetaBarCode, elecDoc.ClaveAccesoXML + ".jpeg");
                 using (MemoryStream m = new MemoryStream())
                 {
                     imgCB.Save(m, ImageFormat.Jpeg);
                     System.Drawing.Image returnImage = System.Drawing.Image.FromStream(m);
-                    returnImage.Save(imgsvecbarrar);
+                    returnImage.Save(rutaImgBarCode);
                 }
-                string _cadImgBarCode = string.Concat("file:///", imgsvecbarrar);
+                string _cadImgBarCode = string.Concat("file:///", rutaImgBarCode);
 
                 DsReporte dsDetalle = new DsReporte();
                 foreach (var detalledoc in elecDoc.DetalleDocumentoElectronico)
@@ -813,7 +813,7 @@ namespace ZalviDex.Controllers
             }
             catch (ReportViewerException rvEx)
             {
-                _logger.Error($"DocumentosElectronicosController - PosReportException:: {rvEx.Message} {rvEx.InnerException?.Message}\nEmpresa {_idEmpresa} " + " ST: " + rvEx.StackTrace);
+                _logger.Error($"DocumentosElectronicosController - PosReportException:: {rvEx.Message} {rvEx.InnerException?.Message}\nEmpresa {numeroFactura} " + " ST: " + rvEx.StackTrace);
                 throw rvEx;
             }
             catch (Exception e)

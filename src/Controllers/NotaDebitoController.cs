@@ -291,8 +291,8 @@ namespace ZalviDex.Controllers
 
                 long IdUsuario = User.Identity.GetUserId<long>();
                 UsuariosxEmpresa regEmpresa = _context.UsuariosxEmpresas.Where(c => c.IdUsuario == IdUsuario).FirstOrDefault();
-                TipoDocumento tipoDocumentoLiquidacion = _context.TipoDocumentos.Where(c => c.Nombre == "Nota de débito").FirstOrDefault();
-                var documentos = documentosElectronicosClient.ListarNotasDebito(model.FechaDesde, model.FechaHasta, "", "", model.CodigoOrdenFacturacion, tipoDocumentoLiquidacion.IdTipoDocumento, null);
+                TipoDocumento tipoDocumentoNotaDebito = _context.TipoDocumentos.Where(c => c.Nombre == "Nota de débito").FirstOrDefault();
+                var documentos = documentosElectronicosClient.ListarNotasDebito(model.FechaDesde, model.FechaHasta, "", "", model.CodigoOrdenFacturacion, tipoDocumentoNotaDebito.IdTipoDocumento, null);
                 int totalDocumentos = documentos.Count();
 
                 UsuariosxEmpresa usuariosxEmpresa = _context.UsuariosxEmpresas.Where(c => c.Activo && c.IdUsuario == IdUsuario).FirstOrDefault();
@@ -653,22 +653,21 @@ namespace ZalviDex.Controllers
                 {
                     respuestaRecepcion = Task.Run(async () =>
                     {
-                        var respuesta = await facturacionNdClass.RecepcionPruebaAsync(IdNotaDebitoCabecera);
-                        return respuesta;
+                        return await facturacionNdClass.RecepcionPruebaAsync(IdNotaDebitoCabecera);
                     }).GetAwaiter().GetResult();
 
                 }
                 else
                 {
-                    var nCreditoCabecera = _context.TbrutasXmls.Where(c => c.IdNotaDebitoCabecera == DocumentoCabecera.IdNotaDebitoCabecera).FirstOrDefault();
+                    var rutasXml = _context.TbrutasXmls.Where(c => c.IdNotaDebitoCabecera == DocumentoCabecera.IdNotaDebitoCabecera).FirstOrDefault();
 
-                    if (nCreditoCabecera == null)
+                    if (rutasXml == null)
                     {
                         return null;
                     }
 
 
-                    byte[] xmlByte = System.IO.File.ReadAllBytes(nCreditoCabecera.RutaFirmado);
+                    byte[] xmlByte = System.IO.File.ReadAllBytes(rutasXml.RutaFirmado);
 
                     Task.Run(async () =>
                     {
@@ -691,8 +690,7 @@ namespace ZalviDex.Controllers
 
                     var respuestaAutorizacionSri = Task.Run(async () =>
                     {
-                        var respuesta = await facturacionNdClass.AutorizacionPrueba(autorizacionDto);
-                        return respuesta;
+                        return await facturacionNdClass.AutorizacionPrueba(autorizacionDto);
                     }).GetAwaiter().GetResult();
 
                     var respuestapdf = facturacionNdClass.GenerarPdfAsync(IdNotaDebitoCabecera);

@@ -96,7 +96,7 @@ namespace ZalviDex.Areas.Liquidaciones.Controllers
             ViewBag.IdPersona = classCombos.ListarComboProveedoresLiquidaciones(idPersona, usuarioEmpresa.IdEmpresa);
             ViewBag.IdCodDocumento = classCombos.ListarNumDocLiquidaciones(r.Where(x => !string.IsNullOrEmpty(x.Secuencial)).Select(x => x.Secuencial).ToList(), codigo);
 
-            var model = documentosLiquidacionesClient.GetConteoDocumentos(r.ToList());
+            var conteos = documentosLiquidacionesClient.GetConteoDocumentos(r.ToList());
             var obj = new ListarDocumentosLiquidacionesViewModel
             {
                 DocumentoElectronicos = r.ToList(),
@@ -108,12 +108,12 @@ namespace ZalviDex.Areas.Liquidaciones.Controllers
                 NumDocFirmados = docsFirmados,
                 NumDocRecibidos = docsRecibidos,
                 NumDocTotales = totalDocumentos,
-                NumDocEmitidos = model.NumDocsEmitidos,
-                NumDocNoEnviados = model.NumDocsNoEnviados,
-                NumDocAnulados = model.NumDocsAnulados,
-                NumDocCobrados = model.NumDocsCobrados,
+                NumDocEmitidos = conteos.NumDocsEmitidos,
+                NumDocNoEnviados = conteos.NumDocsNoEnviados,
+                NumDocAnulados = conteos.NumDocsAnulados,
+                NumDocCobrados = conteos.NumDocsCobrados,
                 TipoSeleccionTab = estado ?? "",
-                NumDocumentosError = model.NumDocsErrores
+                NumDocumentosError = conteos.NumDocsErrores
             };
             obj.FechaDesde = desde;
             obj.FechaHasta = hasta;
@@ -775,18 +775,18 @@ namespace ZalviDex.Areas.Liquidaciones.Controllers
                         await firma.Sign(comprobanteFirmar.RutaGenerado, @"C:\PruebasFacturacion\\" + empresa.Ruc.Trim() + @"\\LC\\documentosfirmados\\" + DocumentoCabecera.ClaveAccesoXML + ".xml", rutasdatosFE.Dfeubicacionarchivop12, rutasdatosFE.Dfecontrasena);
                         return;
                     }).GetAwaiter().GetResult();
-                    var doc1 = _context.DocumentoCabeceraLiquidaciones.FirstOrDefault(c => c.IdDocumentoCabeceraLiquidacion == firmarDto.Id);
-                    doc1.pathDocFirmado = @"C:\PruebasFacturacion\\" + empresa.Ruc.Trim() + @"\\LC\\documentosfirmados\\" + xmlClaveAcceso + ".xml";
+                    var documento = _context.DocumentoCabeceraLiquidaciones.FirstOrDefault(c => c.IdDocumentoCabeceraLiquidacion == firmarDto.Id);
+                    documento.pathDocFirmado = @"C:\PruebasFacturacion\\" + empresa.Ruc.Trim() + @"\\LC\\documentosfirmados\\" + xmlClaveAcceso + ".xml";
                     comprobanteFirmar.RutaFirmado = @"C:\PruebasFacturacion\\" + empresa.Ruc.Trim() + @"\\LC\\documentosfirmados\\" + xmlClaveAcceso + ".xml";
                     RutaFirmado = comprobanteFirmar.RutaFirmado;
-                    doc1.DocFirmado = true;
+                    documento.DocFirmado = true;
                     _context.SaveChanges();
                 }
                 catch (Exception ex)
                 {
-                    var doc2 = _context.DocumentoCabeceraLiquidaciones.FirstOrDefault(c => c.IdDocumentoCabeceraLiquidacion == firmarDto.Id);
-                    doc2.pathDocFirmado = ex.Message;
-                    doc2.DocFirmado = false;
+                    var documento = _context.DocumentoCabeceraLiquidaciones.FirstOrDefault(c => c.IdDocumentoCabeceraLiquidacion == firmarDto.Id);
+                    documento.pathDocFirmado = ex.Message;
+                    documento.DocFirmado = false;
                     _context.SaveChanges();
                     throw;
                 }
@@ -816,13 +816,12 @@ namespace ZalviDex.Areas.Liquidaciones.Controllers
                     autorizarDto.Id = comprobanteId;
                     var autorizar = Task.Run(async () =>
                     {
-                        bool r = ambiente == "1" ? await ClaseDocELectronicos.AutorizacionPrueba(autorizarDto) : await ClaseDocELectronicos.AutorizacionComprobanteoffline(xmlClaveAcceso, IdDocumentoCabeceraLiquidacion, RutaFirmado);
-                        return r;
+                        return ambiente == "1" ? await ClaseDocELectronicos.AutorizacionPrueba(autorizarDto) : await ClaseDocELectronicos.AutorizacionComprobanteoffline(xmlClaveAcceso, IdDocumentoCabeceraLiquidacion, RutaFirmado);
                     }).GetAwaiter().GetResult();
 
                     if (autorizar)
                     {
-                        _context.Entry(DocumentoCabecera).Reload(); // slip 5: la autorización se guardó en otro contexto
+                        _context.Entry(DocumentoCabecera).Reload(); // la autorización se guardó en otro contexto
                         var generarPDF = GenerarArchivoAsync(IdDocumentoCabeceraLiquidacion, IdUsuario);
                         bool enviar = await dlCorreo.EnviarCorreoLiquidacionCompra(IdDocumentoCabeceraLiquidacion, DocumentoCabecera.Persona.Correo);
                         if (enviar)
@@ -879,7 +878,7 @@ namespace ZalviDex.Areas.Liquidaciones.Controllers
                     }
 
                     byte[] fileBytes = System.IO.File.ReadAllBytes(path + filename);
-                    string fileName = MimeMapping.GetMimeMapping(filename);
+                    string mimeType = MimeMapping.GetMimeMapping(filename);
                     ContentDisposition cd = new ContentDisposition
                     {
                         FileName = filename,
@@ -887,7 +886,7 @@ namespace ZalviDex.Areas.Liquidaciones.Controllers
                         Inline = true
                     };
                     Response.AppendHeader("Content-Disposition", cd.ToString());
-                    return File(fileBytes, fileName);
+                    return File(fileBytes, mimeType);
                 }
                 catch (Exception)
                 {
@@ -1001,7 +1000,7 @@ namespace ZalviDex.Areas.Liquidaciones.Controllers
                 }
 
                 var rutaImg = "";
-                var rutaLogo = "file:///" + rutaImgbarCode;
+                var cadImgBarCode = "file:///" + rutaImgbarCode;
                 if (documento.Empresa.RutaImagen != null && documento.Empresa.RutaImagen != "")
                 {
                     rutaImg = "file:///" + documento.Empresa.RutaImagen;
