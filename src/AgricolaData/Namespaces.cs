@@ -129,5 +129,5 @@ namespace ApoloWeb.Models { }
 namespace ApoloWeb.Controllers { }
 namespace ZalviDex.Services.Clases { }
 namespace ETRModel { }
-// Imported with "using static" by a FacturaReembolsoController fragment; none of its members is used.
+// Imported with "using static" by FacturaReembolsoController; none of its members is used.
 namespace ZalviDex.Models.Common { public static class Constante { } }
