@@ -63,7 +63,7 @@ namespace ZalviDex.Tests
                 db.Personas.Add(new AgricolaData.Entities.Persona { Activo = true, IdUsuario = dueno.Id, IdEmpresa = idEmpresa, IdTipoTipoPersona = 2, Ruc = "0990000012001", RazonSocial = "Empresa 0990000012001", Ciudad = "Quito" });
                 db.PlanesxUsuarios.Single(c => c.IdUsuario == dueno.Id).VigenciaPlan = 12;
                 db.SaveChanges();
-                // TipoPlan lee el usuario 1 (UsuarioController.cs:370), que otra prueba puede haber borrado.
+                // UsuarioController.TipoPlan lee el usuario 1, que otra prueba puede haber borrado.
                 db.Database.ExecuteSqlCommand("INSERT OR IGNORE INTO AspNetUsers (Id, UserName, FechaRegistro) VALUES (1, 'usuario1', '2024-01-01')");
             }
             var usuarios = Identidad.Controlador(new UsuarioController(), dueno.Id);
