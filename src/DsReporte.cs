@@ -1,6 +1,5 @@
-// El DataSet tipado DsReporte (en el original, DsReporte.xsd y el código que Visual Studio genera de él, que no
-// vinieron en el primer commit), escrito a mano: las tablas que llenan los controladores para los informes .rdlc de
-// Plantillas/, con las columnas que asignan y sus tipos. Las columnas de cada tabla son las propiedades de su fila.
+// El DataSet tipado DsReporte: las tablas que llenan los controladores para los informes .rdlc de Plantillas/, con las
+// columnas que asignan y sus tipos. Las columnas de cada tabla son las propiedades de su fila.
 using System;
 using System.Data;
 using System.Reflection;
