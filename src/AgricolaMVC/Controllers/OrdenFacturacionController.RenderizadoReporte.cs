@@ -21,7 +21,7 @@ namespace AgricolaMVC.Controllers
             try
             {
                 LocalReport localReport = new LocalReport();
-                var valorCodigoBarrasPDF417 = ConfigurationManager.AppSettings["pathRaizBarCode"];
+                var pathRaizBarCode = ConfigurationManager.AppSettings["pathRaizBarCode"];
                 localReport.EnableExternalImages = true;
                 string reportPath = "";
 
@@ -35,7 +35,7 @@ namespace AgricolaMVC.Controllers
                 Par_EmpresaRucSecuencial = "" + ReporteFormularioMontosPagar.Par_EmpresaRuc +
                                            " Sec: " + ReporteFormularioMontosPagar.Par_Secuencial;
 
-                string carpetaRaiz = Path.Combine(valorCodigoBarrasPDF417,
+                string carpetaRaiz = Path.Combine(pathRaizBarCode,
                     ReporteFormularioMontosPagar.Par_EmpresaRuc.Trim(), "BarCode", "FAC");
 
                 if (!Directory.Exists(carpetaRaiz)) Directory.CreateDirectory(carpetaRaiz);
