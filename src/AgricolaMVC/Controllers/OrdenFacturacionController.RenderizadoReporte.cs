@@ -28,15 +28,15 @@ namespace AgricolaMVC.Controllers
 
 
                 long IdUserRecord = User.Identity.GetUserId<long>();
-                var ReporteFormularioMontosPagar = new ReporteDocumentoElectronico();
-                documentosElectronicosClient.GetDatosReporteDocumentosElectronicos(ref ReporteFormularioMontosPagar,
+                var cabecera = new ReporteDocumentoElectronico();
+                documentosElectronicosClient.GetDatosReporteDocumentosElectronicos(ref cabecera,
                     IdDocumentoCabecera, IdUserRecord);
 
-                Par_EmpresaRucSecuencial = "" + ReporteFormularioMontosPagar.Par_EmpresaRuc +
-                                           " Sec: " + ReporteFormularioMontosPagar.Par_Secuencial;
+                Par_EmpresaRucSecuencial = "" + cabecera.Par_EmpresaRuc +
+                                           " Sec: " + cabecera.Par_Secuencial;
 
                 string carpetaRaiz = Path.Combine(pathRaizBarCode,
-                    ReporteFormularioMontosPagar.Par_EmpresaRuc.Trim(), "BarCode", "FAC");
+                    cabecera.Par_EmpresaRuc.Trim(), "BarCode", "FAC");
 
                 if (!Directory.Exists(carpetaRaiz)) Directory.CreateDirectory(carpetaRaiz);
 
@@ -44,11 +44,11 @@ namespace AgricolaMVC.Controllers
 
                 barcode.IncludeLabel = true;
                 Image img1 = barcode.Encode(BarcodeLib.TYPE.CODE128,
-                    ReporteFormularioMontosPagar.ClaveAccesoXML,
+                    cabecera.ClaveAccesoXML,
                     Color.Black, Color.White, 1400, 300);
 
                 var sImagenCodigoBarras = Path.Combine(carpetaRaiz,
-                    $"{ReporteFormularioMontosPagar.ClaveAccesoXML}.jpeg");
+                    $"{cabecera.ClaveAccesoXML}.jpeg");
                 using (var ms = new MemoryStream())
                 {
                     img1.Save(ms, ImageFormat.Jpeg);
@@ -60,7 +60,7 @@ namespace AgricolaMVC.Controllers
 
 
                 var dsFactura = new DsReporte();
-                foreach (var det in ReporteFormularioMontosPagar.DetalleDocumentoElectronico)
+                foreach (var det in cabecera.DetalleDocumentoElectronico)
                 {
                     var rf = dsFactura.vwDetalleFactura.NewvwDetalleFacturaRow();
                     rf.CodPrincipal = det.CodPrincipal;
@@ -84,115 +84,115 @@ namespace AgricolaMVC.Controllers
                 var dsReportFactura = new ReportDataSource("DsReporte",
                     dsFactura.vwDetalleFactura.ToList());
                 ReportParameter[] reportParameters = new ReportParameter[55];
-                string Par_Ambiente = ZalviDex.Clases.FacturacionClass.Ambiente(ReporteFormularioMontosPagar.ClaveAccesoXML);
+                string Par_Ambiente = ZalviDex.Clases.FacturacionClass.Ambiente(cabecera.ClaveAccesoXML);
                 string Par_Emision = "NORMAL";
 
                 reportParameters[0] =
-                    new ReportParameter("Par_EmpresaRuc", ReporteFormularioMontosPagar.Par_EmpresaRuc, false);
+                    new ReportParameter("Par_EmpresaRuc", cabecera.Par_EmpresaRuc, false);
                 reportParameters[1] =
-                    new ReportParameter("Par_Secuencial", ReporteFormularioMontosPagar.Par_Secuencial, false);
+                    new ReportParameter("Par_Secuencial", cabecera.Par_Secuencial, false);
                 reportParameters[2] =
-                    new ReportParameter("Par_NumAutorizacion", ReporteFormularioMontosPagar.Par_NumAutorizacion, false);
+                    new ReportParameter("Par_NumAutorizacion", cabecera.Par_NumAutorizacion, false);
                 reportParameters[3] = new ReportParameter("Par_FechaHora",
-                    ReporteFormularioMontosPagar.Par_FechaHora, false);
+                    cabecera.Par_FechaHora, false);
                 reportParameters[4] = new ReportParameter("Par_Ambiente", Par_Ambiente, false);
                 reportParameters[5] = new ReportParameter("Par_Emision", Par_Emision, false);
                 reportParameters[6] = new ReportParameter("Par_EmpresaRazonSocial",
-                    ReporteFormularioMontosPagar.Par_EmpresaRazonSocial, false);
+                    cabecera.Par_EmpresaRazonSocial, false);
                 reportParameters[7] = new ReportParameter("Par_EmpresaNombreComercial",
-                    ReporteFormularioMontosPagar.Par_EmpresaNombreComercial, false);
+                    cabecera.Par_EmpresaNombreComercial, false);
                 reportParameters[8] = new ReportParameter("Par_EmpresaDireccion",
-                    ReporteFormularioMontosPagar.Par_EmpresaDireccion, false);
+                    cabecera.Par_EmpresaDireccion, false);
                 reportParameters[9] = new ReportParameter("Par_EmpresaEstablecimiento",
-                    ReporteFormularioMontosPagar.Par_EmpresaEstablecimiento, false);
+                    cabecera.Par_EmpresaEstablecimiento, false);
                 reportParameters[10] = new ReportParameter("Par_EmpresaObligado",
-                    ReporteFormularioMontosPagar.Par_EmpresaObligado, false);
+                    cabecera.Par_EmpresaObligado, false);
                 reportParameters[11] = new ReportParameter("Par_RazonSocialComprador",
-                    ReporteFormularioMontosPagar.Par_RazonSocialComprador, false);
+                    cabecera.Par_RazonSocialComprador, false);
                 reportParameters[12] = new ReportParameter("Par_IdentificacionComprador",
-                    ReporteFormularioMontosPagar.Par_IdentificacionComprador, false);
+                    cabecera.Par_IdentificacionComprador, false);
                 reportParameters[13] = new ReportParameter("Par_FechaEmision",
-                    ReporteFormularioMontosPagar.Par_FechaEmision, false);
+                    cabecera.Par_FechaEmision, false);
                 reportParameters[14] = new ReportParameter("Par_DireccionComprador",
-                    ReporteFormularioMontosPagar.Par_DireccionComprador, false);
+                    cabecera.Par_DireccionComprador, false);
                 reportParameters[15] =
-                    new ReportParameter("Par_NumGuia", ReporteFormularioMontosPagar.Par_NumGuia, false);
+                    new ReportParameter("Par_NumGuia", cabecera.Par_NumGuia, false);
                 reportParameters[16] = new ReportParameter("Subtotal12",
-                    ReporteFormularioMontosPagar.Subtotal12, false);
+                    cabecera.Subtotal12, false);
                 reportParameters[17] =
-                    new ReportParameter("Par_Subtotal0", ReporteFormularioMontosPagar.Par_Subtotal0, false);
+                    new ReportParameter("Par_Subtotal0", cabecera.Par_Subtotal0, false);
                 reportParameters[18] = new ReportParameter("Par_SubTotalNoObjeto",
-                    ReporteFormularioMontosPagar.Par_SubTotalNoObjeto, false);
+                    cabecera.Par_SubTotalNoObjeto, false);
                 reportParameters[19] = new ReportParameter("Par_SubtotalExentoIva",
-                    ReporteFormularioMontosPagar.Par_SubtotalExentoIva, false);
+                    cabecera.Par_SubtotalExentoIva, false);
                 reportParameters[20] = new ReportParameter("Par_SubtotalSinImpuesto",
-                    ReporteFormularioMontosPagar.Par_SubtotalSinImpuesto, false);
+                    cabecera.Par_SubtotalSinImpuesto, false);
                 reportParameters[21] =
-                    new ReportParameter("Par_Descuento", ReporteFormularioMontosPagar.Par_Descuento, false);
-                reportParameters[22] = new ReportParameter("Par_Iva12", ReporteFormularioMontosPagar.Par_Iva12, false);
-                reportParameters[23] = new ReportParameter("Par_Total", ReporteFormularioMontosPagar.Par_Total, false);
+                    new ReportParameter("Par_Descuento", cabecera.Par_Descuento, false);
+                reportParameters[22] = new ReportParameter("Par_Iva12", cabecera.Par_Iva12, false);
+                reportParameters[23] = new ReportParameter("Par_Total", cabecera.Par_Total, false);
                 reportParameters[24] =
-                    new ReportParameter("Par_Notas", ReporteFormularioMontosPagar.Par_Notas, false);
+                    new ReportParameter("Par_Notas", cabecera.Par_Notas, false);
                 reportParameters[25] =
                     new ReportParameter("Par_ImagenCodigoBarras", ImagenCodigoBarras, false);
                 reportParameters[26] = new ReportParameter("Par_ImagenEmpresa",
-                    ReporteFormularioMontosPagar.Par_ImagenEmpresa, false);
+                    cabecera.Par_ImagenEmpresa, false);
                 reportParameters[27] =
-                    new ReportParameter("Par_Correo", ReporteFormularioMontosPagar.Par_Correo, false);
+                    new ReportParameter("Par_Correo", cabecera.Par_Correo, false);
                 reportParameters[28] =
-                    new ReportParameter("Par_Regimen", ReporteFormularioMontosPagar.Par_Regimen, false);
+                    new ReportParameter("Par_Regimen", cabecera.Par_Regimen, false);
                 reportParameters[29] = new ReportParameter("Par_FormaPago",
-                    ReporteFormularioMontosPagar.Par_FormaPago, false);
+                    cabecera.Par_FormaPago, false);
                 reportParameters[30] = new ReportParameter("Par_NombreInfo1",
-                    ReporteFormularioMontosPagar.Par_NombreInfo1, false);
+                    cabecera.Par_NombreInfo1, false);
                 reportParameters[31] = new ReportParameter("Par_ContenidoInfo1",
-                    ReporteFormularioMontosPagar.Par_ContenidoInfo1, false);
+                    cabecera.Par_ContenidoInfo1, false);
                 reportParameters[32] = new ReportParameter("Par_NombreInfo2",
-                    ReporteFormularioMontosPagar.Par_NombreInfo2, false);
+                    cabecera.Par_NombreInfo2, false);
                 reportParameters[33] = new ReportParameter("Par_ContenidoInfo2",
-                    ReporteFormularioMontosPagar.Par_ContenidoInfo2, false);
+                    cabecera.Par_ContenidoInfo2, false);
                 reportParameters[34] = new ReportParameter("Par_NombreInfo3",
-                    ReporteFormularioMontosPagar.Par_NombreInfo3, false);
+                    cabecera.Par_NombreInfo3, false);
                 reportParameters[35] = new ReportParameter("Par_ContenidoInfo3",
-                    ReporteFormularioMontosPagar.Par_ContenidoInfo3, false);
+                    cabecera.Par_ContenidoInfo3, false);
                 reportParameters[36] = new ReportParameter("Par_NombreInfo4",
-                    ReporteFormularioMontosPagar.Par_NombreInfo4, false);
+                    cabecera.Par_NombreInfo4, false);
                 reportParameters[37] = new ReportParameter("Par_ContenidoInfo4",
-                    ReporteFormularioMontosPagar.Par_ContenidoInfo4, false);
+                    cabecera.Par_ContenidoInfo4, false);
                 reportParameters[38] = new ReportParameter("Par_NombreInfo5",
-                    ReporteFormularioMontosPagar.Par_NombreInfo5, false);
+                    cabecera.Par_NombreInfo5, false);
                 reportParameters[39] = new ReportParameter("Par_ContenidoInfo5",
-                    ReporteFormularioMontosPagar.Par_ContenidoInfo5, false);
+                    cabecera.Par_ContenidoInfo5, false);
                 reportParameters[40] = new ReportParameter("Par_NombreInfo6",
-                    ReporteFormularioMontosPagar.Par_NombreInfo6, false);
+                    cabecera.Par_NombreInfo6, false);
                 reportParameters[41] = new ReportParameter("Par_ContenidoInfo6",
-                    ReporteFormularioMontosPagar.Par_ContenidoInfo6, false);
+                    cabecera.Par_ContenidoInfo6, false);
                 reportParameters[42] = new ReportParameter("Par_NombreInfo7",
-                    ReporteFormularioMontosPagar.Par_NombreInfo7, false);
+                    cabecera.Par_NombreInfo7, false);
                 reportParameters[43] = new ReportParameter("Par_ContenidoInfo7",
-                    ReporteFormularioMontosPagar.Par_ContenidoInfo7, false);
+                    cabecera.Par_ContenidoInfo7, false);
                 reportParameters[44] = new ReportParameter("Par_NombreInfo8",
-                    ReporteFormularioMontosPagar.Par_NombreInfo8, false);
+                    cabecera.Par_NombreInfo8, false);
                 reportParameters[45] = new ReportParameter("Par_ContenidoInfo8",
-                    ReporteFormularioMontosPagar.Par_ContenidoInfo8, false);
+                    cabecera.Par_ContenidoInfo8, false);
                 reportParameters[46] = new ReportParameter("Par_NombreInfo9",
-                    ReporteFormularioMontosPagar.Par_NombreInfo9, false);
+                    cabecera.Par_NombreInfo9, false);
                 reportParameters[47] = new ReportParameter("Par_ContenidoInfo9",
-                    ReporteFormularioMontosPagar.Par_ContenidoInfo9, false);
+                    cabecera.Par_ContenidoInfo9, false);
                 reportParameters[48] = new ReportParameter("Par_NombreInfo10",
-                    ReporteFormularioMontosPagar.Par_NombreInfo10, false);
+                    cabecera.Par_NombreInfo10, false);
                 reportParameters[49] = new ReportParameter("Par_ContenidoInfo10",
-                    ReporteFormularioMontosPagar.Par_ContenidoInfo10, false);
+                    cabecera.Par_ContenidoInfo10, false);
                 reportParameters[50] = new ReportParameter("Par_AgenteRetencion",
-                    ReporteFormularioMontosPagar.Par_AgenteRetencion, false);
+                    cabecera.Par_AgenteRetencion, false);
                 reportParameters[51] = new ReportParameter("Par_ContribuyenteEspecial",
-                    ReporteFormularioMontosPagar.Par_ContribuyenteEspecial, false);
+                    cabecera.Par_ContribuyenteEspecial, false);
                 reportParameters[52] = new ReportParameter("Par_PorcentajeIVA",
-                    ReporteFormularioMontosPagar.Par_PorcentajeIVA, false);
+                    cabecera.Par_PorcentajeIVA, false);
                 reportParameters[53] = new ReportParameter("Par_Subtotal5",
-                    ReporteFormularioMontosPagar.Par_Subtotal5, false);
+                    cabecera.Par_Subtotal5, false);
                 reportParameters[54] =
-                    new ReportParameter("Par_Iva5", ReporteFormularioMontosPagar.Par_Iva5, false);
+                    new ReportParameter("Par_Iva5", cabecera.Par_Iva5, false);
 
 
 
@@ -239,7 +239,7 @@ namespace AgricolaMVC.Controllers
                     Directory.CreateDirectory(dirSave);
 
                 var result = File(renderedBytes, mimeType,
-                    $"{ReporteFormularioMontosPagar.ClaveAccesoXML}{attachextension}");
+                    $"{cabecera.ClaveAccesoXML}{attachextension}");
                 System.IO.File.WriteAllBytes(dirSave+@"\"+result.FileDownloadName, result.FileContents);
                 return true;
             }
