@@ -100,7 +100,7 @@ namespace AgricolaMVC.Controllers
                 var SingleDataEmpresa = _context.UsuariosxEmpresas.FirstOrDefault(c => c.Activo == true && c.IdUsuario == IdUsuario);
 
 
-                List<ZalviDex.DsReporte.vwDetalleDocumentoRow> ListaSinDataMalicioso;
+                List<ZalviDex.DsReporte.vwDetalleDocumentoRow> ListaDetalleDocumento;
                 ZalviDex.DsReporte dsReporte = new ZalviDex.DsReporte();
 
 
@@ -147,9 +147,9 @@ namespace AgricolaMVC.Controllers
                     return View("Index");
                 }
 
-                ListaSinDataMalicioso = dsReporte.vwDetalleDocumento.ToList();
+                ListaDetalleDocumento = dsReporte.vwDetalleDocumento.ToList();
                 // Definición de DataSource
-                ReportDataSource dataSource = new ReportDataSource("DsReporte", ListaSinDataMalicioso);
+                ReportDataSource dataSource = new ReportDataSource("DsReporte", ListaDetalleDocumento);
                 localReport.DataSources.Add(dataSource);
 
                 string extension = model.ExtensionDoc;
