@@ -91,8 +91,8 @@ namespace ZalviDex.Controllers
             {
                 hasta = desde.Value.AddMonths(1).AddDays(-1);
             }
-            var tipoDocumentoNC = _context.TipoDocumentos.FirstOrDefault(c => c.Nombre == "Proforma");
-            IEnumerable<CotizacionModel> data = cotizacionClient.ListarDocumentosElectronicos(desde, hasta, estado, "", codigo, tipoDocumentoNC.IdTipoDocumento, idPersona);
+            var tipoProforma = _context.TipoDocumentos.FirstOrDefault(c => c.Nombre == "Proforma");
+            IEnumerable<CotizacionModel> data = cotizacionClient.ListarDocumentosElectronicos(desde, hasta, estado, "", codigo, tipoProforma.IdTipoDocumento, idPersona);
 
             var IdUsuario = User.Identity.GetUserId<long>();
             var usuarioxEmpresa = _context.UsuariosxEmpresas.FirstOrDefault(c => c.Activo && c.IdUsuario == IdUsuario);
