@@ -193,7 +193,7 @@ namespace AgricolaMVC.Controllers
                 decimal subtotalou = 0;
                 if (DocumentoCabecera.ComprobantevSubtotal0 > 0)
                 {
-                    subtotalou = (decimal)DocumentoCabecera.ComprobantevSubtotal0;
+                    subtotalou = DocumentoCabecera.ComprobantevSubtotal0;
                 }
                 decimal subimponible = 0;
                 if (DocumentoCabecera.ComprobantevSubtotalNoIva != null)
@@ -213,22 +213,22 @@ namespace AgricolaMVC.Controllers
                 decimal tdescuento = 0;
                 if (DocumentoCabecera.ComprobantevDescuentoTotal > 0)
                 {
-                    tdescuento = (decimal)DocumentoCabecera.ComprobantevDescuentoTotal;
+                    tdescuento = DocumentoCabecera.ComprobantevDescuentoTotal;
                 }
                 decimal tiva = 0;
                 if (DocumentoCabecera.ComprobantevIvatotal > 0)
                 {
-                    tiva = (decimal)DocumentoCabecera.ComprobantevIvatotal;
+                    tiva = DocumentoCabecera.ComprobantevIvatotal;
                 }
                 decimal total = 0;
                 if (DocumentoCabecera.ComprobantevTotal > 0)
                 {
-                    total = (decimal)DocumentoCabecera.ComprobantevTotal;
+                    total = DocumentoCabecera.ComprobantevTotal;
                 }
                 string notas = "";
                 if (DocumentoCabecera.Descripcion != "")
                 {
-                    notas = (string)DocumentoCabecera.Descripcion;
+                    notas = DocumentoCabecera.Descripcion;
                 }
                 else
                 {
