@@ -529,10 +529,8 @@ namespace ZalviDex.Controllers
             try
             {
 
-                var result = await GenerarArchivoAsync(IdProformaCabecera);
-
                 //se guarda archivo en sistema
-                return result;
+                return await GenerarArchivoAsync(IdProformaCabecera);
             }
             catch (Exception ex)
             {
