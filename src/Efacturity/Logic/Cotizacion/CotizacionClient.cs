@@ -158,17 +158,17 @@ namespace Efacturity.Logic.Cotizacion
         /// <summary>Los totales por tarifa de IVA, con las mismas reglas que la factura.</summary>
         private void Totales(ProformaCabecera cabecera, List<(ItemCotizacionCabeceraModel Item, Producto Producto, DocumentoElectronicoSubtotalesRespuesta Linea)> lineas, long IdEmpresa)
         {
-            var t = new DocumentosElectronicosClient().CalcularTotalesItems(lineas.Select(c => new ItemDocumentCabeceraModel { IdProducto = c.Item.IdProducto, Cantidad = c.Item.Cantidad, Precio = c.Item.Precio, Descuento = c.Item.Descuento }).ToList(), IdEmpresa);
-            cabecera.ComprobantevSubtotal0 = t.ComprobantevSubtotal0;
-            cabecera.ComprobantevSubtotal12 = t.ComprobantevSubtotal12;
-            cabecera.ComprobantevSubtotal5 = t.ComprobantevSubtotal5;
-            cabecera.ComprobantevIvatotal5 = t.ComprobantevIvatotal5;
-            cabecera.ComprobantevSubtotalNoIva = t.ComprobantevSubtotalNoIva;
-            cabecera.ComprobantevSubtotalExcento = t.ComprobantevSubtotalExcento;
-            cabecera.ComprobantevSubSinImpuesto = t.ComprobantevSubtotal;
-            cabecera.ComprobantevIvatotal = t.ComprobantevIvatotal;
-            cabecera.ComprobantevDescuentoTotal = t.ComprobantevDescuentoTotal;
-            cabecera.ComprobantevTotal = t.ComprobantevTotal;
+            var totales = new DocumentosElectronicosClient().CalcularTotalesItems(lineas.Select(c => new ItemDocumentCabeceraModel { IdProducto = c.Item.IdProducto, Cantidad = c.Item.Cantidad, Precio = c.Item.Precio, Descuento = c.Item.Descuento }).ToList(), IdEmpresa);
+            cabecera.ComprobantevSubtotal0 = totales.ComprobantevSubtotal0;
+            cabecera.ComprobantevSubtotal12 = totales.ComprobantevSubtotal12;
+            cabecera.ComprobantevSubtotal5 = totales.ComprobantevSubtotal5;
+            cabecera.ComprobantevIvatotal5 = totales.ComprobantevIvatotal5;
+            cabecera.ComprobantevSubtotalNoIva = totales.ComprobantevSubtotalNoIva;
+            cabecera.ComprobantevSubtotalExcento = totales.ComprobantevSubtotalExcento;
+            cabecera.ComprobantevSubSinImpuesto = totales.ComprobantevSubtotal;
+            cabecera.ComprobantevIvatotal = totales.ComprobantevIvatotal;
+            cabecera.ComprobantevDescuentoTotal = totales.ComprobantevDescuentoTotal;
+            cabecera.ComprobantevTotal = totales.ComprobantevTotal;
         }
 
         private void GuardarLineas(ProformaCabecera cabecera, List<(ItemCotizacionCabeceraModel Item, Producto Producto, DocumentoElectronicoSubtotalesRespuesta Linea)> lineas)
