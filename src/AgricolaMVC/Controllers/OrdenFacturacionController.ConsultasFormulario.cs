@@ -171,11 +171,11 @@ namespace AgricolaMVC.Controllers
         {
             long IdUsuario = User.Identity.GetUserId<long>();
             UsuariosxEmpresa getLocalEmisor = _context.UsuariosxEmpresas.FirstOrDefault(c => c.IdUsuario == IdUsuario);
-            ItemProductoViewModel itemPersonaViewModel = new ItemProductoViewModel();
+            ItemProductoViewModel itemProductoViewModel = new ItemProductoViewModel();
             ViewBag.IdTipoArticulo = classCombos.ListarComboTipoArticulo();
             ViewBag.IdUnidadMedida = classCombos.ListarComboTipoUnidadMedida(null, getLocalEmisor.IdEmpresa);
             ViewBag.IdImpuesto = classCombos.ListarComboImpuesto();
-            return PartialView("_RegistrarProducto", itemPersonaViewModel);
+            return PartialView("_RegistrarProducto", itemProductoViewModel);
         }
 
         [HttpPost]
