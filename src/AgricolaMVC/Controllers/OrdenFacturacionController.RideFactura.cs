@@ -86,15 +86,15 @@ namespace AgricolaMVC.Controllers
                 var Ambiente = ZalviDex.Clases.FacturacionClass.Ambiente(DocumentoCabecera.ClaveAccesoXML);
                 var emision = "NORMAL";
 
-                string electronica = "";
+                string obligadoContabilidad = "";
 
                 if (DocumentoCabecera.Empresa.ObligadoLlevarContabilidad == true)
                 {
-                    electronica = "SI";
+                    obligadoContabilidad = "SI";
                 }
                 else
                 {
-                    electronica = "NO";
+                    obligadoContabilidad = "NO";
                 }
 
                 decimal Subtotal12 = 0;
@@ -168,7 +168,7 @@ namespace AgricolaMVC.Controllers
                 parameters[7] = (new ReportParameter("Par_EmpresaNombreComercial", DocumentoCabecera.Empresa.NombreComercial ?? "", false));
                 parameters[8] = (new ReportParameter("Par_EmpresaDireccion", DocumentoCabecera.Empresa.Direccion, false));
                 parameters[9] = (new ReportParameter("Par_EmpresaEstablecimiento", DocumentoCabecera.Establecimiento.Direccion ?? "", false));
-                parameters[10] = (new ReportParameter("Par_EmpresaObligado", electronica, false));
+                parameters[10] = (new ReportParameter("Par_EmpresaObligado", obligadoContabilidad, false));
 
                 parameters[11] = (new ReportParameter("Par_RazonSocialComprador", persona.RazonSocial, false));
                 parameters[12] = (new ReportParameter("Par_IdentificacionComprador", persona.Ruc, false));
